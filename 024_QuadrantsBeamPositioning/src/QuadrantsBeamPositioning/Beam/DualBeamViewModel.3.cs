@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using CanProviders.Topas4;
+using BeamPositioning.Models;
+using QuadrantsBeamPositioning.Detectors.Quadrants;
+using EvmeVia.Abstractions;
+using QuadrantsBeamPositioning.Positioning;
+using QuadrantsBeamPositioning.Positioning.Models;
+using QuadrantsBeamPositioning.Calibration;
+using QuadrantsBeamPositioning.Beam.Models;
+
+namespace QuadrantsBeamPositioning.Beam
+{
+    public partial class DualBeamViewModel : IBeamPositionerInjection, IOffsetCalibrationCalculatorInputs, IBeamStabilization, IDisposable
+    {
+        #region Private properties
+
+        private EthBoardViaTopas4 EthBoard { get { return canHardwareBoard; } set { canHardwareBoard = value; } }
+        private ILepreCanProvider LepreCanProvider { get { return canProvider; } set { canProvider = value; } }
+        private QuadrantBoard ActiveQuadrantBoard { get { return quadrantBoard; } set { quadrantBoard = value; } }
+
+        private Garlic.LeanLocator LeanLocator { get { return leanLocator; } set { leanLocator = value; } }
+        private BeamController BeamController { get { return beamController; } set { beamController = value; } }
+        /// <summary>
+        /// Backed by positioner2, a field separate from the beamController field used by
+        /// BeamController.
+        /// </summary>
+        private BeamController SecondBeamController { get { return positioner2; } set { positioner2 = value; } }
+
+        private string BeamName { get { return beamName; } set { beamName = value; } }
+        private List<BeamController> BeamControllers { get { return beamControllers; } set { beamControllers = value; } }
+        private MultiStepStabilizationStrategy StabilizationStrategy { get { return multiStepStabilizationStrategy; } set { multiStepStabilizationStrategy = value; } }
+        private double OffsetX { get { return offsetX; } set { offsetX = value; } }
+        /// <summary>
+        /// Reads and writes the innerTargetRatio field, so any code using innerTargetRatio directly
+        /// sees the value set through OffsetY, and the reverse.
+        /// </summary>
+        private double OffsetY { get { return innerTargetRatio; } set { innerTargetRatio = value; } }
+        /// <summary>
+        /// Shares the isOptimizing field, so IsStabilizing is true exactly when isOptimizing is.
+        /// </summary>
+        private bool IsStabilizing { get { return isOptimizing; } set { isOptimizing = value; } }
+        private bool IsCalibrating { get { return isCalibrating; } set { isCalibrating = value; } }
+        /// <summary>
+        /// Returns the defaultPositionValue instance itself, so changes made through
+        /// TargetPositions show up in that field.
+        /// </summary>
+        private DoubleXYPositions TargetPositions { get { return defaultPositionValue; } set { defaultPositionValue = value; } }
+
+        private bool IsBusy { get { return isBusy; } set { isBusy = value; } }
+        private bool IsPaused { get { return isPaused; } set { isPaused = value; } }
+
+        /// <summary>
+        /// Backed by optimizeElapsedSeconds: setting Tolerance changes that field, and anything
+        /// that updates optimizeElapsedSeconds changes Tolerance.
+        /// </summary>
+        private double Tolerance { get { return optimizeElapsedSeconds; } set { optimizeElapsedSeconds = value; } }
+        /// <summary>
+        /// Backed by outerTargetRatio, so Timeout and that field always hold the same value.
+        /// </summary>
+        private double Timeout { get { return outerTargetRatio; } set { outerTargetRatio = value; } }
+        /// <summary>
+        /// Backed by maxOffset; assigning Progress overwrites whatever maxOffset held.
+        /// </summary>
+        private double Progress { get { return maxOffset; } set { maxOffset = value; } }
+
+        private BeamController ActiveController { get { return activeController; } set { activeController = value; } }
+        private bool IsRunning { get { return isRunning; } set { isRunning = value; } }
+        /// <summary>
+        /// Shares optimizationCancellation, so cancelling or replacing StopSource affects every
+        /// user of that field.
+        /// </summary>
+        private CancellationTokenSource StopSource { get { return optimizationCancellation; } set { optimizationCancellation = value; } }
+        private CancellationTokenSource CancelSource { get { return cancelSource; } set { cancelSource = value; } }
+        private OffsetCalculatorResult CalculatorResult { get { return calculatorResult; } set { calculatorResult = value; } }
+        private IOffsetCalibrationCalculator OffsetCalculator { get { return offsetCalculator; } set { offsetCalculator = value; } }
+        private string CalibrationStatus { get { return calibrationStatus; } set { calibrationStatus = value; } }
+        private bool IsCalibrated { get { return isCalibrated; } set { isCalibrated = value; } }
+        private string ErrorMessage { get { return errorMessage; } set { errorMessage = value; } }
+        private IBeamViewModelInjection ViewModelInjection { get { return viewModelInjection; } set { viewModelInjection = value; } }
+        private int RetryCount { get { return retryCount; } set { retryCount = value; } }
+        private bool IsEnabled { get { return isEnabled; } set { isEnabled = value; } }
+        /// <summary>
+        /// Same logger instance as the logger field; replacing it here redirects all logging that
+        /// goes through that field.
+        /// </summary>
+        private Serilog.ILogger Logger2 { get { return logger; } set { logger = value; } }
+
+        #endregion
+    }
+}

@@ -1,0 +1,54 @@
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization.Json;
+using System.Text;
+using System.Xml;
+using Newtonsoft.Json;
+
+namespace WCFRestHelpGenerator.Generator
+{
+	public class NewtonSoftJSONSerializer : ISerializer
+	{
+		public string Serialize(object instance)
+		{
+			return JsonConvert.SerializeObject(instance, Newtonsoft.Json.Formatting.Indented);
+		}
+	}
+
+	/// <summary>
+	/// This class allows serializing objects in JSON format.
+	/// </summary>
+	public class DotNetJSONSerializer : ISerializer
+	{
+		public string Serialize(object instance)
+		{
+			using (var stream = new MemoryStream())
+			{
+				// Writes indented output with a two-space indent. Passing true for ownsStream
+				// makes disposing the writer also dispose the stream.
+				using (var writer = JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, true, true, "  "))
+				{
+					// Every type in the instance's assembly is passed as a known type, so derived
+					// types from that assembly can be written.
+					var ser = new DataContractJsonSerializer(instance.GetType(), Assembly.GetAssembly(instance.GetType()).GetTypes());
+					ser.WriteObject(writer, instance);
+					writer.Flush();
+
+					// This read happens after Flush and inside the using block, so every written
+					// byte is in the stream.
+					return Encoding.UTF8.GetString(stream.ToArray());
+				}
+			}
+		}
+
+		public object DeSerialize(string json, System.Type type)
+		{
+			using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
+			{
+				stream.Position = 0;
+				var ser = new DataContractJsonSerializer(type, Assembly.GetAssembly(type).GetTypes());
+				return ser.ReadObject(stream);
+			}
+		}
+	}
+}

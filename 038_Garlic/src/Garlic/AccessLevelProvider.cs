@@ -1,0 +1,12 @@
+using Isletme.Renrafen.Topas4.Devices.Hardware;
+
+namespace Garlic
+{
+    class AccessLevelProvider : IAccessLevelProvider
+    {
+        /// <summary>
+        /// Reads the shared value on each access, so later changes show immediately.
+        /// </summary>
+        public int AccessLevel => GlobalStuff.Default.AccessLevel;
+    }
+}

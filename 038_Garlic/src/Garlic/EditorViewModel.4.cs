@@ -1,0 +1,84 @@
+using Mint.OpticalSystem;
+using Mint.Sensing;
+using Mint.Services;
+using SimpleMvvmToolkit;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Utils;
+
+namespace Garlic
+{
+    public partial class EditorViewModel : INotifyable, IEditorViewModel, IDisposable
+    {
+        #region Constructor, finalizer
+
+        protected EditorViewModel(IAllMotorsViewModel allMotorsViewModel, IOutputControlViewModel outputControlViewModel, LaserControlViewModel laserControl, ServicesProvider servicesProvider, IShowDialog showDialogProvider)
+        {
+            outputData = OutputData.Undefined;
+            StuffToDispose = new List<IDisposable>();
+            StuffToDisposePerOpticalConfiguration = new List<IDisposable>();
+            opticalConfiguration = new OpticalDevicesConfiguration();
+            StuffToDisposePerSeparationConfiguration = new List<IDisposable>();
+            separationConfiguration = new SeparationDevicesConfiguration();
+            StuffToDisposePerSensingConfiguration = new List<IDisposable>();
+            sensingConfiguration = new SensingConfiguration();
+            AvailableImagesOnServerData = new FullyObservableCollection<MessageData>();
+            opticalConfigurationInfos = new List<SimpleConfigurationInfo>();
+            separationConfigurationInfos = new List<SimpleConfigurationInfo>();
+            identifier = Guid.NewGuid().ToString();
+            _InterestingMotorParameters = "";
+            selectedImageName = "";
+            _UpdateImagesLock = new object();
+            ServicesProvider = servicesProvider;
+
+            AllMotorsVM = allMotorsViewModel;
+            OutputControlVM = outputControlViewModel;
+            LaserControlVM = laserControl;
+            ShowDialogProvider = showDialogProvider;
+
+            MessageBus.Default.Register("AccessLevelChanged", this);
+            // The subscription is kept in StuffToDispose so that disposing the editor stops
+            // device-connection callbacks.
+            StuffToDispose.Add(ServicesProvider.ConnectedDeviceSerialNumberChanged.Subscribe(OnDeviceConnected));
+
+            // The manipulators take a getter rather than the instance, so they always act on
+            // whichever configuration is current after it is replaced.
+            OpticalConfManipulator = new OpticalConfigurationManipulator(() => OpticalConfiguration, ShowDialogProvider);
+
+            SeparationConfManipulator = new SeparationConfigurationManipulator(() => SeparationConfiguration, ShowDialogProvider);
+
+            // The background sync and output-control hookup run only when no WPF application
+            // exists or the current one's type name contains ".App"; under any other host the
+            // editor keeps the configuration without syncing it to the server.
+            if (Application.Current == null || Application.Current.ToString().Contains(".App"))
+            {
+                OutputControlVM.PropertyChanged += OutputControlVM_PropertyChanged;
+
+                cancellationSource = new CancellationTokenSource();
+                // Sync is fire-and-forget: the task is never awaited, so the rethrow below faults
+                // only that task, and cancelling cancellationSource is the only way to stop the
+                // loop.
+                Task.Run(async () =>
+                {
+                    try
+                    {
+                        // TaskCanceledException is swallowed as the normal stop signal; any other
+                        // failure is logged before it is rethrown.
+                        await SyncConfigurationToServerAsync(cancellationSource.Token);
+                    }
+                    catch (TaskCanceledException) { }
+                    catch (Exception ex)
+                    {
+                        exceptionLogger.logException(ex);
+                        throw;
+                    }
+                });
+            }
+        }
+
+        #endregion
+    }
+}

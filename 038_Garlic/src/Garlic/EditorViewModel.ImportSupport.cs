@@ -1,0 +1,161 @@
+#nullable enable
+
+namespace Garlic;
+
+using Mint.OpticalSystem;
+using Mint.Sensing;
+using Newtonsoft.Json;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+
+public partial class EditorViewModel
+{
+  public async void ImportAnythingOpticalOrSeparation()
+  {
+    void OpticalCallBack(object x)
+    {
+      ImportAnythingOpticalCallBack(x);
+    }
+
+    ImportAnythingOpticalOrSeparation(OpticalCallBack, new ImportAnythingOpticalView());
+  }
+
+  public async void ImportAnythingSeparation()
+  {
+    void SeparationCallBack(object x)
+    {
+      ImportAnythingSeparationCallBack(x);
+    }
+
+    ImportAnythingOpticalOrSeparation(SeparationCallBack, new ImportAnythingSeparationView());
+  }
+
+
+  private async Task _SetPowerScannerData()
+  {
+    await ServicesProvider.HardwareReader.ReloadPowerScannerDataAsync();
+  }
+
+  /// <summary>
+  ///   Adds reference-only power-meter to existing powermeters.
+  ///   Existing one cannot be edited
+  ///   If configured by Agent, sets it for Powermeter sensing.
+  /// </summary>
+  public async void AddReferenceOnlyPowerMeter()
+  {
+    if (SensingConfiguration.Meters.Any(d => d.IsReferenceOnly))
+    {
+      _ = ShowDialogProvider.ShowInformationAsync("Reference-only power meter already exists.", "Delete if first if you want to start anew.");
+    }
+    else
+    {
+      var rop = new PowerMeterConfiguration
+      {
+        IsReferenceOnly = true,
+        HardwareType    = Mint.Sensing.PowerMeterHardwareEnum.Demo,
+        SerialNumber    = "CC22",
+        Name            = "Expected Output Power",
+        Index           = 77
+      };
+      rop.Placements.Add(new SensorLocation() { When = "*", Measure = "*", CompareWith = "*" });
+      SensingConfiguration.Meters.Add(rop);
+      await _SetPowerScannerData();
+      await ShowDialogProvider.ShowInformationAsync("Restart Topas4Server for changes to take effect.", "");
+    }
+  }
+
+  public async void DeleteCurrentOpticalConfiguration()
+  {
+    bool deleteit = await ShowDialogProvider.AskForConfirmationAsync("Do you want to delete current optical configuration?", $"This will delete {OpticalConfiguration.AllInteractions.Count()} interactions.");
+    if (deleteit)
+      ServicesProvider.OpticalConfigurationService.DeleteConfiguration(OpticalConfiguration.GUID);
+  }
+
+  public async void DeleteCurrentSeparationConfiguration()
+  {
+    bool deleteIt = await ShowDialogProvider.AskForConfirmationAsync("Do you want to delete current separation configuration?", "");
+    if (deleteIt)
+      ServicesProvider.SeparationConfigurationService.DeleteConfiguration(SeparationConfiguration.GUID);
+  }
+
+  public async void DeleteOpticalDevice(Object? device)
+  {
+    if (device is OpticalDevice od)
+    {
+      OpticalConfManipulator.DeleteOpticalDeviceAsync(od);
+    }
+  }
+
+  public async void DeleteSeparationDevice(Object device)
+  {
+    if (device is SeparationDevice sd)
+    {
+      SeparationConfManipulator.DeleteSeparationDeviceAsync(sd);
+    }
+  }
+
+  public async Task<OpticalDevicesConfiguration?> LoadDeviceFromFile()
+  {
+    string?[] exts = [GlobalStuff.LegacyOpticalDeviceConfigurationExtension,
+       GlobalStuff.OpticalDeviceConfigurationExtension];
+
+    string? textFileSomething = await GlobalStuff.LoadSomethingFromFileAsync(
+          GlobalStuff.OpticalDevicesConfigurationFilter,
+          "N/A",
+          exts);
+    //If we refuse to loada file
+    if (textFileSomething == null)
+      return null;
+
+    OpticalDevice? od = ServicesProvider.DeviceLotMaker.LotTheDevice(textFileSomething);
+
+    if (od != null)
+    {
+      OpticalDevicesConfiguration ndc = new()
+      {
+        Devices = [od]
+      };
+      return ndc;
+    }
+    else
+    {
+      // Try to deserialize that as an entire collection
+      return JsonConvert.DeserializeObject<OpticalDevicesConfiguration?>(
+              textFileSomething,
+              new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto });
+    }
+  }
+
+  public async Task<SeparationDevicesConfiguration?> LoadSeparationDeviceFromFileInAsync()
+  { // Using the same text files, handled async way
+    string?[] exts = [.. GlobalStuff.SeparationDeviceConfigurationExtensions];
+    string? textFileSomething = await GlobalStuff.LoadSomethingFromFileAsync(
+      GlobalStuff.OpticalDevicesConfigurationFilter, "N/A", exts);
+
+    //If we refused to loada file
+    if (textFileSomething == null)
+      return null;
+
+    SeparationDevice? sd = ServicesProvider.DeviceLotMaker.LotTheSeparationDevice(textFileSomething);
+    if (sd != null)
+    {
+      SeparationDevicesConfiguration ndc = new()
+      {
+        Devices = [sd]
+      };
+      return ndc;
+    }
+    else
+    {
+      // Try to deserialize that as an entire collection
+      //We have the text from a file already
+      SeparationDevicesConfiguration? sc = JsonConvert.DeserializeObject<SeparationDevicesConfiguration?>(
+        textFileSomething,
+        new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto }
+        );
+      return sc;
+    }
+  }
+
+}

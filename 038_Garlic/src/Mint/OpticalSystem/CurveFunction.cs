@@ -1,0 +1,12 @@
+namespace Mint.OpticalSystem
+{
+    /// <summary>
+    /// Interpolation used for curves.
+    /// </summary>
+    public enum CurveFunction
+    {
+        None,
+        Linear,
+        Spline
+    }
+}
