@@ -150,7 +150,7 @@ namespace WinTopas3Curves
         ;
 
       if (reader.NodeType == XmlNodeType.Element && reader.Name == "InfoWhenSelected")
-        interaction.InfoWhenSelected = reader.ReadElementString();
+        interaction.InfoWhenSelected = reader.ReadString();
     }
 
     private static void ReadInputElement(Interaction interaction, XmlReader reader)

@@ -162,11 +162,11 @@ namespace WinTopas3Curves
 			{
 				if (reader.NodeType == XmlNodeType.Element && reader.Name == "Title")
 				{
-					opticalDevice.Title = reader.ReadElementString();
+					opticalDevice.Title = reader.ReadString();
 				}
 				else if (reader.NodeType == XmlNodeType.Element && reader.Name == "Description")
 				{
-					opticalDevice.Description = reader.ReadElementString();
+					opticalDevice.Description = reader.ReadString();
 				}
 				else if (reader.NodeType == XmlNodeType.EndElement && reader.Name == "Meta")
 				{

@@ -150,7 +150,18 @@ namespace WinTopas3Curves.Converters {
             // Values longer than the buffer are cut short, and a missing key reads as an empty
             // string.
             StringBuilder temp = new StringBuilder(255);
-            GetPrivateProfileString(section, key, "", temp, 255, Path);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                GetPrivateProfileString(section, key, "", temp, 255, Path);
+                return temp.ToString();
+            }
+            string currentSection = null;
+            foreach (var line in (File.Exists(Path) ? File.ReadAllLines(Path) : new string[0]).Select(x => x.Trim())) {
+                int equalIndex = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                    currentSection = line.Substring(1, line.Length - 2).Trim();
+                else if (string.Equals(currentSection, section, StringComparison.OrdinalIgnoreCase) && equalIndex > 0 && string.Equals(line.Substring(0, equalIndex).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                    return temp.Append(line.Substring(equalIndex + 1).Trim()).ToString();
+            }
             return temp.ToString();
         }
     }

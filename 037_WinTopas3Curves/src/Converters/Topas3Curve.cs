@@ -56,9 +56,9 @@ namespace WinTopas3Curves.Converters
         private string ReadLineExceptEmpty()
         {
             // Starting from an empty string forces at least one read; blank lines are skipped, and
-            // reading past the end returns null, which also counts as blank and so never exits.
+            // reading past the end returns null.
             string result = "";
-            while (String.IsNullOrWhiteSpace(result))
+            while (result != null && String.IsNullOrWhiteSpace(result))
             {
                 result = _reader.ReadLine();
             }

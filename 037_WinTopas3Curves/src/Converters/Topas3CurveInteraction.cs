@@ -35,7 +35,7 @@ namespace WinTopas3Curves.Converters
         private string ReadLineExceptEmpty()
         {
             string result = "";
-            while (String.IsNullOrWhiteSpace(result))
+            while (result != null && String.IsNullOrWhiteSpace(result))
             {
                 result = _reader.ReadLine();
             }
