@@ -66,11 +66,6 @@ namespace Utils
                 {
                     beforeParseData(this);
                 }
-                nfi.NumberDecimalSeparator = this.decimalSeparator.ToString();
-                if (beforeParseData != null)
-                {
-                    beforeParseData(this);
-                }
                 var parsedData = parseData(data);
                 if(headers == null)
                 {
@@ -224,7 +219,7 @@ namespace Utils
                 {
                     if (firstString.Substring(j, seps[i].Length) == seps[i])
                     {
-                        if (j == 0 || firstString.Substring(j - seps[i].Length, seps[i].Length) != seps[i])
+                        if (j < seps[i].Length || firstString.Substring(j - seps[i].Length, seps[i].Length) != seps[i])
                         {
                             sepCount[i]++;
                         }

@@ -151,7 +151,7 @@ namespace Utils
         /// <typeparam name="T"></typeparam>
         /// <param name="target"></param>
         /// <returns></returns>
-        public static T DeepCloneUsingJsonSerialization<T>(T target)
+        public static T DeepCloneUsingJsonSerialization<T>(this T target)
         {
             // Only members the serializer writes and reads survive the copy; ignored or non-public
             // members come back at their defaults.
