@@ -232,8 +232,9 @@ namespace WCFRestHelpGenerator.Generator
 			var prop = (from x in type.GetProperties()
 						where x.Name == "Count"
 						select x).FirstOrDefault();
-			// Types with no Count property are left unchanged.
-			if (prop == null)
+			// Types with no public Add method or no Count property, such as a dictionary's Keys and
+			// Values, are left unchanged.
+			if (method == null || prop == null)
 			{
 				return;
 			}

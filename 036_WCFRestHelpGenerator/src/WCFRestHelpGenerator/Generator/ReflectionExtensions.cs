@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-namespace WCFRestHelpGenerator.Generator
+namespace WCFRestHelpGenerator.Extensions
 {
 	public static class ReflectionExtensions
 	{
