@@ -69,9 +69,8 @@ namespace EvmeVia.Software
                 weightedSum += sumOfCut * i;
             }
 
-            // An all-zero weighted sum falls back to the middle index; a profile whose only mass
-            // is at index 0 also lands here.
-            double center = weightedSum == 0 ? dimensionCount / 2d : weightedSum / sum;
+            // An all-zero profile falls back to the middle index.
+            double center = sum == 0 ? dimensionCount / 2d : weightedSum / sum;
             // The x axis starts at 100, and the width does not depend on that offset; only the
             // centre from calcSpectrumParams would.
             var result = calcSpectrumParams(Enumerable.Range(100, cut.Length).Select<int, double>(x => x).ToArray(), cut, widthLevel, false);

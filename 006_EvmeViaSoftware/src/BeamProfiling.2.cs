@@ -60,7 +60,8 @@ namespace EvmeVia.Software
                     var isoArguments = beamProfilingArguments as IsoBeamProfilingArguments;
                     return this.IterativeIso(isoArguments.Matrix, isoArguments.Histogram);
                 case BeamProfilingMode.Gauss:
-                    return null;
+                    var gaussArguments = beamProfilingArguments as GaussBeamProfilingArguments;
+                    return this.GaussFit(gaussArguments.Matrix, gaussArguments.Histogram);
                 default:
                     throw new NotImplementedException();
             }
@@ -257,10 +258,10 @@ namespace EvmeVia.Software
             double sign = Math.Sign(sigmaX * sigmaX - sigmaY * sigmaY);
             double primary = 2 * Math.Sqrt(2)
                                 * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY 
-                                    + sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared));
+                                    + sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared * sigmaXYSquared));
             double secondary = 2 * Math.Sqrt(2)
                                 * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY 
-                                    - sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared));
+                                    - sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared * sigmaXYSquared));
 
             return new BeamParameters()
             {
@@ -399,10 +400,10 @@ namespace EvmeVia.Software
             double sign = Math.Sign(sigmaX * sigmaX - sigmaY * sigmaY);
             double primary = 2 * Math.Sqrt(2)
                                 * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY 
-                                    + sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared));
+                                    + sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared * sigmaXYSquared));
             double secondary = 2 * Math.Sqrt(2)
                                 * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY 
-                                    - sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared));
+                                    - sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXYSquared * sigmaXYSquared));
 
             return new BeamParameters()
             {

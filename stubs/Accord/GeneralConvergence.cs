@@ -18,9 +18,13 @@ namespace Accord.Math.Convergence
         // Zero for MaximumEvaluations or MaximumTime means no limit of that kind.
         internal bool IsDone(int evaluations, TimeSpan elapsed, double best, double worst)
         {
-            if (MaximumEvaluations > 0 && evaluations >= MaximumEvaluations) return true;
-            if (MaximumTime > TimeSpan.Zero && elapsed >= MaximumTime) return true;
-            return System.Math.Abs(worst - best) <= AbsoluteFunctionTolerance;
+            return IsLimitReached(evaluations, elapsed) || System.Math.Abs(worst - best) <= AbsoluteFunctionTolerance;
+        }
+
+        internal bool IsLimitReached(int evaluations, TimeSpan elapsed)
+        {
+            return (MaximumEvaluations > 0 && evaluations >= MaximumEvaluations)
+                || (MaximumTime > TimeSpan.Zero && elapsed >= MaximumTime);
         }
     }
 }

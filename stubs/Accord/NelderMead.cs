@@ -28,29 +28,51 @@ namespace Accord.Math.Optimization
         public double[] Solution { get; private set; }
         public double Value { get; private set; }
 
+        private int evaluations;
+        private Stopwatch watch;
+
         public bool Minimize(double[] values)
         {
             Array.Copy(values, Solution, NumberOfVariables);
             return Minimize();
         }
 
+        // The simplex search is restarted around its best point, each step at least as wide as the
+        // last search moved, until a restart no longer lowers the value by more than the
+        // tolerance, as a collapsed simplex can stall short of the minimum.
         public bool Minimize()
         {
+            watch = Stopwatch.StartNew();
+            evaluations = 0;
+            Value = double.PositiveInfinity;
+            var moved = new double[NumberOfVariables];
+            while (true)
+            {
+                double previous = Value;
+                var start = (double[])Solution.Clone();
+                Search(moved);
+                for (int i = 0; i < moved.Length; i++)
+                    moved[i] = System.Math.Abs(Solution[i] - start[i]);
+                if (Convergence.IsLimitReached(evaluations, watch.Elapsed)
+                    || !(previous - Value > Convergence.AbsoluteFunctionTolerance))
+                    return true;
+            }
+        }
+
+        private void Search(double[] moved)
+        {
             int n = NumberOfVariables;
-            var watch = Stopwatch.StartNew();
             var simplex = new double[n + 1][];
             var f = new double[n + 1];
             simplex[0] = Clamp((double[])Solution.Clone());
             for (int i = 0; i < n; i++)
             {
                 var p = (double[])simplex[0].Clone();
-                p[i] += StepSize[i] != 0 ? StepSize[i] : 1e-5;
+                p[i] += System.Math.Max(StepSize[i] != 0 ? StepSize[i] : 1e-5, moved[i]);
                 simplex[i + 1] = Clamp(p);
             }
-            int evaluations = 0;
-            Func<double[], double> eval = p => { evaluations++; return Function(p); };
             for (int i = 0; i <= n; i++)
-                f[i] = eval(simplex[i]);
+                f[i] = Evaluate(simplex[i]);
 
             while (true)
             {
@@ -67,11 +89,11 @@ namespace Accord.Math.Optimization
                         centroid[j] += simplex[i][j] / n;
 
                 var reflected = Move(centroid, simplex[n], -1);
-                double fr = eval(reflected);
+                double fr = Evaluate(reflected);
                 if (fr < f[0])
                 {
                     var expanded = Move(centroid, simplex[n], -2);
-                    double fe = eval(expanded);
+                    double fe = Evaluate(expanded);
                     if (fe < fr) { simplex[n] = expanded; f[n] = fe; }
                     else { simplex[n] = reflected; f[n] = fr; }
                 }
@@ -82,7 +104,7 @@ namespace Accord.Math.Optimization
                 else
                 {
                     var contracted = fr < f[n] ? Move(centroid, reflected, 0.5) : Move(centroid, simplex[n], 0.5);
-                    double fc = eval(contracted);
+                    double fc = Evaluate(contracted);
                     if (fc < System.Math.Min(fr, f[n]))
                     {
                         simplex[n] = contracted; f[n] = fc;
@@ -92,7 +114,7 @@ namespace Accord.Math.Optimization
                         for (int i = 1; i <= n; i++)
                         {
                             simplex[i] = Move(simplex[0], simplex[i], 0.5);
-                            f[i] = eval(simplex[i]);
+                            f[i] = Evaluate(simplex[i]);
                         }
                     }
                 }
@@ -100,7 +122,12 @@ namespace Accord.Math.Optimization
 
             Solution = simplex[0];
             Value = f[0];
-            return true;
+        }
+
+        private double Evaluate(double[] p)
+        {
+            evaluations++;
+            return Function(p);
         }
 
         // The point at from + t * (to - from), kept inside the bounds.

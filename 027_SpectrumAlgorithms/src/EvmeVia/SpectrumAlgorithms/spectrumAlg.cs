@@ -205,6 +205,8 @@ namespace EvmeVia.SpectrumAlgorithms
                     result.width_Min = double.NaN;
                     result.width_Max = double.NaN;
                     result.width_Mid = double.NaN;
+                    result.baselineLevelUsed = minLevel;
+                    return result;
                 }
 
                 if (i1 > i2)
