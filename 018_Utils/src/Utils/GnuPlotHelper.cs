@@ -146,7 +146,7 @@ namespace Utils
                 // Each series is preceded by its comment line; comments must hold at least as many
                 // entries as x, and y likewise.
                 text +=
-                    "#" + comments[i] +
+                    "#" + comments[i] + "\r\n" +
 
                     ConvertdoubleA2String(tmp, formatString, nfi, leaveEveryNthPoint) + "\r\n\r\n";
             }
@@ -214,9 +214,8 @@ namespace Utils
 
         public void LaunchGnuplot(string pltFileName)
         {
-            // The executable is resolved from the application base directory, not from
-            // GnuPlotExePath.
-            var app = @"""" + AppDomain.CurrentDomain.BaseDirectory + @"Resources\gnuplotPortable\App\gnuplot\bin\gnuplot.exe" + @"""";
+            // A relative GnuPlotExePath is resolved from the application base directory.
+            var app = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GnuPlotExePath);
             Process proc = new Process();
 
             ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
