@@ -95,11 +95,11 @@ namespace Utils
             return changeDetected;
         }
 
-        public static bool UpdateCollectionDispatch<T1, T2>(IList<T1> target, IEnumerable<T2> source,
+        public static bool UpdateCollectionDispatch<T1, T2>(this IList<T1> target, IEnumerable<T2> source,
             Func<T2, T1> sourceToTargetMapper,
             Func<T1, T2, bool> equalityChecker,
-            Func<T1, bool> ignoreOnTrue,
-            Action<T1, T2> updateExistingMatch)
+            Func<T1, bool> ignoreOnTrue = null,
+            Action<T1, T2> updateExistingMatch = null)
         {
             // Invoke blocks the caller until the update has run on the interface thread and hands
             // back its result.
