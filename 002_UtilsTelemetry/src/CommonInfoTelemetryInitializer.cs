@@ -9,8 +9,6 @@ using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.WindowsServer;
 
-using FileSystemHelpers;
-
 namespace Utils.Telemetry
 {
     /// <summary>

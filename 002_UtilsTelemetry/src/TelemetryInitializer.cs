@@ -36,13 +36,13 @@ namespace Utils.Telemetry
         {
             // Configures the channel first and sets the key afterwards; both release and debug
             // share the same setup.
-            ITelemetryChannel telemetryChanel = SetupTelemetryCommon(TelemetryFolder, (Action<ITelemetry> x) => { CustomTelemetryInitializion(x); });
+            ITelemetryChannel telemetryChanel = SetupTelemetryCommon(TelemetryFolder, (ITelemetry x) => { CustomTelemetryInitializion(x); });
             TelemetryConfiguration.Active.InstrumentationKey = ReleaseKey;
             return telemetryChanel;
         }
         public virtual ITelemetryChannel SetupTelemetryForDebug()
         {
-            ITelemetryChannel telemetryChanel = SetupTelemetryCommon(TelemetryFolder, (Action<ITelemetry> x) => { CustomTelemetryInitializion(x); });
+            ITelemetryChannel telemetryChanel = SetupTelemetryCommon(TelemetryFolder, (ITelemetry x) => { CustomTelemetryInitializion(x); });
             TelemetryConfiguration.Active.InstrumentationKey = DevKey;
             return telemetryChanel;
         }
