@@ -11,6 +11,7 @@ using System.DirectoryServices.ActiveDirectory;
 using System.DirectoryServices.AccountManagement;
 using WCFRestHelpPageGenerator.EndpointBehavior;
 using WCFRestHelpGenerator.Generator;
+using HelpGenerator = WCFRestHelpGenerator.Generator.HelpGenerator;
 using System.IO;
 using WCFRestHelpPageGenerator;
 using System.ServiceModel.Channels;

@@ -14,6 +14,8 @@ namespace NetFwTypeLib
         [DispId(1)]
         int CurrentProfileTypes { [DispId(1)] [MethodImpl(MethodImplOptions.InternalCall)] get; }
 
+        void _VtblGap1_10();
+
         [DispId(7)]
         INetFwRules Rules { [DispId(7)] [return: MarshalAs(UnmanagedType.Interface)] [MethodImpl(MethodImplOptions.InternalCall)] get; }
     }
