@@ -47,7 +47,7 @@ namespace SyviMex
             DataType = dataType;
             LastDataPoint = lastDataPoint;
             YMultiplier = yMultiplier;
-            Reader2 = new CyreVik();
+            Reader2 = new SylosLogFileReader();
             Setup();
         }
 

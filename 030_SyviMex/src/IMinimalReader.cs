@@ -29,7 +29,7 @@ namespace SyviMex
         /// </summary>
         List<string> GetDevices();
 
-        List<CyreVik.parameterDataView> GetDataTypes(string device);
+        List<SylosLogFileReader.parameterDataView> GetDataTypes(string device);
 
         /// <summary>
         /// Returns null when the device has no logs.

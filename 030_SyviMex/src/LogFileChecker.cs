@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
-using DalvoliaDataLogSharedLib;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -266,7 +265,7 @@ namespace SyviMex
                     }
                     // Only the latest of the new entries is judged; earlier ones in the same batch
                     // are not checked.
-                    LastValue = newReads.LatestYValue;
+                    LastValue = (double?)newReads.LatestYValue;
                     SetIsOkWithLastValue();
                     return;
                 }
@@ -312,7 +311,7 @@ namespace SyviMex
 
         private Tuple<DateTime, double> GetTodaysLastMeasurement()
         {
-            CyreVik reader = new CyreVik();
+            SylosLogFileReader reader = new SylosLogFileReader();
             reader.dontCreateCache = true;
             // The file is picked by the current date only while no watcher exists; after that,
             // ticks read through the watcher.

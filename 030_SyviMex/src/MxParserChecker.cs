@@ -27,5 +27,11 @@ namespace SyviMex
             else
                 return rtn;
         }
+
+        public bool CalculateValue(double x)
+        {
+            X.setArgumentValue(x);
+            return Exp.calculate() != 0;
+        }
     }
 }

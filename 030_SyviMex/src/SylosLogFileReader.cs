@@ -44,7 +44,7 @@ namespace SyviMex {
 
 		public static string ReferenceFileNameEnd { get { return "__Reference"; } }
 
-		private string fileRootCache { get { return Path.Combine( Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "cache"); } }
+		private string fileRootCache { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache"); } }
 		private string files404File { get { return Path.Combine(fileRootCache, "404.txt"); } }
 		public string FilePathFormat {
 			get {
@@ -346,7 +346,7 @@ SeedWaveplateTransmittance.txt	Seed WP Trans	unitless	1	POWERLOCKER";
 					if (dimension == 3)
 						x.nicename = x.filename.Substring(0, Math.Max(x.filename.Length - 4,0));//remove ".png"
 					else if (dimension == 4)
-						x.nicename = x.filename.Substring(0, Math.Max(x.filename.Length - 3, 0));//remove ".lz4"
+						x.nicename = x.filename.Substring(0, Math.Max(x.filename.Length - 4, 0));//remove ".lz4"
 					else x.nicename = Path.GetFileNameWithoutExtension(x.filename);
 					
 					x.unit = "UNKNOWN";
@@ -965,9 +965,9 @@ SeedWaveplateTransmittance.txt	Seed WP Trans	unitless	1	POWERLOCKER";
 		}
 
 		public DateTime? getDateTimeFromFileName(string filename) {
-            // The pattern requires backslash separators and a 20xx year. Paths built by
-            // FilePathFormat use "/", so they only match if they are normalized first.
-            var r= new Regex(fileRoot.Replace("\\",@"\\") + @"\\([a-z0-9\s_\-.]+)\\(20[0-9]{2})-([0-9]{2})\\([0-9]{2})\\([a-z0-9\s_.]+)",
+            // The pattern takes "\" or "/" as separators, as paths built by FilePathFormat use "/",
+            // and a 20xx year.
+            var r= new Regex(fileRoot.Replace("\\",@"\\") + @"[\\/]([a-z0-9\s_\-.]+)[\\/](20[0-9]{2})-([0-9]{2})[\\/]([0-9]{2})[\\/]([a-z0-9\s_.]+)",
 				RegexOptions.IgnoreCase);
 
 			var m = r.Match(filename);

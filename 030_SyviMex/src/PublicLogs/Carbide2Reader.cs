@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using SciChart.Charting.Model.DataSeries;
-using DalvoliaDataLogSharedLib;
 using static SyviMex.PublicLogs.LaserServiceOrCarbideUserAppReader;
 
 namespace SyviMex.PublicLogs

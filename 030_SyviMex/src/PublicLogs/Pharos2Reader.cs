@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using SciChart.Charting.Model.DataSeries;
-using DalvoliaDataLogSharedLib;
 
 namespace SyviMex.PublicLogs
 {

@@ -1,6 +1,5 @@
 using SciChart.Charting.Model.DataSeries;
-using SylosDataLogSharedLib;
-using SylosLogFileReader;
+using static SyviMex.SylosLogFileReader;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using SciChart.Charting.Model.DataSeries;
-using SyviMex.PublicDataHelper;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -142,6 +141,20 @@ namespace SyviMex.PublicLogs
         protected override DateTime ReadTime(string[] lineSplit, int lineIndex)
         {
             return ReadTimeExact_V0(lineSplit, lineIndex);
+        }
+
+        protected override int _GuessThisIsMyFileScale100(string file, List<string> firstLines)
+        {
+            if (!CheckIsDataTypesHeaderLine(firstLines[0]) && !CheckIsDataTypesHeaderLine(firstLines[1]))
+                return 0;
+
+            var lastLineSplit = firstLines.Last().Split(new[] { DataSeparator }, StringSplitOptions.None);
+            if (lastLineSplit.Length < 2)
+                return 0;
+
+            // Carbide2 shares the header; a file in a day folder (an extracted yyyy-MM-dd archive) is surely Toradex's.
+            var folder = Path.GetFileName(Path.GetDirectoryName(file)) ?? string.Empty;
+            return Regex.IsMatch(folder, @"^\d{4}-\d{2}-\d{2}$") ? 100 : 50;
         }
 
         protected override int NumberOfHeadersLines => 1;

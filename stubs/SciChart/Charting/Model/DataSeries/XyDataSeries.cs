@@ -1,0 +1,77 @@
+// Stand-in for SciChart's SciChart.Charting.Model.DataSeries.XyDataSeries (SciChart is not served):
+// holds X/Y points in the order they are appended and searches them by X (sorted ascending).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using SciChart.Charting.Common.Extensions;
+
+namespace SciChart.Charting.Model.DataSeries
+{
+    public class XyDataSeries<TX, TY>
+        where TX : IComparable
+        where TY : IComparable
+    {
+        private readonly List<TX> xValues = new List<TX>();
+        private readonly List<TY> yValues = new List<TY>();
+
+        public string SeriesName { get; set; }
+
+        public int Count => xValues.Count;
+
+        public IList<TX> XValues => xValues;
+
+        public IList<TY> YValues => yValues;
+
+        public IComparable XMin => Count == 0 ? null : (IComparable)xValues.Min();
+
+        public IComparable XMax => Count == 0 ? null : (IComparable)xValues.Max();
+
+        public IComparable LatestYValue => Count == 0 ? null : (IComparable)yValues[Count - 1];
+
+        public void Append(TX x, TY y)
+        {
+            xValues.Add(x);
+            yValues.Add(y);
+        }
+
+        public void Append(IEnumerable<TX> x, IEnumerable<TY> y)
+        {
+            var xs = x.ToList();
+            var ys = y.ToList();
+            if (xs.Count != ys.Count)
+                throw new InvalidOperationException("X and Y values must have the same count.");
+            xValues.AddRange(xs);
+            yValues.AddRange(ys);
+        }
+
+        public int FindIndex(IComparable x, SearchMode searchMode = SearchMode.Exact)
+        {
+            if (Count == 0)
+                return -1;
+            int index = xValues.BinarySearch((TX)x);
+            if (index >= 0)
+                return index;
+            int next = ~index;
+            switch (searchMode)
+            {
+                case SearchMode.RoundDown:
+                    return next - 1;
+                case SearchMode.RoundUp:
+                    return next < Count ? next : -1;
+                case SearchMode.Nearest:
+                    if (next == 0) return 0;
+                    if (next == Count) return Count - 1;
+                    return Distance(xValues[next - 1], (TX)x) <= Distance(xValues[next], (TX)x) ? next - 1 : next;
+                default:
+                    return -1;
+            }
+        }
+
+        private static double Distance(TX a, TX b)
+        {
+            if (a is DateTime da && b is DateTime db)
+                return Math.Abs((da - db).Ticks);
+            return Math.Abs(Convert.ToDouble(a) - Convert.ToDouble(b));
+        }
+    }
+}
