@@ -20,6 +20,8 @@ namespace EvmeVia.Software
             this.Phi = beamProperties.Phi;
             this.SigmaPrimary = beamProperties.SigmaPrimary;
             this.SigmaSecondary = beamProperties.SigmaSecondary;
+            this.BeamPower = beamProperties.BeamPower;
+            this.IsFitReliable = beamProperties.IsFitReliable;
         }
 
         public double MeanX { get; set; }
@@ -27,10 +29,13 @@ namespace EvmeVia.Software
         public double SigmaX { get; set; }
         public double SigmaY { get; set; }
         public double SigmaXYSquared { get; set; }
+        public double SigmaXY { get => this.SigmaXYSquared; set => this.SigmaXYSquared = value; }
 
         public double SigmaPrimary { get; set; }
         public double SigmaSecondary { get; set; }
         public double Phi { get; set; }
+        public double BeamPower { get; set; }
+        public bool IsFitReliable { get; set; }
 
         public override string ToString()
         {

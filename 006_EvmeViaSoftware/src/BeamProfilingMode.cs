@@ -1,6 +1,6 @@
 namespace EvmeVia.Software
 {
-    public enum BeamProfilingModeEnum
+    public enum BeamProfilerModeEnum
     {
         Iso,
         Gauss
@@ -9,9 +9,9 @@ namespace EvmeVia.Software
     /// <summary>
     /// Describes a profiling mode as a selectable entry.
     /// </summary>
-    public class BeamProfilingMode
+    public class BeamProfilerMode
     {
-        public BeamProfilingModeEnum Mode { get; set; }
+        public BeamProfilerModeEnum Mode { get; set; }
         public string Name { get; set; }
         public bool IsSelected { get; set; }
     }

@@ -1,4 +1,4 @@
-using EvmeVia.Cameras.Common;
+using EvmeVia.Cameras;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,6 +28,8 @@ namespace EvmeVia.Cameras.Dummy
 
             Width = 600;
             Height = 400;
+            MaxWidth = Width;
+            MaxHeight = Height;
 
             ExposureRangeMin = 50;
             ExposureRangeMax = 500;
@@ -114,7 +116,7 @@ namespace EvmeVia.Cameras.Dummy
         {
             rnd = new Random();
             // The buffer is reused from frame to frame and reallocated only when the pixel count
-            // changes, so every returned frame holds the same array.
+            // changes; each returned frame gets its own copy of it.
             if (data == null)
                 data = new byte[Width * Height];
             if (data.Length != Width * Height)
@@ -143,7 +145,7 @@ namespace EvmeVia.Cameras.Dummy
 
             return new CameraFrame()
             {
-                Data = data,
+                Data = (byte[])data.Clone(),
                 Histogram = histogram,
                 FrameId = (long)LastFrameID++,
                 TimeStamp = DateTime.Now.ToBinary(),

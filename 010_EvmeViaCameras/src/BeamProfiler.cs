@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using EvmeVia.Software;
 
 
 namespace EvmeVia.Cameras
@@ -378,6 +379,8 @@ namespace EvmeVia.Cameras
         }
         public void Initialize(int width, int height)
         {
+            gaussProfiling = new BeamProfiling(width, height);
+            gaussMatrix = new double[height, width];
         }
         public void CalculateBeamParameters(byte[,] Matrix, int[] Histogram, int? roiStartX = null, int? roiEndX = null, int? roiStartY = null, int? roiEndY = null, double powerScalingCoeff = 1)
         {
@@ -396,6 +399,7 @@ namespace EvmeVia.Cameras
             switch (CurrentBeamProfilingMode.Mode)
             {
                 case BeamProfilerModeEnum.Gauss:
+                    beamParameters = GaussFit(Matrix, Histogram);
                     break;
                 case BeamProfilerModeEnum.Iso:
                 default:

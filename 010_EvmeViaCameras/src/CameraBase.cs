@@ -72,12 +72,14 @@ namespace EvmeVia.Cameras
             if (!IsLocked(Vendor, Model, SerialNumber))
             {
                 Lock();
+                IsConnected = true;
             }
             else
             {
                 Trace.WriteLine($"Lock file at {LockFilePath} was found! Futher intialization is cancelled");
-                IsConnecting = true;
+                IsConnected = false;
             }
+            IsConnecting = false;
         }
 
         public void DeInitialize()
