@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using PostSharp.Patterns.Model;
+using PropertyChanged;
 
 namespace SharedCamera
 {
@@ -10,6 +11,7 @@ namespace SharedCamera
     /// The base class from which camera's are object's are based on.
     /// </summary>
     [NotifyPropertyChanged]
+    [AddINotifyPropertyChangedInterface]
     public abstract class CameraBase
     {
         #region Fields

@@ -1,5 +1,6 @@
-using EvmeVia.SharedCamera;
+using SharedCamera;
 using PostSharp.Patterns.Model;
+using PropertyChanged;
 using SpinnakerNET;
 using SpinnakerNET.GenApi;
 using System;
@@ -17,12 +18,13 @@ namespace EvmeVia.Hardware.Valvobex
     /// IsVirtual.
     /// </summary>
     [NotifyPropertyChanged]
+    [AddINotifyPropertyChangedInterface]
     public class SpinnakerCameraInfo : ICameraInfo
     {
         public string Name { get; set; }
         public string SerialNumber { get; set; }
         public object CameraObject { get; set; }
-        public string Vendor => CameraVendorsEnum.VALVOBEX.ToString();
+        public string Vendor => CameraVendorsEnum.Valvobex.ToString();
         public bool IsLocked { get; set; }
         public bool IsVirtual { get; set; }
     }
@@ -559,10 +561,38 @@ namespace EvmeVia.Hardware.Valvobex
             {
                 camList?.Clear();
                 system?.Dispose();
+                system = null;
                 return;
             }
 
             Initialize((object)camList.First());
+        }
+
+        public void Initialize(object cameraObject)
+        {
+            cam = cameraObject as IManagedCamera;
+            if (cam == null)
+                return;
+
+            try
+            {
+                cam.Init();
+                PrintDeviceInfo(cam);
+                if (cam.AcquisitionMode.IsWritable)
+                    cam.AcquisitionMode.Value = AcquisitionModeEnums.Continuous.ToString();
+                if (ConfigureCustomImageSettings(cam) != 0)
+                    Trace.WriteLine("Image settings were only partly applied");
+                DetermineRanges();
+                DetermineSensorSize(cam.DeviceModelName.ToString());
+                SerialNumber = cam.DeviceSerialNumber.ToString();
+                Vendor = CameraVendorsEnum.Valvobex.ToString();
+                IsConnected = true;
+            }
+            catch (SpinnakerException x)
+            {
+                Trace.WriteLine("Failed to initialize camera: " + x.Message);
+                IsConnected = false;
+            }
         }
 
         public void DeInitCurrentCamera()
@@ -793,6 +823,7 @@ namespace EvmeVia.Hardware.Valvobex
                     DeInitCurrentCamera();
 
                     system?.Dispose();
+                    system = null;
 
                 }
                 catch { }
