@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 using AVT.VmbAPINET;
 
-using EvmeVia.Cameras.Shared;
+using EvmeVia.Cameras;
 using EvmeVia.Cameras.Models;
 
 namespace EvmeVia.Cameras.AlliedVision.Vimba
