@@ -27,13 +27,13 @@ namespace SylaTec
             ReadResult = Reader.readWholeFile(File);
         }
 
-        public List<SyviMex.DalvoliaLogFileReader.parameterDataView> GetDataTypes(string device)
+        public List<SyviMex.SylosLogFileReader.parameterDataView> GetDataTypes(string device)
         {
             // Each series name becomes both the file key and the display name, with no unit and a
             // multiplier of 1.
             var result = (from d in ReadResult.Values
                          select d.SeriesName)
-                         .Select(d => new SyviMex.DalvoliaLogFileReader.parameterDataView { dimensions = 0, filename = d, nicename = d, unit = "", YValueMultiplier = 1})
+                         .Select(d => new SyviMex.SylosLogFileReader.parameterDataView { dimensions = 0, filename = d, nicename = d, unit = "", YValueMultiplier = 1})
                          .ToList();
 
             return result;

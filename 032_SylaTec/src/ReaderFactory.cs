@@ -33,10 +33,10 @@ namespace SylaTec
             switch (Type)
             {
                 case ReaderType.LocalDalvolia:
-                    // fileRoot is static, so this changes the root for every DalvoliaLogFileReader
+                    // fileRoot is static, so this changes the root for every SylosLogFileReader
                     // in the process.
-                    DalvoliaLogFileReader.fileRoot = RootDir;
-                    return new DalvoliaLogFileReader() { dontCreateCache = true };
+                    SylosLogFileReader.fileRoot = RootDir;
+                    return new SylosLogFileReader() { dontCreateCache = true };
                 case ReaderType.LocalPublicApps:
                     // When guessing is on, the guess overwrites IsPublicDirCanonical on each call.
                     if (GuessIsPublicLogsDirCanonical)
@@ -51,8 +51,8 @@ namespace SylaTec
                     // throws.
                     IMinimalReader remote = PrepareRemoteReader(RootDir.Split('|')[0]);
                     // Sets the shared static root, as in the local case.
-                    DalvoliaLogFileReader.fileRoot = RootDir.Split('|')[1];
-                    var local = new DalvoliaLogFileReader() { dontCreateCache = true };
+                    SylosLogFileReader.fileRoot = RootDir.Split('|')[1];
+                    var local = new SylosLogFileReader() { dontCreateCache = true };
                     var merged = ThermoLoggersV2Reader.CreateFromRemoteAndLocal(remote, local);
                     return merged;
                 case ReaderType.DataLogsSession:

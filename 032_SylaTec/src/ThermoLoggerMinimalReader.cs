@@ -20,19 +20,19 @@ namespace SylaTec
             Parser = new ThermoLoggerParser();
         }
 
-        public List<DalvoliaLogFileReader.parameterDataView> GetDataTypes(string device)
+        public List<SylosLogFileReader.parameterDataView> GetDataTypes(string device)
         {
             // Device names are "name ip" strings from GetDevices; anything else yields no data
             // types.
             var deviceIp = MatchIP(device);
             if (deviceIp == null)
             {
-                return new List<DalvoliaLogFileReader.parameterDataView>();
+                return new List<SylosLogFileReader.parameterDataView>();
             }
             // Sensor names are found by reading the last five days, so a sensor silent for that
             // long is not listed.
             return Parser.ReadDataInTimeRange(deviceIp, DateTime.Now.AddDays(-5), DateTime.Now, true)
-                        .Select(d => new DalvoliaLogFileReader.parameterDataView { dimensions = 0, filename = d.SensorName, nicename = d.SensorName, unit = "", YValueMultiplier = 1 })
+                        .Select(d => new SylosLogFileReader.parameterDataView { dimensions = 0, filename = d.SensorName, nicename = d.SensorName, unit = "", YValueMultiplier = 1 })
                         .ToList();
         }
 

@@ -1,10 +1,8 @@
 using PostSharp.Patterns.Collections;
 using PostSharp.Patterns.Model;
 using SciChart.Charting.Model.DataSeries;
-using SciChart.Charting.Visuals.Annotations;
 using SyviMex;
-using SyviMex.DalvoliaLogFileReader;
-using DalvoliaLogServerSyncro;
+using static SyviMex.SylosLogFileReader;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,7 +16,7 @@ namespace SylaTec
     /// Is subclassable, to provide more functionality (merging of two data layers with the same signature)
     /// </summary>
     [NotifyPropertyChanged]
-    public class ThermoLoggersV2Reader : IMinimalReader
+    public class ThermoLoggersV2Reader : IMinimalReader, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)

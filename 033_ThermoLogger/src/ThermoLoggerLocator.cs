@@ -10,11 +10,14 @@ namespace ThermoLogger
 {
     public class ThermoLoggerLocator
     {
+        public static IPAddress HelloAddress { get; set; } = IPAddress.Broadcast;
+        public static int HelloPort { get; set; } = 1307;
+
         /// <summary>
         /// Hello sent by broadcast to every device listening on the port.
         /// </summary>
         string helloString = "ThermoLogger?\t";  // note: cannot be the prefix of the reply (hence, the \t)
-        int helloPort = 1307;
+        int helloPort = HelloPort;
         /// <summary>
         /// Group 1 is the firmware version, group 2 the device name (letters, digits and
         /// whitespace), and group 3 the lowercase MAC.
@@ -24,7 +27,7 @@ namespace ThermoLogger
         public List<ThermoLoggerInfo> LocateDevices()
         {
             UdpClient udp = new UdpClient();
-            IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, helloPort);
+            IPEndPoint ep = new IPEndPoint(HelloAddress, helloPort);
             byte[] data = Encoding.ASCII.GetBytes(helloString);
             udp.Send(data, data.Length, ep);
 

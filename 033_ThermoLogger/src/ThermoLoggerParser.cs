@@ -10,13 +10,15 @@ namespace ThermoLogger
 {
     public class ThermoLoggerParser  
     {
+        public static int HttpPort { get; set; } = 80;
+
         /// <summary>
         /// Downloads the file for the given day and parses every section in order. Any failure
         /// while downloading or parsing gives an empty list, never a partial one.
         /// </summary>
-        public List<SensorWithData> ReadFileFromServer(IPAddress address, DateTime day)
+        public List<SensorWithData> ReadFileFromServer(IPAddress address, DateTime day, bool useSparseDataFiles = false)
         {
-            string url = GetLogFileName(address, day,false);
+            string url = GetLogFileName(address, day, useSparseDataFiles);
 
             using (var client = new WebClient())
             {
@@ -76,7 +78,7 @@ namespace ThermoLogger
                 string url = GetLogFileName(address, time, useSparseDataFiles);
                 if (!urls.Contains(url))
                 {
-                    var theData = ReadFileFromServer(address, time);
+                    var theData = ReadFileFromServer(address, time, useSparseDataFiles);
                     for (int i = 0; i < theData.Count; i++)
                     {
                         var index = data.FindIndex(s => s.SensorName == theData[i].SensorName);
@@ -434,13 +436,13 @@ namespace ThermoLogger
             if(useSparseDataFiles)
             {
                 int week = GetWeek(time);
-                return "http://" + address.ToString() + "/d/" + year + "/W" + week.ToString("00") + ".DAT";
+                return "http://" + address.ToString() + ":" + HttpPort + "/d/" + year + "/W" + week.ToString("00") + ".DAT";
             } 
             else
             {
                 string month = time.Month.ToString("X").ToUpperInvariant();
                 string day = time.Day.ToString("00");
-                return "http://" + address.ToString() + "/d/" + year + "/" + month + "/" + day + ".DAT";
+                return "http://" + address.ToString() + ":" + HttpPort + "/d/" + year + "/" + month + "/" + day + ".DAT";
             }
         }
 

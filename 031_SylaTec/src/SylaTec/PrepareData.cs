@@ -1,4 +1,3 @@
-using FileSystemHelpers;
 using MessagePack;
 using SciChart.Charting.Model.DataSeries;
 using SyviMex;
@@ -114,9 +113,7 @@ namespace SylaTec
 
             var stuff = LZ4MessagePackSerializer.Serialize(data);
 
-            // The value is "True" when at least one day has a file, which is the reverse of what
-            // the single-day path stores under this key.
-            metadata[FileDataForUpload.MetadataHashedIsEmpty] = data.Parts.Any(d => !d.IsEmptyFile).ToString();
+            metadata[FileDataForUpload.MetadataHashedIsEmpty] = (!data.Parts.Any(d => !d.IsEmptyFile)).ToString();
 
             return Tuple.Create(stuff, metadata);
         }
@@ -249,11 +246,11 @@ namespace SylaTec
         private MultiFileDataForUpload PreparereMultiFileDataForUpload(FileUploadJob upload)
         {
             var data = new MultiFileDataForUpload();
-            data.SyncInfo = upload;
+            data.SyncInfo = upload.DeepCloneUsingJsonSerialization();
             data.UploadTimeUTCTicks = DateTime.UtcNow.Ticks;
             data.Interval = upload.Interval;
-            // This assigns to the job object itself, so every multi-day upload is thinned to about
-            // one sample in 20.
+            // The package works on its own copy of the job, so every multi-day upload is thinned to
+            // about one sample in 20 while the shared job keeps its own choice.
             data.SyncInfo.DecimateDataTransform = new DecimateDataTransform()
             {
                 IsEnabled = true,

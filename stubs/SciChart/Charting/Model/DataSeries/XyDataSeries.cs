@@ -18,6 +18,12 @@ namespace SciChart.Charting.Model.DataSeries
 
         public int Count => xValues.Count;
 
+        public int Capacity
+        {
+            get => xValues.Capacity;
+            set { xValues.Capacity = value; yValues.Capacity = value; }
+        }
+
         public IList<TX> XValues => xValues;
 
         public IList<TY> YValues => yValues;
