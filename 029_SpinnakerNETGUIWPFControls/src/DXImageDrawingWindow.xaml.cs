@@ -711,7 +711,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 try
                 {
                     //create our image for rendering based on the width/height of the input image
-                    var sourceRaw = _cameraThread.GetRawImage(getCopy : true);
+                    var sourceRaw = _cameraThread.GetRawImage(lockAndWait : true);
                     if (sourceRaw == null)
                     {
                         continue;
@@ -1902,7 +1902,7 @@ namespace SpinnakerNET.GUI.WPFControls
             innerRetangle.Stretch = Stretch.Fill;
             // The inverse layout transform keeps the outline stroke at a constant screen thickness
             // at any zoom.
-            innerRetangle.LayoutTransform = imagegrid.LayoutTransform.Inverse; //so the outline line doesn't scale with the image.
+            innerRetangle.LayoutTransform = (Transform)imagegrid.LayoutTransform.Inverse; //so the outline line doesn't scale with the image.
 
             var boundingBox = new Grid();
             boundingBox.HorizontalAlignment = HorizontalAlignment.Left;

@@ -5,6 +5,7 @@
 // reach the full sensor only with the offsets at 0. Exposure time is writable only with ExposureAuto Off
 // and ExposureMode Timed, gain only with GainAuto Off. Each grab (every 5 ms) is a Gaussian spot on a
 // black level of 2, its peak 180 counts at 10 ms exposure and 0 dB, scaled with exposure and gain.
+// GetNextImage with a timeout waits out the timeout before it reports that no frame came.
 using System;
 using System.Diagnostics;
 using System.Threading;
@@ -39,12 +40,15 @@ namespace SpinnakerNET
         Enumeration TriggerOverlap { get; }
         Enumeration TriggerActivation { get; }
         INodeMap GetTLDeviceNodeMap();
+        INodeMap GetNodeMap();
         void Init();
         void DeInit();
+        bool IsInitialized();
         bool IsStreaming();
         void BeginAcquisition();
         void EndAcquisition();
         IManagedImage GetNextImage();
+        IManagedImage GetNextImage(ulong grabTimeout);
     }
 
     public class ManagedCamera : IManagedCamera
@@ -63,6 +67,7 @@ namespace SpinnakerNET
         private readonly object sync = new object();
         private readonly Stopwatch clock = Stopwatch.StartNew();
         private readonly NodeMap tlDeviceNodeMap;
+        private readonly NodeMap nodeMap;
         private bool attached = true;
         private bool initialized;
         private bool streaming;
@@ -81,7 +86,8 @@ namespace SpinnakerNET
             DeviceModelName = new StringNode("DeviceModelName", "Chameleon3 CM3-U3-13Y3M", null, null);
             tlDeviceNodeMap = new NodeMap(new INode[]
             {
-                new Category("DeviceInformation", DeviceID, DeviceSerialNumber, new StringNode("DeviceVendorName", "FLIR", null, null), DeviceModelName)
+                new Category("DeviceInformation", DeviceID, DeviceSerialNumber, new StringNode("DeviceVendorName", "FLIR", null, null), DeviceModelName,
+                    new StringNode("DeviceDisplayName", "FLIR Chameleon3 CM3-U3-13Y3M", null, null))
             });
 
             AcquisitionMode = Choice("AcquisitionMode", AcquisitionModeEnums.Continuous, open, idle);
@@ -105,6 +111,12 @@ namespace SpinnakerNET
             TriggerSelector = Choice("TriggerSelector", TriggerSelectorEnums.FrameStart, open, () => true);
             TriggerOverlap = Choice("TriggerOverlap", TriggerOverlapEnums.Off, open, () => true);
             TriggerActivation = Choice("TriggerActivation", TriggerActivationEnums.RisingEdge, open, () => true);
+            nodeMap = new NodeMap(new INode[]
+            {
+                AcquisitionMode, ExposureAuto, ExposureMode, ExposureTime, GainAuto, Gain, PixelFormat, SensorWidth, SensorHeight,
+                Width, Height, OffsetX, OffsetY, BinningVertical, ReverseX, ReverseY,
+                TriggerMode, TriggerSource, TriggerSelector, TriggerOverlap, TriggerActivation
+            });
         }
 
         /// <summary>False unplugs the camera: it leaves the camera list, loses its initialization and stops streaming.</summary>
@@ -149,6 +161,10 @@ namespace SpinnakerNET
 
         public INodeMap GetTLDeviceNodeMap() => tlDeviceNodeMap;
 
+        public INodeMap GetNodeMap() => nodeMap;
+
+        public bool IsInitialized() => initialized;
+
         public void Init()
         {
             lock (sync)
@@ -172,9 +188,9 @@ namespace SpinnakerNET
             {
                 CheckAttached();
                 if (!initialized)
-                    throw new SpinnakerException("Spinnaker: Camera is not initialized. [-1002]");
+                    throw new SpinnakerException("Spinnaker: Camera is not initialized. [-1002]", Error.SPINNAKER_ERR_NOT_INITIALIZED);
                 if (streaming)
-                    throw new SpinnakerException("Spinnaker: Camera is already streaming. [-1012]");
+                    throw new SpinnakerException("Spinnaker: Camera is already streaming. [-1012]", Error.SPINNAKER_ERR_ABORT);
                 acquisition++;
                 heldBuffers = 0;
                 framesInAcquisition = 0;
@@ -187,25 +203,30 @@ namespace SpinnakerNET
             lock (sync)
             {
                 if (!streaming)
-                    throw new SpinnakerException("Spinnaker: Camera is not started. [-1002]");
+                    throw new SpinnakerException("Spinnaker: Camera is not started. [-1002]", Error.SPINNAKER_ERR_NOT_INITIALIZED);
                 streaming = false;
             }
         }
 
-        public IManagedImage GetNextImage()
+        public IManagedImage GetNextImage() => GetNextImage(0);
+
+        public IManagedImage GetNextImage(ulong grabTimeout)
         {
             Thread.Sleep(FramePeriodMs);
             lock (sync)
             {
                 CheckAttached();
                 if (!streaming)
-                    throw new SpinnakerException("Spinnaker: Camera is not started. [-1002]");
-                if (heldBuffers >= StreamBufferCount || (AcquisitionMode.Raw != "Continuous" && framesInAcquisition > 0))
-                    throw new SpinnakerException("Spinnaker: Failed waiting for EventData on NEW_BUFFER_DATA event. [-1011]");
-                heldBuffers++;
-                framesInAcquisition++;
-                return Capture();
+                    throw new SpinnakerException("Spinnaker: Camera is not started. [-1002]", Error.SPINNAKER_ERR_NOT_INITIALIZED);
+                if (heldBuffers < StreamBufferCount && (AcquisitionMode.Raw == "Continuous" || framesInAcquisition == 0))
+                {
+                    heldBuffers++;
+                    framesInAcquisition++;
+                    return Capture();
+                }
             }
+            Thread.Sleep((int)Math.Min(int.MaxValue, Math.Max(FramePeriodMs, grabTimeout) - FramePeriodMs));
+            throw new SpinnakerException("Spinnaker: Failed waiting for EventData on NEW_BUFFER_DATA event. [-1011]", Error.SPINNAKER_ERR_TIMEOUT);
         }
 
         internal void ReleaseBuffer(int imageAcquisition)
@@ -261,7 +282,7 @@ namespace SpinnakerNET
 
             var format = mono16 ? PixelFormatEnums.Mono16 : PixelFormatEnums.Mono8;
             var timeStamp = (ulong)(clock.Elapsed.Ticks * 100);
-            return new ManagedImage((uint)columns, (uint)rows, format, data, ++frameId, timeStamp, this, acquisition);
+            return new ManagedImage((uint)columns, (uint)rows, (uint)OffsetX.Raw, (uint)OffsetY.Raw, format, data, ++frameId, timeStamp, this, acquisition);
         }
 
         private static double Spot(double position, double center) =>
@@ -273,7 +294,7 @@ namespace SpinnakerNET
         private void CheckAttached()
         {
             if (!attached)
-                throw new SpinnakerException("Spinnaker: The device has been removed. [-1010]");
+                throw new SpinnakerException("Spinnaker: The device has been removed. [-1010]", Error.SPINNAKER_ERR_IO);
         }
     }
 }

@@ -7,7 +7,11 @@ namespace SpinnakerNET
 {
     public class SpinnakerException : Exception
     {
-        public SpinnakerException(string message) : base(message) { }
+        public SpinnakerException(string message) : this(message, Error.SPINNAKER_ERR_ERROR) { }
+
+        public SpinnakerException(string message, Error errorCode) : base(message) { ErrorCode = errorCode; }
+
+        public Error ErrorCode { get; }
     }
 
     public struct LibraryVersion
@@ -46,7 +50,7 @@ namespace SpinnakerNET
         private void CheckNotDisposed()
         {
             if (disposed)
-                throw new SpinnakerException("Spinnaker: The system instance has been released. [-1002]");
+                throw new SpinnakerException("Spinnaker: The system instance has been released. [-1002]", Error.SPINNAKER_ERR_NOT_INITIALIZED);
         }
     }
 }

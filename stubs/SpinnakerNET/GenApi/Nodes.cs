@@ -1,18 +1,23 @@
 // Stand-in for the SpinnakerNET camera SDK (a device; not served): the GenApi node types. Each node
 // keeps its value in memory; reads and writes check the node's access mode and range and throw a
 // SpinnakerException (GenICam AccessException, OutOfRangeException, InvalidArgumentException) as the SDK does.
+// A written value raises the node's Updated callback; a node map finds every node by name, categories' children included.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace SpinnakerNET.GenApi
 {
+    public delegate void NodeEventHandler(INode node);
+
     public interface INode
     {
         string Name { get; }
         string DisplayName { get; }
+        bool IsAvailable { get; }
         bool IsReadable { get; }
         bool IsWritable { get; }
+        event NodeEventHandler Updated;
     }
 
     public interface ICategory : INode
@@ -43,6 +48,7 @@ namespace SpinnakerNET.GenApi
     {
         EnumValue Value { get; set; }
         string[] Symbolics { get; }
+        EnumEntry[] Entries { get; }
     }
 
     public interface IString : INode
@@ -55,14 +61,24 @@ namespace SpinnakerNET.GenApi
         T GetNode<T>(string name) where T : INode;
     }
 
-    /// <summary>The value of an enumeration node, read and written as its symbolic name.</summary>
+    /// <summary>The value of an enumeration node, written as its symbolic name or as its entry's integer value.</summary>
     public class EnumValue
     {
-        public EnumValue(string symbolic) { String = symbolic; }
+        public EnumValue(string symbolic, long value = -1) { String = symbolic; Int = value; }
         public string String { get; }
+        public long Int { get; }
         public static implicit operator EnumValue(string symbolic) => new EnumValue(symbolic);
+        public static implicit operator EnumValue(long value) => new EnumValue(null, value);
         public static implicit operator string(EnumValue value) => value?.String;
         public override string ToString() => String;
+    }
+
+    /// <summary>An entry of an enumeration node; its value is its position among the node's symbolics.</summary>
+    public class EnumEntry
+    {
+        public EnumEntry(string symbolic, long value) { Symbolic = symbolic; Value = value; }
+        public string Symbolic { get; }
+        public long Value { get; }
     }
 
     public abstract class Node : INode
@@ -79,23 +95,27 @@ namespace SpinnakerNET.GenApi
 
         public string Name { get; }
         public string DisplayName => string.Concat(Name.Select((c, i) => i > 0 && char.IsUpper(c) && !char.IsUpper(Name[i - 1]) ? " " + c : c.ToString()));
+        public bool IsAvailable => readable();
         public bool IsReadable => readable();
         public bool IsWritable => IsReadable && writable();
+        public event NodeEventHandler Updated;
+
+        protected void OnUpdated() => Updated?.Invoke(this);
 
         protected void CheckReadable()
         {
             if (!IsReadable)
-                throw new SpinnakerException($"Spinnaker: GenICam::AccessException= Node is not readable. : AccessException thrown in node '{Name}' [-2006]");
+                throw new SpinnakerException($"Spinnaker: GenICam::AccessException= Node is not readable. : AccessException thrown in node '{Name}' [-2006]", Error.SPINNAKER_ERR_GENICAM_ACCESS);
         }
 
         protected void CheckWritable()
         {
             if (!IsWritable)
-                throw new SpinnakerException($"Spinnaker: GenICam::AccessException= Node is not writable. : AccessException thrown in node '{Name}' [-2006]");
+                throw new SpinnakerException($"Spinnaker: GenICam::AccessException= Node is not writable. : AccessException thrown in node '{Name}' [-2006]", Error.SPINNAKER_ERR_GENICAM_ACCESS);
         }
 
         protected SpinnakerException OutOfRange(object value, object min, object max) =>
-            new SpinnakerException($"Spinnaker: GenICam::OutOfRangeException= Value {value} must be within [{min}, {max}]. : OutOfRangeException thrown in node '{Name}' [-2002]");
+            new SpinnakerException($"Spinnaker: GenICam::OutOfRangeException= Value {value} must be within [{min}, {max}]. : OutOfRangeException thrown in node '{Name}' [-2002]", Error.SPINNAKER_ERR_GENICAM_OUT_OF_RANGE);
     }
 
     public class Category : Node, ICategory
@@ -133,6 +153,7 @@ namespace SpinnakerNET.GenApi
                     throw OutOfRange(value, min(), max());
                 this.value = value;
                 written?.Invoke();
+                OnUpdated();
             }
         }
 
@@ -170,6 +191,7 @@ namespace SpinnakerNET.GenApi
                 if (value < MinValue || value > MaxValue)
                     throw OutOfRange(value, MinValue, MaxValue);
                 this.value = value;
+                OnUpdated();
             }
         }
 
@@ -188,7 +210,7 @@ namespace SpinnakerNET.GenApi
         public bool Value
         {
             get { CheckReadable(); return value; }
-            set { CheckWritable(); this.value = value; }
+            set { CheckWritable(); this.value = value; OnUpdated(); }
         }
 
         internal bool Raw => value;
@@ -207,16 +229,19 @@ namespace SpinnakerNET.GenApi
         }
 
         public string[] Symbolics { get; }
+        public EnumEntry[] Entries => Symbolics.Select((symbolic, i) => new EnumEntry(symbolic, i)).ToArray();
 
         public EnumValue Value
         {
-            get { CheckReadable(); return value; }
+            get { CheckReadable(); return new EnumValue(value, Array.IndexOf(Symbolics, value)); }
             set
             {
                 CheckWritable();
-                if (!Symbolics.Contains(value?.String))
-                    throw new SpinnakerException($"Spinnaker: GenICam::InvalidArgumentException= Feature '{Name}' has no entry '{value?.String}'. [-2001]");
-                this.value = value.String;
+                var symbolic = value?.String ?? (value != null && value.Int >= 0 && value.Int < Symbolics.Length ? Symbolics[value.Int] : null);
+                if (!Symbolics.Contains(symbolic))
+                    throw new SpinnakerException($"Spinnaker: GenICam::InvalidArgumentException= Feature '{Name}' has no entry '{value?.String ?? value?.Int.ToString()}'. [-2001]", Error.SPINNAKER_ERR_GENICAM_INVALID_ARGUMENT);
+                this.value = symbolic;
+                OnUpdated();
             }
         }
 
@@ -234,7 +259,7 @@ namespace SpinnakerNET.GenApi
         public string Value
         {
             get { CheckReadable(); return value; }
-            set { CheckWritable(); this.value = value; }
+            set { CheckWritable(); this.value = value; OnUpdated(); }
         }
 
         public override string ToString() => Value;
@@ -242,10 +267,20 @@ namespace SpinnakerNET.GenApi
 
     public class NodeMap : INodeMap
     {
-        private readonly Dictionary<string, INode> nodes;
+        private readonly Dictionary<string, INode> nodes = new Dictionary<string, INode>();
 
-        public NodeMap(IEnumerable<INode> nodes) { this.nodes = nodes.ToDictionary(n => n.Name); }
+        public NodeMap(IEnumerable<INode> nodes) { Add(nodes); }
 
         public T GetNode<T>(string name) where T : INode => nodes.TryGetValue(name, out var node) && node is T typed ? typed : default;
+
+        private void Add(IEnumerable<INode> children)
+        {
+            foreach (var node in children)
+            {
+                nodes[node.Name] = node;
+                if (node is ICategory category)
+                    Add(category.Children);
+            }
+        }
     }
 }
