@@ -1,4 +1,5 @@
 using EvmeVia.Cameras.GUI;
+using EvmeVia.Cameras.GUI.Beamprofiler2;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

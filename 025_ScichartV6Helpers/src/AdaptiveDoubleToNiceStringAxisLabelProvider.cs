@@ -1,7 +1,7 @@
 using System;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.Axes.LabelProviders;
-using ScichartV6Helpers.Utils;
+using Utils;
 
 namespace ScichartV6Helpers
 {

@@ -1,0 +1,104 @@
+// Stand-in for SciChart's axes in SciChart.Charting.Visuals.Axes (SciChart is not served): the axis
+// interfaces and a NumericAxis control that holds its settings and visible range. It draws nothing.
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using SciChart.Charting.Numerics.TickProviders;
+using SciChart.Charting.Services;
+using SciChart.Charting.Visuals.Axes.LabelProviders;
+using SciChart.Charting.Visuals.Events;
+using SciChart.Data.Model;
+
+namespace SciChart.Charting.Visuals.Axes
+{
+    public enum AutoRange
+    {
+        Once,
+        Always,
+        Never,
+    }
+
+    public enum AxisAlignment
+    {
+        Default,
+        Left,
+        Right,
+        Top,
+        Bottom,
+    }
+
+    public interface IAxisParams
+    {
+        IRange VisibleRange { get; }
+    }
+
+    public interface IAxisCore : IAxisParams
+    {
+        new IRange VisibleRange { get; set; }
+    }
+
+    public interface IAxis : IAxisCore
+    {
+        string Id { get; set; }
+        AutoRange AutoRange { get; set; }
+        IRange<double> GrowBy { get; set; }
+        Visibility Visibility { get; set; }
+        event EventHandler<VisibleRangeChangedEventArgs> VisibleRangeChanged;
+        IRange CalculateYRange(RenderPassInfo renderPassInfo);
+    }
+
+    public abstract class AxisBase : Control, IAxis
+    {
+        private IRange visibleRange;
+
+        public const string DefaultAxisId = "DefaultAxisId";
+
+        public string Id { get; set; } = DefaultAxisId;
+        public string AxisTitle { get; set; }
+        public AxisAlignment AxisAlignment { get; set; }
+        public AutoRange AutoRange { get; set; } = AutoRange.Once;
+        public IRange<double> GrowBy { get; set; }
+        public bool DrawMajorBands { get; set; }
+        public ITickProvider TickProvider { get; set; }
+        public ILabelProvider LabelProvider { get; set; }
+
+        public IRange VisibleRange
+        {
+            get => visibleRange;
+            set
+            {
+                var old = visibleRange;
+                visibleRange = value;
+                VisibleRangeChanged?.Invoke(this, new VisibleRangeChangedEventArgs(old, value));
+            }
+        }
+
+        IRange IAxisParams.VisibleRange => VisibleRange;
+
+        public event EventHandler<VisibleRangeChangedEventArgs> VisibleRangeChanged;
+
+        /// <summary>
+        /// The Y extent of the series' data inside their X axes' visible ranges, widened by GrowBy;
+        /// the visible range when there is no data.
+        /// </summary>
+        public IRange CalculateYRange(RenderPassInfo renderPassInfo)
+        {
+            var ranges = (renderPassInfo.RenderableSeries ?? new RenderableSeries.IRenderableSeries[0])
+                .Where(s => s?.DataSeries != null && s.XAxis != null)
+                .Select(s => s.DataSeries.GetWindowedYRange(s.XAxis.VisibleRange))
+                .Where(r => r != null)
+                .ToList();
+            if (ranges.Count == 0)
+                return VisibleRange;
+            var min = ranges.Min(r => Convert.ToDouble(r.Min));
+            var max = ranges.Max(r => Convert.ToDouble(r.Max));
+            var diff = max - min;
+            return new DoubleRange(min - diff * (GrowBy?.Min ?? 0), max + diff * (GrowBy?.Max ?? 0));
+        }
+    }
+
+    public class NumericAxis : AxisBase
+    {
+    }
+}

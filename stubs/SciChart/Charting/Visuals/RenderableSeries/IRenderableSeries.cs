@@ -1,0 +1,13 @@
+// Stand-in for SciChart's SciChart.Charting.Visuals.RenderableSeries.IRenderableSeries (SciChart is not
+// served): a drawn series, its data and its X axis.
+using SciChart.Charting.Model.DataSeries;
+using SciChart.Charting.Visuals.Axes;
+
+namespace SciChart.Charting.Visuals.RenderableSeries
+{
+    public interface IRenderableSeries
+    {
+        IDataSeries DataSeries { get; set; }
+        IAxis XAxis { get; set; }
+    }
+}
