@@ -26,11 +26,6 @@ namespace org.mariuszgromada.math.mxparser
 
         public string getErrorMessage() => errorMessage;
 
-        public void setArgumentValue(string argumentName, double argumentValue)
-        {
-            arguments.FirstOrDefault(a => a.ArgumentName == argumentName)?.setArgumentValue(argumentValue);
-        }
-
         public bool checkSyntax()
         {
             try
