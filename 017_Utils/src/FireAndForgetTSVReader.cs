@@ -65,6 +65,7 @@ namespace Utils
                 if (beforeParseData != null)
                 {
                     beforeParseData(this);
+                    nfi.NumberDecimalSeparator = this.decimalSeparator.ToString();
                 }
                 var parsedData = parseData(data);
                 if(headers == null)

@@ -36,6 +36,13 @@ public class UtilsTests
 	}
 
 	[Fact]
+	public void TsvReader_CallbackSetsDecimalMark()
+	{
+		var r = new FireAndForgetTSVReader().ReadFile(Data("table.tsv"), x => x.decimalSeparator = ',');
+		Assert.Equal(new[] { 0, double.NaN, 1, double.NaN, 2, double.NaN }, r.Data[0]);
+	}
+
+	[Fact]
 	public void TsvReader_CommaDecimalSemicolonSeparated_BadFieldIsNaN()
 	{
 		var reader = new FireAndForgetTSVReader();
