@@ -507,8 +507,8 @@ namespace EvmeVia.Software
 
             double sign = Math.Sign(sigmaX * sigmaX - sigmaY * sigmaY);
 
-            double p = 2 * Math.Sqrt(2) * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY + sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXY));
-            double s = 2 * Math.Sqrt(2) * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY - sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2) + 4 * sigmaXY));
+            double p = 2 * Math.Sqrt(2) * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY + sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2)));
+            double s = 2 * Math.Sqrt(2) * Math.Sqrt(sigmaX * sigmaX + sigmaY * sigmaY - sign * Math.Sqrt(Math.Pow(sigmaX * sigmaX - sigmaY * sigmaY, 2)));
 
             var parameters = new BeamParameters()
             {

@@ -6,8 +6,8 @@ using Mode = EvmeVia.Software.BeamProfiling.BeamProfilingMode;
 
 public class BeamTests
 {
-    // 64 x 80 image, peak 200 at column 40.3 and row 30.7; sigma 8 along an axis at phi from the rows, 4 across.
-    static double[,] Beam(double phi)
+    // 64 x 80 image, peak 200 at column 40.3 and row 30.7; sigma 8 along an axis at phi from the rows, across (4 unless given) across it.
+    static double[,] Beam(double phi, double across = 4)
     {
         var m = new double[64, 80];
         for (int r = 0; r < 64; r++)
@@ -15,17 +15,18 @@ public class BeamTests
             {
                 double dx = c - 40.3, dy = r - 30.7;
                 double u = dx * Math.Cos(phi) + dy * Math.Sin(phi), v = dy * Math.Cos(phi) - dx * Math.Sin(phi);
-                m[r, c] = 200 * Math.Exp(-u * u / 128 - v * v / 32);
+                m[r, c] = 200 * Math.Exp(-u * u / 128 - v * v / (2 * across * across));
             }
         return m;
     }
 
     [Theory]
-    [InlineData(Mode.Iso, 0.15)]
-    [InlineData(Mode.Gauss, 0.001)]
-    public void BeamProfile(Mode mode, double tolerance)
+    [InlineData(Mode.Iso, 0.15, 4)]
+    [InlineData(Mode.Gauss, 0.001, 4)]
+    [InlineData(Mode.Gauss, 0.001, 8)]
+    public void BeamProfile(Mode mode, double tolerance, double across)
     {
-        var m = Beam(0);
+        var m = Beam(0, across);
         var histogram = new int[256];
         foreach (var v in m) histogram[(int)Math.Round(v)]++;
         var profiling = new BeamProfiling(80, 64);
@@ -37,7 +38,7 @@ public class BeamTests
             Assert.Equal(40.3, p.MeanX, tolerance);
             Assert.Equal(30.7, p.MeanY, tolerance);
             Assert.Equal(8, p.SigmaPrimary, tolerance);
-            Assert.Equal(4, p.SigmaSecondary, tolerance);
+            Assert.Equal(across, p.SigmaSecondary, tolerance);
         }
     }
 
