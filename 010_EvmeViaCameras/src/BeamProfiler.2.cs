@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using EvmeVia.Software;
 
 namespace EvmeVia.Cameras
@@ -90,7 +91,7 @@ namespace EvmeVia.Cameras
             result.IsFitReliable = gaussProfiling.ParametersMakeSense(result);
             result.MeanX += RoiStartX;
             result.MeanY += RoiStartY;
-            result.BeamPower = GetPower(matrix);
+            result.BeamPower = gaussMatrix.Cast<double>().Sum() - gaussProfiling.BackgroundAverageOffset * width * height;
             BackgroundAverageOffset = gaussProfiling.BackgroundAverageOffset;
             return result;
         }

@@ -57,6 +57,26 @@ public class CameraTests
         }
     }
 
+    // Uniform noise of mean 1 on every pixel is background, which the beam power leaves out.
+    [Fact]
+    public async Task GaussBeamPowerOverRoiWithoutBackground()
+    {
+        DummyCamera.SigmaX = 0.5;
+        DummyCamera.SigmaY = 0.25;
+        using (var camera = Open())
+        {
+            camera.SetExposure(4);
+            camera.SetGain(20);
+            var frame = (await Acquire(camera, 1))[0];
+            var matrix = new byte[camera.Height, camera.Width];
+            Buffer.BlockCopy(frame.Data, 0, matrix, 0, frame.Data.Length);
+            var profiler = new BeamProfiler();
+            profiler.CurrentBeamProfilingMode = profiler.BeamProfilerModes[1];
+            profiler.CalculateBeamParameters(matrix, frame.Histogram, 50, 350, 60, 340);
+            Assert.Equal(2 * Math.PI * 200 * 50 * 25, profiler.BeamPower, 0.03 * 1.57e6);
+        }
+    }
+
     [Fact]
     public async Task CameraServices()
     {
