@@ -30,8 +30,8 @@ namespace EvmeVia.Cameras
         /// </summary>
         /// <param name="rangeMin">Lowest occupied histogram bin.</param>
         /// <param name="rangeMax">Highest occupied histogram bin.</param>
-        /// <param name="pixelValueMin">Count in the lowest occupied bin.</param>
-        /// <param name="pixelValueMax">Count in the highest occupied bin.</param>
+        /// <param name="pixelValueMin">Lowest occupied pixel value.</param>
+        /// <param name="pixelValueMax">Highest occupied pixel value.</param>
         /// <param name="numPixelValues">Span between the lowest and highest occupied bins.</param>
         /// <param name="pixelValueMean">Mean pixel value.</param>
         /// <param name="Histogram">Gray level Histogram.</param>
@@ -45,8 +45,8 @@ namespace EvmeVia.Cameras
             while (Histogram[rangeMax] == 0 && rangeMax > 0)
                 rangeMax--;
 
-            pixelValueMin = (uint)Histogram[rangeMin];
-            pixelValueMax = (uint)Histogram[rangeMax];
+            pixelValueMin = rangeMin;
+            pixelValueMax = rangeMax;
             numPixelValues = rangeMax - rangeMin;
 
             double pixelCount = 0;

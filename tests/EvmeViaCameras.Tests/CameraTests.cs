@@ -121,6 +121,16 @@ public class CameraTests
     }
 
     [Fact]
+    public void StatisticsGiveLowestAndHighestPixelValue()
+    {
+        var histogram = new int[256];
+        histogram[3] = 7;
+        histogram[202] = 52;
+        CameraUtils.GetStatistics(out _, out _, out uint min, out uint max, out _, out _, histogram);
+        Assert.Equal(new uint[] { 3, 202 }, new[] { min, max });
+    }
+
+    [Fact]
     public void ErrorPaths()
     {
         Assert.Null(CameraFactory.GetCamera(new CameraInfo()));
