@@ -16,7 +16,6 @@ namespace SyviMex
     public class SylosLogHandler : IDisposable
     {
         private readonly object sync = new object();
-        private readonly Dictionary<string, (string File, StreamWriter Writer)> writers = new Dictionary<string, (string File, StreamWriter Writer)>();
 
         private readonly string root;
         private readonly string device;
@@ -31,14 +30,15 @@ namespace SyviMex
             this.device = device;
             var now = DateTime.Now;
             foreach (var name in dataTypes)
-                GetWriter(name, now);
+                GetWriter(name, now).Dispose();
         }
 
         public void LogMeasurementMaybeNewDataType(string name, DateTime dateTime, double value)
         {
             lock (sync)
+            using (var writer = GetWriter(name, dateTime))
             {
-                GetWriter(name, dateTime).WriteLine(dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + ",0D," + value.ToString("R", CultureInfo.InvariantCulture));
+                writer.WriteLine(dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + ",0D," + value.ToString("R", CultureInfo.InvariantCulture));
             }
         }
 
@@ -46,19 +46,10 @@ namespace SyviMex
         {
             var monthDir = Path.Combine(root, device, dateTime.ToString("yyyy-MM", CultureInfo.InvariantCulture));
             var file = Path.Combine(monthDir, dateTime.ToString("dd", CultureInfo.InvariantCulture), name + ".txt");
-            if (writers.TryGetValue(name, out var open))
-            {
-                if (open.File == file)
-                    return open.Writer;
-                open.Writer.Dispose();
-            }
-
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             if (!File.Exists(file))
                 AddToStoredDataTypes(monthDir, Path.GetFileName(file));
-            var writer = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
-            writers[name] = (file, writer);
-            return writer;
+            return new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
         }
 
         private static void AddToStoredDataTypes(string monthDir, string fileName)
@@ -75,12 +66,6 @@ namespace SyviMex
 
         public void Dispose()
         {
-            lock (sync)
-            {
-                foreach (var open in writers.Values)
-                    open.Writer.Dispose();
-                writers.Clear();
-            }
         }
     }
 }

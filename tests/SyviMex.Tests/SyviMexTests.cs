@@ -106,6 +106,13 @@ public class SyviMexTests
         Assert.Contains("B", Names(r.getDataTypes("W", 0, true, false)));
     }
 
+    [Fact]
+    public void Handler_HoldsNoFileOpenBetweenWrites()
+    {
+        new SylosLogHandler(Root, "OPEN").LogMeasurementMaybeNewDataType("A", Day, 1);
+        new FileStream(Path.Combine(Root, "OPEN/2020-01/05/A.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+    }
+
     static readonly string[] Apps = { "Pharos User App", "Flint User App", "Carbide User App", "Laser Service App", "PHAROS Service App", "Pharos2", "Carbide2", "Toradex" };
 
     static void PublicLog(string path, string sep, bool twoHeaders, bool timeOnly)
