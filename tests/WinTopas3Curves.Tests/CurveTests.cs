@@ -72,6 +72,15 @@ public class CurveTests
 		Assert.Contains(expected, message);
 	}
 
+	[Fact]
+	public void IniReadDropsEnclosingQuotes()
+	{
+		var path = Path.GetTempFileName();
+		File.WriteAllText(path, "[Motors logical parameters]\nNeutral position 1 = \"12\"\n");
+		Assert.Equal("12", new IniFile(path).IniReadValue("Motors logical parameters", "Neutral position 1"));
+		File.Delete(path);
+	}
+
 	[Theory]
 	[InlineData("800\t1500\t2\t30\t30\n", "", typeof(NullReferenceException))]
 	[InlineData("NON-SIG", "NON-FOO", typeof(ArgumentException))]

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace WinTopas3Curves.Converters {
     // Create an INI file for use
@@ -147,8 +148,8 @@ namespace WinTopas3Curves.Converters {
 
         // Read Data Value From the Ini File
         public string IniReadValue(string section, string key) {
-            // Values longer than the buffer are cut short, and a missing key reads as an empty
-            // string.
+            // Both reads drop a value's enclosing quotes, and a missing key reads as an empty
+            // string; on Windows values longer than the buffer are cut short.
             StringBuilder temp = new StringBuilder(255);
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
                 GetPrivateProfileString(section, key, "", temp, 255, Path);
@@ -160,7 +161,7 @@ namespace WinTopas3Curves.Converters {
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     currentSection = line.Substring(1, line.Length - 2).Trim();
                 else if (string.Equals(currentSection, section, StringComparison.OrdinalIgnoreCase) && equalIndex > 0 && string.Equals(line.Substring(0, equalIndex).Trim(), key, StringComparison.OrdinalIgnoreCase))
-                    return temp.Append(line.Substring(equalIndex + 1).Trim()).ToString();
+                    return temp.Append(Regex.Replace(line.Substring(equalIndex + 1).Trim(), "^([\"'])(.*)\\1$", "$2")).ToString();
             }
             return temp.ToString();
         }
