@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -39,7 +40,7 @@ public class AutoUpdaterTests : IDisposable
     string Versions(string root)
     {
         Exe(src, "2.0.0.0");
-        File.WriteAllText(src + "upd.exe", "updater");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "autoUp_dater.exe"), src + "upd.exe");
         File.WriteAllText(src + "lib.txt", "lib 2");
         var v2 = new autoUpdaterCommon.VersionInfo { version = new Version(2, 0), executable = root + "app.exe", updater = root + "upd.exe" };
         v2.filesToCopySource.Add(root + "lib.txt");
@@ -109,12 +110,13 @@ public class AutoUpdaterTests : IDisposable
     }
 
     [Fact]
-    public void UpdaterInstallsStagedUpdateAndRestartsCaller()
+    public void StagedUpdaterExeInstallsUpdateAndRestartsCaller()
     {
         Stage(Versions(src));
         Exe(App(""), "1.0.0.0");
         File.WriteAllText(App("old.txt"), "");
-        Assert.Equal(0, Program.Main(new[] { App("app.exe"), App("update/update.xml"), "a b" }));
+        using (var updater = Process.Start(App("update/autoUp_dater.exe"), $"\"{App("app.exe")}\" \"{App("update/update.xml")}\" \"a b\""))
+            Assert.True(updater.WaitForExit(20000) && updater.ExitCode == 0);
         Assert.Equal(new Version(2, 0, 0, 0), autoUpdaterCommon.getFileVersion(App("app.exe")));
         Assert.Equal("lib 2", File.ReadAllText(App("sub/lib.txt")));
         Assert.False(File.Exists(App("old.txt")));
