@@ -204,7 +204,7 @@ namespace LightComposer
             // which offset the reference used.
             ModifyCalculationResultWithGDDOffsetMotor(result, offsetInteraction.Type);
             
-            // This runs after the base result exists because PlainAddition offsets add onto
+            // This runs after the base result exists because Additive offsets add onto
             // positions already present in it.
             if (!ModifyCalculationResultWithGDDOffsetPhysicalMotors(result, offsetInteraction, interaction, wavelength))
             {
@@ -334,9 +334,9 @@ namespace LightComposer
                 double offsetValue = motor.Points.CalculateOutputAtSpecificWavelength(wavelength) + motor.Offset;
                 DoubleRange motorRange = this.Injected.GetMotorRangeInUnits(motor.MotorIndex); 
 
-                if (motor.ConflictOption == PositionConflictOption.PlainAddition)
+                if (motor.ConflictOption == PositionConflictOption.Additive)
                 {
-                    // PlainAddition adds the offset onto an existing position. The local result is
+                    // Additive adds the offset onto an existing position. The local result is
                     // searched first; after that, the position the normal calibration would set
                     // for this wavelength.
                     var baseCalc = FindBaselineMotorPosition(result, motor);

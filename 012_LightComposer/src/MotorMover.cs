@@ -20,7 +20,7 @@ namespace LightComposer
                 // A calculated index with no matching motor leaves motor null and the assignment
                 // below throws.
                 var motor = motors.Motors.FirstOrDefault(d => d.Motor.Index == kvp.Key);
-                if (kvp.Value.ConflictOption == Mint.OpticalSystem.PositionConflictOption.Replace)
+                if (kvp.Value.ConflictOption == Mint.OpticalSystem.PositionConflictOption.Overwrite)
                 {
                     // Step positions are truncated to int; unit positions are set as given.
                     if (kvp.Value.IsPositionInSteps) motor.Motor.TargetPosition = (int)kvp.Value.Position;

@@ -127,7 +127,7 @@ public class UtilsTests
 		using (var h = new UpdateStateHelper(TimeSpan.FromMilliseconds(20), async () => { await Task.Yield(); throw new InvalidOperationException(); }, TimeSpan.FromMilliseconds(50))
 			{ IgnoreExceptions = true, OnCallbackFailedAction = () => Interlocked.Increment(ref failed) })
 		{
-			WaitFor(() => h.ExceptionCount >= 2);
+			WaitFor(() => h.ExceptionCount >= 2 && Volatile.Read(ref failed) >= 2);
 			Assert.True(h.ExceptionCount >= 2 && failed >= 2);
 			Assert.False(h.IsLastCallbackSuccessFull);
 			Assert.Equal(DateTime.MinValue, h.LastSuccessCallbackOn);

@@ -131,6 +131,7 @@ namespace EvmeVia.Hardware
 
     /// <summary>
     /// default(EthTopasBoardInterlockStatus) is Closed, so an unset field reads as closed.
+    /// The numeric values are set explicitly, so Closed stays 0 and Opened stays 1.
     /// </summary>
     public enum EthTopasBoardInterlockStatus
     {

@@ -25,9 +25,9 @@ namespace LightComposer.Setters.MotorSetter
                 var motorVM = topas.AllMotorsViewModel.Motors.
                 FirstOrDefault(d => d.Motor.Index == kvp.Key);
 
-                // Only Replace entries are applied; any other conflict option throws, so additive
+                // Only Overwrite entries are applied; any other conflict option throws, so additive
                 // entries must already be resolved into absolute positions before this call.
-                if (kvp.Value.ConflictOption == PositionConflictOption.Replace)
+                if (kvp.Value.ConflictOption == PositionConflictOption.Overwrite)
                 {
                     // A motor index with no matching view model is skipped silently here, while
                     // the wait methods treat the same case as a failure.

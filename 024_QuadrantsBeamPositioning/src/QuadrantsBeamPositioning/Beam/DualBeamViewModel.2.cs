@@ -466,9 +466,9 @@ namespace QuadrantsBeamPositioning.Beam
 
         private string GetMotorBoardPassThroughUrl()
         {
-            return $"http://{Topas.ServicesProvider.IpAddress}:" +
-                   $"{Topas.ServicesProvider.MintServicesPort}/{Topas.ServicesProvider.SerialNumber}" +
-                   $"/v0/GeneralInformation/MotorBoardPassTrough";
+            return Mint.Services.MintServicesPaths.ServiceAddress($"{Topas.ServicesProvider.IpAddress}",
+                       Topas.ServicesProvider.MintServicesPort, Topas.ServicesProvider.SerialNumber,
+                       Mint.Services.MintServicesPaths.GeneralInformation) + "/MotorBoardPassTrough";
         }
 
         private QuadrantsBeamPositioning.Beam.Models.IBeamViewModelInjection GetViewModelInjection()

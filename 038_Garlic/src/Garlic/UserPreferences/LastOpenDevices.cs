@@ -1,4 +1,4 @@
-using MintsToolKit;
+using Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using SimpleMvvmToolkit;
@@ -121,7 +121,7 @@ namespace Garlic.UserPreferences
 
         public static LastOpenDevices DeserializeNoThrow(string json)
         {
-            return MintsToolKit.JsonSerializationHelpers.ParseFromStringNoThrow<LastOpenDevices>(json, new SingleTabOrWindowInfoSerializer());
+            return JsonSerializationHelpers.ParseFromStringNoThrow<LastOpenDevices>(json, new SingleTabOrWindowInfoSerializer());
         }
 
         public string Serialize()

@@ -1,4 +1,4 @@
-using MintsToolKit;
+using Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,4 +1,3 @@
-using MParser;
 using System;
 using System.ComponentModel;
 using System.Linq;

@@ -1,5 +1,3 @@
-using Isletme.Renrafen.Topas4.Devices;
-using EvmeVia.PowerScannerLib;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -48,4 +48,47 @@ public class MotorPositionCurve : CalibrationPositionCurveBase<CurvePoint>
     }
 
     private string _motorTitle;
+
+    /// <summary>
+    /// How this curve's position combines with positions other devices give the same motor.
+    /// </summary>
+    [DataMember]
+    public PositionConflictOption ConflictOption
+    {
+        get => _conflictOption;
+        set
+        {
+            if (_conflictOption == value)
+            {
+                return;
+            }
+
+            _conflictOption = value;
+            OnPropertyChanged(nameof(ConflictOption));
+        }
+    }
+
+    private PositionConflictOption _conflictOption;
+
+    /// <summary>
+    /// Added to the position when the output is set for a background measurement; an interaction
+    /// can measure background when one of its curves has a non-zero value.
+    /// </summary>
+    [DataMember]
+    public double BackgroundOffset
+    {
+        get => _backgroundOffset;
+        set
+        {
+            if (_backgroundOffset == value)
+            {
+                return;
+            }
+
+            _backgroundOffset = value;
+            OnPropertyChanged(nameof(BackgroundOffset));
+        }
+    }
+
+    private double _backgroundOffset;
 }

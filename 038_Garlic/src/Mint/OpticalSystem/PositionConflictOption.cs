@@ -6,6 +6,11 @@ namespace Mint.OpticalSystem
     public enum PositionConflictOption
     {
         Overwrite,
-        Additive
+        Additive,
+        /// <summary>
+        /// Wins over every other position of the motor, whatever the device order; among several,
+        /// the one with the highest priority wins.
+        /// </summary>
+        ForceOverrideOutsidePriority
     }
 }

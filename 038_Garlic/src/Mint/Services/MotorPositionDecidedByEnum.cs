@@ -1,0 +1,12 @@
+namespace Mint.Services
+{
+    /// <summary>
+    /// Where a calculated motor position comes from.
+    /// </summary>
+    public enum MotorPositionDecidedByEnum
+    {
+        FitCurve,
+        NeutralPosition,
+        NamedPosition
+    }
+}
