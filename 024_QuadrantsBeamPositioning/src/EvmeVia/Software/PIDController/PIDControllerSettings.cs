@@ -155,6 +155,14 @@ namespace EvmeVia.Software.PIDController
             set => _differentialSmallDeviations = value;
         }
 
+        private double _zeroCrossingDetectionTreshold;
+
+        public double ZeroCrossingDetectionTreshold
+        {
+            get => _zeroCrossingDetectionTreshold;
+            set => _zeroCrossingDetectionTreshold = value;
+        }
+
         private double _integralSmallDeviationMax = 1;
 
         public double IntegralSmallDeviationMax
