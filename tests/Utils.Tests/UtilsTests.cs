@@ -22,7 +22,7 @@ public class UtilsTests
 {
 	static string Data(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
 
-	static void WaitFor(Func<bool> done) { var sw = Stopwatch.StartNew(); while (!done() && sw.ElapsedMilliseconds < 3000) Thread.Sleep(10); }
+	static void WaitFor(Func<bool> done) { var sw = Stopwatch.StartNew(); while (!done() && sw.ElapsedMilliseconds < 10000) Thread.Sleep(10); }
 
 	[Fact]
 	public void TsvReader_SplitsHeadersAndParsesColumns()

@@ -1,13 +1,16 @@
 // Stand-in for SciChart's SciChart.Charting.Model.DataSeries.XyDataSeries (SciChart is not served):
-// holds X/Y points in the order they are appended and searches them by X (sorted ascending).
+// holds X/Y points in the order they are appended and searches them by X (sorted ascending). Its
+// extents are read as doubles (a DateTime as its ticks).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using SciChart.Charting.Common.Extensions;
+using SciChart.Data.Model;
 
 namespace SciChart.Charting.Model.DataSeries
 {
-    public class XyDataSeries<TX, TY>
+    public class XyDataSeries<TX, TY> : IDataSeries
         where TX : IComparable
         where TY : IComparable
     {
@@ -31,6 +34,36 @@ namespace SciChart.Charting.Model.DataSeries
         public IComparable XMin => Count == 0 ? null : (IComparable)xValues.Min();
 
         public IComparable XMax => Count == 0 ? null : (IComparable)xValues.Max();
+
+        IList IDataSeries.XValues => xValues;
+
+        IList IDataSeries.YValues => yValues;
+
+        public IRange XRange => Count == 0 ? null : new DoubleRange(xValues.Min(v => ToDouble(v)), xValues.Max(v => ToDouble(v)));
+
+        public IRange YRange => Count == 0 ? null : new DoubleRange(yValues.Min(v => ToDouble(v)), yValues.Max(v => ToDouble(v)));
+
+        /// <summary>
+        /// The Y extent of the points whose X lies within xRange (all points for a null range); null
+        /// when no point does.
+        /// </summary>
+        public IRange GetWindowedYRange(IRange xRange)
+        {
+            double min = double.PositiveInfinity, max = double.NegativeInfinity;
+            for (int i = 0; i < Count; i++)
+            {
+                if (xRange != null)
+                {
+                    var x = ToDouble(xValues[i]);
+                    if (x < ToDouble(xRange.Min) || x > ToDouble(xRange.Max))
+                        continue;
+                }
+                var y = ToDouble(yValues[i]);
+                min = Math.Min(min, y);
+                max = Math.Max(max, y);
+            }
+            return min > max ? null : new DoubleRange(min, max);
+        }
 
         public IComparable LatestYValue => Count == 0 ? null : (IComparable)yValues[Count - 1];
 
@@ -71,6 +104,15 @@ namespace SciChart.Charting.Model.DataSeries
                 default:
                     return -1;
             }
+        }
+
+        private static double ToDouble(IComparable value)
+        {
+            if (value is DateTime date)
+                return date.Ticks;
+            if (value is TimeSpan span)
+                return span.Ticks;
+            return Convert.ToDouble(value);
         }
 
         private static double Distance(TX a, TX b)

@@ -1,9 +1,11 @@
 // Stand-in for SciChart's axes in SciChart.Charting.Visuals.Axes (SciChart is not served): the axis
-// interfaces and a NumericAxis control that holds its settings and visible range. It draws nothing.
+// interfaces and a NumericAxis control that holds its settings and visible range, and maps data values
+// onto the pixels of the surface it belongs to. It draws nothing.
 using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using SciChart.Charting.Numerics.CoordinateCalculators;
 using SciChart.Charting.Numerics.TickProviders;
 using SciChart.Charting.Services;
 using SciChart.Charting.Visuals.Axes.LabelProviders;
@@ -46,6 +48,7 @@ namespace SciChart.Charting.Visuals.Axes
         Visibility Visibility { get; set; }
         event EventHandler<VisibleRangeChangedEventArgs> VisibleRangeChanged;
         IRange CalculateYRange(RenderPassInfo renderPassInfo);
+        ICoordinateCalculator<double> GetCurrentCoordinateCalculator();
     }
 
     public abstract class AxisBase : Control, IAxis
@@ -76,6 +79,13 @@ namespace SciChart.Charting.Visuals.Axes
 
         IRange IAxisParams.VisibleRange => VisibleRange;
 
+        /// <summary>
+        /// Set by the surface the axis is an X or a Y axis of.
+        /// </summary>
+        public bool IsXAxis { get; internal set; }
+
+        internal SciChartSurface ParentSurface { get; set; }
+
         public event EventHandler<VisibleRangeChangedEventArgs> VisibleRangeChanged;
 
         /// <summary>
@@ -95,6 +105,17 @@ namespace SciChart.Charting.Visuals.Axes
             var max = ranges.Max(r => Convert.ToDouble(r.Max));
             var diff = max - min;
             return new DoubleRange(min - diff * (GrowBy?.Min ?? 0), max + diff * (GrowBy?.Max ?? 0));
+        }
+
+        /// <summary>
+        /// Maps the visible range (0..10 while it has none) linearly onto the surface's width for an X
+        /// axis, left to right, or its height for a Y axis, bottom to top.
+        /// </summary>
+        public virtual ICoordinateCalculator<double> GetCurrentCoordinateCalculator()
+        {
+            var range = VisibleRange ?? new DoubleRange(0, 10);
+            var length = ParentSurface == null ? 0 : IsXAxis ? ParentSurface.ActualWidth : ParentSurface.ActualHeight;
+            return new LinearCoordinateCalculator(Convert.ToDouble(range.Min), Convert.ToDouble(range.Max), length, !IsXAxis);
         }
     }
 
