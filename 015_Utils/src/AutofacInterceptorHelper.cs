@@ -69,7 +69,7 @@ namespace Utils
             // Requests and replies default to JSON unless an operation states otherwise.
             return new WebHttpBehavior()
             {
-                DefaultOutgoingRequestFormat = WebMessageFormat.Json, // глобальные настройки (задаем на вебхттпбихевиор или на привязку)
+                DefaultOutgoingRequestFormat = RestClientUtils.OutgoingRequestFormat, // глобальные настройки (задаем на вебхттпбихевиор или на привязку)
                 DefaultOutgoingResponseFormat = WebMessageFormat.Json,
             };
         }

@@ -13,6 +13,16 @@ namespace Utils
     public static class RestClientUtils
     {
         /// <summary>
+        /// Request bodies go as JSON. Mono's WCF client writes every request body (and the empty
+        /// one of an operation without a body) through the XML serializer, which its JSON writer
+        /// refuses, so under Mono they go as XML, which the server's WebHttpBehavior reads as well.
+        /// A Stream body still fails there: Mono serializes the stream object instead of sending
+        /// its bytes.
+        /// </summary>
+        internal static WebMessageFormat OutgoingRequestFormat =>
+            Type.GetType("Mono.Runtime") == null ? WebMessageFormat.Json : WebMessageFormat.Xml;
+
+        /// <summary>
         /// The whole body is read into memory before parsing, and the reader disposes the stream
         /// the getter returns. Failures propagate to the caller.
         /// </summary>
@@ -40,7 +50,7 @@ namespace Utils
             // (1 MiB) per array. Larger payloads fail to read.
             var binding = new WebHttpBinding { MaxReceivedMessageSize = 83886080, SendTimeout = sendTimeout, BypassProxyOnLocal = true, TransferMode = TransferMode.StreamedResponse, ReaderQuotas = new XmlDictionaryReaderQuotas { MaxArrayLength=1048576, MaxStringContentLength=31457280 } };
             var channelFactory = new WebChannelFactory<T>(binding, address);
-            var webHttpBehavior = new WebHttpBehavior { DefaultOutgoingRequestFormat = WebMessageFormat.Json, DefaultOutgoingResponseFormat = WebMessageFormat.Json };
+            var webHttpBehavior = new WebHttpBehavior { DefaultOutgoingRequestFormat = OutgoingRequestFormat, DefaultOutgoingResponseFormat = WebMessageFormat.Json };
             channelFactory.Endpoint.Behaviors.Add(webHttpBehavior);
 
             var proxy = channelFactory.CreateChannel();

@@ -16,7 +16,7 @@ namespace MemBus
     ///     
     ///  Dispose after use
     /// </summary>
-    public class MemBusTyped<T>: ITypedBus<T>
+    public class MemBusTyped<T>: ITypedBus<T>, ITypedSubscriber<T>, IBus
     {
         /// <summary>
         /// Owned by this wrapper and released in Dispose.

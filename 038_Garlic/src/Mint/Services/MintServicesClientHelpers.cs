@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Net;
 using UdpLocatorV2;
 
 namespace Mint.Services
@@ -8,11 +9,17 @@ namespace Mint.Services
         private const int LocateTimeout = 1000;
 
         /// <summary>
+        /// The addresses LocateDevices asks; null asks the broadcast address of each network of this
+        /// computer.
+        /// </summary>
+        public static List<IPAddress> SearchAddresses { get; set; }
+
+        /// <summary>
         /// The device servers that answer on the networks of this computer, its own included.
         /// </summary>
         public static List<Topas4LocatorPeerDescription> LocateDevices()
         {
-            return UdpServiceFinder.Find(new Topas4LocatorPeerDescription(), UdpServiceFinder.LocalBroadcastAddresses(), LocateTimeout);
+            return UdpServiceFinder.Find(new Topas4LocatorPeerDescription(), SearchAddresses ?? UdpServiceFinder.LocalBroadcastAddresses(), LocateTimeout);
         }
     }
 }
