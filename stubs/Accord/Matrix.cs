@@ -48,5 +48,10 @@ namespace Accord.Statistics
         {
             return values.QuantileCustom(probability, QuantileDefinition.R6);
         }
+
+        public static double StandardDeviation(this double[] values)
+        {
+            return MathNet.Numerics.Statistics.Statistics.StandardDeviation(values);
+        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the device server that drives the motor boards, pump laser, shutters and sensors
 // of a device: the configurations of one kind (optical, separation or sensing) as it keeps them
 // in one file of its Settings folder, in the shape of Mint's ConfigurationManager.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -19,6 +20,11 @@ namespace DeviceServer
         public string ActiveGuid { get; private set; } = "";
 
         public T Active => Configurations.FirstOrDefault(d => d.GUID == ActiveGuid);
+
+        /// <summary>
+        /// Raised once the file is written.
+        /// </summary>
+        public event EventHandler Saved;
 
         /// <summary>
         /// No configurations, saved to path once changed.
@@ -116,6 +122,7 @@ namespace DeviceServer
                 ["Configurations"] = JArray.FromObject(Configurations),
             };
             File.WriteAllText(path, manager.ToString(Formatting.Indented));
+            Saved?.Invoke(this, EventArgs.Empty);
         }
     }
 }

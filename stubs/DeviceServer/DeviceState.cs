@@ -1,7 +1,7 @@
 // Stand-in for the device server that drives the motor boards, pump laser, shutters and sensors
 // of a device: the whole state of the simulated device. It is read from the Settings folder at
 // start (and on restart), kept in memory and advanced on a timer; every service locks Sync while
-// it reads or changes it.
+// it reads or changes it. The history of the Settings files lasts as long as the process.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -87,8 +87,16 @@ namespace DeviceServer
         /// </summary>
         public Dictionary<int, Dictionary<string, string>> BoardRegisters { get; private set; }
 
+        /// <summary>
+        /// The quadrant board on the CAN bus of one motor board, when the QuadrantBoard settings
+        /// file names one; null otherwise.
+        /// </summary>
+        public QuadrantBoard QuadrantBoard { get; private set; }
+
         public List<GeneralFailure> Failures { get; private set; }
         public List<GeneralPurposeMessage> Messages { get; private set; }
+
+        public ConfigurationHistory History { get; }
 
         public ManualResetEvent Stopped { get; } = new ManualResetEvent(false);
 
@@ -97,7 +105,9 @@ namespace DeviceServer
             ConfigurationFolder = configurationFolder;
             SerialNumber = serialNumber;
             Port = port;
+            History = new ConfigurationHistory(ConfigurationFolder, SettingsFolder);
             Load();
+            History.Record("Server started");
             lastTick = clock.Elapsed;
             timer = new Timer(_ => Tick(), null, TickMilliseconds, TickMilliseconds);
         }
@@ -138,6 +148,8 @@ namespace DeviceServer
             AuthenticatedUsers = new List<AuthenticatedUser>();
             AllowAllCallers = (bool?)Read(AccessControlFileName, () => new JObject())["AllowAll"] ?? false;
             BoardRegisters = new Dictionary<int, Dictionary<string, string>>();
+            var quadrantBoard = Read<QuadrantBoardSettings>(QuadrantBoardSettings.FileName, () => null);
+            QuadrantBoard = quadrantBoard == null ? null : new QuadrantBoard(quadrantBoard, this);
             UpdateShutters();
         }
 
@@ -158,21 +170,25 @@ namespace DeviceServer
         private ConfigurationStore<T> ReadStore<T>(string fileName) where T : class, IConfigurationManagerClient<T>
         {
             var path = Path.Combine(SettingsFolder, fileName);
+            ConfigurationStore<T> store;
             try
             {
-                return ConfigurationStore<T>.Read(path);
+                store = ConfigurationStore<T>.Read(path);
             }
             catch (Exception e)
             {
                 AddFailure("Settings file " + fileName + " could not be read: " + e.Message);
-                return new ConfigurationStore<T>(path);
+                store = new ConfigurationStore<T>(path);
             }
+            store.Saved += (sender, e) => History.Record(fileName + " saved");
+            return store;
         }
 
         public void Save(string fileName, object settings)
         {
             Directory.CreateDirectory(SettingsFolder);
             File.WriteAllText(Path.Combine(SettingsFolder, fileName), JsonConvert.SerializeObject(settings, Formatting.Indented));
+            History.Record(fileName + " saved");
         }
 
         private void Tick()
@@ -383,13 +399,19 @@ namespace DeviceServer
             else if (feedback != null)
                 reading.Value = feedback.Setpoint;
             else
-                reading.Value = expected * (Laser.State.IsConnected ? (Laser.IsEmitting ? Laser.State.AttenuatorPercentage / 100 : 0) : 1);
+                reading.Value = expected * LaserOutputFraction;
             reading.IsValid = meter.IsReferenceOnly || FindShutter(0).IsShutterOpen;
             reading.AsExpectedValueInPercents = expected == 0 ? 0 : reading.Value / expected * 100;
             if (reading.IsValid)
                 LastValidReadings[meter.Index] = reading;
             return reading;
         }
+
+        /// <summary>
+        /// The part of the full output the pump laser gives: its attenuator's while it emits,
+        /// nothing while a connected laser does not, all of it with no laser connected.
+        /// </summary>
+        public double LaserOutputFraction => Laser.State.IsConnected ? (Laser.IsEmitting ? Laser.State.AttenuatorPercentage / 100 : 0) : 1;
 
         public void AddFailure(string description)
         {

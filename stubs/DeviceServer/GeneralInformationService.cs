@@ -1,6 +1,7 @@
 // Stand-in for the device server that drives the motor boards, pump laser, shutters and sensors
 // of a device: its identity, failures and messages, lifecycle, hardware configuration and the
-// motor-board pass-through. The pass-through answers from an in-memory register map per board.
+// motor-board pass-through. The pass-through answers from an in-memory register map per board,
+// and CAN frames on the board the quadrant board is on (see QuadrantBoard).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,7 +127,8 @@ namespace DeviceServer
         /// <summary>
         /// "SET..." stores its last word under the rest of the command ("SET_SPEED 2 100" stores
         /// 100 under "SPEED 2") and "GET..." reads it back ("GET_SPEED 2" gives "0 100"). The
-        /// reply is the board's error code, then a space and the value when there is one.
+        /// reply is the board's error code, then a space and the value when there is one. "CAN..."
+        /// sends a frame to the quadrant board when the command is for the board it is on.
         /// </summary>
         public PassTroughCommandReponse MotorBoardPassTrough(PassTroughCommand command)
         {
@@ -134,7 +136,9 @@ namespace DeviceServer
             {
                 lock (device.Sync)
                 {
-                    if (!device.Hardware.MotorBoards.Any(d => d.Index == command.BoardIndex))
+                    if (device.QuadrantBoard?.BoardIndex == command.BoardIndex && QuadrantBoard.IsCanCommand(command.Command ?? ""))
+                        return new PassTroughCommandReponse { Response = device.QuadrantBoard.Execute(command.Command) };
+                    if (!device.Hardware.MotorBoards.Any(d => d.Index == command.BoardIndex) && device.QuadrantBoard?.BoardIndex != command.BoardIndex)
                         throw new RefusedException("The device has no motor board " + command.BoardIndex + ".");
                     if (!device.BoardRegisters.TryGetValue(command.BoardIndex, out var registers))
                         device.BoardRegisters[command.BoardIndex] = registers = new Dictionary<string, string>();

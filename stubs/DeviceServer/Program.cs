@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.ServiceModel.Description;
 using System.ServiceModel.Web;
 using System.Text;
 using System.Threading;
@@ -59,6 +60,8 @@ namespace DeviceServer
                     (MintServicesPaths.SmoothWavelengthSetter, typeof(ISmoothWavelengthSetterService), new SmoothWavelengthSetterService(device)),
                     (MintServicesPaths.PowerMeters, typeof(IPowerMetersService), new PowerMetersService(device)),
                     (MintServicesPaths.PowerFeedbacks, typeof(IPowerFeedbacksService), new PowerFeedbacksService(device)),
+                    (MintServicesPaths.AmbientSensors, typeof(IAmbientSensorsService), new AmbientSensorsService(device)),
+                    (MintServicesPaths.ConfigurationSourceControl, typeof(IConfigurationSourceControlService), new ConfigurationSourceControlService(device)),
                 };
                 // Mono's WCF keeps a pool thread waiting for requests per host; the pool would
                 // otherwise grow to that slowly, and the hosts it has not reached yet do not answer.
@@ -69,7 +72,7 @@ namespace DeviceServer
                 {
                     // The host helper puts the path after http://0.0.0.0:port/ itself.
                     var path = new Uri(MintServicesPaths.ServiceAddress("0.0.0.0", port, serialNumber, service.Segment)).AbsolutePath.TrimStart('/');
-                    hosts.Add(RESTHostHelpers.InitializeAndStartWebServiceHost(port, path, service.Service, service.Contract));
+                    hosts.Add(RESTHostHelpers.InitializeAndStartWebServiceHost(port, path, service.Service, service.Contract, new List<IServiceBehavior> { new TextJsonContentType() }));
                 }
 
                 using (new UdpServiceSender(caller => Describe(device)))

@@ -1,5 +1,3 @@
-using Isletme.Renrafen.Topas4.Devices.Hardware;
-
 namespace Garlic
 {
     class AccessLevelProvider : IAccessLevelProvider

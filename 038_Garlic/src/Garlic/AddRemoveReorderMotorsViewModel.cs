@@ -13,7 +13,6 @@ namespace Garlic
     using System.Windows.Input;
     using Utils;
     using Mint.Abstractions.Services;
-    using RestServiceHelper;
     using Newtonsoft.Json;
     using System.Collections.ObjectModel;
     using System.Globalization;
@@ -33,8 +32,9 @@ namespace Garlic
 
         #region Constructors
 
-        protected AddRemoveReorderMotorsViewModel(ServicesProvider servicesProvider, IShowDialog showDialogProvider)
+        public AddRemoveReorderMotorsViewModel(ServicesProvider servicesProvider, IShowDialog showDialogProvider)
         {
+            PostSharpCommandBinder.BindCommands(this);
             Services = servicesProvider;
             ShowDialog = showDialogProvider;
             // Subscribed before the first Setup, which loads only if a connection already exists.
@@ -259,7 +259,7 @@ namespace Garlic
 
         #region Toolbar
 
-        [PostSharpCommand]
+        [PostSharpCommand(ExecuteMethod = nameof(AddRemoveReorderMotors_RelaodConfFromDevice))]
         public ICommand RelaodConfFromDeviceCommand { get; private set; }
 
         public void AddRemoveReorderMotors_RelaodConfFromDevice()
@@ -310,7 +310,7 @@ namespace Garlic
             SetHardwareConf(newHardwareConf);
         }
 
-        [PostSharpCommand]
+        [PostSharpCommand(ExecuteMethod = nameof(SaveToFileCommandAsync))]
         public ICommand SaveToFileCommand { get; private set; }
 
         public async void SaveToFileCommandAsync()

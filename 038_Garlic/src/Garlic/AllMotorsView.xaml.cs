@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Utils;
 
 namespace Garlic
 {
@@ -39,6 +40,21 @@ namespace Garlic
             //because we can't set modifier keys in xaml ...
             GoToNextMotorWithKKeyBinding.ClearValue(KeyBinding.ModifiersProperty);
             GoToPreviousMotorWithKKeyBinding.ClearValue(KeyBinding.ModifiersProperty);
+            PostSharpCommandBinder.BindCommands(this);
+        }
+
+        [PostSharpCommand]
+        public ICommand ShowRecentMotorsCommand { get; private set; }
+
+        /// <summary>
+        /// Opens the recently used motors and the motor search in a pop-up; picking a motor focuses
+        /// it and closes the pop-up.
+        /// </summary>
+        public void ShowRecentMotors()
+        {
+            var view = new RecentMotorsView { DataContext = DataContext };
+            view.Loaded += (sender, e) => Keyboard.Focus(view.FindMotorTextBox);
+            view.ParentPopUp = popUpControl.showControl(view);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using Mint.Sensing;
-using PostSharp.Patterns.Xaml;
 
 namespace Garlic
 {
@@ -13,19 +12,13 @@ namespace Garlic
     public partial class AmbientSensorConfigurationView : UserControl, INotifyPropertyChanged
     {
 
-        /// <summary>
-        /// PostSharp turns this auto-property into a dependency property so it can be bound from
-        /// XAML; changes invoke OnEditorViewModelChanged by naming convention.
-        /// </summary>
-        [DependencyProperty]
-        public EditorViewModel EditorViewModel { get; set; }
+        public static readonly DependencyProperty EditorViewModelProperty = DependencyProperty.Register(
+            nameof(EditorViewModel), typeof(EditorViewModel), typeof(AmbientSensorConfigurationView), new PropertyMetadata(null));
 
-        /// <summary>
-        /// Called by the dependency-property aspect after EditorViewModel changes; this view needs
-        /// no reaction.
-        /// </summary>
-        private void OnEditorViewModelChanged( )
+        public EditorViewModel EditorViewModel
         {
+            get { return (EditorViewModel)GetValue(EditorViewModelProperty); }
+            set { SetValue(EditorViewModelProperty, value); }
         }
 
         //==========================================================================================

@@ -1,5 +1,5 @@
 using ApplicationInsightsWeaver;
-using exceptionLogger;
+using CommandLine;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
@@ -154,7 +154,7 @@ namespace Garlic
 			catch (Exception ex)
 			{
 				Trace.WriteLine("caught exception while restoring LastRunState in application startup.");
-				ex.logException();
+				exceptionLogger.logException(ex);
 				// A state file that cannot be read or recreated falls back to the default, so
 				// start-up still continues.
 				var defLs =LastOpenDevices.GetDefaultEmptyState();
@@ -192,7 +192,7 @@ namespace Garlic
 																										{
 																											var ex = (Exception)eventArgs.ExceptionObject;
 																											Trace.WriteLine("UnhandledException caught:");
-																											ex.logException();
+																											exceptionLogger.logException(ex);
 																											// Flushes before the process dies so the logged
 																											// exception is not lost.
 																											Logger.Client.Flush();
@@ -219,12 +219,12 @@ namespace Garlic
 				}
 			}
 
-			var listener = new FilteredTextTraceListener(path, "localfile");
+			var listener = new FilteredTextTraceListener(path, "localfile")
+			{
+				Filter = new SimpleMessageFilter()
+			};
 
-			Trace.Listeners.Add(new TextWriterTraceListener(
-				path,
-				"localfile"
-				));
+			Trace.Listeners.Add(listener);
 			Trace.Listeners.Add(new ApplicationInsightsTraceListener());
 
 

@@ -19,6 +19,7 @@ namespace Garlic
             // Name must match a theme name exactly, since the lookup is case-sensitive.
             var theme = ThemeManager.Current.GetTheme(this.Name, false);
             ThemeManager.Current.ChangeTheme(Application.Current, theme);
+            SetPulsatingWarningGridToColor(theme);
         }
 
 

@@ -1,11 +1,13 @@
 namespace Garlic
 {
     using PostSharp.Patterns.Model;
+    using PropertyChanged;
 
     /// <summary>
     /// Property setters raise change notifications so bound views refresh without manual events.
     /// </summary>
     [NotifyPropertyChanged]
+    [AddINotifyPropertyChangedInterface]
     public class CanConnectedDevice
     {
         public string Name { get; set; }

@@ -4,11 +4,10 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Input;
-using Garlic.Utils;
 using Microsoft.ApplicationInsights.DataContracts;
 using PostSharp.Patterns.Model;
-using PostSharp.Patterns.Xaml;
-using SciChart.Core.Extensions;
+using PropertyChanged;
+using Utils;
 using VisualPropertyEditor;
 using Newtonsoft.Json;
 using Mint.Laser;
@@ -18,6 +17,7 @@ using Mint.Configuration;
 namespace Garlic
 {
     [NotifyPropertyChanged]
+    [AddINotifyPropertyChangedInterface]
     public class ConfigurationEditorViewModel
     {
         private IShowDialog _showDialog;
@@ -37,6 +37,7 @@ namespace Garlic
             {
                 SelectedConfig = AvailableConfigs.First();
             }
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         private bool _hasAnySelfHosts;

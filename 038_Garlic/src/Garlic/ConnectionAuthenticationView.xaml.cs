@@ -27,6 +27,7 @@ namespace Garlic
         public ConnectionAuthenticationView()
         {
             this.InitializeComponent();
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         [PostSharpCommand]

@@ -27,6 +27,7 @@ namespace Garlic
             InitializeComponent();
 
             DataContext = servicesProvider;
+            PostSharpCommandBinder.BindCommands(this);
 
             // DataContext must already be set: LocateDevices reads it through ActualDataContext.
             LocateDevices();
@@ -95,6 +96,19 @@ namespace Garlic
                 LocatedDevices.Add(item);
                 Trace.WriteLine("found topas4 device: " + item.Address + " " + item.PcName + " " + item.SerialNumber);
             }
+        }
+
+        [PostSharpCommand]
+        public ICommand ConnectToDeviceCommand { get; private set; }
+
+        /// <summary>
+        /// Connects this tab to the chosen device; the tab keeps reconnecting to it when the
+        /// connection is lost.
+        /// </summary>
+        public void ConnectToDevice(object device)
+        {
+            if (!(device is Topas4LocatorPeerDescription peer)) return;
+            ActualDataContext.ConnectBySerialNumberNoWait(peer.SerialNumber);
         }
 
     }

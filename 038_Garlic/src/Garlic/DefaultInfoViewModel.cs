@@ -12,7 +12,6 @@ using Utils;
 using Mint.OpticalSystem;
 using Mint;
 using Mint.Services;
-using ShowDialogLib;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.ServiceModel;
@@ -72,6 +71,7 @@ namespace Garlic
             // catches are neither rethrown nor logged by it.
             Looper = new Utils.UpdateStateHelper(TimeSpan.FromSeconds(2), UpdatePresetsFromServer) { IgnoreExceptions = true, LogExceptions = false };
             _refreshingCancellationTokenSource = new CancellationTokenSource();
+            PostSharpCommandBinder.BindCommands(this);
             // Raises a change for OutputControlViewModel three seconds after construction so
             // bindings read it again. The raise goes through the dispatcher because it starts on a
             // pool thread.
@@ -291,6 +291,33 @@ namespace Garlic
         object _RecentWavelengthsLock { get; } = new object();
 
         /// <summary>
+        /// The output just set goes to the front of RecentWavelengths once it has stayed
+        /// unchanged for WaitMinSecondsBeforeAddingWavelengthToRecent; a frozen list is left alone.
+        /// </summary>
+        void AddRecentWavelength()
+        {
+            if (FreezeRecentWavelengths)
+                return;
+            var current = OutputControlViewModel.GenerateCurrentPreset();
+            if (current == null)
+                return;
+            AddWavelengthIfStillTheSameAsync(TimeSpan.FromSeconds(WaitMinSecondsBeforeAddingWavelengthToRecent), current, false);
+        }
+
+        /// <summary>
+        /// Same interaction and wavelength (within 1e-6 nm); when the second is a preset too, also
+        /// the same saved preset, or both unsaved.
+        /// </summary>
+        static bool WavelengthDataMatch(PresetData a, WavelengthDataSingleInteraction b)
+        {
+            if (a == null || b == null)
+                return false;
+            if (a.Interaction != b.Interaction || Math.Abs(a.Wavelength - b.Wavelength) > 1e-6)
+                return false;
+            return !(b is PresetData preset) || (a.GUID ?? "") == (preset.GUID ?? "");
+        }
+
+        /// <summary>
         /// Records the current output in RecentWavelengths only if, after the wait, it still
         /// matches the given data. An equal entry is moved to the front rather than added twice.
         /// </summary>
@@ -308,9 +335,9 @@ namespace Garlic
             lock (_RecentWavelengthsLock)
             {
                 wavelengthData = OutputControlViewModel.GenerateCurrentPreset();
-                if (ignoreIfNotTheSame && wavelengthData.IsSaved)
-                    return;
                 if (wavelengthData == null || !WavelengthDataMatch(wavelengthData, _wavelengthData))
+                    return;
+                if (ignoreIfNotTheSame && wavelengthData.IsSaved)
                     return;
                 // ToList copies the matches first, so removing them doesn't change the sequence
                 // being enumerated.

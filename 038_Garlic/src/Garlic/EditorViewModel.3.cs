@@ -1,9 +1,14 @@
 using Mint.OpticalSystem;
+using Mint.Sensing;
+using Mint.Services;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
@@ -11,6 +16,35 @@ namespace Garlic
 {
     public partial class EditorViewModel
     {
+        private string identifier;
+        private ICommand clearRequiredPumpConfigurationCommand;
+        private ICommand letUserSelectOpticalConfigurationCommand;
+        private ICommand cloneCurrentOpticalConfigurationCommand;
+        private ICommand deleteCurrentOpticalConfigurationCommand;
+        private ICommand cloneCurrentSeparationConfigurationCommand;
+        private ICommand deleteCurrentSeparationConfigurationCommand;
+        private ICommand letUserSelectSeparationConfigurationCommand;
+        private ICommand reloadAvailableImagesFromServerCommand;
+        private ICommand generateIdlerFromSignalCommand;
+        private ICommand generateIdlerFromSignalExplicitCurvesCommand;
+        private ICommand addNewEmptySeparationDeviceCommand;
+        private ICommand importAnythingOpticalFromFilesCommand;
+        private ICommand importAnythingSeparationFromFilesCommand;
+        private ICommand createNewPowerMeterCommand;
+        private ICommand createNewReferenceOnlyPowerMeterCommand;
+        private ICommand setPowerScannerDataCommand;
+        private ICommand createNewPowerFeedbackCommand;
+        private ICommand createNewAmbientSensorCommand;
+        private ICommand deletePowerMeterCommand;
+        private ICommand deletePowerFeedbackCommand;
+        private ICommand deleteAmbientSensorCommand;
+        private ICommand createNewEmptyInteractionCommand;
+        private ICommand addNewInteractionsFromLocalFilesCommand;
+        private ICommand deleteOpticalDeviceCommand;
+        private ICommand addNewOpticalDevicesFromLocalFilesCommand;
+        private ICommand addNewOpticalDevicesFromLocalTopas3FilesCommand;
+        private ICommand exportOpticalDeviceToLocalFileCommand;
+
         /// <summary>
         /// Returns true only when the service accepted the configuration and calibration was
         /// refreshed without throwing.
@@ -69,12 +103,145 @@ namespace Garlic
             try
             {
                 // The shared cancellation token lets a newer sync or a shutdown abort this one.
-                await SyncConfigurationToServerAsync(cancellationSource.Token);
+                await SyncConfigurationToServerAsync(_Cts.Token);
             }
             catch (TaskCanceledException)
             { return; }
             catch (Exception ex) { Utils.exceptionLogger.logException(ex); throw; }
 
+        }
+
+        /// <summary>
+        /// Runs until the token is cancelled. Each round uploads a configuration edited here, or
+        /// loads it again when the server's active one changed (another configuration was
+        /// activated, or the device was changed), and refreshes the lists of configurations.
+        /// </summary>
+        private async Task SyncConfigurationToServerAsync(CancellationToken token)
+        {
+            while (true)
+            {
+                await Task.Delay(SyncPeriodMilliseconds, token);
+                if (!ServicesProvider.IsConnected)
+                {
+                    continue;
+                }
+                try
+                {
+                    await SyncOpticalConfigurationAsync();
+                    await SyncSeparationConfigurationAsync();
+                    await SyncSensingConfigurationAsync();
+                }
+                catch (Exception ex)
+                {
+                    // A round that fails (the server went away) is tried again on the next one.
+                    Trace.WriteLine("Configuration sync failed: " + ex.Message);
+                }
+            }
+        }
+
+        private async Task SyncOpticalConfigurationAsync()
+        {
+            var service = ServicesProvider.OpticalConfigurationService;
+            if (OpticalConfigHasModifications)
+            {
+                if (await UploadOpticalDevicesAsync())
+                {
+                    RunOnUiContext(CheckOpticalConfigurationSanity);
+                }
+                return;
+            }
+            List<SimpleConfigurationInfo> available = service.AvailableConfigurationsSimple();
+            RunOnUiContext(() =>
+            {
+                if (!SameConfigurationInfos(available, AvailableOpticalConfigurations))
+                {
+                    AvailableOpticalConfigurations = available;
+                }
+            });
+            string hash = service.ActiveConfigurationHash();
+            if (hash == LastHashForOpticalConfiguration)
+            {
+                return;
+            }
+            var configuration = ReadActiveConfiguration<OpticalDevicesConfiguration>(service);
+            RunOnUiContext(() => OpticalConfiguration = configuration);
+            LastHashForOpticalConfiguration = hash;
+        }
+
+        private async Task SyncSeparationConfigurationAsync()
+        {
+            var service = ServicesProvider.SeparationConfigurationService;
+            if (SeparationConfigHasModifications)
+            {
+                if (await UploadSeparationsDevicesAsync())
+                {
+                    RunOnUiContext(CheckSeparationConfigurationSanity);
+                }
+                return;
+            }
+            List<SimpleConfigurationInfo> available = service.AvailableConfigurationsSimple();
+            RunOnUiContext(() =>
+            {
+                if (!SameConfigurationInfos(available, AvailableSeparationConfigurations))
+                {
+                    AvailableSeparationConfigurations = available;
+                }
+            });
+            string hash = service.ActiveConfigurationHash();
+            if (hash == LastHashForSeparationConfiguration)
+            {
+                return;
+            }
+            var configuration = ReadActiveConfiguration<SeparationDevicesConfiguration>(service);
+            RunOnUiContext(() => SeparationConfiguration = configuration);
+            LastHashForSeparationConfiguration = hash;
+        }
+
+        private async Task SyncSensingConfigurationAsync()
+        {
+            var service = ServicesProvider.SensingConfigurationService;
+            if (SensingConfigHasModifications)
+            {
+                await UploadSensingDevicesAsync();
+                return;
+            }
+            string hash = service.ActiveConfigurationHash();
+            if (hash == LastHashForSensingConfiguration)
+            {
+                return;
+            }
+            var configuration = ReadActiveConfiguration<SensingConfiguration>(service);
+            RunOnUiContext(() => SensingConfiguration = configuration);
+            LastHashForSensingConfiguration = hash;
+        }
+
+        private static bool SameConfigurationInfos(List<SimpleConfigurationInfo> first, List<SimpleConfigurationInfo> second)
+        {
+            return first.Select(d => d.GUID + "|" + d.Name).SequenceEqual(second.Select(d => d.GUID + "|" + d.Name));
+        }
+
+        private static T ReadActiveConfiguration<T>(IConfigurationSystemService service)
+        {
+            using (var reader = new StreamReader(service.GetActiveConfiguration()))
+            {
+                return JsonConvert.DeserializeObject<T>(reader.ReadToEnd());
+            }
+        }
+
+        /// <summary>
+        /// Bound collections and the configurations are changed on the thread that created the
+        /// editor; without a synchronization context the action runs at once.
+        /// </summary>
+        private void RunOnUiContext(Action action)
+        {
+            if (_UiContext == null)
+            {
+                action();
+            }
+            else
+            {
+                _UiContext.Send(_ => action(), null);
+            }
         }
         /// <summary>
         /// The call is forwarded unchanged, and the object argument is passed through as it is.
@@ -109,6 +276,12 @@ namespace Garlic
                 // while the old configuration is still active.
                 OutputControlVM.OpticalConfigChanging();
                 ServicesProvider.OpticalConfigurationService.SetActiveConfiguration(value);
+                // GUIDs the service does not know are ignored, and the current selection stays.
+                if (ServicesProvider.OpticalConfigurationService.TryGetValue(value, out OpticalDevicesConfiguration config))
+                {
+                    OpticalConfiguration = config;
+                    LastHashForOpticalConfiguration = ServicesProvider.OpticalConfigurationService.ActiveConfigurationHash();
+                }
             }
             catch (Exception ex)
             {
@@ -140,6 +313,11 @@ namespace Garlic
             try
             {
                 ServicesProvider.SeparationConfigurationService.SetActiveConfiguration(value);
+                if (ServicesProvider.SeparationConfigurationService.TryGetValue(value, out SeparationDevicesConfiguration config))
+                {
+                    SeparationConfiguration = config;
+                    LastHashForSeparationConfiguration = ServicesProvider.SeparationConfigurationService.ActiveConfigurationHash();
+                }
             }
             catch (Exception ex)
             {
@@ -319,9 +497,7 @@ namespace Garlic
         {
             if (object.Equals(createNewPowerFeedbackCommand, value)) { return; }
             createNewPowerFeedbackCommand = value;
-            // This notice is raised under the name CreateNewPowerFeadbackCommand, so only bindings
-            // to that exact property name are refreshed.
-            OnPropertyChanged(nameof(CreateNewPowerFeadbackCommand));
+            OnPropertyChanged(nameof(CreateNewPowerFeedbackCommand));
         }
 
         ICommand GetCreateNewAmbientSensorCommand() => createNewAmbientSensorCommand;

@@ -15,23 +15,23 @@ namespace Garlic
     {
         #region Constructor, finalizer
 
-        protected EditorViewModel(IAllMotorsViewModel allMotorsViewModel, IOutputControlViewModel outputControlViewModel, LaserControlViewModel laserControl, ServicesProvider servicesProvider, IShowDialog showDialogProvider)
+        public EditorViewModel(IAllMotorsViewModel allMotorsViewModel, IOutputControlViewModel outputControlViewModel, LaserControlViewModel laserControl, ServicesProvider servicesProvider, IShowDialog showDialogProvider)
         {
-            outputData = OutputData.Undefined;
+            _OpticalOutput = OutputData.Undefined;
             StuffToDispose = new List<IDisposable>();
             StuffToDisposePerOpticalConfiguration = new List<IDisposable>();
-            opticalConfiguration = new OpticalDevicesConfiguration();
+            _OpticalDevicesConfiguration = new OpticalDevicesConfiguration();
             StuffToDisposePerSeparationConfiguration = new List<IDisposable>();
-            separationConfiguration = new SeparationDevicesConfiguration();
+            _SeparationDevicesConfiguration = new SeparationDevicesConfiguration();
             StuffToDisposePerSensingConfiguration = new List<IDisposable>();
-            sensingConfiguration = new SensingConfiguration();
+            _SensingConfig = new SensingConfiguration();
             AvailableImagesOnServerData = new FullyObservableCollection<MessageData>();
-            opticalConfigurationInfos = new List<SimpleConfigurationInfo>();
-            separationConfigurationInfos = new List<SimpleConfigurationInfo>();
+            _AvailableOpticalConfigurations = new List<SimpleConfigurationInfo>();
+            _AvailableSeparationConfigurations = new List<SimpleConfigurationInfo>();
             identifier = Guid.NewGuid().ToString();
             _InterestingMotorParameters = "";
-            selectedImageName = "";
             _UpdateImagesLock = new object();
+            _UiContext = SynchronizationContext.Current;
             ServicesProvider = servicesProvider;
 
             AllMotorsVM = allMotorsViewModel;
@@ -57,26 +57,13 @@ namespace Garlic
             {
                 OutputControlVM.PropertyChanged += OutputControlVM_PropertyChanged;
 
-                cancellationSource = new CancellationTokenSource();
-                // Sync is fire-and-forget: the task is never awaited, so the rethrow below faults
-                // only that task, and cancelling cancellationSource is the only way to stop the
-                // loop.
-                Task.Run(async () =>
-                {
-                    try
-                    {
-                        // TaskCanceledException is swallowed as the normal stop signal; any other
-                        // failure is logged before it is rethrown.
-                        await SyncConfigurationToServerAsync(cancellationSource.Token);
-                    }
-                    catch (TaskCanceledException) { }
-                    catch (Exception ex)
-                    {
-                        exceptionLogger.logException(ex);
-                        throw;
-                    }
-                });
+                _Cts = new CancellationTokenSource();
+                // Sync is fire-and-forget: the task is never awaited, so a rethrown failure faults
+                // only that task, and cancelling _Cts is the only way to stop the loop.
+                Task.Run(SyncConfigurationToServerLoggedAsync);
             }
+
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         #endregion

@@ -21,7 +21,7 @@ public partial class EditorViewModel
 	{
 		if (device is OpticalDevice opticalDevice)
 		{
-			_ = OpticalConfManipulator.ExportOpticalDeviceToLocalFileAsync(opticalDevice);
+			await OpticalConfManipulator.ExportOpticalDeviceToLocalFileAsync(opticalDevice);
 		}
 	}
 
@@ -41,7 +41,7 @@ public partial class EditorViewModel
 	{
 		if (device is SeparationDevice separationDevice)
 		{
-			_ = SeparationConfManipulator.ExportSeparationDeviceToLocalFileAsync(separationDevice);
+			await SeparationConfManipulator.ExportSeparationDeviceToLocalFileAsync(separationDevice);
 		}
 	}
 }

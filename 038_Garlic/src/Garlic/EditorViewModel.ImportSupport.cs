@@ -2,6 +2,7 @@
 
 namespace Garlic;
 
+using Garlic.Views;
 using Mint.OpticalSystem;
 using Mint.Sensing;
 using Newtonsoft.Json;
@@ -11,28 +12,18 @@ using System.Threading.Tasks;
 
 public partial class EditorViewModel
 {
-  public async void ImportAnythingOpticalOrSeparation()
+  public async void ImportAnythingOptical()
   {
-    void OpticalCallBack(object x)
-    {
-      ImportAnythingOpticalCallBack(x);
-    }
-
-    ImportAnythingOpticalOrSeparation(OpticalCallBack, new ImportAnythingOpticalView());
+    await ImportAnythingOpticalOrSeparation(HandleOpticalImportCallback, new ImportAnythingOpticalView());
   }
 
   public async void ImportAnythingSeparation()
   {
-    void SeparationCallBack(object x)
-    {
-      ImportAnythingSeparationCallBack(x);
-    }
-
-    ImportAnythingOpticalOrSeparation(SeparationCallBack, new ImportAnythingSeparationView());
+    await ImportAnythingOpticalOrSeparation(HandleSeparationImportCallback, new ImportAnythingSeparationView());
   }
 
 
-  private async Task _SetPowerScannerData()
+  private async Task _ReloadPowerScannerDataAsync()
   {
     await ServicesProvider.HardwareReader.ReloadPowerScannerDataAsync();
   }
@@ -60,7 +51,7 @@ public partial class EditorViewModel
       };
       rop.Placements.Add(new SensorLocation() { When = "*", Measure = "*", CompareWith = "*" });
       SensingConfiguration.Meters.Add(rop);
-      await _SetPowerScannerData();
+      await _ReloadPowerScannerDataAsync();
       await ShowDialogProvider.ShowInformationAsync("Restart Topas4Server for changes to take effect.", "");
     }
   }
@@ -83,7 +74,7 @@ public partial class EditorViewModel
   {
     if (device is OpticalDevice od)
     {
-      OpticalConfManipulator.DeleteOpticalDeviceAsync(od);
+      await OpticalConfManipulator.DeleteOpticalDeviceAsync(od);
     }
   }
 
@@ -91,7 +82,7 @@ public partial class EditorViewModel
   {
     if (device is SeparationDevice sd)
     {
-      SeparationConfManipulator.DeleteSeparationDeviceAsync(sd);
+      await SeparationConfManipulator.DeleteSeparationDeviceAsync(sd);
     }
   }
 

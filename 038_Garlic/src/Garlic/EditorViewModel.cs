@@ -1,8 +1,4 @@
-using Accord;
 using ApplicationInsightsWeaver;
-using ApplicationsInsightsHelper;
-using CommandLine;
-using GenericCollections;
 using Microsoft.ApplicationInsights.DataContracts;
 using Mint.OpticalSystem;
 using Mint.Sensing;
@@ -11,40 +7,18 @@ using MoreLinq;
 using Newtonsoft.Json;
 using PostSharp.Extensibility;
 using PostSharp.Patterns.Xaml;
-using PostSharpUtils;
-using PresentationController.Services;
-using PresentationController.ViewModel;
-using PresentationController.ViewModel.BurstMode;
-using PressureViewModels;
 using SimpleMvvmToolkit;
-using SpectrumAlgorithms;
-using Spiro;
-using Spiro.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Reactive.Linq;
-using System.Runtime;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using Threading;
 using Utils;
-using WinTopasInternalProtocols;
-using WPFUtils;
-using Timer = System.Timers.Timer;
-using Garlic.Properties;
-using UpdateNotification;
-using PointZ = DataLogViewer.PointZ;
 
 namespace Garlic
 {
@@ -70,6 +44,15 @@ namespace Garlic
     private List<SimpleConfigurationInfo> _AvailableSeparationConfigurations = new List<SimpleConfigurationInfo>();
     private string _InterestingMotorParameters;
     private bool disposedValue;
+    private readonly object _UpdateImagesLock;
+    private readonly SynchronizationContext _UiContext;
+    private SanityCheckResultClass _OpticalConfigurationSanity = new SanityCheckResultClass();
+    private SanityCheckResultClass _SeparationConfigurationSanity = new SanityCheckResultClass();
+
+    /// <summary>
+    /// Period of the rounds that upload edits and load the server's changes.
+    /// </summary>
+    private const int SyncPeriodMilliseconds = 1000;
 
     #region "Interaction changing methods"
     /// <summary>
@@ -320,7 +303,7 @@ namespace Garlic
           // motor or title yields "Unknown name".
           _OpticalDevicesConfiguration.GetMotorNameFunc = allOpticalNdx => AllMotorsVM.Motors.FirstOrDefault(x => x.Motor.Index == allOpticalNdx)?.Motor?.Title ?? "Unknown name";
           // Kept in the per-configuration list so the next switch disposes it.
-          StuffToDisposePerOpticalConfiguration.Add(_OpticalDevicesConfiguration.Changed.Subscribe(x => OpticalConfigHasModifications = true));
+          StuffToDisposePerOpticalConfiguration.Add(_OpticalDevicesConfiguration.Changed.Subscribe<OpticalDevicesConfiguration>(x => OpticalConfigHasModifications = true));
 
           OnPropertyChanged(nameof(OpticalConfgurationPseudoCollection));
 
@@ -375,7 +358,7 @@ namespace Garlic
 
           _SeparationConfiguration = value;
           _SeparationDevicesConfiguration.GetMotorNameFunc = allOpticalNdx => AllMotorsVM.Motors.FirstOrDefault(x => x.Motor.Index == allOpticalNdx)?.Motor?.Title ?? "Unknown name";
-          StuffToDisposePerSeparationConfiguration.Add(_SeparationConfiguration.Changed.Subscribe(x => SeparationConfigHasModifications = true));
+          StuffToDisposePerSeparationConfiguration.Add(_SeparationConfiguration.Changed.Subscribe<SeparationDevicesConfiguration>(x => SeparationConfigHasModifications = true));
 
           OnPropertyChanged(nameof(SeparationConfgurationPseudoCollection));
           CheckSeparationConfigurationSanity();
@@ -430,7 +413,7 @@ namespace Garlic
 
           _SensingConfiguration = value;
           _SensingConfiguration.GetMotorNameFunc = allOpticalNdx => AllMotorsVM.Motors.FirstOrDefault(x => x.Motor.Index == allOpticalNdx)?.Motor?.Title ?? "Unknown name";
-          StuffToDisposePerSensingConfiguration.Add(_SensingConfiguration.Changed.Subscribe(x => SensingConfigHasModifications = true));
+          StuffToDisposePerSensingConfiguration.Add(_SensingConfiguration.Changed.Subscribe<SensingConfiguration>(x => SensingConfigHasModifications = true));
         }
         OnPropertyChanged();
       }
@@ -486,16 +469,9 @@ namespace Garlic
     /// </summary>
     public string ActiveOpticalConfigurationGUID
     {
-      // Reads the current configuration's Name, so a configuration must already be loaded.
-      get { return _OpticalConfiguration.Name; }
-      set
-      {
-        // Names the service does not know are ignored, and the current selection stays.
-        if (ServicesProvider.OpticalConfigurationService.TryGetValue(value, out OpticalDevicesConfiguration config))
-        {
-          OpticalConfiguration = config;
-        }
-      }
+      // Reads the current configuration's GUID, so a configuration must already be loaded.
+      get { return GetOpticalConfigurationGuid(); }
+      set { SetActiveOpticalConfigurationGuid(value); }
     }
 
     /// <summary>
@@ -503,14 +479,8 @@ namespace Garlic
     /// </summary>
     public string ActiveSeparationConfigurationGUID
     {
-      get { return _SeparationConfiguration.Name; }
-      set
-      {
-        if (ServicesProvider.SeparationConfigurationService.TryGetValue(value, out SeparationDevicesConfiguration config))
-        {
-          SeparationConfiguration = config;
-        }
-      }
+      get { return GetSeparationConfigurationGuid(); }
+      set { SetActiveSeparationConfigurationGuid(value); }
     }
 
     public List<SimpleConfigurationInfo> AvailableOpticalConfigurations
@@ -540,14 +510,101 @@ namespace Garlic
     /// </summary>
     public string ID
     {
-      get { return ServicesProvider.SerialNumber; }
-      // Writes are ignored. ID always reports the serial number.
-      set {}
+      get { return GetIdentifier(); }
+      set { SetIdentifier(value); }
     }
 
     private void OnDeviceConnected(string serialNumber)
     {
       ReloadAvailableImagesNonUserInitiated();
+    }
+
+    /// <summary>
+    /// Names of the images stored on the device, for the messengers' image choice.
+    /// </summary>
+    public List<string> AvailableImages => AvailableImagesOnServerData.Select(d => d.Image).ToList();
+
+    /// <summary>
+    /// Reloads the device's image list; a failure is only logged.
+    /// </summary>
+    public void ReloadAvailableImagesNonUserInitiated()
+    {
+      try
+      {
+        ReloadAvailableImages();
+      }
+      catch (Exception ex)
+      {
+        exceptionLogger.logException(ex);
+      }
+    }
+
+    public async void ReloadAvailableImagesFromServer()
+    {
+      try
+      {
+        ReloadAvailableImages();
+      }
+      catch (Exception ex)
+      {
+        await LogAndShowExceptionAsync(ex);
+      }
+    }
+
+    private void ReloadAvailableImages()
+    {
+      List<string> images = ServicesProvider.SeparationConfigurationService.GetAvailableImages();
+      RunOnUiContext(() =>
+      {
+        lock (_UpdateImagesLock)
+        {
+          AvailableImagesOnServerData.Clear();
+          foreach (string image in images)
+          {
+            AvailableImagesOnServerData.Add(new MessageData { Image = image, Text = image });
+          }
+        }
+        OnPropertyChanged(nameof(AvailableImages));
+        CheckSeparationConfigurationSanity();
+      });
+    }
+
+    /// <summary>
+    /// Result of the last sanity check of the optical configuration.
+    /// </summary>
+    public SanityCheckResultClass OpticalConfigurationSanity
+    {
+      get { return _OpticalConfigurationSanity; }
+      private set
+      {
+        if (Equals(_OpticalConfigurationSanity, value)) return;
+        _OpticalConfigurationSanity = value;
+        OnPropertyChanged();
+      }
+    }
+
+    public SanityCheckResultClass SeparationConfigurationSanity
+    {
+      get { return _SeparationConfigurationSanity; }
+      private set
+      {
+        if (Equals(_SeparationConfigurationSanity, value)) return;
+        _SeparationConfigurationSanity = value;
+        OnPropertyChanged();
+      }
+    }
+
+    /// <summary>
+    /// Motors are checked only once the device's motors are known.
+    /// </summary>
+    public void CheckOpticalConfigurationSanity()
+    {
+      OpticalConfigurationSanity = OpticalConfManipulator.CheckSanity(AllMotorsVM.Motors.Select(d => d.Motor.Index));
+    }
+
+    public void CheckSeparationConfigurationSanity()
+    {
+      SeparationConfigurationSanity = SeparationConfManipulator.CheckSanity(AvailableImages);
     }
   }
 }

@@ -1,3 +1,4 @@
+using Mint.Abstractions.Generic;
 using Mint.OpticalSystem;
 using Mint.Services;
 using System;
@@ -59,6 +60,11 @@ namespace Garlic
         OutputData OpticalOutput { get; }
         string SerialNumber { get; }
         string DeviceModel { get; }
+        LaserControlViewModel LaserControl { get; }
+        /// <summary>
+        /// The widest wavelength range the interactions cover without a gap.
+        /// </summary>
+        DoubleRange MaxGaplessCalibrationRange { get; }
 
         void OpticalConfigChanging();
         void SetFocusOnWavelengthTextBox();

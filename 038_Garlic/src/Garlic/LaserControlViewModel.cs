@@ -7,9 +7,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Mint.Laser;
 using Mint.Services;
-using MB.SimpleMVVMToolkit;
 using Utils;
-using Tools;
 using BasicLaserInterface;
 using System.Windows.Input;
 using PostSharp.Patterns.Xaml;
@@ -513,7 +511,7 @@ namespace Garlic
 
             // Labels are numbered from the position plus 3, so the first divider is labelled "3"
             // and the third is labelled "5".
-            settings.Select((x, index) => new PPDividerEntry(x, initialLabel: (index + 3).ToString(), handleClick: y => this.SetPP(y))).ToList().ForEach(x => this.PPDividers.Add(x));
+            settings.Select((x, index) => new PPDividerEntry(x, accessKey: (index + 3).ToString(), setAction: y => this.SetPP(y))).ToList().ForEach(x => this.PPDividers.Add(x));
 
 
 
@@ -734,6 +732,7 @@ namespace Garlic
             // list then saves the preferences, unless setup is running.
             this.PPDividers.CollectionChanged += this.PPDividers_CollectionChanged;
             this.PPDividers.ItemPropertyChanged += this.PPDividers_ItemPropertyChanged;
+            PostSharpCommandBinder.BindCommands(this);
 
             this.RefreshAsync(this._CloseCTS.Token);
         }

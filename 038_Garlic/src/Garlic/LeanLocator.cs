@@ -546,8 +546,9 @@ namespace Garlic
         /// Runtime entry point. The caller supplies the dialog provider and the UI context that
         /// ServicesProvider uses.
         /// </summary>
-        protected LeanLocator(IShowDialogExtended showDialogProvider, SynchronizationContext uiContext)
+        public LeanLocator(IShowDialogExtended showDialogProvider, SynchronizationContext uiContext)
         {
+            Utils.PostSharpCommandBinder.BindCommands(this);
             Create(showDialogProvider, uiContext);
         }
 
@@ -563,6 +564,7 @@ namespace Garlic
             {
                 throw new NotSupportedException("Static LeanLocator is for design time only!");
             }
+            Utils.PostSharpCommandBinder.BindCommands(this);
             Create(null, SynchronizationContext.Current);
         }
 

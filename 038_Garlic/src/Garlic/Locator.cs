@@ -1,7 +1,3 @@
-using Garlic.Communication;
-using Garlic.Ctrls;
-using Garlic.ViewModels;
-using Garlic.ViewModels.SingleTopasMisc;
 using PostSharp.Patterns.Xaml;
 using SimpleMvvmToolkit;
 using System;
@@ -139,6 +135,7 @@ namespace Garlic
         /// non-null after construction.
         /// </summary>
         public Locator(IShowDialogExtended showDialogProvider, SynchronizationContext uiContext) : base(showDialogProvider, uiContext) {
+            Utils.PostSharpCommandBinder.BindCommands(this);
             Create();
         }
 
@@ -150,6 +147,7 @@ namespace Garlic
             //pose a checking condition on the derived type, if it is incorrect, throw execption
             if (System.Windows.Application.Current is App)
                 throw new NotSupportedException("Static Locator is for design time only!");
+            Utils.PostSharpCommandBinder.BindCommands(this);
             Create();
         }
 

@@ -735,6 +735,7 @@ namespace Garlic
             GlobalStuff.Default.PropertyChanged += Default_PropertyChanged;
             Services = servicesProvider;
             Setup(motor, userPreferencesProvider, () => Services.SerialNumber, () => Services.DeviceModel);
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         /// <summary>
@@ -921,6 +922,15 @@ namespace Garlic
         }
 
         #region Show motor as
+
+        /// <summary>
+        /// The ways of showing a motor compared with ShowMotorAsTyped: NONE is the plain view,
+        /// which shows no named positions.
+        /// </summary>
+        public static class NamedMotorPositionShowStyle
+        {
+            public const ShowMotorAsEnum NONE = ShowMotorAsEnum.Default;
+        }
 
         private ShowMotorAsEnum _showMotorAsTypedValue;
 

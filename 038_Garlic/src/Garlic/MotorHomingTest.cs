@@ -247,6 +247,7 @@ namespace Garlic
             MotorIndex = motorIndex;
             this.MotorClientViewModel = motorViewModel;
             GetMotorName();
+            Utils.PostSharpCommandBinder.BindCommands(this);
         }
 
 
@@ -265,7 +266,7 @@ namespace Garlic
             }
         }
 
-        [Utils.PostSharpCommand]
+        [Utils.PostSharpCommand(ExecuteMethod = nameof(ClearResults))]
         public ICommand ClearMotorHomingResultsCommand { get; private set; }
         public void ClearResults()
         {
@@ -450,7 +451,7 @@ namespace Garlic
         }
 
 
-        [Utils.PostSharpCommand]
+        [Utils.PostSharpCommand(ExecuteMethod = nameof(StartTest))]
         public ICommand StartMotorHomingTestCommand { get; private set; }
         public void StartTest()
         {
@@ -488,7 +489,7 @@ namespace Garlic
 
 
 
-        [Utils.PostSharpCommand]
+        [Utils.PostSharpCommand(ExecuteMethod = nameof(StopTestOnUserRequest))]
         public ICommand StopMotorHomingTestCommand { get; private set; }
 
         public void StopTestOnUserRequest()

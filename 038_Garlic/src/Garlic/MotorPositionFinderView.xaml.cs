@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
-using DataLogViewer;
-using VisualPropertyEditor;
 
 namespace Garlic
 {

@@ -36,11 +36,18 @@ namespace Garlic
 			OnPropertyChanged(nameof(ShouldBeHiddenBecauseIsMainShutter));
 		}
 
+		public static readonly DependencyProperty HideIfMainShutterProperty =
+			DependencyProperty.Register(nameof(HideIfMainShutter), typeof(bool), typeof(NamedShutterView),
+				new PropertyMetadata(false, (d, e) => ((NamedShutterView)d).UpdateHide()));
+
 		/// <summary>
 		/// UpdateHide runs on each change.
 		/// </summary>
-		[DependencyProperty(PropertyChangedMethod = nameof(UpdateHide))]
-		public bool HideIfMainShutter { get; set; }
+		public bool HideIfMainShutter
+		{
+			get { return (bool)GetValue(HideIfMainShutterProperty); }
+			set { SetValue(HideIfMainShutterProperty, value); }
+		}
 		/// <summary>
 		/// The &amp;&amp; skips the DataContext lookup while HideIfMainShutter is false; once true,
 		/// DataContext must expose IsMainShutter.

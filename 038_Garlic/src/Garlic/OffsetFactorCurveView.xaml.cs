@@ -3,15 +3,9 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using PostSharp.Patterns.Contracts;
-using PostSharp.Patterns.Xaml;
 using System.Windows.Controls;
-using Mint.OpticalSystem;
 using Mint.Sensing;
-using Newtonsoft.Json;
-using PostSharp.Aspects;
-using PostSharp.Reflection;
-using Garlic.SciChartExtensions;
+using Utils;
 
 namespace Garlic
 {
@@ -31,6 +25,7 @@ namespace Garlic
 			// shared here.
 			NameScope.SetNameScope(DataGridContextMenu, NameScope.GetNameScope(this));
 			NameScope.SetNameScope(SciChartContextMenu, NameScope.GetNameScope(this));
+			PostSharpCommandBinder.BindCommands(this);
 		}
 
 		protected void OnPropertyChanged([CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
@@ -64,14 +59,17 @@ namespace Garlic
         public PowerMeterCalibrationCurve ActualDataContext =>
             (PowerMeterCalibrationCurve) DataContext;
         
-        [DependencyProperty]
-        public IEditorViewModel EditorViewModel { get; set; }
+        public IEditorViewModel EditorViewModel
+        {
+	        get => (IEditorViewModel) GetValue(EditorViewModelProperty);
+	        set => SetValue(EditorViewModelProperty, value);
+        }
 
 		/// <summary>
-		/// Filled in by the [DependencyProperty] aspect; the name must stay EditorViewModel plus
-		/// "Property".
+		/// The name must stay EditorViewModel plus "Property".
 		/// </summary>
-		public static DependencyProperty EditorViewModelProperty { get; private set; }
+		public static DependencyProperty EditorViewModelProperty { get; private set; } =
+			DependencyProperty.Register(nameof(EditorViewModel), typeof(IEditorViewModel), typeof(OffsetFactorCurveView));
 		
 		public void PointsDragged()
 		{

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using Mint.Abstractions.Generic;
 using Mint.Hardware.Topas3;
 
 namespace Garlic {
@@ -13,7 +14,7 @@ namespace Garlic {
     /// Edits whichever optical configuration the getter returns at call time, so a replaced
     /// configuration is picked up without rebuilding this object.
     /// </summary>
-    internal class OpticalConfigurationManipulator {
+    public class OpticalConfigurationManipulator {
         private Func<OpticalDevicesConfiguration> GetConf { get; }
         private IShowDialog ShowDialogProvider { get; }
         public OpticalConfigurationManipulator(Func<OpticalDevicesConfiguration> getConf, IShowDialog showDialogProvider) {
@@ -39,7 +40,14 @@ namespace Garlic {
             };
             if (openFileDialog.ShowDialog() != true) return;
             if (openFileDialog.FileNames == null) return;
-            foreach (string fileName in openFileDialog.FileNames) {
+            await AddInteractionsFromFilesAsync(openFileDialog.FileNames);
+        }
+
+        /// <summary>
+        /// Each interaction goes to the device its type names, which is created when missing.
+        /// </summary>
+        public async Task AddInteractionsFromFilesAsync(IEnumerable<string> fileNames) {
+            foreach (string fileName in fileNames) {
                 if (File.Exists(fileName)) {
                     var interaction = await GlobalStuff.DeserializeObjectShowUserErrorAsync<Interaction>(File.ReadAllText(fileName));
                     if (interaction != null) {
@@ -55,13 +63,15 @@ namespace Garlic {
             var newInt = new Interaction() { Type = name };
             parentOpticalDevice.Interactions.Add(newInt);
         }
+        public async Task ExportOpticalDeviceToLocalFileAsync(OpticalDevice dev) {
+            await GlobalStuff.SaveSomethingToFileAsync("OpticalDevice|*.opticalDevice", dev.Title + ".opticalDevice", ToFileText(dev));
+        }
+
         /// <summary>
-        /// async void: the caller cannot await the save, and an exception thrown here is not
-        /// returned to the caller.
+        /// The text of an exported device file, as the device importers read it.
         /// </summary>
-        public async void ExportOpticalDeviceToLocalFileAsync(OpticalDevice dev) {
-            string json = JsonConvert.SerializeObject(dev, Formatting.Indented);
-            await GlobalStuff.SaveSomethingToFileAsync("OpticalDevice|*.opticalDevice", dev.Title + ".opticalDevice", json);
+        public static string ToFileText(OpticalDevice dev) {
+            return JsonConvert.SerializeObject(dev, Formatting.Indented);
         }
 
         public async Task AddNewOpticalDevicesFromLocalFilesAsync() {
@@ -72,7 +82,11 @@ namespace Garlic {
             };
             if (openFileDialog.ShowDialog() != true) return;
             if (openFileDialog.FileNames == null) return;
-            foreach (string fileName in openFileDialog.FileNames) {
+            await AddOpticalDevicesFromFilesAsync(openFileDialog.FileNames);
+        }
+
+        public async Task AddOpticalDevicesFromFilesAsync(IEnumerable<string> fileNames) {
+            foreach (string fileName in fileNames) {
                 if (!File.Exists(fileName)) continue;
                 var opticalDevice = await GlobalStuff.DeserializeObjectShowUserErrorAsync<OpticalDevice>(File.ReadAllText(fileName));
                 // Files that fail to parse, or that have no title, are skipped and the rest of the
@@ -89,7 +103,11 @@ namespace Garlic {
             };
             if (openFileDialog.ShowDialog() != true) return;
             if (openFileDialog.FileNames == null) return;
-            foreach (string fileName in openFileDialog.FileNames) {
+            await AddOpticalDevicesFromTopas3FilesAsync(openFileDialog.FileNames);
+        }
+
+        public async Task AddOpticalDevicesFromTopas3FilesAsync(IEnumerable<string> fileNames) {
+            foreach (string fileName in fileNames) {
                 if (!File.Exists(fileName)) continue;
                 // Each legacy calibration file becomes at most one device; a failed conversion or
                 // a missing title skips only that file.
@@ -120,6 +138,52 @@ namespace Garlic {
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Faults that keep a wavelength from being set are errors, the rest warnings. Motor curves
+        /// are checked against the device's motors only when motorIndexes holds any.
+        /// </summary>
+        public SanityCheckResultClass CheckSanity(IEnumerable<int> motorIndexes) {
+            var items = new List<SanityCheckItem>();
+            List<int> motors = motorIndexes.ToList();
+            OpticalDevicesConfiguration conf = GetConf();
+            foreach (var sameIndex in conf.OpticalDevices.GroupBy(x => x.Index).Where(x => x.Count() > 1)) {
+                items.Add(new SanityCheckItem($"{sameIndex.Count()} optical devices have index {sameIndex.Key}.", true));
+            }
+            foreach (OpticalDevice device in conf.OpticalDevices) {
+                foreach (var sameType in device.Interactions.GroupBy(x => x.Type.ToUpperInvariant()).Where(x => x.Count() > 1)) {
+                    items.Add(new SanityCheckItem($"Optical device {device.Index} has {sameType.Count()} interactions {sameType.Key}.", true));
+                }
+                foreach (Interaction interaction in device.Interactions) {
+                    string owner = $"Interaction {interaction.Type} of optical device {device.Index}";
+                    // The type has one part per device up to its own, so its part count tells the
+                    // device the wavelength calculation looks for it in.
+                    int namedDevice = interaction.Type.SplitFullInteraction().Count - 1;
+                    if (namedDevice != device.Index) {
+                        items.Add(new SanityCheckItem($"{owner} names optical device {namedDevice}.", true));
+                    }
+                    DoubleRange outputRange = interaction.OutputRange;
+                    if (outputRange.IsEmpty) {
+                        items.Add(new SanityCheckItem($"{owner} has no output range.", true));
+                    }
+                    foreach (var sameMotor in interaction.MotorPositionCurves.Concat(interaction.ParametricMotorPositionCurves).GroupBy(x => x.MotorIndex).Where(x => x.Count() > 1)) {
+                        items.Add(new SanityCheckItem($"{owner} has {sameMotor.Count()} curves of motor {sameMotor.Key}.", true));
+                    }
+                    foreach (MotorPositionCurve curve in interaction.MotorPositionCurves) {
+                        if (motors.Any() && !motors.Contains(curve.MotorIndex)) {
+                            items.Add(new SanityCheckItem($"{owner} has a curve of motor {curve.MotorIndex}, which the device does not have.", true));
+                        }
+                        DoubleRange curveRange = curve.Range;
+                        if (curveRange.IsEmpty) {
+                            items.Add(new SanityCheckItem($"{owner}: the curve of motor {curve.MotorIndex} has no points.", true));
+                        } else if (!outputRange.IsEmpty && (curveRange.From > outputRange.From || curveRange.To < outputRange.To)) {
+                            items.Add(new SanityCheckItem($"{owner}: the curve of motor {curve.MotorIndex} covers {curveRange.From} to {curveRange.To} nm of the output range {outputRange.From} to {outputRange.To} nm.", false));
+                        }
+                    }
+                }
+            }
+            return new SanityCheckResultClass(items);
         }
 
         public void GenerateIdlerFromSignalExplicitInteraction(Interaction interaction) {

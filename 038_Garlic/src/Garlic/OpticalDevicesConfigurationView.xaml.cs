@@ -19,6 +19,7 @@ namespace Garlic
             InitializeComponent();
             // Named elements exist only after InitializeComponent, so this must follow it.
             OnInitMessagesView.MarkdownHelpExpander.IsExpanded = false;
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         #region IEditorEditor DataContext
@@ -52,6 +53,6 @@ namespace Garlic
         /// Writes the typed name to the bound source now, whatever the binding's own update
         /// trigger; Text must be data-bound or there is no expression to update.
         /// </summary>
-        public void RenameCurrentOpticalConfiguratio() => ConfigurationNameTextBox.GetBindingExpression(TextBox.TextProperty).UpdateSource();
+        public void RenameCurrentOpticalConfiguration() => ConfigurationNameTextBox.GetBindingExpression(TextBox.TextProperty).UpdateSource();
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.ComponentModel;
 using System.Windows.Input;
-using Garlic.Utils;
 using WinTopas4;
 
 namespace Garlic

@@ -30,14 +30,15 @@ namespace Garlic
 
         #region EditorViewModel  DependencyProperty
 
-        /// <summary>
-        /// PostSharp generates the dependency property, assigns EditorViewModelProperty, and calls
-        /// OnEditorViewModelChanged when the value changes.
-        /// </summary>
-        [DependencyProperty]
-        public EditorViewModel EditorViewModel { get; set; }
+        public static readonly DependencyProperty EditorViewModelProperty = DependencyProperty.Register(
+            nameof(EditorViewModel), typeof(EditorViewModel), typeof(PowerFeedbackConfigurationView),
+            new PropertyMetadata(null, (d, e) => ((PowerFeedbackConfigurationView)d).OnEditorViewModelChanged()));
 
-        static public DependencyProperty EditorViewModelProperty { get; private set; }
+        public EditorViewModel EditorViewModel
+        {
+            get { return (EditorViewModel)GetValue(EditorViewModelProperty); }
+            set { SetValue(EditorViewModelProperty, value); }
+        }
         /// <summary>
         /// DataContext and EditorViewModel can arrive in either order, so both handlers rebuild the
         /// view model. A view model built before EditorViewModel is set holds a null service.

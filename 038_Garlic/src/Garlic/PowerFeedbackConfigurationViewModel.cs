@@ -5,9 +5,7 @@ namespace Garlic
     using System.Windows.Input;
     using System.Runtime.CompilerServices;
 
-    using PostSharp.Patterns.Contracts;
     using PostSharp.Patterns.Xaml;
-    using PostSharp.Patterns.Model;
 
     using Utils;
 
@@ -34,6 +32,7 @@ namespace Garlic
 
         public PowerFeedbackConfigurationViewModel(PowerFeedbackConfiguration conf, IPowerFeedbacksService powerFeedbacksService)
         {
+            PostSharpCommandBinder.BindCommands(this);
             Conf = conf;
             PowerFeedbacksService = powerFeedbacksService;
         }
@@ -54,15 +53,18 @@ namespace Garlic
 
         public void StartMeasureParams()
         {
-            // Both commands identify the feedback by Conf.Index. The service passed to the
-            // constructor must be non-null.
+            // Both commands identify the feedback by Conf.Index.
             PowerFeedbacksService.StartMeasuringPIDParams(Conf.Index);
         }
+
+        public bool CanStartMeasureParams => PowerFeedbacksService != null;
 
         public void StopMeasureParams()
         {
             PowerFeedbacksService.StopMeasuringPIDParams(Conf.Index);
         }
+
+        public bool CanStopMeasureParams => PowerFeedbacksService != null;
         #endregion
 
     }

@@ -4,7 +4,8 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using Mint.Sensing;
-using PostSharp.Patterns.Xaml;
+using System.Windows.Input;
+using Utils;
 
 namespace Garlic
 {
@@ -14,8 +15,15 @@ namespace Garlic
     public partial class PowerMeterConfigurationView : UserControl, INotifyPropertyChanged
     {
 
-        [DependencyProperty]
-        public EditorViewModel EditorViewModel { get; set; }
+        public static readonly DependencyProperty EditorViewModelProperty = DependencyProperty.Register(
+            nameof(EditorViewModel), typeof(EditorViewModel), typeof(PowerMeterConfigurationView),
+            new PropertyMetadata(null, (d, e) => ((PowerMeterConfigurationView)d).OnEditorViewModelChanged()));
+
+        public EditorViewModel EditorViewModel
+        {
+            get { return (EditorViewModel)GetValue(EditorViewModelProperty); }
+            set { SetValue(EditorViewModelProperty, value); }
+        }
 
         /// <summary>
         /// Either EditorViewModel or DataContext may be set first, so both change handlers rebuild
@@ -74,10 +82,22 @@ namespace Garlic
         //==========================================================================================
         public PowerMeterConfigurationView()
         {
+            PostSharpCommandBinder.BindCommands(this);
             InitializeComponent();
+        }
 
-            
-                    }
+        [PostSharpCommand]
+        public ICommand ShowImportCalibrationCommand { get; private set; }
+
+        public void ShowImportCalibration()
+        {
+            var window = new SimpleMetroWindow(new ImportPowerMeterCalibrationView { DataContext = ViewModel })
+            {
+                Title = "Import calibration of " + ActualDataContext.Name
+            };
+            window.Show();
+            window.Activate();
+        }
 
         //------------------------------------------------------------------------------------------
         private void HandleUserControlLoadedEvent( object sender, RoutedEventArgs e )

@@ -20,7 +20,7 @@ namespace Garlic
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
         }
 
-        public DefaultInfoViewModel Parent { get; }
+        public new DefaultInfoViewModel Parent { get; }
 
         public string NewName
         {

@@ -447,7 +447,7 @@ namespace Garlic
         /// </summary>
         public async void SaveCurrentPositionAsync()
         {
-            var name = await ShowDialogProvider.GetUserInputAsync("Enter position name", defaultResponse: "Unititled");
+            var name = await ShowDialogProvider.GetUserInputAsync("Enter position name", defaultText: "Unititled");
             if (string.IsNullOrWhiteSpace(name))
                 return;
             try
@@ -706,6 +706,7 @@ namespace Garlic
             AllPositions.CollectionChanged += AllPositions_CollectionChanged;
             MotorsToMoveFilter.CollectionChanged += MotorsFilter_CollectionChanged;
             MotorsToMoveFilter.ItemPropertyChanged += MotorsFilter_ItemChanged;
+            PostSharpCommandBinder.BindCommands(this);
             _refreshingCancellationTokenSource = new CancellationTokenSource();
             // The refresh loop runs on the thread pool until Dispose cancels it.
             Task.Run(async () =>

@@ -157,7 +157,7 @@ namespace Garlic
             {
                 if (StateExceptUntilNotice == value) return;
                 // first set, too, because querying happens ASAP
-                SetShutter(false);
+                SetShutter(value);
                 OnPropertyChanged();
             }
         }
@@ -208,6 +208,7 @@ namespace Garlic
             // StateExceptUntilNotice set would throw.
             SetOpenClosed = setOpenClosed;
             LastState = new IndexedShutterState { Index = index };
+            PostSharpCommandBinder.BindCommands(this);
         }
 
 

@@ -34,8 +34,9 @@ namespace Garlic
             public Boolean IsRunning { get; }
         }
 
-        protected SelfHostedServersManager(IShowDialog showDialog)
+        public SelfHostedServersManager(IShowDialog showDialog)
         {
+            Utils.PostSharpCommandBinder.BindCommands(this);
             ShowDialog = showDialog;
             RefreshSelfHosts();
         }
@@ -69,6 +70,10 @@ namespace Garlic
         private void RefreshSelfHosts()
         {
             SelfHosts.Clear();
+            HasAnySelfHosts = false;
+            // No server was ever made on this computer.
+            if (!Directory.Exists(SelfHostedServer.SelfHostedServerFolder))
+                return;
 
             List<String> locatedSerials = LocateDevices().Where(d => d.IsSameComputer)
                 .Select(d => d.SerialNumber).ToList();

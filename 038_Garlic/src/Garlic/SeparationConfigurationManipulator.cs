@@ -11,7 +11,7 @@ using Microsoft.Win32;
 using Mint.Abstractions;
 
 namespace Garlic {
-    internal class SeparationConfigurationManipulator {
+    public class SeparationConfigurationManipulator {
         /// <summary>
         /// Works on whatever separation configuration the getter returns at call time.
         /// </summary>
@@ -35,8 +35,29 @@ namespace Garlic {
 
         public async Task ExportSeparationDeviceToLocalFileAsync(SeparationDevice dev) {
             if (dev == null) throw new ArgumentNullException(nameof(dev), $"{nameof(dev)} is null.");
-            string json = JsonConvert.SerializeObject(dev, Formatting.Indented);
-            await GlobalStuff.SaveSomethingToFileAsync("SeparationDevice|*.separationDevice", $"sep_{dev.Index}.separationDevice", json);
+            await GlobalStuff.SaveSomethingToFileAsync("SeparationDevice|*.separationDevice", $"sep_{dev.Index}.separationDevice", ToFileText(dev));
+        }
+
+        /// <summary>
+        /// The text of an exported separation device file, as the importer reads it.
+        /// </summary>
+        public static string ToFileText(SeparationDevice dev) {
+            return JsonConvert.SerializeObject(dev, Formatting.Indented);
+        }
+
+        /// <summary>
+        /// The new device takes the index after the highest one in use.
+        /// </summary>
+        public void AddNewEmptySeparationDevice() {
+            int index = GetConf().SeparationDevices.Select(x => x.Index + 1).DefaultIfEmpty(0).Max();
+            GetConf().SeparationDevices.Add(new SeparationDevice() { Index = index, Title = SeparationDevice.GenerateDefaultNameFromIndex(index) });
+        }
+
+        /// <summary>
+        /// Mint's separation checker, with the images the device holds.
+        /// </summary>
+        public SanityCheckResultClass CheckSanity(IEnumerable<string> availableImages) {
+            return new Mint.Configuration.SeparationConfigurationChecker().CheckSanity(GetConf(), availableImages);
         }
         public async Task AddNewSeparationDevicesFromLocalFilesAsync() {
             OpenFileDialog openFileDialog = new OpenFileDialog {
@@ -46,7 +67,11 @@ namespace Garlic {
             };
             if (openFileDialog.ShowDialog() != true) return;
             if (openFileDialog.FileNames == null) return;
-            foreach (string fileName in openFileDialog.FileNames) {
+            await AddSeparationDevicesFromFilesAsync(openFileDialog.FileNames);
+        }
+
+        public async Task AddSeparationDevicesFromFilesAsync(IEnumerable<string> fileNames) {
+            foreach (string fileName in fileNames) {
                 if (File.Exists(fileName)) {
                     var separationDevice = await GlobalStuff.DeserializeObjectShowUserErrorAsync<SeparationDevice>(File.ReadAllText(fileName));
                     if (separationDevice != null) {

@@ -1,9 +1,6 @@
-using ApplicationsInsightsHelper;
 using ApplicationInsightsWeaver;
 using Microsoft.ApplicationInsights.DataContracts;
 using Mint.OpticalSystem;
-using PostSharp.Patterns.Model;
-using PostSharp.Patterns.Xaml;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -33,6 +30,7 @@ namespace Garlic
             // resolve without sharing this name scope.
             NameScope.SetNameScope(DataGridContextMenu, NameScope.GetNameScope((this))); // to be able to bind in that DataMenu
             NameScope.SetNameScope(ImagesColumn, NameScope.GetNameScope((this))); // to bind from Grid's DataTemplate to our viewModel
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         /// <summary>

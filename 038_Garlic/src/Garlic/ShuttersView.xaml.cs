@@ -16,11 +16,17 @@ namespace Garlic
             InitializeComponent();
         }
 
+        public static readonly DependencyProperty HideMainShutterProperty =
+            DependencyProperty.Register(nameof(HideMainShutter), typeof(bool), typeof(ShuttersView), new PropertyMetadata(true));
+
         /// <summary>
         /// Defaults to true, so the main shutter stays hidden unless a binding or setter changes
         /// it.
         /// </summary>
-        [DependencyProperty]
-        public bool HideMainShutter { get; set; } = true;
+        public bool HideMainShutter
+        {
+            get { return (bool)GetValue(HideMainShutterProperty); }
+            set { SetValue(HideMainShutterProperty, value); }
+        }
     }
 }

@@ -87,13 +87,13 @@ namespace Garlic
             // Rows are matched by Index and never removed, so a shutter the device stops reporting
             // keeps its last state.
             CollectionSyncHelpers.UpdateCollectionDispatch(
-                destinationCollection: Shutters,
-                newItems: state.Shutters,
-                creatorFunc: shutter => new SecondaryShutterViewModel(shutter.Index,
-                                                                      open => SetOpenClosed(shutter.Index, open)),
-                existingItemMatchesNewItemPredicate: (a, b) => a.Index == b.Index,
-                shouldThisItemBeRemoved: t => false,
-                updateExistingItemWithNewState: (t, s) =>
+                target: Shutters,
+                source: state.Shutters,
+                sourceToTargetMapper: shutter => new SecondaryShutterViewModel(shutter.Index,
+                                                                               open => SetOpenClosed(shutter.Index, open)),
+                equalityChecker: (a, b) => a.Index == b.Index,
+                ignoreOnTrue: t => true,
+                updateExistingMatch: (t, s) =>
                 {
                     t.UpdateState(s);
                 });

@@ -29,6 +29,7 @@ namespace Garlic
             // AccessLevelOk depends on the global access level, so its changes are forwarded from
             // here.
             GlobalStuff.Default.PropertyChanged += Default_PropertyChanged;
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         private MeasuredOutputValue _LastMeasuredValue = new MeasuredOutputValue();

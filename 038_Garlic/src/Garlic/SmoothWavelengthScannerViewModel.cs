@@ -42,6 +42,7 @@ namespace Garlic
 			_SelectedInteraction = OutputControlViewModel.PossibleInteractions.FirstOrDefault();
 
 			RefreshFromToFields();
+			PostSharpCommandBinder.BindCommands(this);
 
 			// Not awaited. Polling runs until Dispose cancels the token, which makes Task.Delay
 			// throw and ends the task.
@@ -471,7 +472,7 @@ namespace Garlic
 		#region MakeMovementFromAToBWithRepeatsCommand
 		private ICommand _MakeMovementFromAToBWithRepeatsCommand;
 
-		[PostSharpCommand]
+		[PostSharpCommand(ExecuteMethod = nameof(MakeMovementFromAToBWithRepeatAsync))]
 		public ICommand MakeMovementFromAToBWithRepeatsCommand
 		{
 			get { return _MakeMovementFromAToBWithRepeatsCommand; }

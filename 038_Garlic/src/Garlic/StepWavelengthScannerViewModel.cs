@@ -10,11 +10,9 @@ using Mint;
 using Mint.Services;
 using Microsoft.ApplicationInsights.DataContracts;
 using PropertyChanged;
-using PowerScannerLib;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Xaml;
 using Utils;
-using WinTopas4.Properties;
 
 namespace Garlic {
     [DependencyObjectAspect]
@@ -262,6 +260,7 @@ namespace Garlic {
             // in place.
             _SelectedInteraction = OutputControlViewModel.PossibleInteractions.FirstOrDefault();
             RefreshFromToFields();
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         #region IDisposable Support
@@ -282,8 +281,9 @@ namespace Garlic {
         }
         #endregion
 
-        [AddINotifyPropertyChangedInterface]
-        public class StepScanPoint {
+        public class StepScanPoint : INotifyPropertyChanged {
+            public event PropertyChangedEventHandler PropertyChanged;
+
             public string Interaction { get; }
 
             private double _Wavelength;

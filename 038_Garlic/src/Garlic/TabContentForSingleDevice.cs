@@ -5,9 +5,9 @@ namespace Garlic
 {
     public class TabContentForSingleDevice : TabContent
     {
-        public Locator.Locator Locator { get; private set; }
+        public Locator Locator { get; private set; }
 
-        public TabContentForSingleDevice(UserControl content, UserControl header, Locator.Locator locator)
+        public TabContentForSingleDevice(UserControl content, UserControl header, Locator locator)
             : base(content, header)
         {
             Locator = locator;

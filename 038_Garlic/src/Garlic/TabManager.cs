@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using EvmeVia.Topas4.Gui.Locator;
 using Garlic;
 
 namespace Garlic
@@ -48,7 +47,7 @@ namespace Garlic
             return new MiniViewWindow(locator, new MiniViewWindowSettings());
         }
 
-        private static Locator.Locator InitializeFullControlDevice(string serialNumber)
+        private static Locator InitializeFullControlDevice(string serialNumber)
         {
             // UIContext must be assigned before any tab or window is created; both locator kinds
             // take it.
@@ -57,9 +56,9 @@ namespace Garlic
                 throw new ArgumentNullException($"{nameof(UIContext)} is not set.");
             }
 
-            var hasSerial = !string.IsNullOrWhiteSpace(serialNumber);
-            var topasLocator = new Locator.Locator(new ShowDialogForActiveWindow(new WhoShowsDialogResolver().ResolveDialogShower), UIContext);
-            // An empty, null or whitespace serial opens the device unconnected.
+            var hasSerial = HasSerialNumber(serialNumber);
+            var topasLocator = new Locator(new ShowDialogForActiveWindow(new WhoShowsDialogResolver().ResolveDialogShower), UIContext);
+            // An empty, null, whitespace or "Not selected" serial opens the device unconnected.
             if (hasSerial)
             {
                 // Not awaited, so the tab is returned before the connection attempt finishes and
@@ -77,7 +76,7 @@ namespace Garlic
                 throw new ArgumentNullException($"{nameof(UIContext)} is not set.");
             }
 
-            var hasSerial = !string.IsNullOrWhiteSpace(serialNumber);
+            var hasSerial = HasSerialNumber(serialNumber);
             var topasLocator = new LeanLocator(new ShowDialogForActiveWindow(new WhoShowsDialogResolver().ResolveDialogShower), UIContext);
             if (hasSerial)
             {
@@ -85,6 +84,14 @@ namespace Garlic
             }
 
             return topasLocator;
+        }
+
+        /// <summary>
+        /// A tab saved before a device was chosen keeps ServicesProvider's "Not selected".
+        /// </summary>
+        private static bool HasSerialNumber(string serialNumber)
+        {
+            return !string.IsNullOrWhiteSpace(serialNumber) && serialNumber != ServicesProvider.InvalidSerialNumber;
         }
 
         public static void DisposeAll()

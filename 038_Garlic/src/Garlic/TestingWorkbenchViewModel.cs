@@ -10,7 +10,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Input;
 using Utils;
-using ViewModels;
 
 namespace Garlic
 {
@@ -124,6 +123,7 @@ namespace Garlic
 
             AllMotorsViewModel.Motors.CollectionChanged += Motors_CollectionChanged;
             Services.PropertyChanged += Services_PropertyChanged;
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         private void Motors_CollectionChanged(

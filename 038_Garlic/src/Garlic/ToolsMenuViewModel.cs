@@ -10,7 +10,6 @@ using System.IO;
 using Utils;
 using System.Windows.Media.Imaging;
 using MahApps.Metro;
-using AutoUpdaterAttached;
 using Newtonsoft.Json;
 
 namespace Garlic
@@ -29,6 +28,9 @@ namespace Garlic
         private MainWindow CurrentWindow { get; }
 
         #region Snap()
+
+        [PostSharpCommand]
+        public ICommand SnapCommand { get; private set; }
 
         void Snap()
         {
@@ -279,7 +281,7 @@ namespace Garlic
             }
             catch (Exception ex)
             {
-                ex.logException();
+                exceptionLogger.logException(ex);
                 // The error dialog is not awaited, so the method ends while it is still showing.
                 ShowDialogProvider.ShowErrorAsync($"Error while launching device. See .tracelog for more details.");
             }
@@ -342,6 +344,7 @@ namespace Garlic
         {
             ShowDialogProvider = showDialogProvider;
             CurrentWindow = currentWindow;
+            PostSharpCommandBinder.BindCommands(this);
         }
     }
 }

@@ -8,8 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Shapes;
-using Curves;
-using Garlic.MovementController;
 using Garlic.MvvmHelpers;
 using Mint;
 using Mint.Configuration;

@@ -1,5 +1,4 @@
 using Mint.Abstractions;
-using MintPresentationExtensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PostSharp.Patterns.Xaml;
@@ -21,7 +20,7 @@ namespace Garlic
     /// <summary>
     /// Interaction logic for ForbiddenMotorRangesView.xaml
     /// </summary>
-    [DependencyObjectInstance, DependencyObject]
+    [DependencyObjectInstance, PostSharp.Patterns.Xaml.DependencyObject]
     public partial class ForbiddenMotorRangesView : UserControl, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
@@ -40,6 +39,7 @@ namespace Garlic
             // ElementName=ThisUserControl bindings in its menu items resolve only after the menu
             // is given this control's name scope.
             NameScope.SetNameScope(DataGridContextMenu, NameScope.GetNameScope(this));
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         [PostSharpCommand] public ICommand CopySelectedPointsCommand { get; private set; }
@@ -62,7 +62,7 @@ namespace Garlic
             }
         }
 
-        [PostSharpCommand] public ICommand PastePointsCommand { get; private set; }
+        [PostSharpCommand(ExecuteMethod = nameof(PasteSelectedPoints))] public ICommand PastePointsCommand { get; private set; }
         public void PasteSelectedPoints()
         {
             // A read-only grid ignores paste.

@@ -44,7 +44,7 @@ namespace Garlic
             }
         }
 
-        [PostSharpCommand]
+        [PostSharpCommand(ExecuteMethod = nameof(InterlockAuthenticationView_StartAuthentication))]
         public ICommand StartAuthenticationCommand { get; private set; }
 
         public InterlockAuthenticationView()
@@ -54,6 +54,7 @@ namespace Garlic
             // harmless at construction.
             cts = new CancellationTokenSource();
             this.InitializeComponent();
+            PostSharpCommandBinder.BindCommands(this);
             PollServerAsync(cts.Token);
         }
 

@@ -77,7 +77,7 @@ namespace Garlic
 			void addRow ( string name )
 			{
 				// special setup for other collection properties
-				bool isItemsSourceOrFilter = name == nameof(MotorClientViewModel.NamedPositions) || name == nameof(MotorClientViewModel.ForbiddenRanges);
+				bool isItemsSourceOrFilter = name == nameof(MotorData.NamedPositions) || name == nameof(MotorData.ForbiddenRanges);
 
 				// check whether motor client has propery as well - and whether yes - whether we can modify this property (i.e. has 'set')
 				if ( !isItemsSourceOrFilter )
@@ -198,7 +198,7 @@ namespace Garlic
 
 
 
-		[Utils.PostSharpCommand]
+		[Utils.PostSharpCommand(ExecuteMethod = nameof(MotorImportPropertiesSelector_SetSelectedValues))]
 		public ICommand SetSelectedValuesCommand { get; private set; }
 
         public void MotorImportPropertiesSelector_SetSelectedValues()
@@ -220,14 +220,14 @@ namespace Garlic
 						if ( newMotorDataPropertyInfo == null || motorPropertyInfo == null ) continue;
 
 						// add stuff to collection
-						if ( newMotorDataPropertyInfo.Name == nameof(MotorClientViewModel.NamedPositions) || newMotorDataPropertyInfo.Name == nameof ( MotorClientViewModel.ForbiddenRanges ) )
+						if ( newMotorDataPropertyInfo.Name == nameof(MotorData.NamedPositions) || newMotorDataPropertyInfo.Name == nameof ( MotorData.ForbiddenRanges ) )
                         {
-							if ( newMotorDataPropertyInfo.Name == nameof ( MotorClientViewModel.NamedPositions ) )
+							if ( newMotorDataPropertyInfo.Name == nameof ( MotorData.NamedPositions ) )
 							{
 								this.AddToCollection<NamedMotorPosition> ( newMotorDataPropertyInfo.Name, this.ActualDataContext.NamedPositionsLocal );
 								this.ActualDataContext.SendNamedPositionsToServer ();
 							}
-							if ( newMotorDataPropertyInfo.Name == nameof ( MotorClientViewModel.ForbiddenRanges ) )
+							if ( newMotorDataPropertyInfo.Name == nameof ( MotorData.ForbiddenRanges ) )
 							{
 								this.AddToCollection<ForbiddenMotorPositionRange> ( newMotorDataPropertyInfo.Name, this.ActualDataContext.ForbiddenRangesLocal );
 								this.ActualDataContext.SendForbiddenRangesToServer ();
@@ -262,7 +262,7 @@ namespace Garlic
 
 
 
-		[Utils.PostSharpCommand]
+		[Utils.PostSharpCommand(ExecuteMethod = nameof(MotorImportPropertiesSelector_SelectAllPropertiesToSet))]
 		public ICommand SelectAllPropertiesToSetCommand { get; private set; }
 
 		public void MotorImportPropertiesSelector_SelectAllPropertiesToSet()
@@ -286,7 +286,7 @@ namespace Garlic
 
 
 
-		[Utils.PostSharpCommand]
+		[Utils.PostSharpCommand(ExecuteMethod = nameof(MotorImportPropertiesSelector_UnSelectAllPropertiesToSet))]
 		public ICommand UnSelectAllPropertiesToSetCommand { get; private set; }
 
 		public void MotorImportPropertiesSelector_UnSelectAllPropertiesToSet()
@@ -306,11 +306,12 @@ namespace Garlic
 
 
 
-		protected MotorImportPropertiesSelector ( MotorData newMotorData, MotorClientViewModel motorClientViewModel )
+		public MotorImportPropertiesSelector ( MotorData newMotorData, MotorClientViewModel motorClientViewModel )
 		{
 			if ( motorClientViewModel == null ) throw new ArgumentNullException ( "motorClientViewModel", "motorClientViewModel is null." );
 			if ( newMotorData == null ) throw new ArgumentNullException ( "newMotorData", "newMotorData is null." );
 
+			Utils.PostSharpCommandBinder.BindCommands ( this );
 			// InitializeComponent must run first so that mainGrid exists. NewMotorData and
 			// DataContext must also be set before SetupGui, which reads both.
 			this.InitializeComponent ();

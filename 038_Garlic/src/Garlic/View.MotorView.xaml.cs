@@ -35,6 +35,7 @@ namespace Garlic
 			// Clearing the modifiers set in XAML makes the binding fall back to its default, so
 			// Space alone stops the motor.
 			this.StopMovingMotorOnSpaceBinding.ClearValue(KeyBinding.ModifiersProperty);
+			PostSharpCommandBinder.BindCommands(this);
 			}
 
 		#endregion
@@ -61,10 +62,15 @@ namespace Garlic
 		private void MotorView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 			{
 			// Removing the handler first keeps it from being attached twice when the same view
-			// model is assigned again. DataContext must be a MotorClientViewModel, or the cast in
-			// Master throws.
-			Master.PropertyChanged -= Master_PropertyChanged;
-			Master.PropertyChanged += Master_PropertyChanged;
+			// model is assigned again. A container whose motor was removed gets a placeholder
+			// context that is no MotorClientViewModel; nothing is attached to it.
+			if(e.OldValue is MotorClientViewModel oldMaster)
+				oldMaster.PropertyChanged -= Master_PropertyChanged;
+			if(e.NewValue is MotorClientViewModel newMaster)
+				{
+				newMaster.PropertyChanged -= Master_PropertyChanged;
+				newMaster.PropertyChanged += Master_PropertyChanged;
+				}
 			}
 
 		private void Master_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -158,7 +164,7 @@ namespace Garlic
 		public void SetFocusOnMe()
 			{
 			IInputElement toFocusOn = null;
-			if(Master.ShowMotorAsTyped == ShowMotorAsEnum.DoubleValueSlider)
+			if(Master.ShowMotorAsTyped == ShowMotorAsEnum.DoubleValueSlider || Master.ShowMotorAsTyped == ShowMotorAsEnum.Default)
 				{ toFocusOn = this.targetPosSlider; }
 			if(Master.ShowMotorAsTyped == ShowMotorAsEnum.NamedPositionsComboBox)
 				{ toFocusOn = this.namedPositionsComboBox; }

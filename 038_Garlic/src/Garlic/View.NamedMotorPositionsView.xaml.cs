@@ -103,7 +103,7 @@ namespace Garlic
             }
         }
 
-        [Utils.PostSharpCommand]
+        [Utils.PostSharpCommand(ExecuteMethod = nameof(PasteSelectedPoints))]
         public ICommand PastePointsCommand { get; private set; }
 
 
@@ -232,6 +232,7 @@ namespace Garlic
             // The context menu sits in its own visual tree, so it gets this view's name scope to
             // let ElementName bindings inside it find the grid and other named elements.
             NameScope.SetNameScope(DataGridContextMenu, NameScope.GetNameScope(this));
+            Utils.PostSharpCommandBinder.BindCommands(this);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows;
 using System.Windows.Controls;
 using PostSharp.Patterns.Xaml;
 
@@ -27,39 +28,27 @@ namespace Garlic
             this.InitializeComponent();
         }
 
-        private bool showIgnoreSeparationControl;
-        [DependencyProperty]
+        // The changed callback runs only when the value really changes, which stops
+        // PropertyChanged from firing for no-op sets, so bound views are not refreshed needlessly.
+        public static readonly DependencyProperty ShowIgnoreSeparationControlProperty =
+            DependencyProperty.Register(nameof(ShowIgnoreSeparationControl), typeof(bool), typeof(OutputControlSettingsView),
+                new PropertyMetadata(false, (d, e) => ((OutputControlSettingsView)d).OnPropertyChanged(nameof(ShowIgnoreSeparationControl))));
+
         public bool ShowIgnoreSeparationControl
         {
-            get { return this.showIgnoreSeparationControl; }
-            set
-            {
-                // Returning early on an unchanged value stops PropertyChanged from firing for
-                // no-op sets, so bound views are not refreshed needlessly.
-                if (this.showIgnoreSeparationControl == value)
-                {
-                    return;
-                }
-                this.showIgnoreSeparationControl = value;
-                this.OnPropertyChanged();
-            }
+            get { return (bool)GetValue(ShowIgnoreSeparationControlProperty); }
+            set { SetValue(ShowIgnoreSeparationControlProperty, value); }
         }
 
-        private bool showDontTouchShutterControl;
-        [DependencyProperty]
+        // Same guard as above: notify only on a real change.
+        public static readonly DependencyProperty ShowDontTouchShutterControlProperty =
+            DependencyProperty.Register(nameof(ShowDontTouchShutterControl), typeof(bool), typeof(OutputControlSettingsView),
+                new PropertyMetadata(false, (d, e) => ((OutputControlSettingsView)d).OnPropertyChanged(nameof(ShowDontTouchShutterControl))));
+
         public bool ShowDontTouchShutterControl
         {
-            get { return this.showDontTouchShutterControl; }
-            set
-            {
-                // Same guard as above: notify only on a real change.
-                if (this.showDontTouchShutterControl == value)
-                {
-                    return;
-                }
-                this.showDontTouchShutterControl = value;
-                this.OnPropertyChanged();
-            }
+            get { return (bool)GetValue(ShowDontTouchShutterControlProperty); }
+            set { SetValue(ShowDontTouchShutterControlProperty, value); }
         }
     }
 }

@@ -29,6 +29,7 @@ namespace Garlic
 		public OutputControlView()
 		{
 			this.InitializeComponent();
+			PostSharpCommandBinder.BindCommands(this);
 		}
 
 		#region Dependency Properties - show/hide Ui elements of this view (primarily for Garlic)

@@ -1,6 +1,4 @@
 using BasicLaserInterface;
-using ExceptionReporting;
-using MintPresentationExtensions;
 using Newtonsoft.Json.Linq;
 using PostSharp.Patterns.Xaml;
 using System;

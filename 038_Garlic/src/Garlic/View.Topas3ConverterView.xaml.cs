@@ -52,6 +52,7 @@ namespace Garlic
             // Bindings in the XAML resolve against this control's own properties.
             this.DataContext = this;
             this.AddIniFilesFromRegistry();
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         public string SelectedIniFile

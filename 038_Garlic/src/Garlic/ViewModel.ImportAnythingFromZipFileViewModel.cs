@@ -23,7 +23,7 @@ namespace Garlic
     /// the import callback. Setup must run before the collections hold anything.
     /// </summary>
     [DependencyObjectInstanceAspect]
-    class ImportAnythingFromZipFileViewModel : INotifyPropertyChanged
+    public class ImportAnythingFromZipFileViewModel : INotifyPropertyChanged
     {
         private string settingsFolder;
         private string tempFolderToDelete;
@@ -59,6 +59,7 @@ namespace Garlic
 
             ImportCallback = importCallback;
             ZipFile = zipFile;
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         // Temporary variables

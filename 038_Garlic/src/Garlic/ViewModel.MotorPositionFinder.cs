@@ -183,6 +183,7 @@ namespace Garlic
             OriginalMaxSpeed = motor.MaximalVelocity;
             _MaxPos = motor.MaximalPosition;
             _MinPos = 0;
+            PostSharpCommandBinder.BindCommands(this);
         }
 
 

@@ -46,14 +46,15 @@ namespace Garlic
 
         private List<MotorPositionCurve> CurvesThatApply { get; } = new List<MotorPositionCurve>();
 
-        public IOutputControlViewModel OutputControl { get; }
+        public OutputControlViewModel OutputControl { get; }
 
-        public WavelengthFixer(Interaction target, IOutputControlViewModel outputControl)
+        public WavelengthFixer(Interaction target, OutputControlViewModel outputControl)
         {
             Target = target;
             OutputControl = outputControl;
 
             CurvesThatApply.AddRange(GetCurvesThatApplyForModification(Target));
+            PostSharpCommandBinder.BindCommands(this);
 
             // With fewer than two points the respace bounds stay at 0.
             if (PointsThatApply.Count < 2)

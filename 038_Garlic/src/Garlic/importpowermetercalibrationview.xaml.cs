@@ -1,8 +1,11 @@
 namespace Garlic
 {
     using System.ComponentModel;
+    using System.IO;
     using System.Windows;
     using System.Windows.Controls;
+    using System.Windows.Input;
+    using Utils;
 
     /// <summary>
     /// Interaction logic for ImportPowerMeterCalibrationView.xaml
@@ -27,7 +30,24 @@ namespace Garlic
 
         public ImportPowerMeterCalibrationView()
         {
+            PostSharpCommandBinder.BindCommands(this);
             InitializeComponent();
+        }
+
+        [PostSharpCommand]
+        public ICommand LoadFromFileCommand { get; private set; }
+
+        public void LoadFromFile()
+        {
+            var openFileDialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Filter = "Calibration|*.txt;*.csv;*.dat|All files|*.*",
+                Multiselect = false,
+                CheckPathExists = true
+            };
+            if (openFileDialog.ShowDialog() != true || !File.Exists(openFileDialog.FileName))
+                return;
+            ActualDataContext.ImportText = File.ReadAllText(openFileDialog.FileName);
         }
 
     }

@@ -30,6 +30,7 @@ namespace Garlic
 
         public RenameEthMotorBoardViewModel(IShowDialog showDialog)
         {
+            PostSharpCommandBinder.BindCommands(this);
             ShowDialog = showDialog;
             RefreshBoards();
         }

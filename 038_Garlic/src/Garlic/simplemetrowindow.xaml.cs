@@ -12,12 +12,13 @@ namespace Garlic
 	/// <summary>
 	///     Interaction logic for SimpleMetroWindow.xaml
 	/// </summary>
-	[DependencyObject]
+	[PostSharp.Patterns.Xaml.DependencyObject]
 	public partial class SimpleMetroWindow : MetroWindow, IShowDialog, System.ComponentModel.INotifyPropertyChanged
 	{
 		public SimpleMetroWindow(UIElement control)
 		{
 			InitializeComponent();
+			PostSharpCommandBinder.BindCommands(this);
 
 			// The control can only be placed after InitializeComponent, which creates
 			// contentControl from the XAML.

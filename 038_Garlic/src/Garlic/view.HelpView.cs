@@ -15,7 +15,6 @@ using System.Windows.Navigation;
 using ApplicationInsightsWeaver;
 using autoUpdater;
 using Garlic;
-using WPFUtils;
 using GlobalStuff = Garlic.GlobalStuff;
 using MahApps.Metro.Controls;
 using Microsoft.ApplicationInsights.DataContracts;
@@ -27,7 +26,7 @@ using Utils.Telemetry;
 
 namespace Garlic
 {
-	public class HelpView : MetroWindow, INotifyPropertyChanged, IComponentConnector
+	public partial class HelpView : MetroWindow, INotifyPropertyChanged
 	{
 		private autoUpdaterAttached.tryCheckForUpdateResult _UpdateCheckResult;
 		private bool _IsNewVersionReadyForDownload;
@@ -38,14 +37,6 @@ namespace Garlic
 		private bool _IsUpToDate;
 		private string _FeedbackText;
 		private string _LastSentFeedbackText;
-
-		internal HelpView ThisUserControl;
-
-		internal TabControl MainTabControl;
-
-		internal TextBlock infoLineTextBlock;
-
-		private bool _contentLoaded;
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
@@ -312,61 +303,13 @@ namespace Garlic
 			App.Telemetry.TrackEvent(eventTelemetry);
 		}
 
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (this._contentLoaded)
-				return;
-			this._contentLoaded = true;
-			Application.LoadComponent(this, new Uri("/WinTopas4;component/code/help/view.helpview.xaml", UriKind.Relative));
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-					this.ThisUserControl = (HelpView)target;
-					this.ThisUserControl.Closing += new CancelEventHandler(this.ThisUserControl_Closing);
-					break;
-
-				case 2:
-					this.MainTabControl = (TabControl)target;
-					break;
-
-				case 3:
-					((Hyperlink)target).RequestNavigate += new RequestNavigateEventHandler(this.Hyperlink_RequestNavigate);
-					break;
-
-				case 4:
-					this.infoLineTextBlock = (TextBlock)target;
-					break;
-
-				case 5:
-					((System.Windows.Controls.Button)target).Click += new RoutedEventHandler(this.ReportBugButtonClick);
-					break;
-
-				case 6:
-					((System.Windows.Controls.Button)target).Click += new RoutedEventHandler(this.EvmeViaLogoClick);
-					break;
-
-				default:
-					this._contentLoaded = true;
-					break;
-			}
-		}
-
-		[IgnoreTelemetry]
 		public HelpView()
 		{
 			this._IsCheckingForIsFeedbackChannelAvailable = true;
 			this._FeedbackText = HelpView.DefaultFeedbackText;
 			this._LastSentFeedbackText = HelpView.DefaultFeedbackText;
 			this.InitializeComponent();
+			PostSharpCommandBinder.BindCommands(this);
 			this.DataContext = this;
 			Task.Run(() =>
 			{

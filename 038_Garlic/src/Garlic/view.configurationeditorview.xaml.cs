@@ -31,6 +31,30 @@ namespace Garlic
       }
 
       /// <summary>
+      /// Edits the settings files of the self-hosted server of this serial number.
+      /// </summary>
+      public ConfigurationEditorView(string serialNumber) : this()
+      {
+         this.DataContext = new ConfigurationEditorViewModel(this, serialNumber);
+      }
+
+      /// <summary>
+      /// The editor is made anew from the file as it is now, so edits that were not saved are
+      /// dropped; Save writes what the editor was closed with.
+      /// </summary>
+      private void ShowPropertyEditor(object sender, RoutedEventArgs e)
+      {
+         var viewModel = ActualDataContext;
+         if (viewModel?.SelectedConfig == null)
+         {
+            return;
+         }
+         viewModel.SelectedConfig = viewModel.SelectedConfig;
+         viewModel.VisualPropertyEditor.Owner = Window.GetWindow(this);
+         viewModel.VisualPropertyEditor.ShowDialog();
+      }
+
+      /// <summary>
       /// Returns true only for the Yes button. Focus starts on No, so pressing Enter declines.
       /// </summary>
       async Task<bool> IShowDialog.AskForConfirmationAsync(string title, string message)

@@ -85,6 +85,7 @@ namespace Garlic
 
       public ConfigurationRestoreView(SingleTopasMiscToolsViewModel viewModel)
       {
+         Utils.PostSharpCommandBinder.BindCommands(this);
          this.InitializeComponent();
          this.DataContext = viewModel;
          // History is loaded only here. Reopening the history dialog does not reload it.

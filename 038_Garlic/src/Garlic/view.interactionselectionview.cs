@@ -1,9 +1,7 @@
 using ApplicationInsightsWeaver;
-using Column;
 using Garlic;
 using Microsoft.ApplicationInsights.DataContracts;
 using PostSharp.Patterns.Xaml;
-using SimpleMvvmToolkit_Common;
 using System;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
@@ -13,11 +11,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using WinTopas4.Helpers;
 
 namespace Garlic
 {
-    [DependencyObject]
+    [PostSharp.Patterns.Xaml.DependencyObject]
     public partial class InteractionSelectionView : UserControl, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
@@ -30,6 +27,7 @@ namespace Garlic
         public InteractionSelectionView()
         {
             InitializeComponent();
+            Utils.PostSharpCommandBinder.BindCommands(this);
         }
 
         [ModifyTelemetry]

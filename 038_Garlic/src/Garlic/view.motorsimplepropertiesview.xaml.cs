@@ -35,6 +35,13 @@ namespace Garlic
         /// without a check.
         /// </summary>
         public MotorClientViewModel ActualDataContext { get => DataContext as MotorClientViewModel; }
+
+        public MotorSimplePropertiesView()
+        {
+            PostSharpCommandBinder.BindCommands(this);
+            InitializeComponent();
+        }
+
         #region Apply Settings Command
 
         [PostSharpCommand]

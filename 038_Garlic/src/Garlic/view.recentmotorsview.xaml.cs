@@ -23,6 +23,10 @@ namespace Garlic {
         private Popup parentPopUp;
         private string searchForMotorQuery = "";
         public event PropertyChangedEventHandler PropertyChanged;
+        public RecentMotorsView() {
+            InitializeComponent();
+            PostSharpCommandBinder.BindCommands(this);
+        }
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null) {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

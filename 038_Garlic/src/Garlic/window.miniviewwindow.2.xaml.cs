@@ -11,6 +11,7 @@ namespace Garlic
 		public MiniViewWindow(LeanLocator locator, MiniViewWindowSettings settings)
 		{
 			InitializeComponent();
+			Utils.PostSharpCommandBinder.BindCommands(this);
 			this.DataContext = locator;
 			this.Settings = settings;
 			// Settings must be assigned before hooking. The handler only sees later changes, so

@@ -13,7 +13,6 @@ using PostSharp.Aspects;
 
 using restoreWindowState;
 using Utils;
-using WPFUtils;
 
 using ApplicationInsightsWeaver;
 

@@ -255,7 +255,7 @@ namespace Mint
         }
 
         [IgnoreTelemetry]
-        internal void SetUnAvailable()
+        public void SetUnAvailable()
         {
             IsAvailable = false;
         }

@@ -1,7 +1,7 @@
+using ControlzEx.Theming;
 using Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using SimpleMvvmToolkit;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,13 +91,14 @@ namespace Garlic.UserPreferences
         }
 
         /// <summary>
-        /// Theme detection can fail at startup, and any such failure is ignored so restoring still
-        /// proceeds.
+        /// Applying and detecting the saved theme can fail at startup, and any such failure is
+        /// ignored so restoring still proceeds.
         /// </summary>
         public void ReCreate()
         {
             try
             {
+                ThemeManager.Current.ChangeTheme(Application.Current, FindTheme(ApplicationWideAccent));
                 AccentColorMenuData.SetPulsatingWarningGridToColor(ControlzEx.Theming.ThemeManager.Current.DetectTheme(Application.Current));
             }
             catch { }
@@ -119,6 +120,17 @@ namespace Garlic.UserPreferences
             }
         }
 
+        /// <summary>
+        /// The theme of that name ("Light.Blue"), else the first theme of that accent ("Blue"), else
+        /// the first theme there is.
+        /// </summary>
+        private static Theme FindTheme(string name)
+        {
+            return ThemeManager.Current.GetTheme(name)
+                ?? ThemeManager.Current.Themes.FirstOrDefault(x => x.ColorScheme == name)
+                ?? ThemeManager.Current.Themes.First();
+        }
+
         public static LastOpenDevices DeserializeNoThrow(string json)
         {
             return JsonSerializationHelpers.ParseFromStringNoThrow<LastOpenDevices>(json, new SingleTabOrWindowInfoSerializer());
@@ -137,6 +149,7 @@ namespace Garlic.UserPreferences
             // Windows belong to the UI thread, so the snapshot is taken through the dispatcher.
             Application.Current.Dispatcher.Invoke(() =>
             {
+                ret.ApplicationWideAccent = ThemeManager.Current.DetectTheme(Application.Current)?.Name ?? ret.ApplicationWideAccent;
                 var mainWindows = Application.Current.Windows.OfType<MainWindow>().ToList();
                 foreach (var win in mainWindows)
                 {

@@ -6,6 +6,7 @@ namespace Garlic.UserPreferences
         public double MotorsPanelWidth { get; set; }
         public InfoViewUserPreferences InfoView { get; set; } = new InfoViewUserPreferences();
 
+        [Newtonsoft.Json.JsonIgnore]
         public override System.Collections.Generic.List<string> DevicesSerialNumbers
         {
             // Builds a new one-item list on every call. A null SerialNumber gives a list holding

@@ -11,6 +11,7 @@ namespace Garlic.UserPreferences
 
         public string Type { get { return this.GetType().Name; } }
 
+        [Newtonsoft.Json.JsonIgnore]
         public System.Collections.Generic.List<string> DevicesSerialNumbers
         {
             get { return new System.Collections.Generic.List<string>() { SerialNumber }; }

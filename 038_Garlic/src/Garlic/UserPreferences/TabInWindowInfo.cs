@@ -17,8 +17,8 @@ namespace Garlic.UserPreferences
 
         /// <summary>
         /// Runs synchronously on the UI thread through Invoke, so the tab exists when Create
-        /// returns. Reuses the main window saved under WindowIndex and opens a new one only if none
-        /// exists.
+        /// returns. Reuses the main window saved under WindowIndex and opens a new one, under that
+        /// index, only if none exists.
         /// </summary>
         public void Create()
         {
@@ -29,7 +29,7 @@ namespace Garlic.UserPreferences
                 var window = LastOpenDevices.GetMainWindowIfExists(WindowIndex);
                 if (window == null)
                 {
-                    window = new MainWindow();
+                    window = new MainWindow() { Index = WindowIndex };
                     window.Show();
                     window.Activate();
                 }

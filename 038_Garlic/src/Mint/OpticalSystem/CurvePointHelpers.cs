@@ -12,6 +12,11 @@ namespace Mint.OpticalSystem
     {
         private const double SameInputTolerance = 1e-9;
 
+        public static bool IsEqualWithThreshold(this double value, double other)
+        {
+            return Math.Abs(value - other) < SameInputTolerance;
+        }
+
         public static double CalculateOutputAtSpecificWavelength(this IEnumerable<CurvePoint> points, double wavelength)
         {
             return CalculateOutputAtSpecificWavelength(wavelength, points);
