@@ -21,7 +21,7 @@ namespace ControlzEx.Theming
             ("Orange", Colors.DarkOrange), ("Lime", Colors.LimeGreen), ("Teal", Colors.Teal), ("Cyan", Colors.DarkCyan),
             ("Indigo", Colors.Indigo), ("Violet", Colors.DarkViolet), ("Pink", Colors.HotPink), ("Magenta", Colors.DarkMagenta),
             ("Crimson", Colors.Crimson), ("Amber", Colors.Goldenrod), ("Brown", Colors.SaddleBrown), ("Olive", Colors.Olive),
-            ("Steel", Colors.SteelBlue), ("Sienna", Colors.Sienna),
+            ("Steel", Colors.SteelBlue), ("Sienna", Colors.Sienna), ("Cobalt", Colors.MediumBlue),
         };
 
         private static readonly Lazy<ThemeManager> current = new Lazy<ThemeManager>(() => new ThemeManager());
