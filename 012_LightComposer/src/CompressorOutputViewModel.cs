@@ -1,12 +1,8 @@
 using Accord.Math;
 using Garlic;
-using JsonSerializationHelpers;
 using Mint;
 using Mint.Abstractions.Generic;
 using Mint.OpticalSystem;
-using Mint.Scichart.LasersPulsesView;
-using Mint.Shared;
-using Mint.WinTopas.LockedTasksRuning;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PostSharp.Patterns.Common;
@@ -18,7 +14,6 @@ using PostSharp.Patterns.Utilities;
 using PostSharp.Patterns.Xaml;
 using ScichartV6Helpers;
 using SciChart.Charting.Model.DataSeries;
-using Spectral.Constants;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -31,7 +26,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using Utils;
-using WinTopas;
 
 namespace LightComposer
 {
@@ -180,6 +174,7 @@ namespace LightComposer
 
             Topas = topas;
             CompressorCalculator = compressor;
+            PostSharpCommandBinder.BindCommands(this);
             SelectedInteraction = Interactions.FirstOrDefault();
             Topas.OutputControlViewModel.PossibleInteractions.CollectionChanged += PossibleInteractions_CollectionChanged;
         }

@@ -1,5 +1,4 @@
 using System.ServiceModel;
-using LightComposer.LightComposerRest;
 
 namespace LightComposer
 {

@@ -1,9 +1,7 @@
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ComponentModel;
-using LightComposer.Core;
 using LightComposer.GlobalHelpers;
-using LightComposer.Setters.DeviceStateSetter.Helpers;
 using LightComposer.LightComposerSharedStuff.src.DataServices;
 using LightComposer.OutputControl.ChannelSettings;
 

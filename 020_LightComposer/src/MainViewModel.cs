@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Utils;
-using WindowHelpers;
 using ExceptionLogger = Utils.exceptionLogger;
 
 namespace LightComposer

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System.Runtime.Serialization;
 
 [DataContract]
-public class WavelengthWithDispresionPresetData: DispersionPresetSelectionData {
+public class WavelengthWithDispersionPresetData: DispersionPresetSelectionData {
     /// <summary>
     /// Deserialization fails when Wavelength is absent.
     /// </summary>
@@ -17,6 +17,6 @@ public class WavelengthWithDispresionPresetData: DispersionPresetSelectionData {
     [DataMember(IsRequired = false)]
     public string Interaction { get; set; } = "";
 
-    public WavelengthWithDispresionPresetData() {
+    public WavelengthWithDispersionPresetData() {
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 
 namespace LightComposer.Attenuator
 {
@@ -132,11 +134,33 @@ namespace LightComposer.Attenuator
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        /// <summary>
+        /// A menu at the pointer to send the attenuator to its full or its least transmission.
+        /// </summary>
+        public void ShowExtraMenu()
+        {
+            var maximum = new MenuItem { Header = $"Maximum transmission ({Attenuator.MaxTransmissionPercent:0.#} %)" };
+            maximum.Click += (sender, e) => TargetTransmission = Attenuator.MaxTransmissionPercent;
+            var minimum = new MenuItem { Header = $"Minimum transmission ({Attenuator.MinTransmissionPercent:0.#} %)" };
+            minimum.Click += (sender, e) => TargetTransmission = Attenuator.MinTransmissionPercent;
+            var menu = new ContextMenu { Placement = PlacementMode.MousePoint };
+            menu.Items.Add(new MenuItem { Header = $"Actual transmission: {ActualTransmission:0.##} %", IsEnabled = false });
+            menu.Items.Add(maximum);
+            menu.Items.Add(minimum);
+            menu.IsOpen = true;
+        }
+
         private void Dispose(bool disposing)
         {
             if (_disposedValue) 
                 return;
-            
+
+            if (disposing)
+            {
+                Attenuator.PropertyChanged -= AttenuatorOnPropertyChanged;
+                (Attenuator as IDisposable)?.Dispose();
+            }
+
             _disposedValue = true; 
         }
 

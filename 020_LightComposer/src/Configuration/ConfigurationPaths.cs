@@ -29,7 +29,7 @@ namespace LightComposer.Configuration
 
 		public string ChannelsFolder => Path.Combine(DeviceConfigurationFolder, "Channels");
 
-		private static string WinTopas4SelfHostsFolder => @"C:\Programs\WinTopas4\Resources\SelfHostedServer\";
+		private static string WinTopas4SelfHostsFolder => Globals.SelfHostedServersFolder;
 		/// <summary>
 		/// For serial "X" this gives the self-hosted server folder, then
 		/// X\Configuration\Settings\LightComposer.

@@ -2,7 +2,6 @@ using Mint.Abstractions.Generic;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;
-using EvmeVia.BasicDevices.AttenuatorGdd.Enums;
 
 namespace LightComposer.Configuration;
 

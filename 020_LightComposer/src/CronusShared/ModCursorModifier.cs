@@ -1,4 +1,4 @@
-using CompressorCalculator;
+using static LightComposer.CompressorCalculator;
 using System;
 using System.Linq;
 using System.Windows;

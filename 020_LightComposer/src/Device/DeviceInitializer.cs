@@ -3,6 +3,7 @@ using LightComposer.OutputControl;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using OutputControlViewModel = LightComposer.OutputControl.OutputControlViewModel;
 
 namespace LightComposer.Device
 {

@@ -8,9 +8,11 @@ using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.ServiceModel.Web;
 using System.Windows;
 using UdpLocatorV2;
 using VisualPropertyEditor;
+using OutputControlViewModel = LightComposer.OutputControl.OutputControlViewModel;
 
 namespace LightComposer.Device
 {
@@ -18,7 +20,7 @@ namespace LightComposer.Device
     /// Holds the services shared by every output channel, and advertises the device on the local
     /// network.
     /// </summary>
-    public class DeviceServices
+    public class DeviceServices : IDisposable
     {
         private readonly List<OutputControl.ChannelSettings.ChannelSettings> _outputControlsSettings;
         public UdpServiceSender ServiceAdvertiser { get; private set; }
@@ -39,14 +41,15 @@ namespace LightComposer.Device
             CompressorCalculator = new CompressorCalculator(deviceConfiguration.MainConfiguration.CompressorMixerIndex, new MotorsPositionCalculatorInputsViaLocator(topas));
 
             // An unknown or missing SystemVersion is matched without regard to case, and otherwise
-            // falls back to None instead of throwing.
-            SystemVersion systemVersion = Enum.TryParse(deviceConfiguration.MainConfiguration.SystemVersion, true, out SystemVersion parsedVersion) ? parsedVersion : SystemVersion.None;
+            // falls back to Unknown instead of throwing.
+            SystemVersion systemVersion = Enum.TryParse(deviceConfiguration.MainConfiguration.SystemVersion, true, out SystemVersion parsedVersion) ? parsedVersion : SystemVersion.Unknown;
 
             // A delegate is passed so that the setter reads whichever
             // WavelengthSetterConfiguration is current at each call.
             OutputSetter = new OutputSetter(topas, CompressorCalculator, deviceConfiguration.ConfigurationFilePaths, () => deviceConfiguration.WavelengthSetterConfiguration, Logger, systemVersion);
             ChannelLopper = new ChannelLopper(topas, deviceViewModel);
-            ConfigurationEditor = new PropertyEditor(deviceConfiguration.MainConfiguration);
+            // The editor is a WPF control, so it is made on the UI thread.
+            ConfigurationEditor = Application.Current.Dispatcher.Invoke(() => new PropertyEditor(deviceConfiguration.MainConfiguration));
         }
 
         public CompressorOutputViewModel InitializeServices(DeviceViewModel deviceViewModel, DeviceConfiguration deviceConfiguration, Locator topas)
@@ -54,6 +57,8 @@ namespace LightComposer.Device
             // This must be set before the advertiser is created, because
             // LocatorDescriptionProvider dereferences it on every request.
             this.DeviceConfiguration = deviceConfiguration;
+            // The REST hosts' address filter reads it on every request.
+            RemoteControl.MainConfiguration = deviceConfiguration.MainConfiguration;
 
             RemoteControl.RestServices = MiscHelpers.CreateWebServiceHosts(
                  deviceViewModel, Logger, RemoteControl,
@@ -75,6 +80,22 @@ namespace LightComposer.Device
             GlobalStuff.Default.SetAccesLevelToUser();
 
             return compressorCalibrationViewModel;
+        }
+
+        /// <summary>
+        /// Stops discovery, the REST hosts and the looper, then the output setter, which saves the
+        /// learned beam positions.
+        /// </summary>
+        public void Dispose()
+        {
+            ServiceAdvertiser?.Dispose();
+            foreach (var host in RemoteControl.RestServices ?? new List<WebServiceHost>())
+            {
+                host?.Abort();
+            }
+
+            ChannelLopper.Dispose();
+            OutputSetter.Dispose();
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace LightComposer.Device
             // Otherwise the access or the cast throws.
             var popup = new InteractionSelectionView()
                             { DataContext = ((LeanLocator)ActualDataContext.Topas).OutputControlViewModel };
-            this.AddVisualChild(LightComposer.Utils.popUpControl.showControl(popup));
+            this.AddVisualChild(Utils.popUpControl.showControl(popup));
         }
 
         private ICommand _showSettingsControlCommand;

@@ -7,7 +7,6 @@ using System.ServiceModel.Activation;
 using System.ServiceModel.Web;
 using System.Text;
 using System.Windows;
-using LightComposer.ExternalServices.Models;
 using Garlic;
 using BasicLaserInterface;
 using LightComposer.Device.Helpers.LaserHelpers;
@@ -15,8 +14,8 @@ using LightComposer.Setters.ShutterSetter;
 using LightComposer.Setters.OutputSetter.Helpers;
 using LightComposer.Setters.OutputSetter.Models;
 using LightComposer.OutputControl;
-using LightComposer.ExternalServices.Models.Extensions;
 using LightComposer.Device;
+using OutputControlViewModel = LightComposer.OutputControl.OutputControlViewModel;
 
 namespace LightComposer.ExternalServices
 {
@@ -59,6 +58,7 @@ namespace LightComposer.ExternalServices
             if (!canSet)
                 return CanSetOutputData.CanNot;
 
+            outputControl.SetTargetGDDButDontChangeActual(data.GDD / 1000);
             outputControl.OutputSetter.SetGDD(data, outputControl);
 
             return CanSetOutputData.Can;
@@ -173,6 +173,7 @@ namespace LightComposer.ExternalServices
             if (!canSet)
                 return CanSetOutputData.CanNot;
 
+            outputControl.SetTargetGDDButDontChangeActual(dispersionData.GDD / 1000);
             outputControl.OutputSetter.SetGDD(dispersionData, outputControl);
             return CanSetOutputData.Can;
         }
@@ -193,7 +194,7 @@ namespace LightComposer.ExternalServices
 
         public RangeData WavelengthRange()
         {
-            var result = this.DeviceViewModel.Topas.OutputControlViewModel.MaxGaplessCalibrationRange;
+            var result = ((Garlic.OutputControlViewModel)this.DeviceViewModel.Topas.OutputControlViewModel).MaxGaplessCalibrationRange;
             return new RangeData() { IsEmpty = result.IsEmpty, Min = result.From, Max = result.To };
         }
 
@@ -367,7 +368,7 @@ namespace LightComposer.ExternalServices
             var result = this.DeviceViewModel.OutputControls.FirstOrDefault(x => x.ChannelSettings.GeneralSettings.Interaction.Equals("IDL"));
 
             if (result == null)
-                throw new SpinnakerNET.Base.ArgumentException("No Idler output was found");
+                throw new ArgumentException("No Idler output was found");
 
             return result;
         }

@@ -5,25 +5,16 @@ using System.ServiceModel.Web;
 using LightComposer.Device;
 using LightComposer.Device.Helpers.LaserHelpers;
 using LightComposer.ErrorChecker;
-using LightComposer.LightComposerSharedStuff.src.UITools;
 using LightComposer.OutputControl.ChannelSettings;
 using LightComposer.OutputControl;
-using LightComposer.OutputControl.GDDSettings.Models;
-using LightComposer.OutputControl.GDDSettings.Presets;
-using LightComposer.OutputControl.GDDSettings;
 using LightComposer.Setters.OutputSetter.Models;
 using QuadrantsBeamPositioning.Beam;
-using QuadrantsBeamPositioning.Beam.Measurements;
-using LightComposer.OutputControl.GDDSettings.Correlation;
-using LightComposer.OutputControl.WavelengthSettings;
 using LightComposer.Setters.OutputSetter;
-using LightComposer.Setters.PumpSetter;
 using System.Diagnostics;
 using System.IO;
 using System.ServiceModel;
 using System.Text;
 using ExternalServices.ExternalServicesV1;
-using QuadrantsBeamPositioning.Beam.QuadrantsBeamStabilizing;
 
 namespace LightComposer.ExternalServices
 {
@@ -146,7 +137,7 @@ namespace LightComposer.ExternalServices
 
         public double GetPumpLaserAttenuator()
         {
-            var lasercontrolViewModel = DeviceViewModel.Topas.OutputControlViewModel.LaserControl;
+            var lasercontrolViewModel = DeviceViewModel.Topas.LaserControlViewModel;
             var status = lasercontrolViewModel.FullState;
             return status.AttenuatorPercentage;
         }
@@ -177,7 +168,7 @@ namespace LightComposer.ExternalServices
 
             if (channel.WavelengthRange.From > data.Wavelength || channel.WavelengthRange.To < data.Wavelength)
             {
-                throw new SpinnakerNET.Base.OutOfRangeException("Wavelength is out of range");
+                throw new ArgumentOutOfRangeException(nameof(data), "Wavelength is out of range");
             }
 
             var input = new SetOutputInputs { Wavelength = data.Wavelength };
@@ -207,7 +198,7 @@ namespace LightComposer.ExternalServices
         public CanSetOutputData PutGDD(DispersionData data, string channelId)
         {
             var channel = GetOutputControlByChannelId(channelId);
-            if (channel.ChannelSettings.GeneralSettings.IsWavelengthStatic)
+            if (channel.ChannelSettings.GeneralSettings.IsGddStatic)
             {
                 throw new ArgumentException($"Channel with id: {channelId} GDD can't be changed");
             }
@@ -216,6 +207,8 @@ namespace LightComposer.ExternalServices
             {
                 return CanSetOutputData.CanNot;
             }
+
+            channel.SetTargetGDDButDontChangeActual(data.GDD / 1000);
 
             DeviceViewModel.DeviceServices.OutputSetter.SetGDD(data, channel).ConfigureAwait(continueOnCapturedContext: true);
             return CanSetOutputData.Can;
@@ -366,7 +359,7 @@ namespace LightComposer.ExternalServices
             var channel = GetOutputControlByChannelId(channelId);
             if (!channel.HasOutputBeamStabilization)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} don't have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} don't have beam steering");
             }
             channel.OutputBeamStabilizer.StartOptimizeOnce();
             return ActionResult.OKResult;
@@ -377,7 +370,7 @@ namespace LightComposer.ExternalServices
             var channel = GetOutputControlByChannelId(channelId);
             if (channel.ChannelSettings.GeneralSettings.IsWavelengthStatic)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} does not have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} does not have beam steering");
             }
             
             return channel.ChannelSettings.OutputBeamStabilizationSettings;
@@ -388,7 +381,7 @@ namespace LightComposer.ExternalServices
             var channel = GetOutputControlByChannelId(channelId);
             if (channel.ChannelSettings.GeneralSettings.IsWavelengthStatic)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} does not have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} does not have beam steering");
             }
             channel.ChannelSettings.OutputBeamStabilizationSettings.IsEnabled = autoBeamSteeringData?.AutoBeamSteeringIsEnabled ?? true;
             return new AutoBeamSteeringData
@@ -402,7 +395,7 @@ namespace LightComposer.ExternalServices
             var channel = GetOutputControlByChannelId(channelId);
             if (channel.ChannelSettings.GeneralSettings.IsWavelengthStatic)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} does not have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} does not have beam steering");
             }
             
             return new AutoBeamSteeringData
@@ -416,7 +409,7 @@ namespace LightComposer.ExternalServices
             var channel = GetOutputControlByChannelId(channelId);
             if (!(channel.OutputBeamStabilizer is DualBeamViewModel quadrantsBeamStabilizer) || !channel.HasOutputBeamStabilization)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} don't have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} don't have beam steering");
             }
             return quadrantsBeamStabilizer.ExternalTriggerDelay;
         }
@@ -426,12 +419,12 @@ namespace LightComposer.ExternalServices
             var channel = GetOutputControlByChannelId(channelId);
             if (!(channel.OutputBeamStabilizer is DualBeamViewModel quadrantsBeamStabilizer) || !channel.HasOutputBeamStabilization)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} don't have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} don't have beam steering");
             }
 
             if (delay < 0.01 || delay > 300)
             {
-                throw new SpinnakerNET.Base.ArgumentException("Range is out of range");
+                throw new ArgumentOutOfRangeException(nameof(delay), "Range is out of range");
             }
             quadrantsBeamStabilizer.ExternalTriggerDelay = delay;
             return new CanSetOutputData { CanSet = true };
@@ -443,7 +436,7 @@ namespace LightComposer.ExternalServices
             var quadrantsBeamStabilizer = channel.OutputBeamStabilizer as DualBeamViewModel;
             if (quadrantsBeamStabilizer == null || !channel.HasOutputBeamStabilization)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} don't have beam steering");
+                throw new ArgumentException($"Channel with id: {channelId} don't have beam steering");
             }
             if (!quadrantsBeamStabilizer.Stages[mirrorPosition.MirrorId].XAxisPositioner.Motor.IsPositionInRange(mirrorPosition.X))
             {
@@ -511,12 +504,12 @@ namespace LightComposer.ExternalServices
         {
             if (!int.TryParse(channelId, out int id))
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} was not found");
+                throw new ArgumentException($"Channel with id: {channelId} was not found");
             }
             var channel = DeviceViewModel.OutputControls.FirstOrDefault(x => x.ChannelSettings.GeneralSettings.ChannelId == id);
             if (channel == null)
             {
-                throw new SpinnakerNET.Base.ArgumentException($"Channel with id: {channelId} was not found");
+                throw new ArgumentException($"Channel with id: {channelId} was not found");
             }
 
             return channel;

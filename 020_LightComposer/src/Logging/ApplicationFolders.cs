@@ -57,6 +57,9 @@ namespace LightComposer.Logging
         /// </summary>
         public static string LogsFile => Path.Combine(LogsFolder, ApplicationName + ".txt");
 
+        [CreateDirOnStartup]
+        public static string ConfigurationFolder => ApplicationFolderForConfigurations("Configuration");
+
         static string ApplicationFolderForConfigurations(string folder)
             => Path.Combine(ApplicationDataFolder, folder);
 

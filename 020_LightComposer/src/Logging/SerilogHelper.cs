@@ -50,7 +50,6 @@ namespace LightComposer.Logging
             Trace.Flush();
         }
 
-        [SuppressPropertyChangedWarnings]
         public event PropertyChangedEventHandler PropertyChanged;
     }
 }

@@ -41,15 +41,16 @@ namespace LightComposer.OutputControl
         {
             var config = this.DeviceViewModel.DeviceConfiguration;
 
-            // True only when services exist, are connected, and report no hardware failure, and
+            // Ready only when services exist, are connected, and report no hardware failure, and
             // the laser control exists, is connected, and is not OnHV. A null Topas or services,
-            // or a view model of another type, gives false.
-            config.DeviceIsNotReady = Topas?.ServicesProvider != null && Topas.ServicesProvider.IsConnected &&
-                                      !Topas.ServicesProvider.HasHardwareFailure &&
-                                      (Topas.OutputControlViewModel as OutputControlViewModel)?.LaserControl != null &&
-                                      ((OutputControlViewModel)Topas.OutputControlViewModel).LaserControl.IsConnected &&
-                                      ((OutputControlViewModel)Topas.OutputControlViewModel).LaserControl.FullState
-                                          .ActualStatus != LaserStatus.OnHV;
+            // or a view model of another type, counts as not ready.
+            var isReady = Topas?.ServicesProvider != null && Topas.ServicesProvider.IsConnected &&
+                          !Topas.ServicesProvider.HasHardwareFailure &&
+                          (Topas.OutputControlViewModel as Garlic.OutputControlViewModel)?.LaserControl != null &&
+                          ((Garlic.OutputControlViewModel)Topas.OutputControlViewModel).LaserControl.IsConnected &&
+                          ((Garlic.OutputControlViewModel)Topas.OutputControlViewModel).LaserControl.FullState
+                              .ActualStatus != LaserStatus.OnHV;
+            config.DeviceIsNotReady = !isReady;
         }
         #endregion
 

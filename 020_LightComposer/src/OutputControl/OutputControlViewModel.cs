@@ -716,7 +716,7 @@ namespace LightComposer.OutputControl
         }
 
         /// <summary>
-        /// Writes all four channel files under ChannelsFolder, in a subfolder named after the
+        /// Writes all five channel files under ChannelsFolder, in a subfolder named after the
         /// interaction.
         /// </summary>
         public void SaveSettings()
@@ -742,6 +742,11 @@ namespace LightComposer.OutputControl
                 Path.Combine(OutputConfiguration.ConfigurationFilePaths.ChannelsFolder,
                     ChannelSettings.GeneralSettings.Interaction,
                     "ExternalAttenuatorControl.json"), JsonConvert.SerializeObject(ChannelSettings.ExternalAttenuatorSettings, Formatting.Indented));
+
+            FileSystemHelpers.AtomicWriteAllText(
+                Path.Combine(OutputConfiguration.ConfigurationFilePaths.ChannelsFolder,
+                    ChannelSettings.GeneralSettings.Interaction, "OutputPresets.json"),
+                JsonConvert.SerializeObject(ChannelSettings.OutputPresets, Formatting.Indented));
         }
 
         private void ShowTunableOutputAttenuatorMenu()

@@ -1,7 +1,5 @@
-using AccessLevelManager;
 using Garlic;
 using LightComposer.Device.Helpers;
-using LightComposer.OutputControl.Helpers;
 using LightComposer.PowerSplitter;
 using Newtonsoft.Json;
 using Serilog;

@@ -51,7 +51,6 @@ namespace LightComposer.PowerSplitter
         }
 
 
-        [SuppressPropertyChangedWarnings]
         public event PropertyChangedEventHandler PropertyChanged;
     }
 }

@@ -5,7 +5,6 @@ using MahApps.Metro.Controls.Dialogs;
 using PropertyChanged;
 using System;
 using System.ComponentModel;
-using Auth = AccessLevelManager;
 using System.Windows.Input;
 
 namespace LightComposer.misc
@@ -106,7 +105,6 @@ namespace LightComposer.misc
 
         private string _test = "test";
 
-        [SuppressPropertyChangedWarnings]
         public event PropertyChangedEventHandler PropertyChanged;
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using QuadrantsBeamPositioning.Options;
 using System.Windows;
 
 namespace LightComposer.Device.Converters

@@ -27,7 +27,7 @@ namespace LightComposer.Device.Helpers
             }
 
 
-            if (attenuatorConfig.Type == AttenuatorType.TopasMotor)
+            if (attenuatorConfig.Type == AttenuatorType.MotorSuperUnits)
             {
                 // The motor is looked up lazily on every call, so a motor list loaded later is
                 // still found; the lookup yields null while it is absent.
@@ -39,7 +39,7 @@ namespace LightComposer.Device.Helpers
                 }, topas, logger), false);
             }
 
-            // Every type other than TopasMotor throws.
+            // Every type other than MotorSuperUnits throws.
             throw new NotImplementedException(attenuatorConfig.Type.ToString());
         }
 
@@ -47,10 +47,11 @@ namespace LightComposer.Device.Helpers
             CompressorCalculator compressorCalculator,
             OutputConfiguration outputConfiguration)
         {
+            // The editor is a WPF control, so it is made on the UI thread.
             var outputServices = new OutputServices(topas,
                 compressorCalculator)
             {
-                ConfigurationEditor = new VisualPropertyEditor.PropertyEditor(outputConfiguration.MainConfiguration)
+                ConfigurationEditor = System.Windows.Application.Current.Dispatcher.Invoke(() => new VisualPropertyEditor.PropertyEditor(outputConfiguration.MainConfiguration))
             };
 
             // The power splitter is created only when 1030 output is allowed; otherwise

@@ -1,9 +1,3 @@
-using LightComposer.LightComposerRest;
-using LightComposer.LightComposerRest.Objects;
-using LightComposer.PumpLaserControl;
-using LightComposerLib;
-using LightComposerLib.Structures;
-using LightComposerSharedStuff.Services;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

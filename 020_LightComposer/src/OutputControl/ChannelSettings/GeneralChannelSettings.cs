@@ -1,5 +1,5 @@
-using PropertyChanged;
 using Serilog;
+using System.ComponentModel;
 using System.Runtime.Serialization;
 
 namespace LightComposer.OutputControl.ChannelSettings
@@ -7,9 +7,10 @@ namespace LightComposer.OutputControl.ChannelSettings
     /// <summary>
     /// Fody weaves in INotifyPropertyChanged, so each auto-property setter raises PropertyChanged.
     /// </summary>
-    [AddINotifyPropertyChangedInterface]
-    public class GeneralChannelSettings
+    public class GeneralChannelSettings : INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
         [DataMember]
         public bool IsDisabled { get; set; }
 

@@ -1,12 +1,13 @@
-using PropertyChanged;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Runtime.Serialization;
 
 namespace LightComposer.OutputControl.ChannelSettings
 {
-    [AddINotifyPropertyChangedInterface]
-    public class OutputBeamStabilizationSettings
+    public class OutputBeamStabilizationSettings : INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
         /// <summary>
         /// Stabilization is on by default.
         /// </summary>

@@ -5,7 +5,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
-using Alna.ExtensionMethods;
 using Garlic;
 using LightComposer.Setters.OutputSetter;
 using LightComposer.GlobalHelpers;

@@ -10,7 +10,6 @@ using Garlic;
 using Mint.Abstractions;
 using Newtonsoft.Json;
 using Serilog;
-using ActionResult = global::ActionResult;
 using OutputControlViewModel = LightComposer.OutputControl.OutputControlViewModel;
 using LightComposer.Attenuator;
 using LightComposer.Configuration;
@@ -405,7 +404,7 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
             if (OutputHelpers.CalculateOutput(
                     OutputHelpers.GetOutputSettingsForNewWavelength(outputControl.TargetWavelength, outputControl.ChannelSettings.GddSettings,
                         outputControl.OutputServices.CompressorCalculator, this, outputControl.CurrentGDD), Topas,
-                    CompressorCalculator, interactionToUse, outputControl.CurrentGDDInThousands).Failed)
+                    CompressorCalculator, interactionToUse, outputControl.CurrentGDD).Failed)
                 return;
             
             var input = OutputHelpers.GetOutputSettingsForNewWavelength(outputControl.TargetWavelength,
@@ -427,54 +426,45 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
         if (IsWorking)
             return ActionResult.FailResult;
 
-        try
+        if (!outputControl.OutputServices.CompressorCalculator.CalculateDispersionPositions(Topas.OutputControlViewModel.OpticalOutput.Interaction, outputControl.ActualWavelength,
+                data.GDD).IsSuccess)
         {
-
-            if (!outputControl.OutputServices.CompressorCalculator.CalculateDispersionPositions(Topas.OutputControlViewModel.OpticalOutput.Interaction, outputControl.ActualWavelength,
-                    data.GDD).IsSuccess)
-            {
-                SetOutputSemaphore?.Release();
-                return new ErrorActionResult("Invalid GDD.");
-            }
-
-            // The difference is in fs². Current 2.0 and target 2.3 (in thousands) give 300, which
-            // must be at or below FastTuneGDDThreshold for fast tuning.
-            var diff = Math.Round(Math.Abs(outputControl.CurrentGDDInThousands - outputControl.TargetGDDInThousands) * 1000);
-            var useFastTune = !double.IsNaN(outputControl.TargetGDDInThousands) &&
-                              outputControl.ChannelSettings.GddSettings.PreferFastTuningForSmallGDDSteps &&
-                              diff <= outputControl.WavelengthSetterConfiguration.FastTuneGDDThreshold;
-            if ((await SetOutput(new SetOutputInputs
-                {
-                    GDD = data.GDD,
-                    GDDLogic = SetOutputInputs.GddSetLogic.SuppliedValue,
-                    FastTuneGDD = useFastTune
-                }, outputControl)).Failed)
-            {
-                return ActionResult.FailResult;
-            }
-
-            outputControl.CurrentGDDInThousands = outputControl.TargetGDDInThousands;
-
-            if (!useFastTune)
-                return ActionResult.OKResult;
-
-            var msg = Math.Abs(outputControl.TargetGDDInThousands * 1000 - data.GDD);
-            //retry to make sure that GDD is set correctly
-            if (retryCount < 3 && msg > 0.0000001)
-            {
-                data = new DispersionData { GDD = Math.Round(outputControl.TargetGDDInThousands, 3) * 1000 };
-                // Retries run only on the fast-tune path and stop after three extra calls
-                // (retryCount 0, 1, 2), four calls in all. The retried value is the target rounded
-                // to three decimals in thousands, i.e. whole fs²: 2.34567 becomes 2346 fs². The
-                // nested result is not checked, and OK is returned either way.
-                await SetGDD(data, outputControl, retryCount + 1);
-            }
-            return (ActionResult.OKResult);
+            return new ErrorActionResult("Invalid GDD.");
         }
-        finally
+
+        // The difference is in fs². Current 2.0 and target 2.3 (in thousands) give 300, which
+        // must be at or below FastTuneGDDThreshold for fast tuning.
+        var diff = Math.Round(Math.Abs(outputControl.CurrentGDDInThousands - outputControl.TargetGDDInThousands) * 1000);
+        var useFastTune = !double.IsNaN(outputControl.TargetGDDInThousands) &&
+                          outputControl.ChannelSettings.GddSettings.PreferFastTuningForSmallGDDSteps &&
+                          diff <= outputControl.WavelengthSetterConfiguration.FastTuneGDDThreshold;
+        if ((await SetOutput(new SetOutputInputs
+            {
+                GDD = data.GDD,
+                GDDLogic = SetOutputInputs.GddSetLogic.SuppliedValue,
+                FastTuneGDD = useFastTune
+            }, outputControl)).Failed)
         {
-            SetOutputSemaphore?.Release();
+            return ActionResult.FailResult;
         }
+
+        outputControl.CurrentGDDInThousands = outputControl.TargetGDDInThousands;
+
+        if (!useFastTune)
+            return ActionResult.OKResult;
+
+        var msg = Math.Abs(outputControl.TargetGDDInThousands * 1000 - data.GDD);
+        //retry to make sure that GDD is set correctly
+        if (retryCount < 3 && msg > 0.0000001)
+        {
+            data = new DispersionData { GDD = Math.Round(outputControl.TargetGDDInThousands, 3) * 1000 };
+            // Retries run only on the fast-tune path and stop after three extra calls
+            // (retryCount 0, 1, 2), four calls in all. The retried value is the target rounded
+            // to three decimals in thousands, i.e. whole fs²: 2.34567 becomes 2346 fs². The
+            // nested result is not checked, and OK is returned either way.
+            await SetGDD(data, outputControl, retryCount + 1);
+        }
+        return (ActionResult.OKResult);
     }
 
     /// <summary>
@@ -693,7 +683,7 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
 
         // The current attenuator percentage is kept so it can be restored after stabilization runs
         // at 100 %.
-        var laserPower = Topas.OutputControlViewModel.LaserControl.FullState.AttenuatorPercentage;
+        var laserPower = Topas.LaserControlViewModel.FullState.AttenuatorPercentage;
 
         if (hasOutputBeamStabilizer
             && BeamSetterHelper.IsBeamStabilizationEnabledAndValid(output.InteractionToUse, output.Wavelength, beamStabilization,

@@ -10,6 +10,7 @@ using LightComposer.Setters.OutputSetter.Models;
 using Mint.Abstractions;
 using Serilog;
 using Utils;
+using OutputControlViewModel = LightComposer.OutputControl.OutputControlViewModel;
 
 namespace LightComposer.Setters.ShutterSetter
 {

@@ -8,6 +8,7 @@ using LightComposer.Configuration;
 using LightComposer.OutputControl;
 using Serilog;
 using Utils;
+using OutputControlViewModel = LightComposer.OutputControl.OutputControlViewModel;
 
 namespace LightComposer.Setters.ShutterSetter
 {

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Collections.Generic;
 
-namespace LightComposer.Setters.WavelengthSetter
+namespace LightComposer.Setters.OutputSetter
 {
     public class WavelengthSetterConfiguration : INotifyPropertyChanged
     {

@@ -22,25 +22,14 @@ namespace QuadrantsBeamPositioning.Beam
 
         private Garlic.LeanLocator LeanLocator { get { return leanLocator; } set { leanLocator = value; } }
         private BeamController BeamController { get { return beamController; } set { beamController = value; } }
-        /// <summary>
-        /// Backed by positioner2, a field separate from the beamController field used by
-        /// BeamController.
-        /// </summary>
-        private BeamController SecondBeamController { get { return positioner2; } set { positioner2 = value; } }
+        private BeamController SecondBeamController { get { return secondBeamController; } set { secondBeamController = value; } }
 
         private string BeamName { get { return beamName; } set { beamName = value; } }
         private List<BeamController> BeamControllers { get { return beamControllers; } set { beamControllers = value; } }
         private MultiStepStabilizationStrategy StabilizationStrategy { get { return multiStepStabilizationStrategy; } set { multiStepStabilizationStrategy = value; } }
         private double OffsetX { get { return offsetX; } set { offsetX = value; } }
-        /// <summary>
-        /// Reads and writes the innerTargetRatio field, so any code using innerTargetRatio directly
-        /// sees the value set through OffsetY, and the reverse.
-        /// </summary>
-        private double OffsetY { get { return innerTargetRatio; } set { innerTargetRatio = value; } }
-        /// <summary>
-        /// Shares the isOptimizing field, so IsStabilizing is true exactly when isOptimizing is.
-        /// </summary>
-        private bool IsStabilizing { get { return isOptimizing; } set { isOptimizing = value; } }
+        private double OffsetY { get { return offsetY; } set { offsetY = value; } }
+        private bool IsStabilizing { get { return isStabilizing; } set { isStabilizing = value; } }
         private bool IsCalibrating { get { return isCalibrating; } set { isCalibrating = value; } }
         /// <summary>
         /// Returns the defaultPositionValue instance itself, so changes made through
@@ -51,19 +40,9 @@ namespace QuadrantsBeamPositioning.Beam
         private bool IsBusy { get { return isBusy; } set { isBusy = value; } }
         private bool IsPaused { get { return isPaused; } set { isPaused = value; } }
 
-        /// <summary>
-        /// Backed by optimizeElapsedSeconds: setting Tolerance changes that field, and anything
-        /// that updates optimizeElapsedSeconds changes Tolerance.
-        /// </summary>
-        private double Tolerance { get { return optimizeElapsedSeconds; } set { optimizeElapsedSeconds = value; } }
-        /// <summary>
-        /// Backed by outerTargetRatio, so Timeout and that field always hold the same value.
-        /// </summary>
-        private double Timeout { get { return outerTargetRatio; } set { outerTargetRatio = value; } }
-        /// <summary>
-        /// Backed by maxOffset; assigning Progress overwrites whatever maxOffset held.
-        /// </summary>
-        private double Progress { get { return maxOffset; } set { maxOffset = value; } }
+        private double Tolerance { get { return tolerance; } set { tolerance = value; } }
+        private double Timeout { get { return timeout; } set { timeout = value; } }
+        private double Progress { get { return progress; } set { progress = value; } }
 
         private BeamController ActiveController { get { return activeController; } set { activeController = value; } }
         private bool IsRunning { get { return isRunning; } set { isRunning = value; } }
@@ -77,15 +56,16 @@ namespace QuadrantsBeamPositioning.Beam
         private IOffsetCalibrationCalculator OffsetCalculator { get { return offsetCalculator; } set { offsetCalculator = value; } }
         private string CalibrationStatus { get { return calibrationStatus; } set { calibrationStatus = value; } }
         private bool IsCalibrated { get { return isCalibrated; } set { isCalibrated = value; } }
-        private string ErrorMessage { get { return errorMessage; } set { errorMessage = value; } }
+        public string SylosLogsRoot { get { return sylosLogsRoot; } private set { sylosLogsRoot = value; } }
         private IBeamViewModelInjection ViewModelInjection { get { return viewModelInjection; } set { viewModelInjection = value; } }
-        private int RetryCount { get { return retryCount; } set { retryCount = value; } }
+        public int LoggingIntervalMs { get { return loggingIntervalMs; } private set { loggingIntervalMs = value; } }
+        public int BeamId { get { return beamId; } private set { beamId = value; } }
         private bool IsEnabled { get { return isEnabled; } set { isEnabled = value; } }
         /// <summary>
         /// Same logger instance as the logger field; replacing it here redirects all logging that
         /// goes through that field.
         /// </summary>
-        private Serilog.ILogger Logger2 { get { return logger; } set { logger = value; } }
+        private Serilog.ILogger Logger { get { return logger; } set { logger = value; } }
 
         #endregion
     }

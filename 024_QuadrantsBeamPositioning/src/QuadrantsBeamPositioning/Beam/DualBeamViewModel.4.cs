@@ -23,11 +23,11 @@ namespace QuadrantsBeamPositioning.Beam
         protected DualBeamViewModel(LeanLocator topas, int topasBoardWithQuadrantsId, string sylosLogsFolder, int loggingInterval, string name, int firstMotorIndex, int quadrantBoardId, IBeamViewModelInjection injected, ILogger logger, int beamOrigin)
         {
 
-            this.Logger2 = logger;
+            this.Logger = logger;
             this.Topas = topas;
-            this.RetryCount = loggingInterval;
-            this.CounterValue = beamOrigin;
-            ErrorMessage = sylosLogsFolder;
+            this.LoggingIntervalMs = loggingInterval;
+            this.BeamId = beamOrigin;
+            SylosLogsRoot = sylosLogsFolder;
             IsEnabled = true;
             BeamName = name;
             RestClient = new JsonRestClientHelperV2(() => PassThroughUrl);
@@ -86,16 +86,17 @@ namespace QuadrantsBeamPositioning.Beam
                 Positioner2.PropertyChanged += Connection_PropertyChanged;
             }
 
+            PostSharpCommandBinder.BindCommands(this);
         }
         protected DualBeamViewModel(LeanLocator topas, string sylosLogsFolder, int loggingInterval, string name, int firstMotorIndex, IBeamViewModelInjection injected, ILogger logger, int beamOrigin)
         {
 
-            this.Logger2 = logger;
+            this.Logger = logger;
             this.Topas = topas;
-            ErrorMessage = sylosLogsFolder;
+            SylosLogsRoot = sylosLogsFolder;
             BeamName = name;
-            this.RetryCount = loggingInterval;
-            this.CounterValue = beamOrigin;
+            this.LoggingIntervalMs = loggingInterval;
+            this.BeamId = beamOrigin;
 
             //setup pairs of positioners for measurement
 
@@ -121,6 +122,10 @@ namespace QuadrantsBeamPositioning.Beam
 
             SelectedStage = Stages.FirstOrDefault();
 
+            Positioner1.PropertyChanged += Connection_PropertyChanged;
+            Positioner2.PropertyChanged += Connection_PropertyChanged;
+
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         /// <summary>
@@ -130,12 +135,12 @@ namespace QuadrantsBeamPositioning.Beam
         protected DualBeamViewModel(LeanLocator topas, string sylosLogsFolder, int loggingInterval, string name, int firstMotorIndex, List<CameraConnectionConfig> cameras, IBeamViewModelInjection injected, ILogger logger, int beamOrigin)
         {
 
-            this.Logger2 = logger;
+            this.Logger = logger;
             this.Topas = topas;
-            ErrorMessage = sylosLogsFolder;
+            SylosLogsRoot = sylosLogsFolder;
             BeamName = name;
-            this.RetryCount = loggingInterval;
-            this.CounterValue = beamOrigin;
+            this.LoggingIntervalMs = loggingInterval;
+            this.BeamId = beamOrigin;
 
             //setup pairs of positioners for measurement
 
@@ -160,6 +165,10 @@ namespace QuadrantsBeamPositioning.Beam
 
             SelectedStage = Stages.FirstOrDefault();
 
+            Positioner1.PropertyChanged += Connection_PropertyChanged;
+            Positioner2.PropertyChanged += Connection_PropertyChanged;
+
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         public async Task OptimizeOffsets(bool disableFeedback, bool isSuccessfull, CancellationToken cancel)

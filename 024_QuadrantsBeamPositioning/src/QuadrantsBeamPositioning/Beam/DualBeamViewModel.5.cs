@@ -118,7 +118,7 @@ namespace QuadrantsBeamPositioning.Beam
             {
                 // In sequential mode only the current stage drives feedback. The other selected
                 // stages are switched off while it settles.
-                if (MultiStepStrategy == MultiStepStabilizationStrategy.Sequential)
+                if (MultiStepStrategy == MultiStepStabilizationStrategy.OneByOne)
                 {
                     MoreEnumerable.ForEach(Stages.Where(d => stages.Contains(d.Index) && d != stage),
                         (d) => { d.TriggerFeedbackState(false); });

@@ -136,9 +136,10 @@ namespace QuadrantsBeamPositioning.Calibration
         private static Interaction GetOffsetCalibration(OpticalDevicesConfiguration conf, string offsetName)
         {
             // Compares only the first part of the split Type, so the "-@" suffix added on creation
-            // does not affect lookup.
+            // does not affect lookup. The split trims its parts, so the name is trimmed too (an
+            // empty name is the curve "BMO").
             return conf.AllInteractions
-                .Where(d => InteractionSH.SplitFullInteraction(d.Type).First() == $"{OffsetInteractionPrefix} " + offsetName)
+                .Where(d => InteractionSH.SplitFullInteraction(d.Type).First() == ($"{OffsetInteractionPrefix} " + offsetName).Trim())
                 .FirstOrDefault();
         }
     }

@@ -13,30 +13,33 @@ namespace QuadrantsBeamPositioning.Positioning
     public partial class BeamController : IDisposable
     {
         /// <summary>
-        /// Constructor is protected, so instances come only from this class or a subclass. The
-        /// index argument is stored as RetryCount.
+        /// The index (1 for the first mirror's stage, 2 for the second) names the stage's offsets,
+        /// default position and logged values.
         /// </summary>
-        protected BeamController(int index, IBeamPositionerInjection injected, IBeamPositionProvider beamPositionProvider,
+        public BeamController(int index, IBeamPositionerInjection injected, IBeamPositionProvider beamPositionProvider,
             IMotorProvider xMotor, IMotorProvider yMotor, ILogger logger)
         {
-            Logger = logger;
-            RetryCount = index;
+            if (logger != null)
+                this.logger = logger;
+            Index = index;
             Injected = injected;
 
-            SafetyChecker = new SafetyChecker(logger);
+            SafetyChecker = new SafetyChecker(Logger);
             // Named mutex keyed on the device name, created unowned, so separate processes driving
             // the same device share one lock.
-            InstanceMutex = new Mutex(false, Injected.SylosDeviceName);
+            instanceMutex = new Mutex(false, Injected.SylosDeviceName);
             
-            BeamPositionProvider = beamPositionProvider;
+            positionProvider = beamPositionProvider;
             // X is inverted, so the X motor moves opposite to the Y motor for the same correction
             // sign.
-            XAxisPositioner = new SingleAxisPositioner(xMotor, GetIsBeamWithinCorrectTarget, logger) { Invert = true };
-            YAxisPositioner = new SingleAxisPositioner(yMotor, GetIsBeamWithinCorrectTarget, logger);
+            XAxisPositioner = new SingleAxisPositioner(xMotor, GetIsBeamWithinCorrectTarget, Logger) { Invert = true };
+            YAxisPositioner = new SingleAxisPositioner(yMotor, GetIsBeamWithinCorrectTarget, Logger);
+            CurrentViewPortManager = SymmetricalViewPortManager;
             RegisterRelayCommands();
-            Averager = InitializeAverager();
-            ConnectionChecker = new ConnectionChecker("Position Provider");
+            averager = InitializeAverager();
+            connectionMonitor = PrepareConnectionChecker();
             GetIsShutterOpen = injected.GetIsShutterOpen;
+            lastTimeWithPower = DateTime.UtcNow;
 
             // The dummy provider only simulates feedback while feedback is enabled and the shutter
             // is open.
@@ -45,12 +48,12 @@ namespace QuadrantsBeamPositioning.Positioning
 
             Looper = new UpdateStateHelper(TimeSpan.FromMilliseconds(LooperUpdateMsWhenFeedbackOn), LooperCallback)
                 { IgnoreExceptions = true, LogExceptions = true, ExceptionLogCountLimit = 3 };
-            // Logging is set up only when a log root is given. Otherwise LogHandler and
-            // PositionStateHelper stay null.
+            // Logging is set up only when a log root is given. Otherwise logHandler and
+            // positionStateHelper stay null.
             if (!string.IsNullOrWhiteSpace(Injected.SylosLogsRoot))
             {
-                LogHandler = new SylosLogHandler(Injected.SylosLogsRoot, Injected.SylosDeviceName, GetDataTypesToLog());
-                PositionStateHelper = new UpdateStateHelper(TimeSpan.FromMilliseconds(Injected.LoggingIntervalMs), LogLooperCallback)
+                logHandler = new SylosLogHandler(Injected.SylosLogsRoot, Injected.SylosDeviceName, GetDataTypesToLog());
+                positionStateHelper = new UpdateStateHelper(TimeSpan.FromMilliseconds(Injected.LoggingIntervalMs), LogLooperCallback)
                     { IgnoreExceptions = true, LogExceptions = true, ExceptionLogCountLimit = 3 };
             }
         }

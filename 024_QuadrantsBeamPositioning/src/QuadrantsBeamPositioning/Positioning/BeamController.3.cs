@@ -1,9 +1,6 @@
 using BeamPositioning.Models;
-using Cameras.Shared;
-using GenericCollections;
 using PostSharp.Patterns.Model;
 using QuadrantsBeamPositioning.Positioning.Helpers;
-using QuadrantsBeamPositioning.Positioning.Models;
 using Serilog;
 using System;
 using System.ComponentModel;
@@ -17,6 +14,8 @@ namespace QuadrantsBeamPositioning.Positioning
     [NotifyPropertyChanged]
     public partial class BeamController : INotifyPropertyChanged, IDisposable
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
         #region Locks and sync
         object ChangeStateLock { get; } = new();
         UpdateStateHelper connectionStateHelper;
@@ -25,6 +24,8 @@ namespace QuadrantsBeamPositioning.Positioning
 
         #region Commands
         public ICommand StopCalibrationCommand { get; private set; }
+        public ICommand CalibrateCommand { get; private set; }
+        public ICommand TestPositioningCommand { get; private set; }
         #endregion
 
         #region Altering params
@@ -43,11 +44,15 @@ namespace QuadrantsBeamPositioning.Positioning
         /// <summary>
         /// Created on first use, so no averager exists until the position is first needed.
         /// </summary>
-        PositionAverager BeamPositionAverager => averager ??= new PositionAverager();
-        CancellationTokenSource logCancellation;
+        PositionAverager BeamPositionAverager => averager ??= InitializeAverager();
         CancellationTokenSource StabilizationSystemTestCTS { get; set; }
-        CancellationTokenSource cancelSource;
+        /// <summary>
+        /// Cancelled when the controller is disposed; the calibration and the positioning test
+        /// are linked to it.
+        /// </summary>
+        CancellationTokenSource cancelSource = new CancellationTokenSource();
         CancellationTokenSource CalibrationCTS { get; set; }
+        IBeamPositionProvider _bpp;
         public IBeamPositionProvider BeamPositionProvider
         {
             get
@@ -72,6 +77,8 @@ namespace QuadrantsBeamPositioning.Positioning
         /// Recomputed on every read from LimitColorHintOk; nothing is cached here.
         /// </summary>
         public Brush OnTargetBrushColorHint => Convert(LimitColorHintOk);
+
+        public bool LimitColorHintOk => IsBeamOnTarget && HasEnoughPower;
         #endregion
 
         #region Zero offset
@@ -87,18 +94,6 @@ namespace QuadrantsBeamPositioning.Positioning
         ILogger logger = Serilog.Log.ForContext<BeamController>();
         DateTime lastErrorTime;
         ILogger Logger => logger;
-        #endregion
-
-        #region Locks
-        Mutex instanceMutex;
-        object positionLock;
-        object feedbackLock;
-        #endregion
-
-        #region Position providing injections
-
-        IBeamPositionerInjection positionerInjection;
-
         #endregion
     }
 }

@@ -1,13 +1,8 @@
 using System;
-using System.Threading;
-using System.Windows.Input;
 using BeamPositioning.Models;
-using QuadrantsBeamPositioning.Positioning.Helpers;
 using QuadrantsBeamPositioning.Positioning.Models;
-using QuadrantsBeamPositioning.Positioning.ViewModels;
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.ViewportManagers;
-using SyviMex;
 using Utils;
 
 namespace QuadrantsBeamPositioning.Positioning;
@@ -28,15 +23,12 @@ public partial class BeamController
 {
     #region properties
 
-        /// <summary>
-        /// A Mutex must be released on the thread that acquired it, and it holds an OS handle, so
-        /// it belongs in Dispose.
-        /// </summary>
-        private Mutex DataLogMutex { get; } = new();
-
         private IBeamPositionerInjection Injected { get; } = null!;
 
-        private object LogLock { get; } = null!;
+        /// <summary>
+        /// Guards the log handler, which the logging timer writes to and Dispose closes.
+        /// </summary>
+        private object LogLock { get; } = new();
 
     #endregion
 }
@@ -59,31 +51,19 @@ public partial class BeamController
 
         public IViewportManager CurrentViewPortManager { get; } = null!;
 
-        public BeamSettings Settings { get; set; } = null!;
+        public BeamSettings Settings { get; set; } = new();
 
         private IViewportManager SymmetricalViewPortManager { get; } = new SymmetricDefaultViewportManager();
 
         public BeamPosition? LastPositionSwapInvariant { get; private set; }
 
-        private SylosLogHandler DataLogger { get; } = null!;
-
-        private UpdateStateHelper SylosLogLooper { get; } = new();
-
-        public string CalibrationErrorMessage { get; private set; } = null!;
+        public string CalibrationErrorMessage { get; private set; } = "";
 
         private BeamPosition? LastPositionRaw { get; set; }
 
-        public SafetyChecker? SafetyChecker { get; } = null;
-
         private readonly UpdateStateHelper? positionStateHelper;
 
-        private SingleAxisPositioner? primaryAxisPositioner;
-
-        private BeamSettings settings = null!;
-
         private readonly IBeamPositionProvider positionProvider = null!;
-
-        private SingleAxisPositioner? secondaryAxisPositioner;
 
         /// <summary>
         /// MinValue makes the first elapsed-time comparison always large, so the first check is
@@ -96,11 +76,5 @@ public partial class BeamController
         /// </summary>
         private DateTime startTime = DateTime.MaxValue;
 
-        private bool isRunning = false;
-
-        private DateTime lastUpdateTime = DateTime.MinValue;
-
-        private readonly ICommand? pendingCommand;
-
-        #endregion
+    #endregion
 }

@@ -1,32 +1,21 @@
 using System;
 using System.Threading;
-using QuadrantsBeamPositioning.Positioning.Models;
 
 namespace QuadrantsBeamPositioning.Positioning
 {
     public partial class BeamController : IDisposable
     {
         #region Variables
-        private CancellationTokenSource logCancellation;
-
-        private IBeamPositionerInjection positionerInjection;
-
         /// <summary>
-        /// Internal so other partial parts and the assembly can serialise positioner moves.
+        /// Serialises the reads of the position provider: the loop's and the calibration's.
         /// </summary>
-        internal object positionLock;
+        internal object positionLock = new object();
 
         /// <summary>
         /// Named mutex-style lock shared across controller instances, so only one controller drives
         /// the positioners at a time.
         /// </summary>
         private Mutex instanceMutex;
-
-        private object feedbackLock;
-
-        private bool isCalibrated;
-
-        private bool isEnabled;
 
         #endregion Variables
     }

@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reactive.Linq;
-using System.Windows;
-using System.Windows.Threading;
 using Utils;
 using BeamPositioning.Models;
 using SciChart.Charting.Model.DataSeries;
@@ -62,13 +60,17 @@ namespace QuadrantsBeamPositioning.Positioning
         void WatchMotorMoving(MotorMovedData data)
         {
             var diff = data.TargetPosition - data.PreviousTargetPosition;
-            // Scales the step back into units of the PID output; e.g. a step of 0.05 with PGain
-            // 0.1 gives 0.05 * 2 / 0.1 = 1, negated when Invert is set.
-            RecentMovementIndication = diff * 2 / PID.Settings.PGain * (Invert ? -1 : 1);
+            // Scales the step into the beam movement it causes: a calibrated PGain is half the
+            // motor units per beam unit, e.g. a step of 0.05 with PGain 0.1 gives 0.05 / 2 / 0.1 =
+            // 0.25, negated when Invert is set.
+            RecentMovementIndication = diff / 2 / PID.Settings.PGain * (Invert ? -1 : 1);
             LastTimeMotorMovedUTC = DateTime.UtcNow;
         }
 
-        public XyDataSeries<DateTime, double> PositionSeries { get; }
+        /// <summary>
+        /// The beam position on this axis over time, the newest 1000 samples.
+        /// </summary>
+        public XyDataSeries<DateTime, double> PositionSeries { get; } = new XyDataSeries<DateTime, double>() { FifoCapacity = 1000 };
 
         bool _IsFeedbackEnabled { get; set; }
 
@@ -179,6 +181,7 @@ namespace QuadrantsBeamPositioning.Positioning
             // Counted before the position read, so samples dropped by a communication error still
             // count toward settling.
             MotorNotMovedForSamplesCount++;
+            PositionSeries.Append(DateTime.Now, beamPosition);
 
             double currentActualPositionInPhysicalUnits;
             try
@@ -200,20 +203,19 @@ namespace QuadrantsBeamPositioning.Positioning
 
             if (IsFeedbackEnabled)
             {
-                bool isMotorMoving = false;
+                bool isMotorStatic = false;
                 try
                 {
-                    // The variable holds true when IsMotorMoving() returns false, so the branch
-                    // below runs only while the motor is idle; if the query throws it stays false
-                    // and no correction is made for this sample.
-                    isMotorMoving = !Motor.IsMotorMoving();
+                    // If the query throws this stays false and no correction is made for this
+                    // sample.
+                    isMotorStatic = !Motor.IsMotorMoving();
                 }
                 catch (MotorProviderCommunicationException)
                 {
                 }
 
                 // Check if the motor is static
-                if (isMotorMoving &&
+                if (isMotorStatic &&
                     // Check that the beam is not within the target yet (double target size for off position)
                     !GetIsBeamWithinCorrectTarget() &&
                     // Check if the movement made recently caused noticeable changes in the measured position
@@ -264,8 +266,8 @@ namespace QuadrantsBeamPositioning.Positioning
             if (positionChanged)
             {
                 var diff = position - currentTarget;
-                // This path divides by 2 where the observable path multiplies by 2; e.g. a step of
-                // 0.4 with PGain 0.1 gives 0.4 / 2 / 0.1 = 2.
+                // Same scale as the observed moves; e.g. a step of 0.4 with PGain 0.1 gives 0.4 /
+                // 2 / 0.1 = 2.
                 RecentMovementIndication = diff / 2 / PID.Settings.PGain * (Invert?-1:1);
             }
             
@@ -296,7 +298,7 @@ namespace QuadrantsBeamPositioning.Positioning
         #endregion
 
 
-        protected SingleAxisPositioner(
+        public SingleAxisPositioner(
             IMotorProvider motor,
             Func<bool> getIsBeamWithinCorrectTarget,
             Serilog.ILogger logger)

@@ -21,7 +21,13 @@ namespace QuadrantsBeamPositioning.Views
         /// PostSharp turns this auto-property into a WPF dependency property, so XAML can bind,
         /// style or animate it.
         /// </summary>
-        [DependencyProperty]
-        public bool ShowSimplified { get; set; }
+        public static readonly DependencyProperty ShowSimplifiedProperty =
+            DependencyProperty.Register(nameof(ShowSimplified), typeof(bool), typeof(BeamParametersView), new PropertyMetadata(false));
+
+        public bool ShowSimplified
+        {
+            get { return (bool)GetValue(ShowSimplifiedProperty); }
+            set { SetValue(ShowSimplifiedProperty, value); }
+        }
     }
 }

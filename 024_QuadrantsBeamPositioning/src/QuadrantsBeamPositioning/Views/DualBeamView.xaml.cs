@@ -1,12 +1,8 @@
-using DialogWindows;
 using PostSharp.Patterns.Xaml;
-using QuadrantsBeamPositioning.Interfaces;
-using QuadrantsBeamPositioning.PositionDataProviding;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PostSharp.Patterns.Model;
-using PostSharp.Extensibility;
 using QuadrantsBeamPositioning.Beam;
 
 namespace QuadrantsBeamPositioning.Views
@@ -21,12 +17,28 @@ namespace QuadrantsBeamPositioning.Views
         /// Defaults to the full view; the PostSharp aspect turns this into a dependency property so
         /// XAML can bind it.
         /// </summary>
-        [DependencyProperty] public bool ShowAsSimple { get; set; } = false;
-        [DependencyProperty] public bool ShowOffsetPresets { get; set; } = true;
+        public static readonly DependencyProperty ShowAsSimpleProperty =
+            DependencyProperty.Register(nameof(ShowAsSimple), typeof(bool), typeof(DualBeamView), new PropertyMetadata(false));
+
+        public static readonly DependencyProperty ShowOffsetPresetsProperty =
+            DependencyProperty.Register(nameof(ShowOffsetPresets), typeof(bool), typeof(DualBeamView), new PropertyMetadata(true));
+
+        public bool ShowAsSimple
+        {
+            get { return (bool)GetValue(ShowAsSimpleProperty); }
+            set { SetValue(ShowAsSimpleProperty, value); }
+        }
+
+        public bool ShowOffsetPresets
+        {
+            get { return (bool)GetValue(ShowOffsetPresetsProperty); }
+            set { SetValue(ShowOffsetPresetsProperty, value); }
+        }
 
         public DualBeamView()
         {
             InitializeComponent();
+            Utils.PostSharpCommandBinder.BindCommands(this);
         }
         /// <summary>
         /// Gets the actual data context.

@@ -6,9 +6,6 @@ using SciChart.Core.Extensions;
 using SciChart.Core.Utility.Mouse;
 using System.Windows;
 using System;
-using SciChart.Charting.Themes;
-using SciChart.Core;
-using SciChart.Core.Messages;
 
 namespace QuadrantsBeamPositioning.Views
 {

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using BeamPositioning.Models;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Xaml;
+using SciChart.Charting.Visuals.Axes;
 using SciChart.Data.Model;
 using Utils;
 
@@ -24,6 +25,7 @@ namespace QuadrantsBeamPositioning.Views
             NameScope.SetNameScope(Ann1, NameScope.GetNameScope(this));
             NameScope.SetNameScope(Ann2, NameScope.GetNameScope(this));
             DataContextChanged += QuadrantView_DataContextChanged;
+            PostSharpCommandBinder.BindCommands(this);
             ZoomOutToFullRange();
         }
 
@@ -48,8 +50,14 @@ namespace QuadrantsBeamPositioning.Views
         [PostSharpCommand]
         public ICommand ZoomOutCommand { get; private set; }
 
-        [DependencyProperty]
-        public bool ShowAsSimple { get; set; } = true;
+        public static readonly DependencyProperty ShowAsSimpleProperty =
+            DependencyProperty.Register(nameof(ShowAsSimple), typeof(bool), typeof(QuadrantView), new PropertyMetadata(true));
+
+        public bool ShowAsSimple
+        {
+            get { return (bool)GetValue(ShowAsSimpleProperty); }
+            set { SetValue(ShowAsSimpleProperty, value); }
+        }
 
         public void ZoomIn()
         {

@@ -16,7 +16,13 @@ namespace QuadrantsBeamPositioning.Views
         /// PostSharp turns this auto-property into a dependency property, so XAML can bind or style
         /// it and changes raise property notifications.
         /// </summary>
-        [DependencyProperty]
-        public bool ShowSimplified { get; set; }
+        public static readonly DependencyProperty ShowSimplifiedProperty =
+            DependencyProperty.Register(nameof(ShowSimplified), typeof(bool), typeof(SafetyParametersView), new PropertyMetadata(false));
+
+        public bool ShowSimplified
+        {
+            get { return (bool)GetValue(ShowSimplifiedProperty); }
+            set { SetValue(ShowSimplifiedProperty, value); }
+        }
     }
 }

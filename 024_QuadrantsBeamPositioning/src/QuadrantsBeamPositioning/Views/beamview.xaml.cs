@@ -1,4 +1,3 @@
-using MoreLinq;
 using QuadrantsBeamPositioning.Positioning;
 using QuadrantsBeamPositioning.Positioning.Helpers;
 using System.Windows;
@@ -9,15 +8,17 @@ using Utils;
 namespace QuadrantsBeamPositioning.Views
 {
     using PostSharp.Patterns.Model;
-    using PostSharp.Patterns.Xaml;
+    using PropertyChanged;
 
     [NotifyPropertyChanged]
+    [AddINotifyPropertyChangedInterface]
     public partial class BeamView : UserControl
     {
         public BeamView()
         {
             InitializeComponent();
             DataContextChanged += checkPositioner;
+            PostSharpCommandBinder.BindCommands(this);
         }
 
         public bool IsCamera { get; private set; }
@@ -25,8 +26,8 @@ namespace QuadrantsBeamPositioning.Views
         void checkPositioner(object sender, DependencyPropertyChangedEventArgs e)
         {
             // IsCamera is re-read on every DataContext change, so it follows whichever controller
-            // is currently assigned.
-            IsCamera = (DataContext as BeamController).IsPositionerCamera;
+            // is currently assigned (none: no camera).
+            IsCamera = (DataContext as BeamController)?.IsPositionerCamera == true;
         }
 
         public void UpdateSize()
@@ -37,7 +38,15 @@ namespace QuadrantsBeamPositioning.Views
         /// <summary>
         /// A dependency property so the layout mode can be bound from XAML.
         /// </summary>
-        [DependencyProperty] public bool ShowAsSimple { get; set; }
+        public static readonly DependencyProperty ShowAsSimpleProperty =
+            DependencyProperty.Register(nameof(ShowAsSimple), typeof(bool), typeof(BeamView),
+                new PropertyMetadata(false, (d, e) => ((BeamView)d).ShowAsNonSimple = !(bool)e.NewValue));
+
+        public bool ShowAsSimple
+        {
+            get { return (bool)GetValue(ShowAsSimpleProperty); }
+            set { SetValue(ShowAsSimpleProperty, value); }
+        }
 
         /// <summary>
         /// Chooses quadrant display or full camera image; the click handlers set it directly, while
@@ -45,7 +54,7 @@ namespace QuadrantsBeamPositioning.Views
         /// </summary>
         public bool ShowCameraAsQuadrant { get; set; }
 
-        public bool ShowAsNonSimple { get; set; }
+        public bool ShowAsNonSimple { get; set; } = true;
 
         [PostSharpCommand]
         public ICommand SwitchCameraNonCameraViewCommand { get; private set; }

@@ -6,7 +6,7 @@ using SciChart.Data.Model;
 
 namespace SciChart.Charting.ViewportManagers
 {
-    public class DefaultViewportManager
+    public class DefaultViewportManager : IViewportManager
     {
         public IRange CalculateNewYRange(IAxis yAxis, RenderPassInfo renderPassInfo)
         {

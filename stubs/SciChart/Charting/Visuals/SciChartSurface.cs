@@ -28,7 +28,7 @@ namespace SciChart.Charting.Visuals
         void ZoomExtents();
     }
 
-    public class SciChartSurface : Control, ISciChartSurface
+    public partial class SciChartSurface : Control, ISciChartSurface
     {
         public static readonly DependencyProperty XAxisProperty =
             DependencyProperty.Register(nameof(XAxis), typeof(IAxis), typeof(SciChartSurface), new PropertyMetadata(null, OnAxisChanged));

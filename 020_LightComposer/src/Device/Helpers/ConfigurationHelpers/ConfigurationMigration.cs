@@ -6,7 +6,6 @@ using Serilog;
 using System.Threading.Tasks;
 using VisualPropertyEditor;
 using Utils;
-using NotNullExtensions;
 
 namespace LightComposer.Device.Helpers.ConfigurationHelpers
 {

@@ -37,7 +37,7 @@ namespace LightComposer.Device.Helpers.ConfigurationHelpers
             // The baseline is updated before saving, so if the save throws, the same change will
             // not be retried.
             lastSerializedSettings = JsonConvert.SerializeObject(settings);
-            BeamSettings.SaveBeamStabilizationSettings(outputBeamStabilizer,
+            BeamHelpers.BeamSettings.SaveBeamStabilizationSettings(outputBeamStabilizer,
                 settingsWriteLock, configurationFilePaths,
                 logger);
 

@@ -11,7 +11,7 @@ namespace LightComposer.Device.Helpers.ExternalProcesses
         /// </summary>
         public static void LaunchTopasServerExeFromSerialNumber(string serialNumber)
         {
-            var url = Path.Combine(@"C:\Programs\WinTopas4\Resources\SelfHostedServer\", serialNumber, "Topas4Server.exe");
+            var url = Path.Combine(Globals.SelfHostedServersFolder, serialNumber, "Topas4Server.exe");
             
             if (!File.Exists(url))
             {

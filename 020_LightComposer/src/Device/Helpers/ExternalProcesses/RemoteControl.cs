@@ -3,16 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.ServiceModel.Web;
 using Utils;
-using VisualPropertyEditor;
 using WCFRestHelpGenerator.Generator;
-using ExtraGeneratedInterfaces;
 using ExternalServices;
 using ExternalServices.ExternalServicesV1;
 using Garlic;
 using LightComposer.Configuration;
 using LightComposer.ExternalServices;
 using Serilog;
-using ILightComposerChannelServices = ExternalServices.ILightComposerChannelServices;
 
 namespace LightComposer.Device.Helpers.ExternalProcesses
 {
@@ -86,7 +83,7 @@ namespace LightComposer.Device.Helpers.ExternalProcesses
                     typeof(ILightComposerV1MainServices), restBehaves,
                     opaExtensionV1RestServices, serialNumber),
                 remoteControlLauncher.CreateRestService(port, "/v1",
-                    typeof(ILightComposerChannelServices), new List<System.ServiceModel.Description.IServiceBehavior>(),
+                    typeof(ILightComposerChannelServices), restBehaves,
                     opaExtensionV1RestServices, serialNumber),
                 remoteControlLauncher.CreateRestService(port, "/v0/Main",
                     typeof(ILightComposerMainExternalServices), restBehaves,

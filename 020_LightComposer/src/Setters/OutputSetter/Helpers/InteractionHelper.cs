@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Garlic;
 using LightComposer.Setters.OutputSetter.Models;
 using Mint.OpticalSystem;
 using Mint.Services;

@@ -3,8 +3,6 @@ using BeamPositioning.Models;
 using EvmeVia.Cameras.GUI;
 using EvmeVia.Cameras.GUI.Beamprofiler2;
 using EvmeVia.Cameras.Models;
-using QuadrantsBeamPositioning.Detectors.PiezomotorBP;
-using QuadrantsBeamPositioning.ViewModel;
 using SciChart.Core.Extensions;
 
 namespace QuadrantsBeamPositioning.Detectors.Cameras

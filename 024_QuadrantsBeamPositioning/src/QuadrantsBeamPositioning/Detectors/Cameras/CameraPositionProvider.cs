@@ -1,7 +1,7 @@
 using BeamPositioning.Models;
-using EvmeVia.Abstractions.Cameras;
-using EvmeVia.Abstractions.PixelsCalculations;
 using EvmeVia.Cameras;
+using EvmeVia.Cameras.AlliedVision.Vimba;
+using EvmeVia.Cameras.Dummy;
 using EvmeVia.Cameras.GUI;
 using PostSharp.Patterns.Model;
 using PostSharp.Patterns.Xaml;
@@ -25,7 +25,7 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
 {
     [NotifyPropertyChanged]
     [DependencyObjectInstance]
-    public class CameraPositionProvider : CameraViewModel, IBeamPositionProvider, ICameraConfiguration
+    public class CameraPositionProvider : CameraViewModel, IBeamPositionProvider, ICameraConfiguration, IDisposable
     {
         public string SerialNumber { get; }
         public bool IsFirstFrameCaptured { get; private set; }
@@ -59,6 +59,25 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
         public Point SetpointRelativeToThisROI { get; private set; }
         private ILogger Logger { get; }
 
+        /// <summary>
+        /// Set once the camera acquires, cleared when it is lost.
+        /// </summary>
+        private bool IsAcquiring { get; set; }
+
+        /// <summary>
+        /// Lists the Allied Vision and the dummy cameras and, once a second, looks for the one of
+        /// this serial number until it is found and acquiring.
+        /// </summary>
+        public CameraPositionProvider(string serialNumber, ILogger logger)
+            : base(typeof(VimbaCamera), typeof(DummyCamera))
+        {
+            SerialNumber = serialNumber;
+            Logger = logger;
+            PostSharpCommandBinder.BindCommands(this);
+            CameraLooper = new UpdateStateHelper(TimeSpan.FromSeconds(1), CameraLoop)
+                { IgnoreExceptions = true, LogExceptions = true, ExceptionLogCountLimit = 3 };
+        }
+
         private void CameraPositionProvider_CameraInitialized(object sender, EventArgs e)
         {
             // The setpoint is set only after initialization because the conversion reads the
@@ -66,6 +85,7 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
             UniversalSetPoint = new Point(DelayedConfigToSet?.TargetX ?? 0, DelayedConfigToSet?.TargetY ?? 0);
 
             Camera.PropertyChanged += Camera_PropertyChanged;
+            IsAcquiring = true;
         }
 
         public void ApplyConfiguration(CameraConfiguration config)
@@ -217,6 +237,7 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
 
             // Clearing this makes CameraLoop attempt Initialize again on its next pass.
             IsCameraInitialized = false;
+            IsAcquiring = false;
 
             Logger.Error("{SerialNumber} Camera was disconnected", SerialNumber);
         }
@@ -226,6 +247,10 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
             // The first frame counts as captured only while a camera exists and at least one frame
             // id has arrived.
             IsFirstFrameCaptured = Camera != null && LastFrameID > 0;
+            if (IsAcquiring && Camera?.IsConnected != true)
+            {
+                BeamPositionViaCameras_CameraDisconnected(this, EventArgs.Empty);
+            }
             if (!IsCameraInitialized)
             {
                 IsFirstFrameCaptured = false;
@@ -271,7 +296,13 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
             var config = DelayedConfigToSet != null ? CameraHelper.ConvertSettingsToCameraConfig(DelayedConfigToSet) : null;
             // Acquisition starts asynchronously on the UI dispatcher. IsCameraInitialized is
             // therefore set before acquisition has actually begun.
-            Application.Current.Dispatcher.BeginInvoke(new Action(async () => await StartAcquisitionAsync(config)));
+            Application.Current.Dispatcher.BeginInvoke(new Action(async () =>
+            {
+                if (await StartAcquisitionAsync(config))
+                {
+                    CameraPositionProvider_CameraInitialized(this, EventArgs.Empty);
+                }
+            }));
 
             IsCameraInitialized = true;
         }
@@ -299,6 +330,7 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
             {
                 if (disposing)
                 {
+                    CameraLooper.Dispose();
                     StopRoutineListUpdate();
                     base.Dispose();
                     Camera?.Dispose();
@@ -308,7 +340,7 @@ namespace QuadrantsBeamPositioning.Detectors.Cameras
             }
         }
 
-        public void Dispose()
+        public new void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);

@@ -42,9 +42,9 @@ namespace QuadrantsBeamPositioning.Detectors.Quadrants
         public QuadrantPositionProvider(QuadrantBoard quadrantBoard, int quadrantId)
         {
             QuadrantBoard = quadrantBoard;
-            if (QuadrantId < 0 || QuadrantId > 1)
+            if (quadrantId < 0 || quadrantId > 1)
             {
-                throw new ArgumentOutOfRangeException();
+                throw new ArgumentOutOfRangeException(nameof(quadrantId));
             }
             QuadrantId = quadrantId;
         }

@@ -3,6 +3,7 @@ using BeamPositioning.Models;
 using Mint.Abstractions.Generic;
 using MoreLinq;
 using QuadrantsBeamPositioning.Positioning.Models;
+using QuadrantsBeamPositioning.Positioning.Motors;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -57,6 +58,9 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
 
             var yTestResults = await TestSingleAxis(yPositioner.Motor, getCurrentSnapshot, safetySettings, Math.Sqrt(10), cancel);
             var (yResult, yAxisGain) = DecideAxisAndGain(yTestResults, false, logger, ratio);
+
+            // A sweep cut short by a stop leaves the axes as they were.
+            cancel.ThrowIfCancellationRequested();
 
             // Each motor must move the beam along a different axis
             if ((int)xResult * (int)yResult != -1)
@@ -220,16 +224,22 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
             internal Func<uint> GetBeamOnTargetCounter { get; set; }
 
             internal Func<TimeSpan> GetLastTimeToReachTarget { get; set; }
+
+            /// <summary>
+            /// Each test gets its own folder below, where its results are written.
+            /// </summary>
+            internal string TestsFolder { get; set; }
         }
 
         /// <summary>
         /// Runs until cancelled, with feedback off while the random targets are set. Each run then
-        /// records feedback steps for up to 10 s, or until the on-target counter passes 100.
+        /// records feedback steps for up to 10 s, or until the on-target counter passes 100. The
+        /// finished runs are returned and written to the test's folder.
         /// </summary>
         internal static async Task<List<PositioningTestResult>> PerformPositioningTest(CalibrationTestInputs inputs, SafetySettings safetySettings, CancellationToken cancel)
         {
             var testId = Guid.NewGuid().ToString().Substring(0, 6);
-            var testFolder = System.IO.Path.Combine(Configuration.GlobalSettings.TempFolder, "Tests_01", testId);
+            var testFolder = System.IO.Path.Combine(inputs.TestsFolder, "Tests_01", testId);
             System.IO.Directory.CreateDirectory(testFolder);
 
             // If the beam is not on target yet, let the feedback bring it there first
@@ -258,8 +268,16 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
                 // Delay before polling so the motors have started moving.
                 await Task.Delay(100);
 
-                await MotorHelpers.WaitTillMotorReachedPosition(inputs.XAxisPositioner.Motor, TimeSpan.FromSeconds(10), cancel);
-                await MotorHelpers.WaitTillMotorReachedPosition(inputs.YAxisPositioner.Motor, TimeSpan.FromSeconds(10), cancel);
+                // Stopping while the motors travel ends the test with the runs finished so far.
+                try
+                {
+                    await MotorHelpers.WaitTillMotorReachedPosition(inputs.XAxisPositioner.Motor, TimeSpan.FromSeconds(10), cancel);
+                    await MotorHelpers.WaitTillMotorReachedPosition(inputs.YAxisPositioner.Motor, TimeSpan.FromSeconds(10), cancel);
+                }
+                catch (TaskCanceledException)
+                {
+                    break;
+                }
 
                 // One more delay to allow beam position to settle
                 await Task.Delay(100);
@@ -290,6 +308,7 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
                 results.Add(result);
             }
 
+            System.IO.File.WriteAllText(System.IO.Path.Combine(testFolder, "results.json"), Newtonsoft.Json.JsonConvert.SerializeObject(results, Newtonsoft.Json.Formatting.Indented));
             return results;
         }
 

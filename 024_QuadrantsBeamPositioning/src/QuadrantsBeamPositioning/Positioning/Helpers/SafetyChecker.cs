@@ -2,16 +2,12 @@ using PostSharp.Patterns.Model;
 using Serilog;
 using System;
 using System.ComponentModel;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Runtime.CompilerServices;
-using PostSharp.Patterns.Xaml;
-using System.Windows;
-using System.Windows.Media.TextFormatting;
+using System.Threading;
 using QuadrantsBeamPositioning.Configuration;
-using System.Windows.Controls;
 using System.Linq;
 using BeamPositioning.Models;
 using Utils;
@@ -47,9 +43,9 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
 
         /// <summary>
         /// Red when any critical error is present, otherwise orange. A new brush is built on each
-        /// read.
+        /// read. Typed object, so the checker's properties can be listed where WPF is missing.
         /// </summary>
-        public SolidColorBrush ErrorColor => HasCriticalErrors ? new SolidColorBrush(Color.FromRgb(248, 53, 53)) : new SolidColorBrush(Color.FromRgb(248, 182, 85));
+        public object ErrorColor => HasCriticalErrors ? new SolidColorBrush(Color.FromRgb(248, 53, 53)) : new SolidColorBrush(Color.FromRgb(248, 182, 85));
         
         [PostSharpCommand]
         public ICommand ClearErrorsCommand { get; private set; }   
@@ -61,16 +57,33 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
 
         private Serilog.ILogger Logger { get; } 
 
-        protected SafetyChecker(Serilog.ILogger logger)
+        /// <summary>
+        /// The context of the thread that built the checker: the UI thread's in the program, none
+        /// where no UI runs.
+        /// </summary>
+        private SynchronizationContext UiContext { get; } = SynchronizationContext.Current;
+
+        public SafetyChecker(Serilog.ILogger logger)
         {
             Logger = logger;           
+            PostSharpCommandBinder.BindCommands(this);
+        }
+
+        /// <summary>
+        /// The collection is bound to the UI, so it is only changed on the UI thread; Send blocks
+        /// until the change is done.
+        /// </summary>
+        private void ChangeErrors(Action change)
+        {
+            if (UiContext == null || SynchronizationContext.Current == UiContext)
+                change();
+            else
+                UiContext.Send(_ => change(), null);
         }
 
         public void ClearErrors()
         {
-            // The collection is bound to the UI, so it is only changed on the dispatcher thread;
-            // Invoke blocks until the change is done.
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            ChangeErrors(() =>
             {
                 Errors.Clear();
             });
@@ -93,7 +106,7 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
             // counts it instead of adding a duplicate or logging it again.
             if (!Errors.Any(e => e.ErrorId == errorId))
             {
-                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                ChangeErrors(() =>
                 {
                     Errors.Add(error);
                 });
@@ -136,7 +149,7 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
             // collection while enumerating it would throw.
             Errors.Where(e => e.ErrorId == errorId && e.Severity != ErrorSeverity.Critical).ToList().ForEach(e =>
             {
-                System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                ChangeErrors(() =>
                 {
                     Errors.Remove(e);
                 });

@@ -7,7 +7,7 @@ namespace QuadrantsBeamPositioning.Positioning.Models
     /// One random-start run of a positioning test. Steps holds Before, every intermediate snapshot,
     /// and After, in that order.
     /// </summary>
-    class PositioningTestResult
+    public class PositioningTestResult
     {
         public int Index { get; set; }
         public PositioningSnapshot Before { get; set; }

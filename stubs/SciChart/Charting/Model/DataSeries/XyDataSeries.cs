@@ -1,6 +1,7 @@
 // Stand-in for SciChart's SciChart.Charting.Model.DataSeries.XyDataSeries (SciChart is not served):
 // holds X/Y points in the order they are appended and searches them by X (sorted ascending). Its
-// extents are read as doubles (a DateTime as its ticks).
+// extents are read as doubles (a DateTime as its ticks). With a FifoCapacity it keeps only the newest
+// points.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,6 +27,17 @@ namespace SciChart.Charting.Model.DataSeries
             get => xValues.Capacity;
             set { xValues.Capacity = value; yValues.Capacity = value; }
         }
+
+        /// <summary>
+        /// When set, appending beyond this many points drops the oldest ones.
+        /// </summary>
+        public int? FifoCapacity { get; set; }
+
+        /// <summary>
+        /// Points whose X does not grow (such as a parametric trace) are accepted; FindIndex needs
+        /// sorted X.
+        /// </summary>
+        public bool AcceptsUnsortedData { get; set; }
 
         public IList<TX> XValues => xValues;
 
@@ -71,6 +83,7 @@ namespace SciChart.Charting.Model.DataSeries
         {
             xValues.Add(x);
             yValues.Add(y);
+            DropOverFifoCapacity();
         }
 
         public void Append(IEnumerable<TX> x, IEnumerable<TY> y)
@@ -81,6 +94,23 @@ namespace SciChart.Charting.Model.DataSeries
                 throw new InvalidOperationException("X and Y values must have the same count.");
             xValues.AddRange(xs);
             yValues.AddRange(ys);
+            DropOverFifoCapacity();
+        }
+
+        public void Clear()
+        {
+            xValues.Clear();
+            yValues.Clear();
+        }
+
+        private void DropOverFifoCapacity()
+        {
+            var over = FifoCapacity.HasValue ? Count - FifoCapacity.Value : 0;
+            if (over > 0)
+            {
+                xValues.RemoveRange(0, over);
+                yValues.RemoveRange(0, over);
+            }
         }
 
         public int FindIndex(IComparable x, SearchMode searchMode = SearchMode.Exact)

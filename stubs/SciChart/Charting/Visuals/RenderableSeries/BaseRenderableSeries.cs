@@ -24,6 +24,11 @@ namespace SciChart.Charting.Visuals.RenderableSeries
 
         public bool IsHit { get; set; }
         public int DataSeriesIndex { get; set; }
+
+        /// <summary>
+        /// The X value of the point found; null when there is none.
+        /// </summary>
+        public IComparable XValue { get; set; }
     }
 
     public interface IHitTestProvider
@@ -61,7 +66,7 @@ namespace SciChart.Charting.Visuals.RenderableSeries
 
         /// <summary>
         /// Hits the data point whose pixel lies nearest rawPoint (in the surface's pixels) within
-        /// HitTestRadius; DataSeriesIndex is its index in the data series.
+        /// HitTestRadius; DataSeriesIndex is its index in the data series, XValue its X.
         /// </summary>
         private sealed class NearestPointHitTestProvider : IHitTestProvider
         {
@@ -88,7 +93,7 @@ namespace SciChart.Charting.Visuals.RenderableSeries
                     if (distance < bestDistance)
                     {
                         bestDistance = distance;
-                        best = new HitTestInfo { DataSeriesIndex = i };
+                        best = new HitTestInfo { DataSeriesIndex = i, XValue = data.XValues[i] as IComparable };
                     }
                 }
                 best.IsHit = bestDistance <= HitTestRadius;

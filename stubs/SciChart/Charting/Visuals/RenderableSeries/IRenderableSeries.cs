@@ -1,5 +1,5 @@
 // Stand-in for SciChart's SciChart.Charting.Visuals.RenderableSeries.IRenderableSeries (SciChart is not
-// served): a drawn series, its data and its axes.
+// served): a drawn series, its data, its axes and its hit test.
 using SciChart.Charting.Model.DataSeries;
 using SciChart.Charting.Visuals.Axes;
 
@@ -10,5 +10,6 @@ namespace SciChart.Charting.Visuals.RenderableSeries
         IDataSeries DataSeries { get; set; }
         IAxis XAxis { get; set; }
         IAxis YAxis { get; set; }
+        IHitTestProvider HitTestProvider { get; }
     }
 }
