@@ -20,55 +20,6 @@ using Newtonsoft.Json.Linq;
 using UdpLocatorV2;
 using Xunit;
 
-[CollectionDefinition("Device servers")]
-public class DeviceServersCollection : ICollectionFixture<SelfHostedServersFolder>
-{
-}
-
-/// <summary>
-/// A temporary self-hosted servers folder whose master copy is the stand-in server built beside
-/// the tests; discovery runs on a free port of 127.0.0.1 only, for the servers too.
-/// </summary>
-public sealed class SelfHostedServersFolder : IDisposable
-{
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "LightComposerTests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-    public SelfHostedServersFolder()
-    {
-        var master = Path.Combine(Folder, SelfHostedServer.MasterCopyFolderName);
-        Directory.CreateDirectory(master);
-        foreach (var file in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory)
-                     .Where(d => d.EndsWith(".dll") || Path.GetFileName(d).StartsWith("Topas4Server.exe")))
-        {
-            File.Copy(file, Path.Combine(master, Path.GetFileName(file)));
-        }
-        SelfHostedServer.SelfHostedServerFolder = Folder;
-
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-        {
-            UdpServiceFinder.Port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-        }
-        Environment.SetEnvironmentVariable("MINT_DISCOVERY_PORT", UdpServiceFinder.Port.ToString());
-        MintServicesClientHelpers.SearchAddresses = new List<IPAddress> { IPAddress.Loopback };
-    }
-
-    public void Dispose()
-    {
-        try
-        {
-            Directory.Delete(Folder, true);
-        }
-        catch (IOException)
-        {
-        }
-    }
-}
-
-class UserAccessLevel : IAccessLevelProvider
-{
-    public int AccessLevel => 0;
-}
-
 /// <summary>
 /// A self-hosted stand-in server with a small LightComposer device, and a ServicesProvider
 /// connected to it.

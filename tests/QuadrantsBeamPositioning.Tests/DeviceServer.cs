@@ -22,55 +22,6 @@ using UdpLocatorV2;
 using Utils;
 using Xunit;
 
-[CollectionDefinition("Device servers")]
-public class DeviceServersCollection : ICollectionFixture<SelfHostedServersFolder>
-{
-}
-
-/// <summary>
-/// A temporary self-hosted servers folder whose master copy is the stand-in server built beside
-/// the tests; discovery runs on a free port of 127.0.0.1 only, for the servers too.
-/// </summary>
-public sealed class SelfHostedServersFolder : IDisposable
-{
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "BeamPositioningTests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-    public SelfHostedServersFolder()
-    {
-        var master = Path.Combine(Folder, SelfHostedServer.MasterCopyFolderName);
-        Directory.CreateDirectory(master);
-        foreach (var file in Directory.EnumerateFiles(AppDomain.CurrentDomain.BaseDirectory)
-                     .Where(d => d.EndsWith(".dll") || Path.GetFileName(d).StartsWith("Topas4Server.exe")))
-        {
-            File.Copy(file, Path.Combine(master, Path.GetFileName(file)));
-        }
-        SelfHostedServer.SelfHostedServerFolder = Folder;
-
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-        {
-            UdpServiceFinder.Port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-        }
-        Environment.SetEnvironmentVariable("MINT_DISCOVERY_PORT", UdpServiceFinder.Port.ToString());
-        MintServicesClientHelpers.SearchAddresses = new List<IPAddress> { IPAddress.Loopback };
-    }
-
-    public void Dispose()
-    {
-        try
-        {
-            Directory.Delete(Folder, true);
-        }
-        catch (IOException)
-        {
-        }
-    }
-}
-
-class UserAccessLevel : IAccessLevelProvider
-{
-    public int AccessLevel => 0;
-}
-
 /// <summary>
 /// A device's motors as Garlic's motors view model lists them, each a Mint MotorClient on the
 /// device's motors service, read from the device again 100 ms after each read. Garlic's own view
