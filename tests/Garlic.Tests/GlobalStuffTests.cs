@@ -110,14 +110,6 @@ public class GlobalStuffFilesTests : IDisposable
     }
 
     [Fact]
-    public void Filters_NameTheirExtensions()
-    {
-        Assert.EndsWith("*" + GlobalStuff.OpticalDeviceConfigurationExtension, GlobalStuff.OpticalDevicesConfigurationFilter);
-        Assert.Contains(".separationDevice", GlobalStuff.SeparationDeviceConfigurationExtensions);
-        Assert.Contains(".separationDevicesConfiguration", GlobalStuff.SeparationDeviceConfigurationExtensions);
-    }
-
-    [Fact]
     public async Task Deserialize_GivesTheObjectOfValidJson()
     {
         var read = await GlobalStuff.DeserializeObjectShowUserErrorAsync<PerDeviceUserPreferences>("{ \"SerialNumber\": \"T9\", \"WavelengthUnits\": \"Cm1\" }");

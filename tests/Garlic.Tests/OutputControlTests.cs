@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Threading.Tasks;
 using Garlic;
 using Mint.Abstractions.Generic;
@@ -161,6 +164,13 @@ public class OutputControlTests
                 Assert.True(output.OpticalOutput.IsPreset);
                 Assert.True(output.SetWavelength(new WavelengthDataSingleInteraction(1300, Device.Interaction)).IsSuccess);
                 Assert.False(output.OpticalOutput.IsPreset);
+
+                // A recent wavelength is recalled as the unsaved preset it was kept as. Under Mono
+                // the WCF client names an XML body after its derived type, so the body goes over
+                // plain HTTP as the JSON client writes it on Windows.
+                var recalled = new MemoryStream();
+                new DataContractJsonSerializer(typeof(WavelengthDataSingleInteraction)).WriteObject(recalled, current);
+                Assert.Contains("\"IsSuccess\":true", device.SendRaw("POST", MintServicesPaths.WavelengthControl, "/SetWavelength", Encoding.UTF8.GetString(recalled.ToArray()), "application/json"));
             }
         }
     }

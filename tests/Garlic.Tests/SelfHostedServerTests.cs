@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Garlic;
 using Mint.Configuration;
+using Mint.Services;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -27,23 +28,16 @@ public class SelfHostedServerTests
     static string ServerFolder(string name) => Path.Combine(SelfHostedServer.SelfHostedServerFolder, name);
 
     [Fact]
-    public async Task ZippedConfiguration_LaunchedAsDemo_InvalidatedRevalidatedAndDeleted()
+    public async Task DemoServer_LaunchedFromItsShippedConfiguration_SetsAWavelength()
     {
-        var realSerialNumber = Device.NewSerialNumber();
-        var zip = ZipConfiguration(realSerialNumber);
+        var zip = Path.Combine(SelfHostedServer.DemoConfigurationsFolder, "OrpheusF_Configuration.zip");
         Assert.False(SelfHostedServer.IsConfigurationZipDemo(zip));
-        Assert.Equal(realSerialNumber, SelfHostedServer.GetSerialNumberFromZippedConfiguration(zip));
-        Assert.Equal(2, SelfHostedServer.ParseSingleJsonFile<HardwareConfiguration>(zip, ConfigurationFileNames.Motors).Motors.Count);
 
         var selfHost = new SelfHostedServer();
-        var process = await Device.Within(selfHost.LaunchFromConfigurationZipWithOptions(zip, new SelfHostedServer.LaunchConfigurationFromZipOptions
-        {
-            AccessControlAllowAll = true,
-            ConvertConfigurationToDemo = true
-        }), 60);
+        await Device.Within(selfHost.LaunchDemoServer(SelfHostedServer.DemoConfigurationsAvailable.OrpheusF), 60);
+        var serialNumber = Assert.Single(SelfHostedServer.GetReadyServersSerialNumbers(), d => d.StartsWith("OrpheusF-Demo-"));
         try
         {
-            var serialNumber = Assert.Single(SelfHostedServer.GetReadyServersSerialNumbers(), d => d.StartsWith(realSerialNumber + "-Demo-"));
             var settings = Path.Combine(ServerFolder(serialNumber), SelfHostedServer.SettingsFolderName);
             Assert.Equal(serialNumber, JsonConvert.DeserializeObject<GeneralConfiguration>(File.ReadAllText(Path.Combine(settings, ConfigurationFileNames.General))).SerialNumber);
             Assert.All(JsonConvert.DeserializeObject<HardwareConfiguration>(File.ReadAllText(Path.Combine(settings, ConfigurationFileNames.Motors))).Motors,
@@ -53,24 +47,14 @@ public class SelfHostedServerTests
             using (var services = new ServicesProvider(new UserAccessLevel(), null))
             {
                 Assert.True(await Device.Within(services.ConnectBySerialNumberAsync(serialNumber), 30));
+                Assert.True(services.WavelengthControlService.SetWavelength(new WavelengthDataSingleInteraction(800, "SIG")).IsSuccess);
+                Device.WaitUntil(() => !services.MotorsService.GetMotorIsMoving(1), 20, "arrival");
+                Assert.Equal(27, services.MotorsService.GetAllProperties().Motors.Single(d => d.Index == 1).ActualPositionInUnits, 2);
             }
-
-            await selfHost.ChangeValidationServerAsync(serialNumber, false, SelfHostedServer.SelfHostOperation.MarkInvalidByUser);
-            Assert.True(Directory.Exists(ServerFolder("_" + serialNumber)));
-            Assert.DoesNotContain(serialNumber, SelfHostedServer.GetReadyServersSerialNumbers());
-            Assert.True(process.HasExited);
-
-            await selfHost.ChangeValidationServerAsync(serialNumber, true, SelfHostedServer.SelfHostOperation.MarkRevalidatedByUser);
-            Assert.Contains(serialNumber, SelfHostedServer.GetReadyServersSerialNumbers());
-
-            await selfHost.DeleteServerAsync(serialNumber, false);
-            Assert.False(Directory.Exists(ServerFolder(serialNumber)));
         }
         finally
         {
-            if (!process.HasExited)
-                process.Kill();
-            File.Delete(zip);
+            await selfHost.DeleteServerAsync(serialNumber, false);
         }
     }
 

@@ -16,7 +16,8 @@ public class DeviceServersCollection : ICollectionFixture<SelfHostedServersFolde
 
 /// <summary>
 /// A temporary self-hosted servers folder whose master copy is the stand-in server built beside
-/// the tests; discovery runs on a free port of 127.0.0.1 only, for the servers too.
+/// the tests; discovery runs on a free port, which the servers listen on at every address, and is
+/// searched on the loopback broadcast, so every server on the port answers.
 /// </summary>
 public sealed class SelfHostedServersFolder : IDisposable
 {
@@ -38,7 +39,7 @@ public sealed class SelfHostedServersFolder : IDisposable
             UdpServiceFinder.Port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
         }
         Environment.SetEnvironmentVariable("MINT_DISCOVERY_PORT", UdpServiceFinder.Port.ToString());
-        MintServicesClientHelpers.SearchAddresses = new List<IPAddress> { IPAddress.Loopback };
+        MintServicesClientHelpers.SearchAddresses = new List<IPAddress> { IPAddress.Parse("127.255.255.255") };
     }
 
     public void Dispose()

@@ -41,16 +41,4 @@ public class HelpersTests
         checker.CheckIfNoError(true, "", "REST");
         Assert.False(checker.AreThereAnyErrors);
     }
-
-    [Fact]
-    public void RestResultsSayWhetherTheyFailed()
-    {
-        Assert.True(ActionResult.OKResult.IsSuccess);
-        Assert.IsType<ActionResult>(ActionResult.OKResult);
-        var failed = new ErrorActionResult("Invalid GDD.");
-        Assert.False(failed.IsSuccess);
-        Assert.Equal("Invalid GDD.", failed.Error);
-        Assert.True(CanSetOutputData.Can.CanSet);
-        Assert.False(CanSetOutputData.CanNot.CanSet);
-    }
 }

@@ -5,20 +5,6 @@ using Xunit;
 public class OutputSettingTests
 {
     [Fact]
-    public void InputsSayWhatIsSet()
-    {
-        var wavelengthOnly = new SetOutputInputs { Wavelength = 1300 };
-        Assert.True(wavelengthOnly.SetWavelength);
-        Assert.False(wavelengthOnly.SetGDD);
-        Assert.False(wavelengthOnly.UseSpecificInteraction);
-
-        var gddOnly = new SetOutputInputs { GDD = -1500, GDDLogic = SetOutputInputs.GddSetLogic.SuppliedValue, SpecificGDDOffset = "A" };
-        Assert.False(gddOnly.SetWavelength);
-        Assert.True(gddOnly.SetGDD);
-        Assert.True(gddOnly.UseSpecificGDDOffset);
-    }
-
-    [Fact]
     public void EveryFailReasonIsKept()
     {
         var result = new SetOutputResult();

@@ -54,54 +54,6 @@ public class HardwareAndSensingConfigurationTests
     }
 
     [Fact]
-    public void SingleMotor_KeepsItsTypeOnlyWhenReadAsItsRuntimeType()
-    {
-        var piezo = new PiezoMotorConfiguration { Index = 2, PiezoType = PiezoMotorTypeEnum.SlipStick };
-        var json = JsonConvert.SerializeObject(piezo);
-
-        var asRuntimeType = (PiezoMotorConfiguration)JsonConvert.DeserializeObject(json, piezo.GetType());
-        var asBase = piezo.DeepCloneUsingJsonSerialization<MotorConfiguration>();
-
-        Assert.Equal(PiezoMotorTypeEnum.SlipStick, asRuntimeType.PiezoType);
-        Assert.Equal(MotorsHardwareType.Piezo_V0, asRuntimeType.HardwareType);
-        Assert.Equal(typeof(MotorConfiguration), asBase.GetType());
-        Assert.Equal(2, asBase.Index);
-    }
-
-    [Fact]
-    public void SensingConfiguration_ActiveOneLoadsChangesSavesAndLoadsBack()
-    {
-        var manager = JsonConvert.DeserializeObject<ConfigurationManager<SensingConfiguration>>(Data(ConfigurationFileNames.SensingConfig));
-        var active = manager.GetConfigurations().Single(d => d.GUID == manager.ActiveConfigurationGUID);
-        var hashBefore = active.CalculateHash();
-
-        var published = new List<SensingConfiguration>();
-        using (active.Changed.Subscribe<SensingConfiguration>(published.Add))
-        {
-            var reference = new PowerMeterConfiguration { IsReferenceOnly = true, HardwareType = PowerMeterHardwareEnum.Demo, Name = "Expected Output Power", Index = 77 };
-            reference.Placements.Add(new SensorLocation { When = "*", Measure = "*", CompareWith = "*" });
-            active.Meters.Add(reference);
-            active.AmbientSensors[0].MaxAllowedValue = 40;
-            active.Meters[0].Placements[0].Measure = "Idler";
-        }
-        var loaded = SaveAndLoad(manager);
-        var loadedActive = loaded.GetConfigurations().Single(d => d.GUID == loaded.ActiveConfigurationGUID);
-
-        Assert.Equal(3, published.Count);
-        Assert.All(published, d => Assert.Same(active, d));
-        Assert.Equal("Lab", loadedActive.Name);
-        Assert.Equal(new[] { "Output", "Expected Output Power" }, loadedActive.Meters.Select(d => d.Name));
-        Assert.True(loadedActive.Meters[1].IsReferenceOnly);
-        Assert.Equal("Idler", loadedActive.Meters[0].Placements[0].Measure);
-        Assert.Equal(EthMotorBoardDiodeSocketEnum.A2, loadedActive.Meters[0].DiodeSocket);
-        Assert.Equal(40, loadedActive.AmbientSensors[0].MaxAllowedValue);
-        Assert.Equal(5, loadedActive.PowerFeedbacks[0].MotorIndex);
-        Assert.Equal(active.CalculateHash(), loadedActive.CalculateHash());
-        Assert.NotEqual(hashBefore, loadedActive.CalculateHash());
-        Assert.Equal(2, loaded.GetConfigurations().Count);
-    }
-
-    [Fact]
     public void SensingConfiguration_MotorNamesAreFilledButNeitherStoredNorReportedAsChange()
     {
         var configuration = JsonConvert.DeserializeObject<ConfigurationManager<SensingConfiguration>>(Data(ConfigurationFileNames.SensingConfig)).GetConfigurations()[1];

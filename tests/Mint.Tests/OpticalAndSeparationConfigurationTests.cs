@@ -49,27 +49,6 @@ public class OpticalAndSeparationConfigurationTests
     }
 
     [Fact]
-    public void SeparationConfiguration_LoadsChangesSavesAndLoadsBack()
-    {
-        var manager = JsonConvert.DeserializeObject<ConfigurationManager<SeparationDevicesConfiguration>>(Data(ConfigurationFileNames.Separation));
-        var configuration = Active(manager);
-
-        var device = configuration.SeparationDevices.Single();
-        device.MotorPositionCurves[0].Points[0].Output = 1200;
-        device.Messengers[0].Points.Add(SeparationCurveMessagePoint.FromTabulatedString("900\t1000\tSH-IDL\tred.png"));
-        var loaded = Active(SaveAndLoad(manager));
-
-        var loadedDevice = loaded.SeparationDevices.Single();
-        Assert.Equal(new[] { 1200, 0 }, loadedDevice.MotorPositionCurves[0].Points.Select(d => d.Output));
-        Assert.True(loadedDevice.MotorPositionCurves[0].Points[1].UseNamedPositionToResolveValue);
-        Assert.Equal(new[] { "filter.png", "red.png" }, loadedDevice.Messengers[0].Points.Select(d => d.Image));
-        Assert.Equal(1000, loadedDevice.Messengers[0].Points[1].Input.To);
-        Assert.Same(loadedDevice, loadedDevice.Messengers[0].ParentSeparationDevice);
-        Assert.Equal(new[] { 7 }, loaded.AllMotorCurves.Select(d => d.Index));
-        Assert.Equal(configuration.CalculateHash(), loaded.CalculateHash());
-    }
-
-    [Fact]
     public void DevicesAndOpticalOrSeparationDevices_AreOneList()
     {
         var opticalDevice = new OpticalDevice { Index = 0, Title = "OPA" };

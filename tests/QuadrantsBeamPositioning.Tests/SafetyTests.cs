@@ -87,22 +87,22 @@ public class SafetyTests
             else
                 stage.XMotor.TrySetPosition(10.6);
 
-            Wait.Until(() => !stage.Controller.IsFeedbackEnabled, 5, "the loop stopped");
+            Wait.Until(() => stage.Injection.CriticalStops == 1, 5, "the loop stopped");
+            Assert.False(stage.Controller.IsFeedbackEnabled);
             Assert.True(stage.HasReported(errorId));
             Assert.Contains(stage.Controller.SafetyChecker.Errors, d => d.ErrorId == errorId && d.IsCritical);
             Assert.True(stage.Controller.SafetyChecker.HasCriticalErrors);
-            Assert.Equal(1, stage.Injection.CriticalStops);
             Assert.False(stage.Controller.IsInShortTermstabilizationMode);
 
             // Out of target, the axes stay put.
             stage.Beam.Position = new BeamPosition { X = 0.1, Y = 0.1, Intensity = 0.5, DiameterX = 130, DiameterY = 100, CanMeasureDiameter = true };
             var moves = stage.XMotor.Moves + stage.YMotor.Moves;
-            Thread.Sleep(500);
+            Wait.Passes(stage.Injection, 5);
             Assert.Equal(moves, stage.XMotor.Moves + stage.YMotor.Moves);
             Assert.True(stage.Controller.SafetyChecker.HasCriticalErrors);
 
             stage.XMotor.TrySetPosition(10);
-            Thread.Sleep(100);
+            Wait.Passes(stage.Injection, 1);
             stage.Controller.SafetyChecker.ClearErrors();
             Assert.False(stage.Controller.SafetyChecker.HasErrors);
             stage.Controller.TriggerFeedbackState(true);
@@ -120,7 +120,7 @@ public class SafetyTests
             stage.Beam.Position = new BeamPosition { X = 0.1, Y = 0.1, Intensity = 0.01, DiameterX = 100, DiameterY = 100, CanMeasureDiameter = true };
             Wait.Until(() => stage.HasReported(402), 5, "the power error");
             var moves = stage.XMotor.Moves + stage.YMotor.Moves;
-            Thread.Sleep(500);
+            Wait.Passes(stage.Injection, 5);
             Assert.Equal(moves, stage.XMotor.Moves + stage.YMotor.Moves);
             Assert.True(stage.Controller.IsFeedbackEnabled);
             Assert.False(stage.Controller.SafetyChecker.HasCriticalErrors);

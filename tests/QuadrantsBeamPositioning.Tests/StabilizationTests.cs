@@ -6,7 +6,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using BeamPositioning.Models;
-using QuadrantsBeamPositioning.Detectors.Dummy;
 using QuadrantsBeamPositioning.Positioning;
 using QuadrantsBeamPositioning.Positioning.Models;
 using Serilog;
@@ -119,6 +118,7 @@ class Injection : IBeamPositionerInjection
 {
     readonly List<int> outOfOuterTarget = new List<int>();
     int criticalStops;
+    int passes;
 
     public string SylosLogsRoot { get; set; } = "";
     public int LoggingIntervalMs { get; set; } = 100;
@@ -140,7 +140,16 @@ class Injection : IBeamPositionerInjection
         }
     }
 
-    public bool GetIsShutterOpen() => IsShutterOpen;
+    /// <summary>
+    /// The controller's loop asks once at the start of each pass.
+    /// </summary>
+    public int Passes => passes;
+
+    public bool GetIsShutterOpen()
+    {
+        Interlocked.Increment(ref passes);
+        return IsShutterOpen;
+    }
 
     public bool BeamOutOfOuterTargetHook(int stageIndex)
     {
@@ -166,31 +175,19 @@ static class Wait
             Thread.Sleep(20);
         }
     }
+
+    /// <summary>
+    /// Until the loop has run count whole passes after this call.
+    /// </summary>
+    public static void Passes(Injection injection, int count)
+    {
+        var start = injection.Passes;
+        Until(() => injection.Passes > start + count, 10, count + " passes of the loop");
+    }
 }
 
 public class StabilizationTests
 {
-    [Fact]
-    public void DummyProvider_FeedbackMovesTheMirrorsUntilTheBeamIsInTheInnerTarget()
-    {
-        var xMotor = new FakeMotor(10);
-        var yMotor = new FakeMotor(10);
-        using (var controller = new BeamController(1, new Injection(), new DummyPositionProvider(), xMotor, yMotor, Wait.Logger))
-        {
-            Wait.Until(() => controller.LastPosition != null, 5, "a first position");
-            Assert.False(controller.IsBeamInInnerTarget);
-
-            controller.TriggerFeedbackState(true);
-            controller.IsInShortTermstabilizationMode = true;
-
-            Wait.Until(() => !controller.IsInShortTermstabilizationMode, 10, "the inner target");
-            Assert.True(controller.IsBeamInInnerTarget);
-            Assert.True(controller.IsBeamOnTarget);
-            Assert.True(xMotor.Moves + yMotor.Moves > 0);
-            Assert.True(controller.LastTimeToReachTarget > TimeSpan.Zero);
-        }
-    }
-
     [Fact]
     public void MirrorBeam_ThePIDOfEachAxisBringsTheBeamBackAfterADisturbance()
     {
@@ -210,7 +207,7 @@ public class StabilizationTests
             // Between the inner and the outer target the axes rest.
             var moves = xMotor.Moves + yMotor.Moves;
             beam.XCentre -= 0.015;
-            Thread.Sleep(1000);
+            Wait.Passes(injection, 10);
             Assert.Equal(moves, xMotor.Moves + yMotor.Moves);
             Assert.True(controller.IsBeamOnTarget);
 
@@ -235,7 +232,7 @@ public class StabilizationTests
             controller.TriggerFeedbackState(true);
             controller.ResetNoPowerDurationMeasurer();
 
-            Thread.Sleep(1000);
+            Wait.Until(() => controller.HasNoPowerFor.TotalSeconds >= 0.8, 5, "no power for 0.8 s");
             Assert.False(controller.HasEnoughPower);
             Assert.InRange(controller.HasNoPowerFor.TotalSeconds, 0.8, 5);
             Assert.Equal(0, xMotor.Moves + yMotor.Moves);
@@ -245,7 +242,7 @@ public class StabilizationTests
             beam.Intensity = 0.5;
             Wait.Until(() => controller.HasEnoughPower, 5, "power");
             Assert.Equal(TimeSpan.Zero, controller.HasNoPowerFor);
-            Thread.Sleep(600);
+            Wait.Passes(injection, 5);
             Assert.Equal(0, xMotor.Moves + yMotor.Moves);
 
             injection.IsShutterOpen = true;

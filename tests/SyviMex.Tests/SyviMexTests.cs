@@ -109,8 +109,9 @@ public class SyviMexTests
     [Fact]
     public void Handler_HoldsNoFileOpenBetweenWrites()
     {
-        new SylosLogHandler(Root, "OPEN").LogMeasurementMaybeNewDataType("A", Day, 1);
+        new SylosLogHandler(Root, "OPEN").LogMeasurementMaybeNewDataType("A", Day, 1.5);
         new FileStream(Path.Combine(Root, "OPEN/2020-01/05/A.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        Assert.Equal(new[] { 1.5 }, new SylosLogFileReader().LoadMeasurements(Day, Day, "OPEN", "A.txt", 1).YValues);
     }
 
     static readonly string[] Apps = { "Pharos User App", "Flint User App", "Carbide User App", "Laser Service App", "PHAROS Service App", "Pharos2", "Carbide2", "Toradex" };

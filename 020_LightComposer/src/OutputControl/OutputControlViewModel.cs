@@ -650,11 +650,12 @@ namespace LightComposer.OutputControl
                     return;
                 }
 
-                // The target is checked against compressor positions at the current actual
-                // wavelength. An unreachable value is dropped with no message.
+                // The target is checked, in the full units it is sent in, against compressor
+                // positions at the current actual wavelength. An unreachable value is dropped with
+                // no message.
                 bool validGDD = OutputServices.CompressorCalculator.CalculateDispersionPositions(
                     ChannelSettings.GeneralSettings.Interaction,
-                    ActualWavelength, targetGDD).IsSuccess;
+                    ActualWavelength, targetGDD * 1000).IsSuccess;
                 if (!validGDD)
                 {
                     return;

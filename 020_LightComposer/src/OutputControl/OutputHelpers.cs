@@ -348,7 +348,7 @@ namespace LightComposer.OutputControl
 
 
         /// <summary>
-        /// None and Dummy get a dummy stabilizer that never fails. Every other provider builds
+        /// None and DummyFixed get a dummy stabilizer that never fails. Every other provider builds
         /// a dual-beam model and then applies the quadrant-specific settings file to it.
         /// </summary>
         public static IBeamStabilization CreateSingleChannelOutputBeamStabilization(LeanLocator topas, civ.ChannelSettings.OutputConfiguration outputConfiguration, OutputControlViewModel deviceViewModel, ILogger logger)
@@ -356,7 +356,7 @@ namespace LightComposer.OutputControl
             switch (outputConfiguration.MainConfiguration.BeamStabilization.Type)
             {
                 case PositionProvider.None:
-                case PositionProvider.Dummy:
+                case PositionProvider.DummyFixed:
                     {
                         return new BeamPositioning.Dummy.DummyBeamStabilization { ShouldFailHint = false };
                     }

@@ -172,15 +172,6 @@ namespace Garlic
         }
         #endregion
 
-        #region EditSelfHostConfigurationCommand
-        [Utils.PostSharpCommand]
-        public ICommand EditSelfHostConfigurationCommand { get; private set; }
-        public void EditSelfHostConfiguration(SelfHostEntry entry)
-        {
-            new SimpleMetroWindow(new ConfigurationEditorView(entry.SerialNumber)) { Title = entry.SerialNumber }.Show();
-        }
-        #endregion
-
         #region DeleteSelfHostCommand
         [Utils.PostSharpCommand]
         public ICommand DeleteSelfHostCommand { get; private set; }

@@ -31,14 +31,6 @@ namespace Garlic
       }
 
       /// <summary>
-      /// Edits the settings files of the self-hosted server of this serial number.
-      /// </summary>
-      public ConfigurationEditorView(string serialNumber) : this()
-      {
-         this.DataContext = new ConfigurationEditorViewModel(this, serialNumber);
-      }
-
-      /// <summary>
       /// The editor is made anew from the file as it is now, so edits that were not saved are
       /// dropped; Save writes what the editor was closed with.
       /// </summary>

@@ -11,6 +11,7 @@ namespace BeamPositioning.Models
         Quadrants,
         Spinnaker,
         Camera,
-        Dummy
+        Dummy,
+        DummyFixed
     }
 }

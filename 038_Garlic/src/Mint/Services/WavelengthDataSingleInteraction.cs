@@ -6,6 +6,7 @@ namespace Mint.Services
     /// A wavelength to set with one interaction.
     /// </summary>
     [DataContract]
+    [KnownType(typeof(PresetData))]
     public class WavelengthDataSingleInteraction
     {
         public WavelengthDataSingleInteraction()

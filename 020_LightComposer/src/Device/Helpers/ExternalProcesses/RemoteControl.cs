@@ -83,7 +83,7 @@ namespace LightComposer.Device.Helpers.ExternalProcesses
                     typeof(ILightComposerV1MainServices), restBehaves,
                     opaExtensionV1RestServices, serialNumber),
                 remoteControlLauncher.CreateRestService(port, "/v1",
-                    typeof(ILightComposerChannelServices), restBehaves,
+                    typeof(ILightComposerChannelServices), new List<System.ServiceModel.Description.IServiceBehavior>(),
                     opaExtensionV1RestServices, serialNumber),
                 remoteControlLauncher.CreateRestService(port, "/v0/Main",
                     typeof(ILightComposerMainExternalServices), restBehaves,

@@ -3,9 +3,10 @@ using System.Collections.Generic;
 namespace Mint.Hardware.EthMotorBoardV0
 {
     /// <summary>
-    /// The motor models offered for Eth_V0 motors. Values are for a 24 V supply: KVAL_RUN from
-    /// the phase resistance and rated current, INT_SPEED from 4R/(2πL), ST_SLP and FN_SLP_ACC
-    /// from the back-EMF constant.
+    /// The motor models offered for Eth_V0 motors. The three entries are example motors, not a
+    /// list of real ones: for a 24 V supply, KVAL_RUN comes from the phase resistance and rated
+    /// current, INT_SPEED from 4R/(2πL), ST_SLP and FN_SLP_ACC from the back-EMF constant; the
+    /// other values are not from the motors' data.
     /// </summary>
     public class EthTopasBoardMotorParamsHelper
     {
