@@ -16,22 +16,18 @@ public class BeamLoggingTests
         var injection = new Injection { SylosLogsRoot = root, LoggingIntervalMs = 100 };
         try
         {
+            var reader = new ReaderFactory(root, ReaderFactory.ReaderType.LocalDalvolia, false).CreateReader();
+            // The reader puts a NaN point before a day's late first value and across gaps.
+            double[] Logged(string name) => reader.LoadMeasurements(DateTime.Today, DateTime.Today, injection.SylosDeviceName, name, 1).YValues.Where(d => !double.IsNaN(d)).ToArray();
             using (var controller = new BeamController(2, injection, new MirrorBeam(xMotor, yMotor), xMotor, yMotor, Wait.Logger))
             {
                 Assert.Equal(new[] { "Stage2_X", "Stage2_Y", "Stage2_Intensity", "Stage2_MotorX", "Stage2_MotorY", "Stage2_IsFeedbackEnabled", "Stage2_IsOnTarget" },
                     controller.GetDataTypesToLog());
-                Wait.Until(() => Directory.Exists(Path.Combine(root, injection.SylosDeviceName))
-                    && Directory.GetFiles(Path.Combine(root, injection.SylosDeviceName), "Stage2_X.txt", SearchOption.AllDirectories).Any(d => File.ReadAllLines(d).Length >= 5),
-                    10, "five logged positions");
+                Wait.Until(() => Logged("Stage2_X.txt").Length >= 5, 10, "five logged positions");
             }
 
-            var reader = new ReaderFactory(root, ReaderFactory.ReaderType.LocalDalvolia, false).CreateReader();
             Assert.Contains(injection.SylosDeviceName, reader.GetDevices());
             Assert.Contains("Stage2_MotorY.txt", reader.GetDataTypes(injection.SylosDeviceName).Select(d => d.filename));
-
-            // The reader puts a NaN point before a day's late first value and across gaps.
-            double[] Logged(string name) => reader.LoadMeasurements(DateTime.Today, DateTime.Today, injection.SylosDeviceName, name, 1).YValues.Where(d => !double.IsNaN(d)).ToArray();
-            Assert.True(Logged("Stage2_X.txt").Length >= 5);
             Assert.All(Logged("Stage2_X.txt"), d => Assert.Equal(0.2, d, 6));
             Assert.All(Logged("Stage2_Y.txt"), d => Assert.Equal(-0.1, d, 6));
             Assert.All(Logged("Stage2_Intensity.txt"), d => Assert.Equal(0.5, d, 6));
