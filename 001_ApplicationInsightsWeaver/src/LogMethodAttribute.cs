@@ -25,13 +25,14 @@ namespace ApplicationInsightsWeaver
             var data = new EventTelemetry("Act");
             CallInformationCollector.AppendMethodCallInformation(args, data);
             // The modifier runs first so that the interceptor or the sender gets the adjusted
-            // report. Both hooks are invoked on args.Instance, which is null for static methods.
-            if (HasModifier)
+            // report. Instance hooks need args.Instance; for a static method it is null, so they
+            // are skipped and the report is sent directly.
+            if (HasModifier && (args.Instance != null || Modifier.IsStatic))
             {
                 Modifier.Invoke(args.Instance, new object[] { data });
             }
             // When an interceptor exists, the event is passed to it and TrackEvent is not called.
-            if (HasInterceptor)
+            if (HasInterceptor && (args.Instance != null || Interceptor.IsStatic))
             {
                 Interceptor.Invoke(args.Instance, new object[] { data });
             }

@@ -63,16 +63,15 @@ namespace ApplicationInsightsWeaver
             var data = new ExceptionTelemetry(args.Exception);
             CallInformationCollector.AppendMethodCallInformation(args, data);
             data.SeverityLevel = SeverityLevel;
-            if (HasModifier)
+            if (HasModifier && (args.Instance != null || Modifier.IsStatic))
             {
                 // The modifier runs before the interceptor so that an interceptor sees the
-                // modified report. It is invoked on args.Instance, which is null for static
-                // methods, so an instance hook on a static target would fail.
+                // modified report. Instance hooks need args.Instance, so a static target skips them.
                 Modifier.Invoke(args.Instance, new object[] { data });
             }
             // An interceptor replaces sending: when one exists the report is never passed to
             // Logger, and the interceptor must send it itself if it should be delivered.
-            if(HasInterceptor)
+            if(HasInterceptor && (args.Instance != null || Interceptor.IsStatic))
             {
                 Interceptor.Invoke(args.Instance, new object[] { data });
             }
