@@ -87,8 +87,8 @@ namespace autoUpdater
             this.versionsFileLocal = versionsFileLocal;
             this.versionsFileHttp = versionsFileHttp;
             oldVersion = currentVersion;
-            deleteOldUpdateFiles(commandLineArgs);
-            var t = from x in commandLineArgs where x.StartsWith("updateFromOldVersion=") select x;
+            deleteOldUpdateFiles(CommandLineArguments.ToArray());
+            var t = from x in CommandLineArguments where x.StartsWith("updateFromOldVersion=") select x;
             if (t.Count() > 0)
             {
                 try
@@ -168,15 +168,25 @@ namespace autoUpdater
                         if (!isWorkingNow)
                         {
                             isWorkingNow = true;
-                            var res = DownloadUpdate(CreateUpdateSettings(), cancelToken);
-                            LastCheckForUpdateSuccessfull = res.checkSuccessful;
-                            CheckLocalUpdateAndSetValues();
-                            if (res.isNewerVersionAvailable)
+                            try
                             {
-                                updateReady?.Invoke(this, null);
-                                isUpdateReady = true;
+                                var res = DownloadUpdate(CreateUpdateSettings(), cancelToken);
+                                LastCheckForUpdateSuccessfull = res.checkSuccessful;
+                                CheckLocalUpdateAndSetValues();
+                                if (res.isNewerVersionAvailable)
+                                {
+                                    updateReady?.Invoke(this, null);
+                                    isUpdateReady = true;
+                                }
                             }
-                            isWorkingNow = false;
+                            catch (Exception ex)
+                            {
+                                Trace.WriteLine("update check failed: " + ex);
+                            }
+                            finally
+                            {
+                                isWorkingNow = false;
+                            }
                         }
                         await Task.Delay((int)(intervalInMinutes * 60 * 1000), cancelToken);
                     }
@@ -202,8 +212,14 @@ namespace autoUpdater
                 {
                     DownloadUpdate(CreateUpdateSettings(), cancelToken);
                     CheckLocalUpdateAndSetValues();
-                }, cancelToken);
-                isWorkingNow = false;
+                }, cancelToken).ContinueWith(task =>
+                {
+                    if (task.IsFaulted)
+                    {
+                        Trace.WriteLine("update download failed: " + task.Exception);
+                    }
+                    isWorkingNow = false;
+                });
             }
 
         }
@@ -554,7 +570,10 @@ namespace autoUpdater
                 sourcePathL.Add(sourcePath);
                 destinationL.Add(target.autoUpdaterExecutableLocal);
 
-                autoUpdaterCommon.copyFiles(sourcePathL, destinationL, Path.GetDirectoryName(target.autoUpdaterExecutableLocal));
+                if (!autoUpdaterCommon.copyFiles(sourcePathL, destinationL, Path.GetDirectoryName(target.autoUpdaterExecutableLocal)))
+                {
+                    return false;
+                }
 
             }
             catch
@@ -597,7 +616,11 @@ namespace autoUpdater
                 var destinationPaths = new List<string>();
                 fromPaths.Add(source);
                 destinationPaths.Add(destination);
-                autoUpdaterCommon.copyFiles(fromPaths, destinationPaths, Path.GetDirectoryName(destination));
+                if (!autoUpdaterCommon.copyFiles(fromPaths, destinationPaths, Path.GetDirectoryName(destination)))
+                {
+                    Trace.WriteLine("download exe failed!");
+                    return false;
+                }
             }
 
             catch
