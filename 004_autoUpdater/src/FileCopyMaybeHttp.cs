@@ -147,8 +147,9 @@ namespace autoUpdater
         /// <returns></returns>
         private static bool verifyFileExists(string path, int timeout)
         {
-            var uri = new Uri(path);
-            var fileExistsTask = new Task<bool>(() => new FileInfo(uri.LocalPath).Exists);
+            Uri uri;
+            string localPath = Uri.TryCreate(path, UriKind.Absolute, out uri) ? uri.LocalPath : path;
+            var fileExistsTask = new Task<bool>(() => new FileInfo(localPath).Exists);
             fileExistsTask.Start();
             return fileExistsTask.Wait(timeout) && fileExistsTask.Result;
         }
