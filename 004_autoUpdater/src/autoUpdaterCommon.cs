@@ -429,7 +429,8 @@ namespace autoUpdater
                 return true;
             } catch
             {
-                throw;
+                newerVersionExists = false;
+                return false;
             }
         }
 
