@@ -148,10 +148,10 @@ namespace EvmeVia.Software
         /// </summary>
         public bool ParametersMakeSense(BeamParameters pars)
         {
-            if (pars.MeanX < this.MaskStartX - (this.MaskEndX - this.MaskStartX)) return false;
-            if (pars.MeanY < this.MaskStartY - (this.MaskEndY - this.MaskStartY)) return false;
-            if (pars.MeanX > this.MaskEndX + (this.MaskEndX - this.MaskStartX)) return false;
-            if (pars.MeanY > this.MaskEndY + (this.MaskEndY - this.MaskStartY)) return false;
+            if (pars.MeanX < this.MaskStartY - (this.MaskEndY - this.MaskStartY)) return false;
+            if (pars.MeanY < this.MaskStartX - (this.MaskEndX - this.MaskStartX)) return false;
+            if (pars.MeanX > this.MaskEndY + (this.MaskEndY - this.MaskStartY)) return false;
+            if (pars.MeanY > this.MaskEndX + (this.MaskEndX - this.MaskStartX)) return false;
             return true;
         }
     }
