@@ -152,9 +152,9 @@ namespace EvmeVia.Cameras.AlliedVision.Vimba
         // clean up vimba environment
         public static void CleanUp()
         {
-            // Shutdown does not reset isSysStarted, so a later GetCameras call will not start the
-            // system again.
+            // Shutdown resets isSysStarted, so a later GetCameras call starts the system again.
             sys?.Shutdown();
+            isSysStarted = false;
         }
 
         #endregion
@@ -383,7 +383,7 @@ namespace EvmeVia.Cameras.AlliedVision.Vimba
         public void SetDataThroughput(long targetBytesPerSecond)
         {
             // The first call applies the new limit; the second runs an empty action, which stops
-            // and restarts acquisition once more. Each call blocks about two seconds.
+            // and, when it was running, restarts acquisition once more. Each call blocks about two seconds.
             this.StopAcquisitionForAction(
             this.SetDataThroughputActionFactory(targetBytesPerSecond));
 
@@ -805,6 +805,7 @@ namespace EvmeVia.Cameras.AlliedVision.Vimba
         {
             try
             {
+                bool wasAcquiring = this.IsAcquiring;
                 FeatureCollection features = Camera.Features;
                 Feature AcqStop = features["AcquisitionStop"];
                 AcqStop.RunCommand();
@@ -828,11 +829,16 @@ namespace EvmeVia.Cameras.AlliedVision.Vimba
                 // The action runs on a thread-pool thread through the delegate's BeginInvoke and
                 // this method returns before it finishes, so callers such as SetPixelBinning and
                 // SetExternalTrigger report true before the setting is applied or capture
-                // restarts. The completion callback restarts capture whether or not the action
-                // threw.
+                // restarts. When acquisition was running, the completion callback restarts capture
+                // whether or not the action threw.
                 action.BeginInvoke(
                     (obj) =>
                 {
+                    if (!wasAcquiring)
+                    {
+                        return;
+                    }
+
                     try
                     {
                         StartCapture();
