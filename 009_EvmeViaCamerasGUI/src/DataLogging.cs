@@ -299,6 +299,9 @@ namespace EvmeVia.Cameras.GUI
             if(!WriteToLogsMutex.WaitOne(0))
                 return;
 
+            try
+            {
+
             // The name is upper-cased, so "opcpa" and "OPCPA" select the same branch.
             switch (CurrentLogsFormat.Name.ToUpper())
             {
@@ -349,9 +352,13 @@ namespace EvmeVia.Cameras.GUI
                     break;
             }
 
-            // This is reached on every branch after a successful acquire, so the next tick can
-            // take the mutex.
-            WriteToLogsMutex.ReleaseMutex();
+            }
+            finally
+            {
+                // This is reached on every branch after a successful acquire, so the next tick can
+                // take the mutex.
+                WriteToLogsMutex.ReleaseMutex();
+            }
         }
 
         /// <summary>
