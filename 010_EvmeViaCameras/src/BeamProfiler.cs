@@ -525,7 +525,7 @@ namespace EvmeVia.Cameras
                 else
                 {
                     // building profile across beam axes
-                    var tempPhi = beamParameters.Phi > (Math.PI / 2) ? beamParameters.Phi - Math.PI / 2 : beamParameters.Phi;
+                    var tempPhi = beamParameters.Phi > (Math.PI / 2) ? beamParameters.Phi - Math.PI : beamParameters.Phi;
                     for (int j = 0; j < Matrix.GetLength(1); j++)
                     {
                         // The row on a line through the centre with slope tan(tempPhi), truncated
@@ -709,9 +709,9 @@ namespace EvmeVia.Cameras
                 for (int j = 0; j < PointsCountAtCornerY; j += DecimationCoeff)
                 {
                     cornerAverages[0] += matrix[i, j];
-                    cornerAverages[1] += matrix[i, MatrixWidth - j - 1];
-                    cornerAverages[2] += matrix[MatrixHeight - i - 1, MatrixWidth - j - 1];
-                    cornerAverages[3] += matrix[MatrixHeight - i - 1, j];
+                    cornerAverages[1] += matrix[i, matrix.GetLength(1) - j - 1];
+                    cornerAverages[2] += matrix[matrix.GetLength(0) - i - 1, matrix.GetLength(1) - j - 1];
+                    cornerAverages[3] += matrix[matrix.GetLength(0) - i - 1, j];
                 }
             }
             double maxValue = 0;
@@ -726,8 +726,8 @@ namespace EvmeVia.Cameras
             }
 
             // The darkest of the four corner sums is taken as the background, so a beam tail
-            // reaching one corner does not raise it. The sum is divided by the patch point count.
-            BackgroundAverageOffset = cornerAverages.OrderBy((ix) => ix).ToArray()[0] / (PointsCountAtCornerX * PointsCountAtCornerY);
+            // reaching one corner does not raise it. The sum is divided by the number of sampled points.
+            BackgroundAverageOffset = cornerAverages.OrderBy((ix) => ix).ToArray()[0] / (((PointsCountAtCornerX + DecimationCoeff - 1) / DecimationCoeff) * ((PointsCountAtCornerY + DecimationCoeff - 1) / DecimationCoeff));
 
             // threshold is determined based on background which is calculated from the edges of the image
 
