@@ -24,6 +24,10 @@ namespace EvmeVia.Cameras
             this.RangeMin = frame.RangeMin;
             this.RangeMax = frame.RangeMax;
             this.PixelValueMean = frame.PixelValueMean;
+            this.TimeStamp = frame.TimeStamp;
+            this.Histogram = frame.Histogram == null ? null : (int[])frame.Histogram.Clone();
+            this.PixelValueMin = frame.PixelValueMin;
+            this.PixelValueMax = frame.PixelValueMax;
 
             this.FrameId = frame.FrameId;
 
