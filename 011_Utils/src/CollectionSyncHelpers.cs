@@ -59,6 +59,7 @@ namespace Utils
                 {
                     T1 itemToAdd = sourceToTargetMapper(item);
                     target.Add(itemToAdd);
+                    changeDetected = true;
                 }
                 else
                 {
