@@ -94,7 +94,7 @@ namespace LightComposer
             var preCalculated = testGDDs.Select(d => Tuple.Create(d, CalculateMotorPositionsWithoutOffset(wavelength, interaction, dispersion, d, d + preferedOffset)));
 
             // A motor that never moves across the samples gets a factor of 0. The distance
-            // function would then divide by zero for it. The normalization also needs every sample
+            // function leaves such motors out. The normalization also needs every sample
             // to produce motor positions, failed ones included.
             var normalizationFactors = preCalculated.SelectMany(d => d.Item2.MotorPositions).GroupBy(d => d.Key).ToDictionary(d => d.Key, d => d.Max(s => s.Value.Position) - d.Min(s => s.Value.Position));
 
@@ -134,6 +134,7 @@ namespace LightComposer
                     newRes.MotorPositions.Where(d => d.Value.Priority != GDDOffsetPriority).Select(d => Tuple.Create(d.Key, d.Value, refPositions.FirstOrDefault(s => s.Key == d.Key).Value))
                                          .Where(d => d.Item3 != null)
                                          .Where(d => !d.Item2.IsPositionInSteps && !d.Item3.IsPositionInSteps)
+                                         .Where(d => normalizationFactors[d.Item1] != 0.0)
                                          .Sum
                                          (
                                             d => Math.Pow((d.Item2.Position - d.Item3.Position)/normalizationFactors[d.Item1], 2.0)
@@ -208,9 +209,9 @@ namespace LightComposer
             // positions already present in it.
             if (!ModifyCalculationResultWithGDDOffsetPhysicalMotors(result, offsetInteraction, interaction, wavelength))
             {
-                // This failure result is built with success set to true, so callers that check
-                // only IsSuccess will not treat it as a failure.
-                return new WavelengthCalculationResult(string.Format("Can't set motor positions for wavelength {0:0.000} and gdd {1:0.000}", wavelength, gdd), true);
+                // This failure result is built with success set to false, so callers that check
+                // only IsSuccess treat it as a failure.
+                return new WavelengthCalculationResult(string.Format("Can't set motor positions for wavelength {0:0.000} and gdd {1:0.000}", wavelength, gdd), false);
             }
 
             return result;
@@ -1159,7 +1160,7 @@ namespace LightComposer
                 return double.NaN;
             }
                         
-            var pointA = new Point3d(outRange.InputWavelength(), source3.Input, source3.Output);
+            var pointA = new Point3d(outRange.InputWavelength(), source3.Input, source3.Output + point3.Offset);
             var pointB = new Point3d(inRange.InputWavelength(), source3Val, soruce3calc.MotorPositions[motorIndex].Position);
 
             var line = new Line3d(pointA, pointB);
