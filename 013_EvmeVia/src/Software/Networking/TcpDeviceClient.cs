@@ -69,6 +69,8 @@ namespace EvmeVia.Software.Networking
                 // below matters only for a reused client.
                 if (this.CreateNewClientForEachCall || this.client == null)
                 {
+                    this.stream?.Close();
+                    this.client?.Close();
                     this.client = new TcpClient(IpAddress, Port);
                 }
 
@@ -199,9 +201,16 @@ namespace EvmeVia.Software.Networking
             }
             finally
             {
-                // The connection is closed after every call, whether it succeeded or failed.
-                stream?.Close();
-                client?.Close();
+                // A new-client instance closes the connection after every call. A reused client is
+                // kept only after a successful call; after a failure it is dropped, so the next
+                // call connects again.
+                if (this.CreateNewClientForEachCall || !received)
+                {
+                    stream?.Close();
+                    client?.Close();
+                    stream = null;
+                    client = null;
+                }
             }
 
             time = (DateTime.Now - start).TotalMilliseconds;
