@@ -87,6 +87,7 @@ namespace EvmeVia.Software.Networking
                 received = false;
                 // A fresh client per call gets a new local port. Because it is connected to the
                 // device, datagrams from other senders are dropped.
+                client?.Close();
                 client = new UdpClient(IpAddress, Port);
                 client.Connect(IpAddress, Port);
                 client.Client.ReceiveTimeout = ReadTimeout;
