@@ -153,8 +153,8 @@ namespace Utils
 
 
         /// <summary>
-        /// The task is not awaited or kept. An exception from PeriodicAction ends the async lambda
-        /// and stops polling without being reported.
+        /// The task is not awaited or kept. An exception from PeriodicAction is logged and polling
+        /// continues.
         /// </summary>
         private void UpdateValuesInLoop(CancellationToken cancel)
         {
@@ -164,7 +164,14 @@ namespace Utils
                 // wait. With 1 s, the period is the action's run time plus 1000 ms.
                 while (!cancel.IsCancellationRequested)
                 {
-                    PeriodicAction.Invoke();
+                    try
+                    {
+                        PeriodicAction.Invoke();
+                    }
+                    catch (Exception e)
+                    {
+                        exceptionLogger.logException(e);
+                    }
                     await PutTaskDelay((int)StateUpdatingInteval.TotalMilliseconds, cancel);
                 }
             });
