@@ -347,7 +347,15 @@ namespace Utils
                 {
 
                     Trace.WriteLine("launching netsh.");
-                    netshURLAndFirewall(port);
+                    try
+                    {
+                        netshURLAndFirewall(port);
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                        Trace.WriteLine("starting WebServiceHost " + endPointName + " failed due insufficient rights.");
+                        return null;
+                    }
                     host =
                         InitializeAndStartWebServiceHost(port, endPointName, contractImplementer, implementedContractType,
                             behaviors, false, niceHelpHTML);
@@ -396,7 +404,7 @@ namespace Utils
                     return null;
                 }
 
-                hostWihoutHelp.Abort();
+                hostWihoutHelp?.Abort();
 
                 return InitializeAndStartWebServiceHost(port, endPointName, contractImplementer, implementedContractType, behaviors,
                     true, includeHelp? help : null);
