@@ -101,9 +101,13 @@ namespace Utils
                 // list of T.
                 return List;
             }
+            else if (reader.TokenType == JsonToken.Null)
+            {
+                return null;
+            }
             else
             {
-                // Scalars and null tokens at this position are not handled.
+                // Scalars at this position are not handled.
                 throw new NotImplementedException();
             }
 
