@@ -56,10 +56,8 @@ namespace LightComposer.Device.TriggerControl.TriggerRest
 
                 Task<IRestResponse> responseTask = null;
 
-                // The request is started on the WPF dispatcher thread, so this needs
-                // Application.Current to be set.
-                Application.Current.Dispatcher.Invoke(()=>
-                {responseTask = client.ExecuteAsync(request); });
+                // The request is started on the calling thread; no dispatcher is needed.
+                responseTask = client.ExecuteAsync(request);
                 if (responseTask==null)
                     return RestClientResponse<TResponse>.Failure((TResponse)Activator.CreateInstance(typeof(TResponse)), 500, "Unknown error");
 
@@ -87,7 +85,7 @@ namespace LightComposer.Device.TriggerControl.TriggerRest
 
             // Reached only after an exception; TResponse needs a public parameterless constructor,
             // or Activator throws from inside this method.
-            return RestClientResponse<TResponse>.Failure((TResponse)Activator.CreateInstance(typeof(TResponse)), 500, "Unknown error");
+            return typeof(TResponse) == typeof(string) ? RestClientResponse<TResponse>.Failure((TResponse)(object) string.Empty, 500, "Unknown error") : RestClientResponse<TResponse>.Failure((TResponse)Activator.CreateInstance(typeof(TResponse)), 500, "Unknown error");
         }
 
         public async Task<TResponse> GetResponseAsync<TResponse>(string resource, RestClientMethod method, object message)
