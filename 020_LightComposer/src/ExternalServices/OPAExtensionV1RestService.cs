@@ -239,7 +239,7 @@ namespace LightComposer.ExternalServices
         public double GetTargetAttenuatorPercentage(string channelId)
         {
             var channel = GetOutputControlByChannelId(channelId);
-            if (channel.ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic)
+            if (channel.ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic || channel.OPAAttenuator == null)
             {
                 throw new ArgumentException($"Channel with id: {channelId} don't have attenuator control");
             }
@@ -250,7 +250,7 @@ namespace LightComposer.ExternalServices
         public ActionResult SetTargetAttenuatorPercentage(AttenuatorData attenuatorData, string channelId)
         {
             var channel = GetOutputControlByChannelId(channelId);
-            if (channel.ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic)
+            if (channel.ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic || channel.OPAAttenuator == null)
             {
                 throw new ArgumentException($"Channel with id: {channelId} attenuator value can't be changed");
             }
@@ -262,7 +262,7 @@ namespace LightComposer.ExternalServices
         public double GetActualAttenuatorPercentage(string channelId)
         {
             var channel = GetOutputControlByChannelId(channelId);
-            if (channel.ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic)
+            if (channel.ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic || channel.OPAAttenuator == null)
             {
                 throw new ArgumentException($"Channel with id: {channelId} don't have attenuator control");
             }

@@ -562,7 +562,7 @@ namespace LightComposer.OutputControl
                 System.Threading.Thread.Sleep(200);
 
                 // Transmission is left unchanged when the power attenuator is static.
-                if (!ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic)
+                if (!ChannelSettings.GeneralSettings.IsPowerAttenuatorStatic && OPAAttenuator != null)
                     OPAAttenuator.Attenuator.TargetTransmission = outputPreset.AttenuatorPower;
             }
         }
@@ -576,7 +576,7 @@ namespace LightComposer.OutputControl
             {
                 Wavelength = ActualWavelength,
                 GDD = CurrentGDD,
-                AttenuatorPower = OPAAttenuator.Attenuator.ActualTransmission
+                AttenuatorPower = OPAAttenuator?.Attenuator.ActualTransmission ?? default
             };
             ChannelSettings.OutputPresets.Add(output);
         }
@@ -584,9 +584,11 @@ namespace LightComposer.OutputControl
         private void GeneralChannelSettingsChanged(object sender,
             System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // The same expression is recomputed in three handlers and must stay the same in each.
+            // The same condition is recomputed in three handlers. Only this one can run while
+            // ExternalAttenuatorViewModel is null; the other two are its own events' handlers.
             // An error means analog control is on and enabled but the device is not connected.
             ExternalAttenuatorHasErrors = ChannelSettings.GeneralSettings.HasExternalAttenuatorAnalogControl
+                                          && ExternalAttenuatorViewModel != null
                                           && ExternalAttenuatorViewModel.ExternalAttenuatorSettings.IsControlEnabled &&
                                           !ExternalAttenuatorViewModel.ExternalAttenuatorIsConnected;
         }
@@ -667,7 +669,7 @@ namespace LightComposer.OutputControl
                     // DispersionData takes full units. For example, a target of 2.5 thousands is
                     // sent as 2500.
                     return await OutputSetter.SetGDD(new DispersionData { GDD = targetGDD * 1000 }, this);
-                });
+                }).Unwrap();
             }
             catch (Exception e)
             {
@@ -742,7 +744,7 @@ namespace LightComposer.OutputControl
             FileSystemHelpers.AtomicWriteAllText(
                 Path.Combine(OutputConfiguration.ConfigurationFilePaths.ChannelsFolder,
                     ChannelSettings.GeneralSettings.Interaction,
-                    "ExternalAttenuatorControl.json"), JsonConvert.SerializeObject(ChannelSettings.ExternalAttenuatorSettings, Formatting.Indented));
+                    "ExternalAttenuatorControl.json"), JsonConvert.SerializeObject(ExternalAttenuatorViewModel?.ExternalAttenuatorSettings ?? ChannelSettings.ExternalAttenuatorSettings, Formatting.Indented));
 
             FileSystemHelpers.AtomicWriteAllText(
                 Path.Combine(OutputConfiguration.ConfigurationFilePaths.ChannelsFolder,
