@@ -86,9 +86,8 @@ namespace LightComposer.Setters.MotorSetter
 
 		private static bool CheckXYMotorsFailedToReachTarget(CommonMotorClientBase xMotor, CommonMotorClientBase yMotor)
 		{
-			// This reports failure when either motor is off target and at least one of them is
-			// idle, so it can fire while the other motor is still moving.
-			return (xMotor.ActualPosition != xMotor.TargetPosition || yMotor.ActualPosition != yMotor.TargetPosition) && (!xMotor.IsMoving || !yMotor.IsMoving);
+			// This reports failure when either motor is off target and that same motor is idle.
+			return (xMotor.ActualPosition != xMotor.TargetPosition && !xMotor.IsMoving) || (yMotor.ActualPosition != yMotor.TargetPosition && !yMotor.IsMoving);
 		}
 
 		private static bool CheckAllMotorsInTarget(WavelengthCalculationResult target, LeanLocator topas)
