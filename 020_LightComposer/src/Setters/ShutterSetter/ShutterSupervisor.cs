@@ -281,9 +281,9 @@ namespace LightComposer.Setters.ShutterSetter
             }
 
             // This is reached without keep-warm, or while the 1030 output is activated. Closing
-            // the 1030 shutter then turns laser output off, whatever the state of signal and
-            // idler.
-            if (_1030Shutter.IsClosed && _laserControl.IsOutputEnabled)
+            // the 1030 shutter then turns laser output off, but only when signal and idler are
+            // also closed.
+            if (_1030Shutter.IsClosed && IdlerAndSigIsClosed && _laserControl.IsOutputEnabled)
             {
                 _laserControl.IsOutputEnabled = false;
             }
