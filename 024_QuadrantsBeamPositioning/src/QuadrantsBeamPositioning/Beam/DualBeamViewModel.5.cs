@@ -42,7 +42,10 @@ namespace QuadrantsBeamPositioning.Beam
                     if (needToRestartStabilization == false)
                         Logger.Warning("Waiting for previous optimization to finish before starting a new one.");
                     needToRestartStabilization = true;
-                    linkedToken.ThrowIfCancellationRequested();
+                    // A caller that gives up while waiting owns nothing: OnOptimizeOnceEnd would
+                    // clear the other run's flag and end its short-term stabilization.
+                    if (linkedToken.IsCancellationRequested)
+                        return;
                 }
 
                 IsSingleOptimizationRunning = true;
@@ -59,7 +62,13 @@ namespace QuadrantsBeamPositioning.Beam
                 {
                     var stageIndices = Stages.Select(d => d.Index).ToList();
 
-                    await OptimizeOneIterationSelectedStages(stageIndices, bailoutAfterFirstSection.Token);
+                    try
+                    {
+                        await OptimizeOneIterationSelectedStages(stageIndices, bailoutAfterFirstSection.Token);
+                    }
+                    catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
+                    {
+                    }
                 } while (UseIterative && IsBeamWithinInnerBounds == false && !bailoutAfterFirstSection.IsCancellationRequested);
 
                 bailoutAfterFirstSection = null;
