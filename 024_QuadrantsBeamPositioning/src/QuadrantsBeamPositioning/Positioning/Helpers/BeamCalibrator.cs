@@ -120,10 +120,17 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
                 if (canSetPos)
                 {
                     motor.TrySetPosition(newPosition);
-                    await MotorHelpers.WaitTillMotorReachedPosition(motor, TimeSpan.FromSeconds(20), cancel);
+                    try
+                    {
+                        await MotorHelpers.WaitTillMotorReachedPosition(motor, TimeSpan.FromSeconds(20), cancel);
 
-                    // One more delay to allow beam position to settle
-                    await Task.Delay(20, cancel);
+                        // One more delay to allow beam position to settle
+                        await Task.Delay(20, cancel);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
 
                 var current = getCurrentSnapshot(true);
@@ -172,11 +179,10 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
 
             var stdx = snapshots.Select(d => d.BeamPosition.X).ToArray().StandardDeviation();
             var stdy = snapshots.Select(d => d.BeamPosition.Y).ToArray().StandardDeviation();
-            // If stdy is zero, r becomes infinite or NaN. NaN fails both comparisons and then
-            // falls through as a decided axis.
+            // If stdy is zero, r becomes infinite or NaN. NaN is treated as undecided.
             var r = stdx / stdy;
 
-            if (r < requiredRatio && r > 1.0 / requiredRatio)
+            if (double.IsNaN(r) || (r < requiredRatio && r > 1.0 / requiredRatio))
             {
                 logger?.Error("Both axes are moving when adjusting the positioner. Cant decide is it X or Y. Calculated ratio is {Ratio}", r);
                 return Tuple.Create(DecideAxisResult.Failed, r);
