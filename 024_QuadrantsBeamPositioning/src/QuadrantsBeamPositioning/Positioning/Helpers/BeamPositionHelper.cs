@@ -40,6 +40,7 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
                 Y = position.X,
 
                 Intensity = position.Intensity,
+                CanMeasureDiameter = position.CanMeasureDiameter,
                 DiameterX = position.DiameterY,
                 DiameterY = position.DiameterX,
 
