@@ -48,7 +48,7 @@ namespace QuadrantsBeamPositioning.Positioning.Helpers
 
             // IsConnected might be true, but it might not, we might lag behind,
             // because "CheckConnection" is refreshed only every XXX seconds
-            if (!IsConnected && ConnectionFailures > MaxConnectionFailures)
+            if (IsConnected && ConnectionFailures > MaxConnectionFailures)
             {
                 IsConnected = false;
                 Log.Error("Connection to " + Name + " was lost.");
