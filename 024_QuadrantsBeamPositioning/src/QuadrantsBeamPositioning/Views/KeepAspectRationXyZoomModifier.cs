@@ -25,9 +25,11 @@ namespace QuadrantsBeamPositioning.Views
 
         public override void OnModifierMouseUp(ModifierMouseArgs e)
         {
-            base.OnModifierMouseUp(e);
             if (!MatchesExecuteOn(e.MouseButtons, base.ExecuteOn))
+            {
+                base.OnModifierMouseUp(e);
                 return;
+            }
             dragEnd = new Point(e.MousePoint.X, e.MousePoint.Y);
             //Adjust the end point so the rectangle keeps the surface's height to width ratio
             var dx = dragEnd.X-dragStart.X;
@@ -49,7 +51,8 @@ namespace QuadrantsBeamPositioning.Views
             }
             dragEnd=new Point(dragStart.X+dx, dragStart.Y+dy);
 
-            PerformZoom(dragStart, dragEnd);
+            e.MousePoint = dragEnd;
+            base.OnModifierMouseUp(e);
         }
     }
     

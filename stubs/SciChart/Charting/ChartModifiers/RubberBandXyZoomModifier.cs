@@ -30,7 +30,7 @@ namespace SciChart.Charting.ChartModifiers
 
         public override void OnModifierMouseUp(ModifierMouseArgs e)
         {
-            if (MatchesExecuteOn(e.MouseButtons, ExecuteOn) && dragStart.HasValue && GetType() == typeof(RubberBandXyZoomModifier))
+            if (MatchesExecuteOn(e.MouseButtons, ExecuteOn) && dragStart.HasValue)
                 PerformZoom(dragStart.Value, e.MousePoint);
             dragStart = null;
         }

@@ -22,7 +22,7 @@ namespace SciChart.Core.Utility.Mouse
             MouseButtons = mouseButtons;
         }
 
-        public Point MousePoint { get; }
+        public Point MousePoint { get; set; }
 
         public MouseButtons MouseButtons { get; }
 
