@@ -36,6 +36,6 @@ internal class WindowAsIShowDialog : Garlic.IShowDialog
 
 	public async Task<string> GetUserInputAsync(string title, string message = "", string defaultText = "")
 	{
-		return await DialogManager.ShowInputAsync(Window, title, message);
+		return await DialogManager.ShowInputAsync(Window, title, message, new MetroDialogSettings { DefaultText = defaultText });
 	}
 }
