@@ -111,15 +111,15 @@ namespace ScichartV6Helpers
         public string NameWithIsLogInfo => this.Name + (this.IsLog ? " (Log)" : "");
 
         /// <summary>
-        /// MinLog is scaled with the maximum to keep the same ratio. An old maximum of zero divides
-        /// by zero, and MinLog becomes infinite or NaN.
+        /// MinLog is scaled with the maximum to keep the same ratio. With an old maximum of zero,
+        /// MinLog starts at 1e-4 of the new maximum.
         /// </summary>
         public void SetMaximum(double maximum)
         {
             var oldMax = Max;
             this.Max = maximum;
             // Example: Max 100 to 200 with MinLog 0.01 gives a MinLog of 0.02.
-            this.MinLog *= Max/oldMax;
+            this.MinLog = oldMax == 0 ? 0.0001 * Max : this.MinLog * (Max/oldMax);
             ReCreatePalettes();
         }
 
