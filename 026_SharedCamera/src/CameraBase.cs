@@ -544,7 +544,7 @@ namespace SharedCamera
         public void GetStatistics(out uint rangeMin, out uint rangeMax, out uint pixelValueMin, out uint pixelValueMax, out uint numPixelValues, out double pixelValueMean, int[] Histogram)
         { 
             rangeMin = 0;
-            while (Histogram[rangeMin] == 0 && rangeMin < (uint)Histogram.Length)
+            while (rangeMin < (uint)Histogram.Length && Histogram[rangeMin] == 0)
                 rangeMin++;
 
             // This scans down from the last bin. The loop stops at index 0, so the index stays
@@ -553,14 +553,19 @@ namespace SharedCamera
             while (Histogram[rangeMax] == 0 && rangeMax > 0)
                 rangeMax--;
 
-            pixelValueMin = (uint)Histogram[rangeMin];
-            pixelValueMax = (uint)Histogram[rangeMax];
-            numPixelValues = rangeMax - rangeMin;
+            pixelValueMin = rangeMin;
+            pixelValueMax = rangeMax;
+            numPixelValues = rangeMin <= rangeMax ? rangeMax - rangeMin + 1 : 0;
 
             pixelValueMean = 0;
-            for (uint j = rangeMin; j < rangeMax; j++)
-                pixelValueMean += Histogram[j] * j;
-            pixelValueMean /= (double)numPixelValues;
+            long pixelCount = 0;
+            for (uint j = rangeMin; j <= rangeMax; j++)
+            {
+                pixelValueMean += (double)Histogram[j] * j;
+                pixelCount += Histogram[j];
+            }
+            if (pixelCount > 0)
+                pixelValueMean /= (double)pixelCount;
         }
 
         /// <summary>
