@@ -59,7 +59,7 @@ namespace EvmeVia.Hardware.Valvobex
         {
             Mutex isLocked;
             if (Mutex.TryOpenExisting("lock" + deviceId, out isLocked))
-            { return true; }
+            { isLocked.Close(); return true; }
 
             return false;
         }
@@ -115,7 +115,9 @@ namespace EvmeVia.Hardware.Valvobex
                         Lock();
                         cam.BeginAcquisition();
 
-                        RawImage = new ManagedImage(cam?.GetNextImage());
+                        IManagedImage grabbed = cam?.GetNextImage();
+                        RawImage = new ManagedImage(grabbed);
+                        grabbed?.Release();
                         LastFrame = ConvertRawImageToCameraFrame(RawImage);
                     }
 
@@ -206,7 +208,9 @@ namespace EvmeVia.Hardware.Valvobex
                             {
                                 AcquisitionPausedCommand = null;
                                 cam?.BeginAcquisition();
-                                RawImage = new ManagedImage(cam?.GetNextImage());
+                                IManagedImage grabbed = cam?.GetNextImage();
+                                RawImage = new ManagedImage(grabbed);
+                                grabbed?.Release();
                             }
                         }
                     }
