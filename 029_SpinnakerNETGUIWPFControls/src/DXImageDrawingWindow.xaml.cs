@@ -798,6 +798,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                 + $"due to the following error:\n" + spinnakerException.Message;
                             OnUpdateErrorText.Invoke(spinnakerExceptionString);
                             DisplayLogo();
+                            sourceRaw.Dispose();
                             continue;
                         }
                     }
@@ -1527,8 +1528,6 @@ namespace SpinnakerNET.GUI.WPFControls
             _camera = null;
             try
             {
-                scaleTransform = null;
-                rotateTransform = null;
                 _renderedBitmap = null;
                 System.GC.Collect();
             }
@@ -2338,7 +2337,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     else
                     {
                         // The position is clamped to the image. For example, x=-3 becomes 0, and
-                        // x=2100 on a 2048-wide image becomes 2048.
+                        // x=2100 on a 2048-wide image becomes 2047.
                         if (cursorPosition.X < 0)
                             cursorPosition.X = 0;
                         if (cursorPosition.Y < 0)
@@ -2346,11 +2345,11 @@ namespace SpinnakerNET.GUI.WPFControls
 
                         if (_imageWidth != 0 && cursorPosition.X >= _imageWidth)
                         {
-                            cursorPosition.X = _imageWidth;
+                            cursorPosition.X = _imageWidth - 1;
                         }
                         if (_imageHeight != 0 && cursorPosition.Y >= _imageHeight)
                         {
-                            cursorPosition.Y = _imageHeight;
+                            cursorPosition.Y = _imageHeight - 1;
                         }
                         cursorPositionString = string.Format("X:{0:0} , Y:{1:0} ", Math.Floor(cursorPosition.X), Math.Floor(cursorPosition.Y));
 
