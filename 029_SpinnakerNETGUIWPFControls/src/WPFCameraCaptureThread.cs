@@ -309,11 +309,12 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 try
                 {
+                    IManagedImage pResultImage = null;
                     try
                     {
                         //! [camera retrieval]
                         // Retrieve next received image and ensure image completion
-                        IManagedImage pResultImage = _camera.GetNextImage(1000);
+                        pResultImage = _camera.GetNextImage(1000);
                         // This is measured before completeness and mutex checks, so the received
                         // rate includes frames that are later discarded.
                         _receivedFrameRate.UpdateFrameRate();
@@ -419,11 +420,16 @@ namespace SpinnakerNET.GUI.WPFControls
                         // must be released on the thread that acquired it, which is the grab
                         // thread here.
                         _rawImageBackBuffer = pResultImage;
+                        pResultImage = null;
                         _drawingWindow.SetRawImageReadyEvent();
                         _rawImageMutex.ReleaseMutex();
                     }
                     catch (SpinnakerException spinEx)
                     {
+                        if (pResultImage != null)
+                        {
+                            pResultImage.Dispose();
+                        }
                         // Once stopping has begun, errors from the interrupted grab are expected
                         // and are not logged.
                         if (_runStatus == true)
@@ -451,6 +457,10 @@ namespace SpinnakerNET.GUI.WPFControls
                     }
                     catch (Exception e)
                     {
+                        if (pResultImage != null)
+                        {
+                            pResultImage.Dispose();
+                        }
                         // Other failures are logged and the loop carries on with the next frame.
                         if (_runStatus == true)
                         {
