@@ -79,6 +79,7 @@ namespace SyviMex
             }
 
             bool found = false;
+            int linesRead = 0;
             // ReadWrite sharing lets the file be read while the logging application still has it
             // open for writing.
             using (var streamReader = new System.IO.StreamReader(System.IO.File.Open(Filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
@@ -89,6 +90,7 @@ namespace SyviMex
                     try
                     {
                         var line = streamReader.ReadLine();
+                        linesRead++;
                         var sp = line.Split(',');
                         // Lines with fewer than three comma fields, such as headers, are skipped;
                         // lines that fail to parse are swallowed by the catch below.
@@ -99,10 +101,9 @@ namespace SyviMex
                         var x = DateTime.Parse(sp[0], System.Globalization.CultureInfo.InvariantCulture);
                         if (x.Ticks == LastDataPoint.Ticks)
                         {
-                            // The position is taken from the underlying stream, which StreamReader
-                            // fills ahead in buffered blocks, so it can lie past the end of the
-                            // matched line.
-                            LastDataPointByte = streamReader.BaseStream.Position;
+                            // The position is counted in raw bytes up to the end of the matched
+                            // line, since StreamReader fills ahead in buffered blocks.
+                            LastDataPointByte = GetByteOffsetAfterLine(Filename, linesRead);
                             found = true;
                         }
                     }
@@ -110,6 +111,23 @@ namespace SyviMex
                 }
             }
             LastDataPointIndex = tmp.XValues.IndexOf(LastDataPoint);
+        }
+
+        private static long GetByteOffsetAfterLine(string filename, int lineCount)
+        {
+            using (var stream = System.IO.File.Open(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+            {
+                int seen = 0;
+                int b;
+                while (seen < lineCount && (b = stream.ReadByte()) != -1)
+                {
+                    if (b == '\n')
+                    {
+                        seen++;
+                    }
+                }
+                return stream.Position;
+            }
         }
 
         public XyDataSeries<DateTime, double> GetNewData()
