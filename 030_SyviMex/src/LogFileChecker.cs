@@ -346,7 +346,14 @@ namespace SyviMex
                     // A cancelled wait returns normally, so this test ends the loop without one
                     // more check.
                     if (Cancel.IsCancellationRequested == true) return;
-                    CheckOk();
+                    try
+                    {
+                        CheckOk();
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine($@"error while checking {Device}\{DataType}: {ex}");
+                    }
 
                 }
             });
