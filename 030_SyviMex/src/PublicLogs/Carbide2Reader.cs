@@ -88,14 +88,16 @@ namespace SyviMex.PublicLogs
             // "laser-state.2023-05-01.0.zip" extracts into a sibling folder named
             // "laser-state.2023-05-01.0".
             var fileUnzipped = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file));
+            object zipLock;
             lock (ZipLocksLock)
             {
                 if (!ZipLocks.ContainsKey(fileUnzipped))
                 {
                     ZipLocks.Add(fileUnzipped, new object());
                 }
+                zipLock = ZipLocks[fileUnzipped];
             }
-            lock (ZipLocks[fileUnzipped])
+            lock (zipLock)
             {
                 // Extraction only runs when the folder is missing or empty; otherwise the file
                 // already extracted is reused.

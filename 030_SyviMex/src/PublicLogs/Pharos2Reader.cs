@@ -29,8 +29,7 @@ namespace SyviMex.PublicLogs
         public override string AppName => "Pharos2";
 
         /// <summary>
-        /// Unlike in Carbide2Reader, this dictionary is checked and added to without a guarding
-        /// lock.
+        /// This dictionary is checked and added to under a lock on itself.
         /// </summary>
         private static Dictionary<string, object> ZipLocks { get; } = new Dictionary<string, object>();
 
@@ -83,11 +82,16 @@ namespace SyviMex.PublicLogs
             }
             var fileUnzipped = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file));
             // Each extraction folder gets its own lock object.
-            if (!ZipLocks.ContainsKey(fileUnzipped))
+            object zipLock;
+            lock (ZipLocks)
             {
-                ZipLocks.Add(fileUnzipped, new object());
+                if (!ZipLocks.ContainsKey(fileUnzipped))
+                {
+                    ZipLocks.Add(fileUnzipped, new object());
+                }
+                zipLock = ZipLocks[fileUnzipped];
             }
-            lock (ZipLocks[fileUnzipped])
+            lock (zipLock)
             {
                 // Extraction only runs when the folder is missing or empty; otherwise the file
                 // already extracted is reused.
