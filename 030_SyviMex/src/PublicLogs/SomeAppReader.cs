@@ -272,10 +272,8 @@ namespace SyviMex.PublicLogs
                 using (FileStream fs = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (StreamReader sr = new StreamReader(fs))
                 {
-                    // Setting the stream position makes lineIndex count from the offset, so with a
-                    // nonzero offset the first NumberOfHeadersLines lines after it are treated as
-                    // headers and the target column is looked up again from them.
-                    sr.BaseStream.Position = byteOffset;
+                    // Header lines are always read from the start of the file to find the target
+                    // column; with a nonzero offset, reading then jumps to that offset for data.
                     DateTime lastTime = DateTime.MinValue;
                     int lineIndex = -1;
                     while (!sr.EndOfStream)
@@ -293,6 +291,11 @@ namespace SyviMex.PublicLogs
                             if (CheckIsDataTypesHeaderLine(line))
                             {
                                 targetIndex = Array.FindIndex(ExtractHeaders(lineSplit).ToArray(), d => d.ToLowerInvariant().Trim() == target.ToLowerInvariant().Trim());
+                            }
+                            if (lineIndex == NumberOfHeadersLines - 1 && byteOffset > 0)
+                            {
+                                sr.BaseStream.Position = byteOffset;
+                                sr.DiscardBufferedData();
                             }
                             continue;
                         }
