@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Text;
@@ -28,9 +29,13 @@ namespace WCFRestHelpGenerator.Generator
 				// makes disposing the writer also dispose the stream.
 				using (var writer = JsonReaderWriterFactory.CreateJsonWriter(stream, Encoding.UTF8, true, true, "  "))
 				{
-					// Every type in the instance's assembly is passed as a known type, so derived
-					// types from that assembly can be written.
-					var ser = new DataContractJsonSerializer(instance.GetType(), Assembly.GetAssembly(instance.GetType()).GetTypes());
+					// Every closed type in the instance's assembly is passed as a known type, so derived
+					// types from that assembly can be written. The core library supplies none.
+					var instanceType = instance.GetType();
+					var knownTypes = instanceType.Assembly == typeof(object).Assembly
+						? new System.Type[0]
+						: Assembly.GetAssembly(instanceType).GetTypes().Where(t => !t.ContainsGenericParameters);
+					var ser = new DataContractJsonSerializer(instanceType, knownTypes);
 					ser.WriteObject(writer, instance);
 					writer.Flush();
 
@@ -46,7 +51,10 @@ namespace WCFRestHelpGenerator.Generator
 			using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
 			{
 				stream.Position = 0;
-				var ser = new DataContractJsonSerializer(type, Assembly.GetAssembly(type).GetTypes());
+				var knownTypes = type.Assembly == typeof(object).Assembly
+					? new System.Type[0]
+					: Assembly.GetAssembly(type).GetTypes().Where(t => !t.ContainsGenericParameters);
+				var ser = new DataContractJsonSerializer(type, knownTypes);
 				return ser.ReadObject(stream);
 			}
 		}
