@@ -22,8 +22,8 @@ namespace WCFRestHelpPageGenerator.EndpointBehavior
 
         public bool IsIdle(InstanceContext instanceContext)
         {
-            // Contexts are never reported idle. The callback given to NotifyIdle is never invoked.
-            return false;
+            // Contexts are always reported idle, so each is closed once its message is done. The callback given to NotifyIdle is never invoked.
+            return true;
         }
 
         public void NotifyIdle(InstanceContextIdleCallback callback, InstanceContext instanceContext)
