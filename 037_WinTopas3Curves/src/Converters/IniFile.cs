@@ -77,8 +77,8 @@ namespace WinTopas3Curves.Converters {
         }
 
         public static int readWinTOPAS3ActiveConfiguration() {
-            // The owner SID of the current identity names this user's hive under HKEY_USERS.
-            string mySID = WindowsIdentity.GetCurrent().Owner.Value;
+            // The user SID of the current identity names this user's hive under HKEY_USERS.
+            string mySID = WindowsIdentity.GetCurrent().User.Value;
 
             RegistryKey baseKey;
             // The registry view follows the bitness of the operating system, not of this process.
@@ -115,7 +115,7 @@ namespace WinTopas3Curves.Converters {
                 throw new ArgumentException("index should be in range [0-4]");
             }
 
-            string mySID = WindowsIdentity.GetCurrent().Owner.Value;
+            string mySID = WindowsIdentity.GetCurrent().User.Value;
 
             RegistryKey baseKey;
             if (Environment.Is64BitOperatingSystem) {
