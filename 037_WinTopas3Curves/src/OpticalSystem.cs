@@ -87,7 +87,7 @@ namespace WinTopas3Curves
         if (interactionType.IndexOf("NON") == 0)
           continue;
 
-        Interaction interaction = OpticalDevices[i].GetInteraction(interactionType);
+        Interaction interaction = OpticalDevices[i] == null ? null : OpticalDevices[i].GetInteraction(interactionType);
 
         if (interaction == null)
         {
