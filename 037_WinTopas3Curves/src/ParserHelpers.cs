@@ -30,9 +30,9 @@ namespace WinTopas3Curves
 
 				// Tries the current culture first, then with "." swapped to "," and back; if all
 				// three fail the result is 0.
-				if (!double.TryParse(value, out retVal))
-					if (!double.TryParse(StringReplace(value, ".", ","), out retVal))
-						double.TryParse(StringReplace(value, ",", "."), out retVal);
+				if (!double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out retVal))
+					if (!double.TryParse(StringReplace(value, ".", ","), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out retVal))
+						double.TryParse(StringReplace(value, ",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out retVal);
 
 				return retVal;
 			}
