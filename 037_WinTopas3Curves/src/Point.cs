@@ -145,7 +145,7 @@ namespace WinTopas3Curves
 		/// 2*25 + 3*5 + 4 = 69.
 		/// </summary>
 		public static double Polynomial(double x, object[] args) {
-			if (args == null)
+			if (args == null || args.Length == 0)
 				return 0;
 
 			// A single argument gives args[0]*x + args[0], since the first and last argument are
