@@ -503,7 +503,7 @@ namespace Garlic
                     // The new board gets the next free board index. Example: with board indices
                     // 0,1,2 and the first Eth_V0 motor on board 2, the address is "B2" and the new
                     // board's index is 3.
-                    boardIndex = HardwareConf.MotorBoards.Select(x => x.Index).Max() + 1;
+                    boardIndex = HardwareConf.MotorBoards.Select(x => x.Index).DefaultIfEmpty(-1).Max() + 1;
                     var newMotorBoardConfiguration = new MotorBoardConfiguration()
                     {
                         Address = ip,
