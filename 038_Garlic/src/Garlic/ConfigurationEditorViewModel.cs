@@ -112,9 +112,8 @@ namespace Garlic
             try
             {
                 object modifiedConfiguration = VisualPropertyEditor.GetWrittenConfiguredClass();
-                // SaveToFile catches and logs its own write errors, so a failed write still
-                // reaches the success dialog below. Only a failure in reading the editor's values
-                // or finding the path reaches the catch.
+                // SaveToFile logs its own write errors and rethrows them, so a failed write
+                // reaches the catch below instead of the success dialog.
                 SaveToFile(modifiedConfiguration, SerialNumber);
 
                 ShowDialog.ShowInformationAsync("Success", $"{SelectedConfig} of {SerialNumber} saved. Restart Server for changes to take effect");
@@ -173,7 +172,7 @@ namespace Garlic
 
         /// <summary>
         /// Saves config to the json file mapped to the configuration class, using Json.net, and writes said file atomically.
-        /// Errors are logged.
+        /// Errors are logged and rethrown.
         /// </summary>
         public void SaveToFile<T>(T conf, string selfHost) where T : new()
         {
@@ -199,6 +198,7 @@ namespace Garlic
                     SeverityLevel = SeverityLevel.Critical
                 });
                 Utils.exceptionLogger.logException(e);
+                throw;
             }
         }
 
