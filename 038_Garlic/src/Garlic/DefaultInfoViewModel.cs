@@ -459,7 +459,7 @@ namespace Garlic
                 // emptied.
                 if (interactions.Count == 1)
                 {
-                    if (OutputTemp.Count != 1 || OutputTemp2.Count != 0)
+                    if (OutputTemp.Count != 1 || OutputTemp2.Count != 0 || OutputTemp[0].Item1 != wlsStrings.First() || OutputTemp[0].Item2 != interactions.First())
                     {
                         OutputTemp.Clear();
                         OutputTemp2.Clear();
