@@ -298,7 +298,7 @@ namespace Garlic
 			bool answer = await ShowDialogProvider.AskYesNo(device is SeparationDevice ? $"Optical device {(device as SeparationDevice).SeparationDeviceInstanceName} will be exported to file and detached from current system configuration.\nYou can then load it again with the 'Add optical devices...' feature." :
 																						 $"Optical device {(device as OpticalDevice).OpticalDeviceInstanceName} will be exported to file and detached from current system configuration.\nYou can then load it again with the 'Add optical devices...' feature.");
 
-			if (answer == true)
+			if (answer != true)
 			{
 				return;
 			}
@@ -326,7 +326,7 @@ namespace Garlic
 			bool answer = await ShowDialogProvider.AskYesNo(device is SeparationDevice ? $"Separation device {(device as SeparationDevice).SeparationDeviceInstanceName} will be exported to file and detached from current system configuration.\nYou can then load it again with the 'Add separation devices...' feature." :
 				"");
 
-			if (answer == true)
+			if (answer != true)
 			{
 				return;
 			}
@@ -529,9 +529,9 @@ namespace Garlic
 			var filename = ofd.FileName;
 
 			string ext = ".xconfig";
-			// FilterIndex is 1-based. Only index 1, the combined filter, selects .yodc; every
-			// other index appends .xconfig.
-			if (ofd.FilterIndex == 1)
+			// FilterIndex is 1-based. Index 1, the combined filter, and index 2, the YODC filter,
+			// select .yodc; every other index appends .xconfig.
+			if (ofd.FilterIndex == 1 || ofd.FilterIndex == 2)
 			{
 				ext = ".yodc";
 			}
@@ -663,7 +663,7 @@ namespace Garlic
 			var stream = new MemoryStream(Encoding.UTF8.GetBytes(serializedResponseAsString));
 			try
 			{
-				// The flag is cleared before the upload. If the upload throws, it stays cleared
+				// The flag is cleared before the upload. If the upload throws, it is set again
 				// and the method returns false.
 				SensingConfigHasModifications = false;
 				// The service returns a hash for the configuration it now holds. It is kept as the
@@ -674,6 +674,7 @@ namespace Garlic
 			}
 			catch
 			{
+				SensingConfigHasModifications = true;
 				Trace.WriteLine("Failed uploading separation devices");
 				return false;
 			}

@@ -568,7 +568,7 @@ namespace Garlic
 			var stream = new MemoryStream(Encoding.UTF8.GetBytes(serializedResponseAsString));
 			try
 			{
-				// The flag is cleared before the upload. If the upload throws, it stays cleared
+				// The flag is cleared before the upload. If the upload throws, it is set again
 				// and the method returns false.
 				SensingConfigHasModifications = false;
 				// The service returns a hash for the configuration it now holds. It is kept as the
@@ -579,6 +579,7 @@ namespace Garlic
 			}
 			catch
 			{
+				SensingConfigHasModifications = true;
 				Trace.WriteLine("Failed uploading sensing devices");
 				return false;
 			}

@@ -202,6 +202,7 @@ namespace Garlic
       }
       catch
       {
+        SeparationConfigHasModifications = true;
         Trace.WriteLine("Failed uploading separation devices");
         return false;
       }
