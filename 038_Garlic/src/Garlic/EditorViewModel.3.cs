@@ -58,8 +58,8 @@ namespace Garlic
             var json = JsonConvert.SerializeObject(OpticalConfiguration);
             try
             {
-                // The modified flag is cleared before the upload, so if the service call throws,
-                // the flag stays false even though nothing was stored.
+                // The modified flag is cleared before the upload, so edits made during the upload
+                // set it again; a failed upload sets it back to true.
                 OpticalConfigHasModifications = false;
                 // The hash is only replaced when the service call returns; on an exception the
                 // previous hash is kept.
@@ -73,6 +73,7 @@ namespace Garlic
             }
             catch
             {
+                OpticalConfigHasModifications = true;
                 Trace.WriteLine("Failed uploading optical devices");
                 // Every exception ends here with false. The caller learns only success or failure,
                 // and the cause goes no further than the trace line.
