@@ -10,7 +10,7 @@ namespace Garlic
     /// </summary>
     public class DeviceLotMaker
     {
-        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
+        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new EditorViewModel.DeviceTypesBinder() };
 
         public OpticalDevice LotTheDevice(string text)
         {

@@ -6,6 +6,7 @@ using Garlic.Views;
 using Mint.OpticalSystem;
 using Mint.Sensing;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -114,7 +115,7 @@ public partial class EditorViewModel
       // Try to deserialize that as an entire collection
       return JsonConvert.DeserializeObject<OpticalDevicesConfiguration?>(
               textFileSomething,
-              new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto });
+              new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new DeviceTypesBinder() });
     }
   }
 
@@ -143,10 +144,27 @@ public partial class EditorViewModel
       //We have the text from a file already
       SeparationDevicesConfiguration? sc = JsonConvert.DeserializeObject<SeparationDevicesConfiguration?>(
         textFileSomething,
-        new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto }
+        new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new DeviceTypesBinder() }
         );
       return sc;
     }
+  }
+
+  internal sealed class DeviceTypesBinder : ISerializationBinder
+  {
+    private readonly DefaultSerializationBinder _inner = new();
+
+    public Type BindToType(string? assemblyName, string typeName)
+    {
+      Type t = _inner.BindToType(assemblyName, typeName);
+      if (t.Assembly == typeof(OpticalDevice).Assembly || t.Assembly == typeof(SeparationDevice).Assembly
+          || t.Assembly == typeof(OpticalDevicesConfiguration).Assembly || t.Assembly == typeof(SeparationDevicesConfiguration).Assembly)
+        return t;
+      throw new JsonSerializationException($"Type '{typeName}' is not allowed in device files.");
+    }
+
+    public void BindToName(Type serializedType, out string? assemblyName, out string? typeName)
+      => _inner.BindToName(serializedType, out assemblyName, out typeName);
   }
 
 }
