@@ -31,7 +31,7 @@ public partial class EditorViewModel
     }
     catch (Exception ex)
     {
-      Debugger.Break();
+      if (Debugger.IsAttached) Debugger.Break();
       ShowApp(PreventMultipleWindows: false);
       await LogAndShowExceptionAsync(ex);
     }
