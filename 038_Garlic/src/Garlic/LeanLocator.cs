@@ -336,9 +336,10 @@ namespace Garlic
             {
                 var info = ServicesProvider.GeneralInformationService.GetGeneralInformation();
                 // A server string that Version.Parse rejects throws and leaves the flag at its
-                // previous value. "0.6.9" counts as too old against 0.7.0.0. So does "0.7.0",
-                // because its undefined revision compares below 0.
-                IsServerVersionTooOld = Version.Parse(info.ServerVersion) < MinimumServerVersionRequired;
+                // previous value. "0.6.9" counts as too old against 0.7.0.0. Missing build or
+                // revision parts count as 0, so "0.7.0" is not too old.
+                var serverVersion = Version.Parse(info.ServerVersion);
+                IsServerVersionTooOld = new Version(serverVersion.Major, serverVersion.Minor, Math.Max(serverVersion.Build, 0), Math.Max(serverVersion.Revision, 0)) < MinimumServerVersionRequired;
             }
             catch
             {
