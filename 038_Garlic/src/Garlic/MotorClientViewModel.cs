@@ -470,6 +470,7 @@ namespace Garlic
                 if (range.IsEmpty || range.IsInfinite || range.From.IsNaN() || range.To.IsNaN()) {
                     await new WhoShowsDialogResolver().ResolveDialogShower()
                         .ShowErrorAsync($"Can't calculate forbidden ranges for Motor {Motor.Index} {Motor.Title}. Please check your calibration data");
+                    continue;
                 }
                 ForbiddenRangesLocal.Add(new ForbiddenMotorPositionRange() { IsEnabled = true, From = range.From, To = range.To });
             }
@@ -896,7 +897,13 @@ namespace Garlic
 
         public void Dispose()
         {
+            GlobalStuff.Default.PropertyChanged -= Default_PropertyChanged;
             Motor.PropertyChanged -= HandleMotorClientPropertyChangedEvent;
+            Motor.SuperUnitsCalculator.PropertyChanged -= SuperUnitsCalculator_PropertyChanged;
+            Motor.SuperUnitsCalculator.ValidUnitsRange.PropertyChanged -= ValidUnitsRange_PropertyChanged;
+            Motor.NamedPositions.CollectionChanged -= NamedPositions_CollectionChanged;
+            Motor.ForbiddenRanges.CollectionChanged -= ForbiddenRanges_CollectionChanged;
+            Motor.ForbiddenRanges.ItemPropertyChanged -= ForbiddenRanges_ItemPropertyChanged;
         }
 
         /// <summary>
