@@ -390,12 +390,12 @@ namespace Garlic
 
         private Task RunTestAsync(CancellationToken cancel)
         {
-            IsRunning = true;
             // The maximum position is read once, on the calling thread, and reused for every
             // iteration.
             var maxPosition = Service.GetMotorMaximalPosition(MotorIndex);
+            IsRunning = true;
 
-            return Task.Factory.StartNew(async () =>
+            return Task.Run(async () =>
             {
                 // Any homing already in progress is stopped and awaited first, so the first
                 // iteration starts its own homing.
