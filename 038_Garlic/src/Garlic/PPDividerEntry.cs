@@ -29,9 +29,9 @@ namespace Garlic
             this.IsInitialized = true;
         }
         /// <summary>
-        /// This path leaves ActivateCommand null and SetAction unset until Initialize is called.
+        /// This path leaves SetAction unset until Initialize is called.
         /// </summary>
-        public PPDividerEntry() { }
+        public PPDividerEntry() { ActivateCommand = new RelayCommand<bool>(() => { IsActive = true; }); }
         /// <summary>
         /// Syncs the active flag from the divider actually in use without calling SetAction, so a
         /// reported value is not written back. With divider 4 reported, the entry for 4 becomes
