@@ -552,6 +552,8 @@ namespace Garlic
             if (IsUpdatingPositions)
                 return;
             IsUpdatingPositions = true;
+            try
+            {
 
             // When disconnected, local positions and filter stay as they are. Each fetch fails on
             // its own, and a null result leaves its part unchanged.
@@ -589,7 +591,11 @@ namespace Garlic
                     SyncFilter(filter);
                 }
             }
-            IsUpdatingPositions = false;
+            }
+            finally
+            {
+                IsUpdatingPositions = false;
+            }
         }
 
         void SyncFilter(MoveMotorFilterInfo filter)
