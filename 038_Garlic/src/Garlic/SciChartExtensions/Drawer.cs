@@ -184,8 +184,8 @@ namespace Garlic.SciChartExtensions
                 centerPoint.X + (Cos120 * (rightPoint.X - centerPoint.X) - Sin120 * (rightPoint.Y - centerPoint.Y)),
                 centerPoint.Y + (Sin120 * (rightPoint.X - centerPoint.X) + Cos120 * (rightPoint.Y - centerPoint.Y)));
 
-            // Vertices are listed as three edge pairs: top–right, top–left and right–left.
-            return new List<Point> { topPoint, rightPoint, topPoint, leftPoint, rightPoint, leftPoint };
+            // Vertices are listed in order around the outline: top, right, left and back to top.
+            return new List<Point> { topPoint, rightPoint, leftPoint, topPoint };
         }
     }
 }
