@@ -228,7 +228,7 @@ namespace Garlic
                 if (IsPowerLockEnabled == value) return;
                 // Enabling goes to the service only when the lock reports a valid setpoint;
                 // disabling always does.
-                if (LastPowerLockData.HasValidSetpoint || !value) SetPowerLockEnabledDisabled(value);
+                if (LastPowerLockData?.HasValidSetpoint == true || !value) SetPowerLockEnabledDisabled(value);
                 // The backing field is not changed here, so this makes the binding re-read the old
                 // state until the device confirms it on the next update.
                 OnPropertyChanged();
