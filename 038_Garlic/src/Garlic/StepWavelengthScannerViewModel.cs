@@ -155,14 +155,17 @@ namespace Garlic {
             RepeatsDone = 0;
             IsScanRunning = true;
             Task.Factory.StartNew(async () => {
-                await PerformScanAllMovementsAsync(ScanCancelToken.Token);
-                // These run once the scan ends for any reason, clearing the highlights and stop
-                // flags before the next start.
-                foreach(var point in ScanPoints)
-                    point.IsActive = false;
-                IsScanRunning = false;
-                IsImmediateStopScheduled = false;
-                IsStopScheduledForRangeEnd = false;
+                try {
+                    await PerformScanAllMovementsAsync(ScanCancelToken.Token);
+                } finally {
+                    // These run once the scan ends for any reason, clearing the highlights and stop
+                    // flags before the next start.
+                    foreach(var point in ScanPoints)
+                        point.IsActive = false;
+                    IsScanRunning = false;
+                    IsImmediateStopScheduled = false;
+                    IsStopScheduledForRangeEnd = false;
+                }
             });
         }
 
