@@ -53,6 +53,7 @@ namespace Garlic
                 }
 
                 _IsShutterTestOn = value;
+                OnPropertyChanged();
 
                 // Turning off disposes the timer; turning on starts counting again from zero.
                 TurnShutterTestOnOff();
@@ -111,6 +112,7 @@ namespace Garlic
                 }
 
                 _ShutterIterations = value;
+                OnPropertyChanged();
             }
         }
 
@@ -328,6 +330,7 @@ namespace Garlic
                 if (disposing)
                 {
                     AllMotorsViewModel.Motors.CollectionChanged -= Motors_CollectionChanged;
+                    Services.PropertyChanged -= Services_PropertyChanged;
 
                     MotorTests?.ForEach(x => x.StopTest());
                     ShutterTestTimer?.Dispose();
