@@ -180,6 +180,8 @@ namespace Garlic
 		/// </summary>
 		private void ThisUserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
 		{
+			if (ActualDataContext == null)
+				return;
 			ActualDataContext.MessagesForView.Subscribe(ListenForViewModelMessages);
 			ActualDataContext.PropertyChanged += ActualDataContext_PropertyChanged;
 		}
