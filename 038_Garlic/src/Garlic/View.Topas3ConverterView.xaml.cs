@@ -331,6 +331,11 @@ namespace Garlic
             var converterResult = Utils.JsonSerializationHelpers
                                        .DeepCloneUsingJsonSerialization(this.LastResult);
 
+            if (converterResult == null)
+            {
+                return;
+            }
+
             if (asDemo)
             {
                 // Next(0, 9999) yields 0..9998, padded to four digits; for example, serial "X"
