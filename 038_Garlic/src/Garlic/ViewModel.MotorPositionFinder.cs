@@ -214,6 +214,8 @@ namespace Garlic
         {
             lock (OpLock)
             {
+                if (!IsSearchRunning)
+                    return;
                 // Cleared before stopping so the position change caused by the stop is not taken
                 // as a range end.
                 _IsWaitingForRangeEndOrStop = false;
