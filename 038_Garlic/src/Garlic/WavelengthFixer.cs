@@ -226,6 +226,7 @@ namespace Garlic
                     pointToFix.Output = realWavelength;
                     LastRealWavelength = realWavelength;
                     LastWavelengthAfterFixage = realWavelength;
+                    LastWavelength = realWavelength;
 
                     // Outside the current output range the point is replaced rather than edited.
                     // The new one goes in at the old one's index so the order of the points is
@@ -265,9 +266,11 @@ namespace Garlic
 
                 // Every applicable curve is corrected at the previously fixed wavelength before
                 // that value is moved on to the measured one.
-                CurvesThatApply.ForEach(x => FixPointPositionOrInsertNew(LastWavelengthAfterFixage, realWavelength, x));
+                if (LastWavelengthAfterFixage != -1)
+                    CurvesThatApply.ForEach(x => FixPointPositionOrInsertNew(LastWavelengthAfterFixage, realWavelength, x));
 
                 LastWavelengthAfterFixage = realWavelength;
+                LastWavelength = realWavelength;
 
                 if (PointsThatApply.Select(x => x.Input)
                     .Where(wl => wl > LastWavelength)
@@ -394,8 +397,8 @@ namespace Garlic
 
                 var elementsToRemove = new List<CurvePoint>();
 
-                // Grid membership here is exact equality, while adding uses a threshold.
-                elementsToRemove.AddRange(points.Where(x => inRange.IsValueInRange(x.Input) && !wls.Contains(x.Input)));
+                // Grid membership here uses the same threshold as adding.
+                elementsToRemove.AddRange(points.Where(x => inRange.IsValueInRange(x.Input) && !wls.Any(wl => x.Input.IsEqualWithThreshold(wl))));
 
                 elementsToRemove.ForEach(x => curve.Points.Remove(x));
             }
