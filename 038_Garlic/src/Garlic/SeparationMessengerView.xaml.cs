@@ -61,7 +61,7 @@ namespace Garlic
             data.Properties.Add("SN", this?.EditorViewModel?.SerialNumber);
             data.Properties.Add("Model", this?.EditorViewModel?.ServicesProvider?.DeviceModel);
             data.Properties.Add("SeparationDeviceIndex", ActualDataContext?.ParentSeparationDevice?.Index.ToString());
-            data.Properties.Add("MessengerIndex", ActualDataContext.Index.ToString());
+            data.Properties.Add("MessengerIndex", ActualDataContext?.Index.ToString());
         }
 
         #region viewModel

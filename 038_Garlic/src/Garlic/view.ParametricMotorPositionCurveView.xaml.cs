@@ -33,8 +33,8 @@ namespace Garlic
             data.Properties.Add("Model", this?.AllMotorsViewModel?.DeviceModel);
             data.Properties.Add("OpticalDeviceIndex", ActualDataContext?.ParentInteraction?.ParentOpticalDevice?.Index.ToString());
 
-            // This line needs a non-null DataContext with a non-null ParentInteraction.
-            data.Properties.Add("Interaction", ActualDataContext.ParentInteraction.Type);
+            // This line adds null when DataContext or its ParentInteraction is unset.
+            data.Properties.Add("Interaction", ActualDataContext?.ParentInteraction?.Type);
             if (MotorPositionCurve != null)
             {
                 data.Properties.Add("MotorIndex", MotorPositionCurve?.MotorIndex.ToString());

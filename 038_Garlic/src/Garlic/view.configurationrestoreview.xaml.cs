@@ -29,7 +29,7 @@ namespace Garlic
       [ModifyTelemetry]
       private void ModifyTelemetryData(EventTelemetry data)
       {
-         data.Properties.Add("SN", this.ActualDataContext.ServicesProvider.SerialNumber);
+         data.Properties.Add("SN", this.ActualDataContext?.ServicesProvider?.SerialNumber);
          data.Properties.Add("Model", this.ActualDataContext?.ServicesProvider?.DeviceModel);
       }
 
