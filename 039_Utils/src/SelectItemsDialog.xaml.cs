@@ -98,7 +98,14 @@ namespace Utils
             // trimming would drop some at once.
             if (Options.SelectAll && Options.MaxToSelect >= items.Count)
             {
-                spListBox.SelectAll();
+                if (spListBox.SelectionMode == System.Windows.Controls.SelectionMode.Single)
+                {
+                    spListBox.SelectedIndex = items.Count - 1;
+                }
+                else
+                {
+                    spListBox.SelectAll();
+                }
             }
 
             // The constructor blocks here until the dialog closes, so Selected is filled when
