@@ -23,9 +23,9 @@ namespace WCFRestHelpGenerator.Generator
 
         public HtmlDocument BuildPage(ServiceData data)
         {
-            // The document is built in offline mode when no absolute service URL is set, and
-            // online mode otherwise, so an empty URL always yields the self-contained page with
-            // embedded styles.
+            // A page served with an absolute service URL is the self-contained one with embedded
+            // styles; without a URL the online template, which links the CDN and the assets
+            // folder, is used.
             var document = CreateEmptyDocument(string.IsNullOrWhiteSpace(data.AbsoluteServiceUrl));
             // Each method's menu entry and section come from one builder, so the Item1 and Item2
             // of a pair always belong to the same operation.
