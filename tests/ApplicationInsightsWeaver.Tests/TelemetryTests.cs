@@ -28,6 +28,7 @@ public class TelemetryTests
     {
         public EventTelemetry Intercepted;
         public void Run(int x) { }
+        public static void StaticRun(int x) { }
         void Hidden() { }
         public int Prop { get; set; }
         public void Dispose() { }
@@ -98,6 +99,22 @@ public class TelemetryTests
         aspect.OnEntry(new MethodExecutionArgs(sample, new Arguments(1)) { Method = Method("Run") });
         Assert.Empty(channel.Sent);
         Assert.Equal("1", sample.Intercepted.Properties["Mod"]);
+    }
+
+    [Fact]
+    public void StaticMethodOfAClassWithInstanceHooksIsSentDirectly()
+    {
+        var method = typeof(Sample).GetMethod("StaticRun");
+        var call = new LogMethodAttribute();
+        call.CompileTimeInitialize(method, new AspectInfo());
+        var error = new LogMethodExceptionAttribute();
+        error.CompileTimeInitialize(method, new AspectInfo());
+        var args = new MethodExecutionArgs(null, new Arguments(3)) { Method = method };
+        call.OnEntry(args);
+        args.Exception = new InvalidOperationException("boom");
+        error.OnException(args);
+        Assert.Equal("StaticRun", ((EventTelemetry)channel.Sent[0]).Properties["Member"]);
+        Assert.Same(args.Exception, ((ExceptionTelemetry)channel.Sent[1]).Exception);
     }
 
     [Theory]

@@ -11,7 +11,7 @@ public class NetworkingTests
 {
     static void Run(ThreadStart work) => new Thread(work) { IsBackground = true }.Start();
 
-    static int Serve(Func<string, string> answer, int connections)
+    static int Serve(Func<string, string> answer, int connections, int requests = 1)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -19,6 +19,7 @@ public class NetworkingTests
         {
             for (int i = 0; i < connections; i++)
                 using (var c = listener.AcceptTcpClient())
+                for (int r = 0; r < requests; r++)
                 {
                     var s = c.GetStream();
                     var b = new byte[256];
@@ -41,6 +42,17 @@ public class NetworkingTests
             Assert.True(c.SendAndReceiveBytes("GET_STATUS", out _, out var bytes, 32));
             Assert.Equal(32, bytes.Length);
             Assert.Equal("OK:GET_STATUS\r\n", Encoding.ASCII.GetString(bytes).TrimEnd('\0'));
+        }
+    }
+
+    [Fact]
+    public void TcpReusedClientServesTheNextCall()
+    {
+        using (var c = new TcpDeviceClient("127.0.0.1", Serve(cmd => "OK:" + cmd, 1, 2), false))
+        {
+            Assert.True(c.SendAndReceive("A", out _, out _));
+            Assert.True(c.SendAndReceive("B", out _, out var text));
+            Assert.Equal("OK:B", text);
         }
     }
 

@@ -6,14 +6,14 @@ using Mode = EvmeVia.Software.BeamProfiling.BeamProfilingMode;
 
 public class BeamTests
 {
-    // 64 x 80 image, peak 200 at column 40.3 and row 30.7; sigma 8 along an axis at phi from the rows, across (4 unless given) across it.
-    static double[,] Beam(double phi, double across = 4)
+    // 64 x 80 image, peak 200 at the column and row (40.3 and 30.7 unless given); sigma 8 along an axis at phi from the rows, across (4 unless given) across it.
+    static double[,] Beam(double phi, double across = 4, double column = 40.3, double row = 30.7)
     {
         var m = new double[64, 80];
         for (int r = 0; r < 64; r++)
             for (int c = 0; c < 80; c++)
             {
-                double dx = c - 40.3, dy = r - 30.7;
+                double dx = c - column, dy = r - row;
                 double u = dx * Math.Cos(phi) + dy * Math.Sin(phi), v = dy * Math.Cos(phi) - dx * Math.Sin(phi);
                 m[r, c] = 200 * Math.Exp(-u * u / 128 - v * v / (2 * across * across));
             }
@@ -49,6 +49,13 @@ public class BeamTests
         Assert.Equal(Math.PI / 6, p.Phi, 0.01);
         Assert.Equal(8, p.SigmaPrimary, 0.25);
         Assert.Equal(4, p.SigmaSecondary, 0.1);
+    }
+
+    [Fact]
+    public void FitOfABeamAwayFromTheDiagonalMakesSense()
+    {
+        var profiling = new BeamProfiling(80, 64);
+        Assert.True(profiling.ParametersMakeSense(profiling.IterativeIso(Beam(0, 4, 68, 12), null)));
     }
 
     [Fact]

@@ -68,6 +68,7 @@ public class BeamCalibratorTests
             controller.StopCalibration();
             await calibration;
             Assert.Equal("Calibration was stopped.", controller.CalibrationErrorMessage);
+            Assert.Equal(10, xMotor.GetTargetPosition(), 9);
             Assert.False(controller.Settings.IsCalibrated);
             Assert.False(controller.IsCalibrating);
         }

@@ -112,6 +112,17 @@ public class SafetyTests
     }
 
     [Fact]
+    public void LostPositions_MarkTheStageDisconnected()
+    {
+        using (var stage = new Stage())
+        {
+            Assert.True(stage.Controller.IsConnected);
+            stage.Beam.Position = null;
+            Wait.Until(() => !stage.Controller.IsConnected, 5, "the lost connection");
+        }
+    }
+
+    [Fact]
     public void MildFaults_PauseTheCorrectionsWhileTheyLast()
     {
         using (var stage = new Stage())

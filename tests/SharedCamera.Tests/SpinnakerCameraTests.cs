@@ -57,6 +57,19 @@ public class SpinnakerCameraTests
         Assert.Equal((2u, 129u), (rangeMin, rangeMax));
     }
 
+    [Fact]
+    public void StatisticsGiveTheOccupiedValuesAndThePixelMean()
+    {
+        using var camera = new SpinnakerCamera();
+        var histogram = new int[256];
+        histogram[5] = 3;
+        histogram[7] = 1;
+        camera.GetStatistics(out _, out _, out var min, out var max, out var count, out var mean, histogram);
+        Assert.Equal((5u, 7u, 3u, 5.5), (min, max, count, mean));
+        camera.GetStatistics(out _, out _, out _, out _, out count, out _, new int[256]);
+        Assert.Equal(0u, count);
+    }
+
     [Theory]
     [InlineData(1.0)]
     [InlineData(1e9)]

@@ -166,6 +166,21 @@ public class SyviMexTests
     }
 
     [Fact]
+    public void PublicLogs_ReadOnFromAByteOffset()
+    {
+        var pub = Temp("puboffset");
+        var path = Path.Combine(pub, Apps[0], "Logs", "2023-05", "State.Laser.txt");
+        PublicLog(path, ", ", true, false);
+        // the offset follows the two headers and the first five rows
+        long offset = File.ReadAllLines(path).Take(7).Sum(l => l.Length + Environment.NewLine.Length);
+        var r = PublicLogsReader.CreateWithCanonicalGuess(pub);
+        var data = new SciChart.Charting.Model.DataSeries.XyDataSeries<DateTime, double>();
+        r.ReadFileWithByteOffset(path, r.GetDevices().Single(), "Laser---P", ref data, offset, out long newOffset);
+        Assert.Equal(new[] { 2.5, 3, 3.5, 4, 4.5 }, data.YValues.Where(v => !double.IsNaN(v)));
+        Assert.Equal(new FileInfo(path).Length, newOffset);
+    }
+
+    [Fact]
     public void PublicLogs_NonCanonicalAndUnknown()
     {
         var flat = Temp("flat");
@@ -192,6 +207,7 @@ public class SyviMexTests
             h.LogMeasurementMaybeNewDataType("V", today.AddSeconds(4), 4);
             Assert.Equal(new[] { 30.0, 40 }, w.GetNewData().YValues);
             Assert.Equal(0, w.GetNewData().Count);
+            Assert.Equal(new[] { 20.0, 30, 40 }, new DalvoliaLogFileWatcher("LIVE", "V.txt", today.AddSeconds(1), 10).GetNewData().YValues);
             Assert.Equal(0, new DalvoliaLogFileWatcher("LIVE", "V.txt", today.AddDays(-1), 1).GetNewData().Count);
         }
     }

@@ -34,6 +34,9 @@ public class VimbaTests
             Assert.True(frame.IsComplete && frame.RangeMax > 100);
         }
         Assert.False(VimbaCamera.GetCameras()[0].IsLocked);
+        // Cleaning up shuts the system down; the next listing starts it again.
+        VimbaCamera.CleanUp();
+        Assert.Single(VimbaCamera.GetCameras());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -45,6 +46,22 @@ public class CurveTests
 		var parsed = OpticalDevice.Parse(XmlReader.Create(new StringReader(xml)));
 		Assert.Equal(device.Description, parsed.Description);
 		Assert.Equal(xml, Save(parsed));
+	}
+
+	[Fact]
+	public void XmlRoundTripKeepsValuesUnderACommaDecimalCulture()
+	{
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try
+		{
+			var parsed = OpticalDevice.Parse(XmlReader.Create(new StringReader(Save(Load()))));
+			Assert.Equal(new[] { 10.5, 20.5, 30.5 }, parsed.GetInteraction("SIG").GetMotorPosition(1).Points.Select(p => p.Value));
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 
 	[Fact]

@@ -67,6 +67,16 @@ public class AutoUpdaterTests : IDisposable
         Assert.Equal(newer, found);
     }
 
+    [Fact]
+    public void EmptyVersionsFileOrRelativeMissingFileGivesFalse()
+    {
+        Directory.CreateDirectory(src);
+        File.WriteAllText(src + "versions.xml", "");
+        Assert.False(autoUpdaterCommon.tryCheckIfNewVersionExists(src + "versions.xml", new Version(1, 0), out bool found));
+        Assert.False(found);
+        Assert.False(new FileCopyMaybeHttp().fileExists("no-such-file.txt"));
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
