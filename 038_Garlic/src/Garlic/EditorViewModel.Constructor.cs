@@ -39,7 +39,7 @@ namespace Garlic
             LaserControlVM = laserControl;
             ShowDialogProvider = showDialogProvider;
 
-            MessageBus.Default.Register("AccessLevelChanged", this);
+            MessageBus.Default.Register(MessageBusTokens.AccessLevelChanged, this);
             // The subscription is kept in StuffToDispose so that disposing the editor stops
             // device-connection callbacks.
             StuffToDispose.Add(ServicesProvider.ConnectedDeviceSerialNumberChanged.Subscribe(OnDeviceConnected));

@@ -213,7 +213,7 @@ namespace Garlic
     {
       // Edit permission depends on the access level, so the binding is refreshed only on this
       // token.
-      if (token == "AccessLevelChanged")
+      if (token == MessageBusTokens.AccessLevelChanged)
       {
         OnPropertyChanged(nameof(CanUserEdit));
       }
@@ -308,7 +308,7 @@ namespace Garlic
 
           OnPropertyChanged(nameof(OpticalConfgurationPseudoCollection));
 
-          SimpleMvvmToolkit.MessageBus.Default.Notify("OpticalDevicesLoaded", this, new NotificationEventArgs());
+          SimpleMvvmToolkit.MessageBus.Default.Notify(MessageBusTokens.OpticalDevicesLoaded, this, new NotificationEventArgs());
           // Runs after the loaded message, once the new configuration and its name lookup are in
           // place.
           CheckOpticalConfigurationSanity();

@@ -339,7 +339,7 @@ namespace Garlic
         public void SetFocusOnControl()
         {
             if (!CanSetFocus) {
-                MessageBus.Default.Notify("MotorFocused", this, new NotificationEventArgs(MotorFocusWayHotkey));
+                MessageBus.Default.Notify(MessageBusTokens.MotorFocused, this, new NotificationEventArgs(MotorFocusWayHotkey));
                 return;
             }
             IsControlFocused = true;

@@ -154,10 +154,10 @@ namespace Garlic
 				{
 				// The string tells listeners whether focus came from a hotkey or some other way.
 				string s = isByHotkey ? MotorClientViewModel.MotorFocusWayHotkey : MotorClientViewModel.MotorFocusWayNonHotkey;
-				MessageBus.Default.Notify("MotorFocused", Master, new NotificationEventArgs(s));
+				MessageBus.Default.Notify(MessageBusTokens.MotorFocused, Master, new NotificationEventArgs(s));
 				}
 			else
-				{ MessageBus.Default.Notify("MotorUnFocused", Master, new NotificationEventArgs()); Master.IsControlFocused = false; }
+				{ MessageBus.Default.Notify(MessageBusTokens.MotorUnFocused, Master, new NotificationEventArgs()); Master.IsControlFocused = false; }
 			}
 
 
