@@ -82,8 +82,8 @@ namespace QuadrantsBeamPositioning.Beam
 
                 SelectedStage = Stages.FirstOrDefault();
 
-                Positioner1.PropertyChanged += Connection_PropertyChanged;
-                Positioner2.PropertyChanged += Connection_PropertyChanged;
+                Positioner1.PropertyChanged += Stage_PropertyChanged;
+                Positioner2.PropertyChanged += Stage_PropertyChanged;
             }
 
             PostSharpCommandBinder.BindCommands(this);
@@ -122,8 +122,8 @@ namespace QuadrantsBeamPositioning.Beam
 
             SelectedStage = Stages.FirstOrDefault();
 
-            Positioner1.PropertyChanged += Connection_PropertyChanged;
-            Positioner2.PropertyChanged += Connection_PropertyChanged;
+            Positioner1.PropertyChanged += Stage_PropertyChanged;
+            Positioner2.PropertyChanged += Stage_PropertyChanged;
 
             PostSharpCommandBinder.BindCommands(this);
         }
@@ -165,8 +165,8 @@ namespace QuadrantsBeamPositioning.Beam
 
             SelectedStage = Stages.FirstOrDefault();
 
-            Positioner1.PropertyChanged += Connection_PropertyChanged;
-            Positioner2.PropertyChanged += Connection_PropertyChanged;
+            Positioner1.PropertyChanged += Stage_PropertyChanged;
+            Positioner2.PropertyChanged += Stage_PropertyChanged;
 
             PostSharpCommandBinder.BindCommands(this);
         }

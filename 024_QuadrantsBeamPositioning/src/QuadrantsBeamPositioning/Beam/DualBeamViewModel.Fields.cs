@@ -19,9 +19,9 @@ namespace QuadrantsBeamPositioning.Beam
         /// </summary>
         private IOffsetCalibrationCalculator offsetCalculator;
 
-        private OffsetCalculatorResult calculatorResult;
+        private OffsetCalculatorResult snapsBeforeOffsets;
 
-        private string calibrationStatus;
+        private string offsetCurveName;
 
         private bool isCalibrated;
 

@@ -33,9 +33,9 @@ namespace QuadrantsBeamPositioning.Beam
         private bool IsCalibrating { get { return isCalibrating; } set { isCalibrating = value; } }
         /// <summary>
         /// Returns the defaultPositionValue instance itself, so changes made through
-        /// TargetPositions show up in that field.
+        /// DefaultPositionValue show up in that field.
         /// </summary>
-        private DoubleXYPositions TargetPositions { get { return defaultPositionValue; } set { defaultPositionValue = value; } }
+        private DoubleXYPositions DefaultPositionValue { get { return defaultPositionValue; } set { defaultPositionValue = value; } }
 
         private bool IsBusy { get { return isBusy; } set { isBusy = value; } }
         private bool IsPaused { get { return isPaused; } set { isPaused = value; } }
@@ -52,9 +52,9 @@ namespace QuadrantsBeamPositioning.Beam
         /// </summary>
         private CancellationTokenSource StopSource { get { return optimizationCancellation; } set { optimizationCancellation = value; } }
         private CancellationTokenSource CancelSource { get { return cancelSource; } set { cancelSource = value; } }
-        private OffsetCalculatorResult CalculatorResult { get { return calculatorResult; } set { calculatorResult = value; } }
+        private OffsetCalculatorResult SnapsBeforeOffsets { get { return snapsBeforeOffsets; } set { snapsBeforeOffsets = value; } }
         private IOffsetCalibrationCalculator OffsetCalculator { get { return offsetCalculator; } set { offsetCalculator = value; } }
-        private string CalibrationStatus { get { return calibrationStatus; } set { calibrationStatus = value; } }
+        private string OffsetCurveName { get { return offsetCurveName; } set { offsetCurveName = value; } }
         private bool IsCalibrated { get { return isCalibrated; } set { isCalibrated = value; } }
         public string SylosLogsRoot { get { return sylosLogsRoot; } private set { sylosLogsRoot = value; } }
         private IBeamViewModelInjection ViewModelInjection { get { return viewModelInjection; } set { viewModelInjection = value; } }

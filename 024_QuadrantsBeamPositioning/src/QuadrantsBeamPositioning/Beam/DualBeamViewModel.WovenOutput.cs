@@ -377,16 +377,16 @@ namespace QuadrantsBeamPositioning.Beam
 
         private BeamPositioning.Models.DoubleXYPositions GetPositions()
         {
-            return this.TargetPositions;
+            return this.DefaultPositionValue;
         }
 
         /// <summary>
-        /// The positions object is replaced as a whole through TargetPositions, so that property's
+        /// The positions object is replaced as a whole through DefaultPositionValue, so that property's
         /// notification runs on assignment.
         /// </summary>
         private void SetPositions(BeamPositioning.Models.DoubleXYPositions value)
         {
-            this.TargetPositions = value;
+            this.DefaultPositionValue = value;
         }
 
         private QuadrantsBeamPositioning.Positioning.BeamController GetActiveController()
@@ -432,12 +432,12 @@ namespace QuadrantsBeamPositioning.Beam
 
         private QuadrantsBeamPositioning.Beam.Models.OffsetCalculatorResult GetOffsetResult()
         {
-            return this.CalculatorResult;
+            return this.SnapsBeforeOffsets;
         }
 
         private void SetOffsetResult(QuadrantsBeamPositioning.Beam.Models.OffsetCalculatorResult value)
         {
-            this.CalculatorResult = value;
+            this.SnapsBeforeOffsets = value;
         }
 
         private QuadrantsBeamPositioning.Calibration.IOffsetCalibrationCalculator GetOffsetCalculator()
@@ -447,12 +447,12 @@ namespace QuadrantsBeamPositioning.Beam
 
         private string GetCalibrationText()
         {
-            return this.CalibrationStatus;
+            return this.OffsetCurveName;
         }
 
         private void SetCalibrationText(string value)
         {
-            this.CalibrationStatus = value;
+            this.OffsetCurveName = value;
         }
 
         /// <summary>

@@ -139,8 +139,8 @@ namespace QuadrantsBeamPositioning.Beam
 		/// </summary>
 		public DoubleXYPositions DefaultPosition
 		{
-			get => TargetPositions;
-			private set => TargetPositions = value;
+			get => DefaultPositionValue;
+			private set => DefaultPositionValue = value;
 		}
 
 		/// <summary>
@@ -193,8 +193,8 @@ namespace QuadrantsBeamPositioning.Beam
 		/// </summary>
 		public string SelectedOffsetCurveName
 		{
-			get => CalibrationStatus;
-			set => CalibrationStatus = value;
+			get => OffsetCurveName;
+			set => OffsetCurveName = value;
 		}
 
 		#endregion
@@ -224,8 +224,8 @@ namespace QuadrantsBeamPositioning.Beam
 
 		internal OffsetCalculatorResult LastOptimizationSnapsBeforeOffsets
 		{
-			get => CalculatorResult;
-			private set => CalculatorResult = value;
+			get => SnapsBeforeOffsets;
+			private set => SnapsBeforeOffsets = value;
 		}
 
 		/// <summary>
@@ -833,7 +833,7 @@ namespace QuadrantsBeamPositioning.Beam
 		/// <summary>
 		/// A stage's change can change the states summed up over all stages.
 		/// </summary>
-		private void Connection_PropertyChanged(object sender, PropertyChangedEventArgs e)
+		private void Stage_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			OnPropertyChanged(nameof(IsBeamWithinInnerBounds));
 			OnPropertyChanged(nameof(IsBeamWithinOuterBounds));
@@ -853,7 +853,7 @@ namespace QuadrantsBeamPositioning.Beam
 					StopOptimizations();
 					foreach (var stage in Stages)
 					{
-						stage.PropertyChanged -= Connection_PropertyChanged;
+						stage.PropertyChanged -= Stage_PropertyChanged;
 						stage.Dispose();
 					}
 				}
