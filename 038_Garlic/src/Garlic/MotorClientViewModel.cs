@@ -527,38 +527,37 @@ namespace Garlic
             // Named positions are turned into point ranges in units. They also serve below to keep
             // curve samples that land exactly on a named position out of the per-curve span.
             var namedPositionsRanges = Motor.NamedPositions.Select(d => Motor.ConvertStepsToUnits(d.Position)).Select(d => new DoubleRange(d, d)).ToList();
-            var forbiddenRangesFromResults = calcResultsByCurve
+            var allowedRangesFromResults = calcResultsByCurve
                 .Select(d => GetMotorPositionRangeFromInteraction(d, namedPositionsRanges.Select(s => s.From).ToList()))
                 .Where(d => !d.IsEmpty).ToList();
-            var forbiddenRangesFromSeparationConfiguration = CalculateAllowedRangesFromSeparationConfiguration();
-            var forbiddenRangesFromDefaultPositions = CalculateAllowedRangesFromDefaultPositions();
+            var allowedRangesFromSeparationConfiguration = CalculateAllowedRangesFromSeparationConfiguration();
+            var allowedRangesFromDefaultPositions = CalculateAllowedRangesFromDefaultPositions();
 
-            var resForbbidenRanges = new List<DoubleRange>();
-            resForbbidenRanges.AddRange(forbiddenRangesFromResults);
-            resForbbidenRanges.AddRange(namedPositionsRanges);
-            resForbbidenRanges.AddRange(forbiddenRangesFromSeparationConfiguration);
-            resForbbidenRanges.AddRange(forbiddenRangesFromDefaultPositions);
+            var allowedRanges = new List<DoubleRange>();
+            allowedRanges.AddRange(allowedRangesFromResults);
+            allowedRanges.AddRange(namedPositionsRanges);
+            allowedRanges.AddRange(allowedRangesFromSeparationConfiguration);
+            allowedRanges.AddRange(allowedRangesFromDefaultPositions);
             // If nothing non-empty was collected, an empty list is returned. The caller then
             // leaves the local ranges and the server untouched, instead of forbidding the whole
             // axis.
-            if (!resForbbidenRanges.Any(d => !d.IsEmpty)) {
+            if (!allowedRanges.Any(d => !d.IsEmpty)) {
                 return new List<DoubleRange>();
             }
-            resForbbidenRanges = resForbbidenRanges.Where(d => !d.IsEmpty).Select(d => new DoubleRange(d.From - margin, d.To + margin)).ToList();
+            allowedRanges = allowedRanges.Where(d => !d.IsEmpty).Select(d => new DoubleRange(d.From - margin, d.To + margin)).ToList();
             // Ranges come back sorted by their start, with empty leftovers of the subtraction
             // dropped.
-            return everything.SubstractMultipleRanges(resForbbidenRanges).OrderBy(d => d.From).Where(d => !d.IsEmpty).ToList();
+            return everything.SubstractMultipleRanges(allowedRanges).OrderBy(d => d.From).Where(d => !d.IsEmpty).ToList();
         }
 
         private List<DoubleRange> CalculateAllowedRangesFromSeparationConfiguration()
         {
-            var forbiddenRanges = new List<DoubleRange>();
+            var allowedRanges = new List<DoubleRange>();
             var allSeparationConfigs = RestClientUtils.TryDownloadJsonAsStreamAndDeserialize<List<SeparationDevicesConfiguration>>(Services.SeparationConfigurationService.AvailableConfigurations);
             foreach (var separationConfig in allSeparationConfigs) {
-                var tempRanges = CalculateAllowedRangesFromSeparationConfiguration(separationConfig);
-                forbiddenRanges.AddRange(tempRanges);
+                allowedRanges.AddRange(CalculateAllowedRangesFromSeparationConfiguration(separationConfig));
             }
-            return forbiddenRanges;
+            return allowedRanges;
         }
 
         private List<DoubleRange> CalculateAllowedRangesFromSeparationConfiguration(SeparationDevicesConfiguration separationConfig)
@@ -574,13 +573,12 @@ namespace Garlic
 
         private List<DoubleRange> CalculateAllowedRangesFromDefaultPositions()
         {
-            var forbiddenRanges = new List<DoubleRange>();
+            var allowedRanges = new List<DoubleRange>();
             var allOpticalConfigs = RestClientUtils.TryDownloadJsonAsStreamAndDeserialize<List<OpticalDevicesConfiguration>>(Services.OpticalConfigurationService.AvailableConfigurations);
             foreach (var opticalConfig in allOpticalConfigs) {
-                var tempRanges = CalculateAllowedRangesFromDefaultPositions(opticalConfig);
-                forbiddenRanges.AddRange(tempRanges);
+                allowedRanges.AddRange(CalculateAllowedRangesFromDefaultPositions(opticalConfig));
             }
-            return forbiddenRanges;
+            return allowedRanges;
         }
 
         private List<DoubleRange> CalculateAllowedRangesFromDefaultPositions(OpticalDevicesConfiguration opticalConfig)
