@@ -86,8 +86,8 @@ namespace autoUpdater
         {
             List<VersionInfo> versions = new List<VersionInfo>();
             XmlSerializer deserializer = new XmlSerializer(typeof(List<VersionInfo>));
-            FileCopyMaybeHttp fu = new FileCopyMaybeHttp();
-            if (fu.isWebFile(fileName))
+            FileCopyMaybeHttp fileCopier = new FileCopyMaybeHttp();
+            if (fileCopier.isWebFile(fileName))
             {
                 WebRequest wr = WebRequest.Create(fileName);
                 wr.Timeout = 15000;
@@ -241,13 +241,13 @@ namespace autoUpdater
 
                 // ensure file existance of all files, return error codes else.
                 fileNotFound = false;
-                FileCopyMaybeHttp fu = new FileCopyMaybeHttp();
+                FileCopyMaybeHttp fileCopier = new FileCopyMaybeHttp();
                 foreach (string copyFile in updateParams.filesToCopySource)
-                    if (!fu.fileExists(copyFile))
+                    if (!fileCopier.fileExists(copyFile))
                     {
                         fileNotFound = true;
                     }
-                if (!fu.fileExists(updateParams.updater))
+                if (!fileCopier.fileExists(updateParams.updater))
                     fileNotFound = true;
 
                 if (fileNotFound)
@@ -392,8 +392,8 @@ namespace autoUpdater
 
             try
             {
-                FileCopyMaybeHttp fu = new FileCopyMaybeHttp();
-                if (!fu.fileExists(versionsFile))
+                FileCopyMaybeHttp fileCopier = new FileCopyMaybeHttp();
+                if (!fileCopier.fileExists(versionsFile))
                 {
                     return false;
                 }
@@ -459,14 +459,14 @@ namespace autoUpdater
         /// <returns></returns>
         public static bool waitTillCallerExits(string callerPath, int timeout = 5000)
         {
-            int spents = 0;
+            int attempts = 0;
             bool sharingVio = false;
             bool completelyMissing = false;
             int sleepInterval = 50;
 
             do
             {
-                spents++;
+                attempts++;
                 sharingVio = false;
                 try
                 {
@@ -483,7 +483,7 @@ namespace autoUpdater
                     }
                     System.Threading.Thread.Sleep(sleepInterval);
                 }
-            } while (sharingVio && (spents * sleepInterval < timeout) && !completelyMissing);
+            } while (sharingVio && (attempts * sleepInterval < timeout) && !completelyMissing);
             // exits as soon as an open operation does not lead in a sharing violation
 
             return !sharingVio;
@@ -533,31 +533,31 @@ namespace autoUpdater
 
             for (int i = 0; i < filesToCopySource.Count; i++)
             {
-                string cursrc = filesToCopySource[i];
-                string curdst = filesToCopyDestination[i];
+                string source = filesToCopySource[i];
+                string destination = filesToCopyDestination[i];
 
-                FileCopyMaybeHttp fu = new FileCopyMaybeHttp();
+                FileCopyMaybeHttp fileCopier = new FileCopyMaybeHttp();
 
-                if (!Path.IsPathRooted(curdst))
+                if (!Path.IsPathRooted(destination))
                 {
-                    curdst = Path.Combine(destinationRoot, curdst);
+                    destination = Path.Combine(destinationRoot, destination);
                 }
 
-                Directory.CreateDirectory(Path.GetDirectoryName(curdst));
+                Directory.CreateDirectory(Path.GetDirectoryName(destination));
 
                 bool local_src_is_dir = false;
-                if (!fu.isWebFile(cursrc))
+                if (!fileCopier.isWebFile(source))
                 {
-                    local_src_is_dir = Directory.Exists(cursrc);
+                    local_src_is_dir = Directory.Exists(source);
                 }
 
                 if (local_src_is_dir)
                 {
-                    FileSystem.CopyDirectory(cursrc, curdst, true);
+                    FileSystem.CopyDirectory(source, destination, true);
                 }
                 else
                 {
-                    success = fu.CopyFile(cursrc, curdst);
+                    success = fileCopier.CopyFile(source, destination);
                 }
 
                 if (!success)

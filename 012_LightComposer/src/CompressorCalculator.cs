@@ -184,8 +184,7 @@ namespace LightComposer
                                                             
             if (!fittingOffset.Any())
             {
-                var a = new WavelengthCalculationResult(string.Format("Can't find gdd offset for wavelength {0:0.000} and gdd {1:0.000}", wavelength, gdd), false);
-                return a;
+                return new WavelengthCalculationResult(string.Format("Can't find gdd offset for wavelength {0:0.000} and gdd {1:0.000}", wavelength, gdd), false);
             }
 
             // Example: gdd 1500, offsets A=200 and B=-800, base range 0..1000. A leaves 1300 (out

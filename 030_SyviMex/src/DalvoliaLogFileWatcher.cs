@@ -24,7 +24,7 @@ namespace SyviMex
         public double LastDataPointValue { get; private set; }
         private bool IsPast { get; set; }
         private string Filename { get; set; }
-        private IMinimalReader Reader2 { get; }
+        private IMinimalReader Reader { get; }
         /// <summary>
         /// Stays -1 when the last point's line was not located; GetNewData then rereads the whole
         /// file and slices by LastDataPointIndex.
@@ -37,7 +37,7 @@ namespace SyviMex
             DataType = dataType;
             LastDataPoint = lastDataPoint;
             YMultiplier = yMultiplier;
-            Reader2 = reader;
+            Reader = reader;
             Setup();
         }
 
@@ -47,7 +47,7 @@ namespace SyviMex
             DataType = dataType;
             LastDataPoint = lastDataPoint;
             YMultiplier = yMultiplier;
-            Reader2 = new SylosLogFileReader();
+            Reader = new SylosLogFileReader();
             Setup();
         }
 
@@ -65,12 +65,11 @@ namespace SyviMex
 
             var tmp = new XyDataSeries<DateTime, double>();
 
-            Filename = Reader2.GetLogFileName(LastDataPoint, Device, DataType);
+            Filename = Reader.GetLogFileName(LastDataPoint, Device, DataType);
 
-            long tmp9;
             // The full read confirms the last point is present before the file is scanned for its
             // byte position.
-            Reader2.readFile1DWithByteOffset(Filename, Device, DataType, YMultiplier, ref tmp, 0, out tmp9);
+            Reader.readFile1DWithByteOffset(Filename, Device, DataType, YMultiplier, ref tmp, 0, out _);
 
             if(tmp.XValues == null || !tmp.XValues.Contains(LastDataPoint))
             {
@@ -143,14 +142,14 @@ namespace SyviMex
             {
                 LastDataPointByte = 0;
                 LastDataPointIndex = 0;
-                Filename = Reader2.GetLogFileName(DateTime.Now, Device, DataType);
+                Filename = Reader.GetLogFileName(DateTime.Now, Device, DataType);
             }
 
 
             if (LastDataPointByte != -1)
             {
                 long newByte;
-                Reader2.readFile1DWithByteOffset(Filename, Device, DataType, YMultiplier, ref tmp, LastDataPointByte, out newByte);
+                Reader.readFile1DWithByteOffset(Filename, Device, DataType, YMultiplier, ref tmp, LastDataPointByte, out newByte);
                 // An empty read leaves the offset unchanged so the next call retries from the same
                 // place.
                 if (tmp == null || tmp.Count == 0)
@@ -188,7 +187,7 @@ namespace SyviMex
 
                 var x = new XyDataSeries<DateTime, double>();
                 long ignoredSize;
-                Reader2.readFile1DWithByteOffset(Filename, Device, DataType, YMultiplier, ref tmp, 0, out ignoredSize);
+                Reader.readFile1DWithByteOffset(Filename, Device, DataType, YMultiplier, ref tmp, 0, out ignoredSize);
 
                 if (tmp.Count == 0)
                 {

@@ -69,8 +69,7 @@ namespace SyviMex.PublicLogs
             // next name, so name order outranks folder order.
             ResolvePossibleFileNames(target, date).ForEach(f =>
             {
-                var f2 = dirOptions.Select(d => Path.Combine(d, f));
-                files.AddRange(f2);
+                files.AddRange(dirOptions.Select(d => Path.Combine(d, f)));
             });
 
             if (fuzy)
@@ -215,14 +214,14 @@ namespace SyviMex.PublicLogs
                             {
                                 // The first two fields are skipped; the recorded column index i +
                                 // 2 matches the position in the header line.
-                                var wable = lineSplit.Skip(2).Select(d =>
+                                var writeableFlags = lineSplit.Skip(2).Select(d =>
                                 {
                                     double v;
                                     return double.TryParse(d, NumberStyles.Any, CultureInfo.InvariantCulture, out v);
                                 }).ToList();
-                                for (int i = 0; i < wable.Count; i++)
+                                for (int i = 0; i < writeableFlags.Count; i++)
                                 {
-                                    WriteableColumns.Add(Tuple.Create(i + 2, wable[i]));
+                                    WriteableColumns.Add(Tuple.Create(i + 2, writeableFlags[i]));
                                 }
                             }
                             catch

@@ -246,8 +246,7 @@ namespace Garlic
 
 			// A failed parse is reported to the user inside this call and comes back as null,
 			// handled below.
-			var _newCfgAsyncTask = await GlobalStuff.DeserializeObjectShowUserErrorAsync<OpticalDevicesConfiguration>(File.ReadAllText(_OpenFileDialog.FileName));
-			var _newCfg = _newCfgAsyncTask;
+			var _newCfg = await GlobalStuff.DeserializeObjectShowUserErrorAsync<OpticalDevicesConfiguration>(File.ReadAllText(_OpenFileDialog.FileName));
 
 			if (_newCfg == null)
 				return;
@@ -285,8 +284,7 @@ namespace Garlic
 			if (_resultVar == false || _OpenFileDialog.FileName == null || !File.Exists(_OpenFileDialog.FileName))
 				return;
 
-			var _newCfgAsyncTask = await GlobalStuff.DeserializeObjectShowUserErrorAsync<SeparationDevicesConfiguration>(File.ReadAllText(_OpenFileDialog.FileName));
-			var _newCfg = _newCfgAsyncTask;
+			var _newCfg = await GlobalStuff.DeserializeObjectShowUserErrorAsync<SeparationDevicesConfiguration>(File.ReadAllText(_OpenFileDialog.FileName));
 
 			if (_newCfg == null)
 				return;

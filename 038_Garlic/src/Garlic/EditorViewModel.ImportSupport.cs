@@ -42,7 +42,7 @@ public partial class EditorViewModel
     }
     else
     {
-      var rop = new PowerMeterConfiguration
+      var referenceOnlyMeter = new PowerMeterConfiguration
       {
         IsReferenceOnly = true,
         HardwareType    = Mint.Sensing.PowerMeterHardwareEnum.Demo,
@@ -50,8 +50,8 @@ public partial class EditorViewModel
         Name            = "Expected Output Power",
         Index           = 77
       };
-      rop.Placements.Add(new SensorLocation() { When = "*", Measure = "*", CompareWith = "*" });
-      SensingConfiguration.Meters.Add(rop);
+      referenceOnlyMeter.Placements.Add(new SensorLocation() { When = "*", Measure = "*", CompareWith = "*" });
+      SensingConfiguration.Meters.Add(referenceOnlyMeter);
       await _ReloadPowerScannerDataAsync();
       await ShowDialogProvider.ShowInformationAsync("Restart Topas4Server for changes to take effect.", "");
     }
@@ -59,8 +59,8 @@ public partial class EditorViewModel
 
   public async void DeleteCurrentOpticalConfiguration()
   {
-    bool deleteit = await ShowDialogProvider.AskForConfirmationAsync("Do you want to delete current optical configuration?", $"This will delete {OpticalConfiguration.AllInteractions.Count()} interactions.");
-    if (deleteit)
+    bool confirmed = await ShowDialogProvider.AskForConfirmationAsync("Do you want to delete current optical configuration?", $"This will delete {OpticalConfiguration.AllInteractions.Count()} interactions.");
+    if (confirmed)
       ServicesProvider.OpticalConfigurationService.DeleteConfiguration(OpticalConfiguration.GUID);
   }
 
@@ -92,15 +92,15 @@ public partial class EditorViewModel
     string?[] exts = [GlobalStuff.LegacyOpticalDeviceConfigurationExtension,
        GlobalStuff.OpticalDeviceConfigurationExtension];
 
-    string? textFileSomething = await GlobalStuff.LoadSomethingFromFileAsync(
+    string? fileText = await GlobalStuff.LoadSomethingFromFileAsync(
           GlobalStuff.OpticalDevicesConfigurationFilter,
           "N/A",
           exts);
     //If we refuse to loada file
-    if (textFileSomething == null)
+    if (fileText == null)
       return null;
 
-    OpticalDevice? od = ServicesProvider.DeviceLotMaker.LotTheDevice(textFileSomething);
+    OpticalDevice? od = ServicesProvider.DeviceLotMaker.LotTheDevice(fileText);
 
     if (od != null)
     {
@@ -114,7 +114,7 @@ public partial class EditorViewModel
     {
       // Try to deserialize that as an entire collection
       return JsonConvert.DeserializeObject<OpticalDevicesConfiguration?>(
-              textFileSomething,
+              fileText,
               new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new DeviceTypesBinder() });
     }
   }
@@ -122,14 +122,14 @@ public partial class EditorViewModel
   public async Task<SeparationDevicesConfiguration?> LoadSeparationDeviceFromFileInAsync()
   { // Using the same text files, handled async way
     string?[] exts = [.. GlobalStuff.SeparationDeviceConfigurationExtensions];
-    string? textFileSomething = await GlobalStuff.LoadSomethingFromFileAsync(
+    string? fileText = await GlobalStuff.LoadSomethingFromFileAsync(
       GlobalStuff.OpticalDevicesConfigurationFilter, "N/A", exts);
 
     //If we refused to loada file
-    if (textFileSomething == null)
+    if (fileText == null)
       return null;
 
-    SeparationDevice? sd = ServicesProvider.DeviceLotMaker.LotTheSeparationDevice(textFileSomething);
+    SeparationDevice? sd = ServicesProvider.DeviceLotMaker.LotTheSeparationDevice(fileText);
     if (sd != null)
     {
       SeparationDevicesConfiguration ndc = new()
@@ -143,7 +143,7 @@ public partial class EditorViewModel
       // Try to deserialize that as an entire collection
       //We have the text from a file already
       SeparationDevicesConfiguration? sc = JsonConvert.DeserializeObject<SeparationDevicesConfiguration?>(
-        textFileSomething,
+        fileText,
         new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto, SerializationBinder = new DeviceTypesBinder() }
         );
       return sc;

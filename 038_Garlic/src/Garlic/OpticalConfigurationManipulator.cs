@@ -23,12 +23,12 @@ namespace Garlic {
         }
 
         public async Task DeleteOpticalDeviceAsync(OpticalDevice dev) {
-            string lel = "";
-            if (dev.Interactions.Count == 1) lel = "This will delete one interaction too.";
-            if (dev.Interactions.Count > 1) lel = $"This will delete {dev.Interactions.Count.ToString()} interactions too.";
+            string interactionsNote = "";
+            if (dev.Interactions.Count == 1) interactionsNote = "This will delete one interaction too.";
+            if (dev.Interactions.Count > 1) interactionsNote = $"This will delete {dev.Interactions.Count.ToString()} interactions too.";
             // Nothing is removed unless the user confirms; with no interactions the extra sentence
             // stays empty.
-            if (!(await ShowDialogProvider.AskForConfirmationAsync("Remove?", "Are you sure you want to remove \"" + dev.Title + "\" optical device? " + lel))) return;
+            if (!(await ShowDialogProvider.AskForConfirmationAsync("Remove?", "Are you sure you want to remove \"" + dev.Title + "\" optical device? " + interactionsNote))) return;
             GetConf().OpticalDevices.Remove(dev);
         }
 
