@@ -25,7 +25,7 @@ using Utils;
 namespace Garlic
 {
     [DependencyObjectInstanceAspect]
-    [ApplicationsInsightsHelper.ApplicationInsightsEvent]
+    [ApplicationInsightsHelper.ApplicationInsightsEvent]
     public class MotorClientViewModel : ViewModelBase<MotorClientViewModel>, IDisposable, IMotorClientViewModel
     {
         /// <summary>

@@ -1,6 +1,6 @@
 using System;
 
-namespace ApplicationsInsightsHelper
+namespace ApplicationInsightsHelper
 {
     /// <summary>
     /// Marks a class whose public method calls and property sets are reported as "Act" events, as
@@ -10,10 +10,7 @@ namespace ApplicationsInsightsHelper
     public sealed class ApplicationInsightsEventAttribute : Attribute
     {
     }
-}
 
-namespace ApplicationInsightsHelper
-{
     /// <summary>
     /// The aspect a property's telemetry is handed to with RetargetTelemetry: the property is
     /// reported when it notifies a change rather than when its setter runs.
