@@ -12,7 +12,7 @@ namespace SyviMex.PublicLogs
     /// <summary>
     /// This file must be zipped with the same name but .zip
     /// </summary>
-    public class Carbide2Reader : SomeAppReader // V2_App app - state
+    public class Carbide2Reader : AppLogReader // V2_App app - state
     {
         /// <summary>
         /// Tab separated, with a single header line.

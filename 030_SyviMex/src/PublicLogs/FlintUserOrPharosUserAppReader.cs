@@ -8,7 +8,7 @@ namespace SyviMex.PublicLogs
     /// <summary>
     /// Comma-space separated State files with two header lines, stored in date subfolders.
     /// </summary>
-    internal abstract class FlintUserOrPharosUserAppReader : SomeAppReader // V2_App app - state
+    internal abstract class FlintUserOrPharosUserAppReader : AppLogReader // V2_App app - state
     {
         protected override int NumberOfHeadersLines => 2;
 

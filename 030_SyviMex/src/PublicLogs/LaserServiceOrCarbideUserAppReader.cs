@@ -9,7 +9,7 @@ namespace SyviMex.PublicLogs
     /// <summary>
     /// Flint has V2_App_service_log_autoExport.log
     /// </summary>
-    internal abstract class LaserServiceOrCarbideUserAppReader : SomeAppReader // V2_App app - state
+    internal abstract class LaserServiceOrCarbideUserAppReader : AppLogReader // V2_App app - state
     {
         /// <summary>
         /// Tab separated files with two header lines, inside serial number and date subfolders.

@@ -11,7 +11,7 @@ namespace SyviMex.PublicLogs
     /// <summary>
     /// This file must be zipped with the same name but .zip
     /// </summary>
-    public class Pharos2Reader : SomeAppReader // V2_App app - state
+    public class Pharos2Reader : AppLogReader // V2_App app - state
     {
         /// <summary>
         /// Two header lines, comma-space separated.

@@ -10,7 +10,7 @@ namespace SyviMex.PublicLogs
     /// <summary>
     /// Includes Pharos? and StarRuby
     /// </summary>
-    internal class PharosServiceAppReader : SomeAppReader // V1_App app - pharos
+    internal class PharosServiceAppReader : AppLogReader // V1_App app - pharos
     {
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace SyviMex.PublicLogs
         /// keeps (such as DataTypePrepend) does not carry over between separate uses of this
         /// property.
         /// </summary>
-        private List<SomeAppReader> Readers => new List<SomeAppReader>()
+        private List<AppLogReader> Readers => new List<AppLogReader>()
         {
             new PharosUserAppReader(),
             new CarbideUserAppReader(),
@@ -117,7 +117,7 @@ namespace SyviMex.PublicLogs
             return (countedApps > 0) && (((double)countedApps / subdirs.Count()) > 0.2);
         }
 
-        private SomeAppReader ResolveReaderFromFile(string file)
+        private AppLogReader ResolveReaderFromFile(string file)
         {
             // Ties in score go to the earlier reader in the Readers list, so list order decides
             // between equally confident readers. A best score of 0 means no reader recognised the
@@ -186,7 +186,7 @@ namespace SyviMex.PublicLogs
             return reader.ResolveFileLocation(logsDir, device, file, date, fuzy: !IsRootDirCanonical);
         }
 
-        private SomeAppReader ResolveReader(string device)
+        private AppLogReader ResolveReader(string device)
         {
 
             // Devices are named "AppName:Serial"; the trailing colon keeps one app name that is a
@@ -274,7 +274,7 @@ namespace SyviMex.PublicLogs
             return devices.OrderBy(d => d).ToList();
         }
 
-        private List<string> GetDevicesForReaderNonCanonical(SomeAppReader reader, string dir)
+        private List<string> GetDevicesForReaderNonCanonical(AppLogReader reader, string dir)
         {
             List<string> alldevices = new List<string>();
             Regex subfolderDateRegex = new System.Text.RegularExpressions.Regex("(20)([0-9]{2}-[0-9]{2})");

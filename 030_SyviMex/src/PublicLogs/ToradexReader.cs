@@ -10,7 +10,7 @@ using Utils;
 
 namespace SyviMex.PublicLogs
 {
-    public class ToradexReader : SomeAppReader
+    public class ToradexReader : AppLogReader
     {
         public override string AppName => "Toradex";
         public override bool LogsHasSNSubFolders => false;

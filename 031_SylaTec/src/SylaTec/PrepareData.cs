@@ -42,14 +42,14 @@ namespace SylaTec
                         // An empty byte array and empty metadata mean there is nothing to upload.
                         return Tuple.Create(new byte[] { }, new Dictionary<string, string>());
                     }
-                    return DoStuff(job, data);
+                    return BuildUploadPayload(job, data);
 
                 case UploadJobInterval.Week:
                 case UploadJobInterval.Month:
                 case UploadJobInterval.Year:
-                    var data2 = PreparereMultiFileDataForUpload(job);
+                    var multiFileData = PreparereMultiFileDataForUpload(job);
                    
-                    job.Fullfills = data2.FullFillmentHashAsBase64();
+                    job.Fullfills = multiFileData.FullFillmentHashAsBase64();
 
                     // The current period is keyed by the first of this month, so only a job dated
                     // on that day bypasses the filter.
@@ -59,14 +59,14 @@ namespace SylaTec
                     {
                         return Tuple.Create(new byte[] { }, new Dictionary<string, string>());
                     }
-                    return DoStuffMultiPart(job, data2);
+                    return BuildMultiFileUploadPayload(job, multiFileData);
 
                 default:
                     throw new NotImplementedException();
             }
         }
 
-        private Tuple<byte[], Dictionary<string, string>> DoStuffMultiPart(FileUploadJob upload, MultiFileDataForUpload data)
+        private Tuple<byte[], Dictionary<string, string>> BuildMultiFileUploadPayload(FileUploadJob upload, MultiFileDataForUpload data)
         {
             // This first serialization runs before any parts are added, so the header metadata
             // describes the package without its daily frames.
@@ -106,16 +106,16 @@ namespace SylaTec
 
                 // The returned tuple is discarded; the call is kept for FillActualData, which
                 // writes the day's values into frame before it is added.
-                DoStuff(cloned, frame);
+                BuildUploadPayload(cloned, frame);
 
                 data.Parts.Add(frame);
             }
 
-            var stuff = LZ4MessagePackSerializer.Serialize(data);
+            var payload = LZ4MessagePackSerializer.Serialize(data);
 
             metadata[FileDataForUpload.MetadataHashedIsEmpty] = (!data.Parts.Any(d => !d.IsEmptyFile)).ToString();
 
-            return Tuple.Create(stuff, metadata);
+            return Tuple.Create(payload, metadata);
         }
 
         private DateTime FirstDayOfInterval(DateTime anyDay, UploadJobInterval interval)
@@ -168,7 +168,7 @@ namespace SylaTec
             }
         }
 
-        public Tuple<byte[], Dictionary<string, string>> DoStuff(FileUploadJob upload, FileDataForUpload data)
+        public Tuple<byte[], Dictionary<string, string>> BuildUploadPayload(FileUploadJob upload, FileDataForUpload data)
         {
             // This frame is serialized before the measurements are filled in, so the header
             // carries only the metadata fields.

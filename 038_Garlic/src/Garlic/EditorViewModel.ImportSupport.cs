@@ -92,7 +92,7 @@ public partial class EditorViewModel
     string?[] exts = [GlobalStuff.LegacyOpticalDeviceConfigurationExtension,
        GlobalStuff.OpticalDeviceConfigurationExtension];
 
-    string? fileText = await GlobalStuff.LoadSomethingFromFileAsync(
+    string? fileText = await GlobalStuff.LoadTextFromFileAsync(
           GlobalStuff.OpticalDevicesConfigurationFilter,
           "N/A",
           exts);
@@ -122,7 +122,7 @@ public partial class EditorViewModel
   public async Task<SeparationDevicesConfiguration?> LoadSeparationDeviceFromFileInAsync()
   { // Using the same text files, handled async way
     string?[] exts = [.. GlobalStuff.SeparationDeviceConfigurationExtensions];
-    string? fileText = await GlobalStuff.LoadSomethingFromFileAsync(
+    string? fileText = await GlobalStuff.LoadTextFromFileAsync(
       GlobalStuff.OpticalDevicesConfigurationFilter, "N/A", exts);
 
     //If we refused to loada file

@@ -132,7 +132,7 @@ namespace Garlic
         /// extension is not one of acceptedExtensions, or the file cannot be read. The accepted
         /// extensions are offered first in the dialog.
         /// </summary>
-        public static async Task<string> LoadSomethingFromFileAsync(string filter, string fileName, IEnumerable<string> acceptedExtensions)
+        public static async Task<string> LoadTextFromFileAsync(string filter, string fileName, IEnumerable<string> acceptedExtensions)
         {
             var extensions = (acceptedExtensions ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrEmpty(x)).ToList();
             var dialog = new Microsoft.Win32.OpenFileDialog

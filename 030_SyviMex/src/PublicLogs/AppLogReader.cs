@@ -12,7 +12,7 @@ namespace SyviMex.PublicLogs
     /// <summary>
     /// reads a specific app format
     /// </summary>
-    public abstract class SomeAppReader
+    public abstract class AppLogReader
     {
         public abstract string AppName { get; }
         public abstract bool LogsHasSNSubFolders { get; }
