@@ -398,8 +398,8 @@ namespace LightComposer.OutputControl
             Topas = topas;
             ChannelSettings = channelSettings;
             OutputConfiguration = outputConfiguration;
-            OutputServices = Misc.ConfigureServicesData(topas, compressorCalculator, OutputConfiguration);
-            OPAAttenuator = Misc.ConfigureAttenuator(topas, OutputConfiguration, Logger);
+            OutputServices = OutputControlConfigurator.ConfigureServicesData(topas, compressorCalculator, OutputConfiguration);
+            OPAAttenuator = OutputControlConfigurator.ConfigureAttenuator(topas, OutputConfiguration, Logger);
 
 
             OutputServices.ErrorChecker = new ErrorChecker.ErrorChecker();

@@ -254,22 +254,22 @@ namespace Garlic
                     // when the connection returns.
                     if (ServicesProvider.IsConnected)
                     {
-                        GetFailures();
-                        GetMessages();
+                        PollFailures();
+                        PollMessages();
                     }
                 }
             });
         }
 
         /// <summary>
-        /// Polling state shared by GetFailures and GetMessages. It is only touched from the single
+        /// Polling state shared by PollFailures and PollMessages. It is only touched from the single
         /// background loop.
         /// </summary>
         private string LastFailureGuid = null;
         private string LastMessageGuid = null;
         private bool HasDownloadedFailures = false;
         private bool HasDownloadedMessages = false;
-        private void GetFailures()
+        private void PollFailures()
         {
             List<Mint.Services.GeneralFailure> failures;
             try
@@ -301,7 +301,7 @@ namespace Garlic
             if (failures.Count > 0)
                 LastFailureGuid = failures.Last().GUID;
         }
-        private void GetMessages()
+        private void PollMessages()
         {
             List<Mint.Services.GeneralPurposeMessage> messages;
             try

@@ -11,7 +11,7 @@ using Garlic;
 
 namespace LightComposer.Device.Helpers
 {
-    public static class Misc
+    public static class OutputControlConfigurator
     {
         /// <summary>
         /// Only the first user-visible attenuator is used; with none, the result is null.
