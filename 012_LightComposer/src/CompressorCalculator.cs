@@ -1066,8 +1066,7 @@ namespace LightComposer
             var motors = exactFitCurve.MotorPositionCurves.Select(d => d.MotorIndex).ToList();
             // The GDD is passed in the Wavelength field, because for these curves the input axis
             // is GDD.
-            var result = LeaveOnlySomeMotors(motors, Injected.CheckIfCanSetOutput(new WavelengthDataSingleInteraction() { Interaction = exactFitCurve.Type, Wavelength = gdd }));
-            return result;
+            return LeaveOnlySomeMotors(motors, Injected.CheckIfCanSetOutput(new WavelengthDataSingleInteraction() { Interaction = exactFitCurve.Type, Wavelength = gdd }));
 
         }
 

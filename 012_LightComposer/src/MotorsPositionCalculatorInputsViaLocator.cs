@@ -18,8 +18,7 @@ namespace LightComposer
 
         public WavelengthCalculationResult CheckIfCanSetOutput(WavelengthDataSingleInteraction wavelengthData)
         {
-            var answer = Topas.ServicesProvider.WavelengthControlService.CheckIfCanSetOutput(wavelengthData);
-            return answer;
+            return Topas.ServicesProvider.WavelengthControlService.CheckIfCanSetOutput(wavelengthData);
         }
 
         /// <summary>
@@ -28,8 +27,7 @@ namespace LightComposer
         public DoubleRange GetMotorRangeInUnits(int motorIndex)
         {
             var motor = Topas.AllMotorsViewModel.Motors.First(d => d.Motor.Index == motorIndex).Motor;
-            var answer = new DoubleRange(motor.MinimalPositionInUnits, motor.MaximalPositionInUnits);
-            return answer;
+            return new DoubleRange(motor.MinimalPositionInUnits, motor.MaximalPositionInUnits);
         }
 
         public OpticalDevicesConfiguration GetOpticalConfiguration()

@@ -53,8 +53,7 @@ namespace Utils
             var webHttpBehavior = new WebHttpBehavior { DefaultOutgoingRequestFormat = OutgoingRequestFormat, DefaultOutgoingResponseFormat = WebMessageFormat.Json };
             channelFactory.Endpoint.Behaviors.Add(webHttpBehavior);
 
-            var proxy = channelFactory.CreateChannel();
-            return proxy;
+            return channelFactory.CreateChannel();
         }
         /// <summary>
         /// Same as DownloadJsonAsStreamAndDeserialize, but any failure is logged and yields

@@ -140,8 +140,7 @@ namespace Utils
             {
                 // Produces 32 lowercase hex characters, e.g. the 16 MD5 bytes 0x0A 0xFF ... become
                 // "0aff...".
-                var hash = BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes(serializedJsonString))).Replace("-", "").ToLower();
-                return hash;
+                return BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes(serializedJsonString))).Replace("-", "").ToLower();
             }
         }
 

@@ -118,8 +118,7 @@ namespace ScichartV6Helpers
             if (nominalRange.Min <= 0 || (System.Math.Abs( nominalRange.Max / nominalRange.Min) > MaxDynamicRangeForLogScale))
                 minValue = nominalRange.Max / MaxDynamicRangeForLogScale;
 
-            var r = new DoubleRange(minValue, nominalRange.Max);
-            return r;
+            return new DoubleRange(minValue, nominalRange.Max);
         }
 
         private IRange CalculateYRange(IAxis yAxis, RenderPassInfo renderPassInfo)

@@ -63,8 +63,7 @@ namespace SylaTec
         {
             // Returns the whole series for the name, not the requested days; an unknown name gives
             // an empty series rather than null.
-            var result = ReadResult.Values.FirstOrDefault(d => d.SeriesName == file) ?? new XyDataSeries<DateTime, double>();
-            return result;
+            return ReadResult.Values.FirstOrDefault(d => d.SeriesName == file) ?? new XyDataSeries<DateTime, double>();
         }
 
         public XyDataSeries<DateTime, double> LoadMeasurementsMaybeSparse(DateTime fromDay, DateTime toDay, string device, string file, double yMultiplierMightBeIgnored, int sparsinnesLevel)

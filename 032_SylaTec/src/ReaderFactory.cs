@@ -53,8 +53,7 @@ namespace SylaTec
                     // Sets the shared static root, as in the local case.
                     SylosLogFileReader.fileRoot = RootDir.Split('|')[1];
                     var local = new SylosLogFileReader() { dontCreateCache = true };
-                    var merged = ThermoLoggersV2Reader.CreateFromRemoteAndLocal(remote, local);
-                    return merged;
+                    return ThermoLoggersV2Reader.CreateFromRemoteAndLocal(remote, local);
                 case ReaderType.DataLogsSession:
                     return new DataLogsSessionAsMinimalRead(RootDir);
                 case ReaderType.ThermoLogger:

@@ -67,15 +67,13 @@ namespace SylaTec
 
         public List<parameterDataView> GetDataTypes(string device)
         {
-            var parameters = Local.GetDataTypes(device);
-            return parameters;
+            return Local.GetDataTypes(device);
         }
         public List<string> GetDevices()
         {
             // A device is kept unless its name starts with "StableName" while hiding is on. With
             // HideStableNameDevices false, every local device is returned.
-            var fromLocal = Local.GetDevices().Where(d => (!d.StartsWith("StableName")) || (!HideStableNameDevices)).ToList();
-            return fromLocal;
+            return Local.GetDevices().Where(d => (!d.StartsWith("StableName")) || (!HideStableNameDevices)).ToList();
         }
         public string GetLogFileName(DateTime time, string device, string file)
         {

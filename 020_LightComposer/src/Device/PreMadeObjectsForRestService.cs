@@ -209,8 +209,7 @@ namespace LightComposer.Device
         {
             Random rand = new Random();
 
-            var position = new BeamMirrorPosition() {X = rand.NextDouble(), Y = -(rand.NextDouble() * 0.5)};
-            return position;
+            return new BeamMirrorPosition() {X = rand.NextDouble(), Y = -(rand.NextDouble() * 0.5)};
         }
 
         #endregion

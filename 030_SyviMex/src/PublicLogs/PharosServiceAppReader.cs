@@ -85,8 +85,7 @@ namespace SyviMex.PublicLogs
                 SkipThisLine = true;
                 return DateTime.MinValue;
             }
-            var offsetDate = TimeStampOffset.AddSeconds(ts);
-            return offsetDate;
+            return TimeStampOffset.AddSeconds(ts);
         }
 
 

@@ -11,8 +11,7 @@ namespace WCFRestHelpPageGenerator
             Generator generator = new Generator(ignorableRootUrl, options);
             var result = generator.Run(serviceName);
             MethodPagesCombiner combiner = new MethodPagesCombiner(options);
-            var customLayoutHTML = combiner.BuildSinglePageServicePage(result);
-            return customLayoutHTML;
+            return combiner.BuildSinglePageServicePage(result);
 
         }
 

@@ -123,8 +123,7 @@ namespace WinTopas3Curves.Converters
         }
         public static Topas3Curve getEmptyCurve(int stageIndex)
         {
-            var curve = new Topas3Curve(stageIndex);
-            return curve;
+            return new Topas3Curve(stageIndex);
         }
 
 

@@ -220,8 +220,7 @@ namespace Garlic
         {
             var check = new Mint.Configuration.SeparationConfigurationChecker();
             // An empty result means the image passed the check.
-            var result = check.CheckImagesSize(new List<string>{Path.GetFileName(path)}, Path.GetDirectoryName(path));
-            return result;
+            return check.CheckImagesSize(new List<string>{Path.GetFileName(path)}, Path.GetDirectoryName(path));
         }
         #endregion
 

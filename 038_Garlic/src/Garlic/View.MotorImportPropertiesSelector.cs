@@ -179,8 +179,7 @@ namespace Garlic
 				var pinfo = src.GetType ().GetProperty ( propName );
 				if ( pinfo == null ) return null;
 
-				object result = pinfo.GetValue ( src, null );
-				return result;
+				return pinfo.GetValue ( src, null );
 			}
 			catch ( Exception )
 			{

@@ -249,8 +249,7 @@ namespace Mint.Abstractions
             // ignored.
             var ts1 = item.ToString();
             var ts2 = this.ToString();
-            bool isSame = ts1 == ts2;
-            return isSame;
+            return ts1 == ts2;
         }
     }
 }

@@ -31,8 +31,7 @@ namespace LightComposer.Device.TriggerControl.TriggerRest
         {
             Task<int> response = _restClient.GetResponseAsync<int>("0x5300D500", RestClientMethod.Get, null);
             // Blocks the calling thread until the read completes; a failed read gives 0.
-            int result = response.Result;
-            return result;
+            return response.Result;
         }
         public void SetOSC_TLL_MUX(int message)
         {

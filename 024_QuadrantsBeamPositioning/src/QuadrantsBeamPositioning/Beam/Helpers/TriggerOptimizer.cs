@@ -89,8 +89,7 @@ namespace QuadrantsBeamPositioning.Beam.Helpers
             }
 
             // If several delays tie on intensity, First takes the earliest, i.e. the lowest delay.
-            var res = result.MaxBy(d => d.Item2.Intensity).First().Item1;
-            return res;
+            return result.MaxBy(d => d.Item2.Intensity).First().Item1;
         }
     }
 }
