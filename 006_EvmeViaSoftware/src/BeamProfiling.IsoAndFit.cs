@@ -284,9 +284,10 @@ namespace EvmeVia.Software
 
             var result = this.GeneralIso(this.dataByte, 0, this.lengthX, 0, this.lengthY);
             BeamParameters result0;
+            int iterationsCount = 0;
             // The mask is redrawn at plus or minus DistanceCoefficient sigma around the latest
-            // centroid until centre and sigmas repeat exactly; an oscillating result makes this
-            // loop never end.
+            // centroid until centre and sigmas repeat exactly, or for at most 50 passes when the
+            // result oscillates.
             do
             {
                 this.MaskStartX = (int)(result.MeanY - this.DistanceCoefficient * result.SigmaY);
@@ -301,7 +302,7 @@ namespace EvmeVia.Software
 
                 result0 = new BeamParameters(result);
                 result = this.GeneralIso(this.dataByte, this.MaskStartX, this.MaskEndX, this.MaskStartY, this.MaskEndY);
-            } while (!result.Equals(result0));
+            } while (!result.Equals(result0) && ++iterationsCount < 50);
 
             return result;
         }
@@ -426,6 +427,7 @@ namespace EvmeVia.Software
 
             var result = this.GeneralIso(this.data, 0, this.lengthX, 0, this.lengthY);
             BeamParameters result0;
+            int iterationsCount = 0;
             do
             {
                 this.MaskStartX = (int)(result.MeanY - this.DistanceCoefficient * result.SigmaY);
@@ -440,7 +442,7 @@ namespace EvmeVia.Software
 
                 result0 = new BeamParameters(result);
                 result = this.GeneralIso(this.data, this.MaskStartX, this.MaskEndX, this.MaskStartY, this.MaskEndY);
-            } while (!result.Equals(result0));
+            } while (!result.Equals(result0) && ++iterationsCount < 50);
 
             return result;
         }

@@ -102,12 +102,12 @@ namespace LightComposer
             Func<double, double> motorPosDifferenceFromGDD = testGDD => CalculateMotorPosDifferenceFromGDD(interaction, wavelength, dispersion, testGDD, testGDD + preferedOffset, refPos, normalizationFactors);
             
             // Brent's method assumes a single minimum in [From, To], found to a tolerance of 1e-6
-            // within 500 iterations. The result is the base GDD (offset not added) that minimizes
-            // normalized motor distance.
+            // within 500 iterations. It finds the base GDD that minimizes normalized motor
+            // distance; the result is that GDD with the held offset added.
             BrentSearch closestGDDMatch = new BrentSearch(motorPosDifferenceFromGDD, rangeWithoutOffset.From, rangeWithoutOffset.To, 1e-6, 500);
             closestGDDMatch.Minimize();
 
-            return closestGDDMatch.Solution;
+            return closestGDDMatch.Solution + preferedOffset;
 
         }
 

@@ -691,7 +691,7 @@ SeedWaveplateTransmittance.txt	Seed WP Trans	unitless	1	POWERLOCKER";
                                                                         data.Append(tt, double.NaN);
 								}
 							}
-							double res = double.Parse(line[2],CultureInfo.InvariantCulture);
+							double res = double.Parse(line[2].Split(';')[0],CultureInfo.InvariantCulture);
 							data.Append(t, res*yMultiplier);
 						}
 						else {
@@ -903,11 +903,11 @@ SeedWaveplateTransmittance.txt	Seed WP Trans	unitless	1	POWERLOCKER";
 					if (refData.Count != 0) {
 						
 						// Points at exactly midnight are ignored when picking the last reference.
-						// If all points are midnight, the default time is looked up and IndexOf
-						// may return -1.
+						// If all points are midnight, the search goes on to the day before.
 						var lastRefTime = refData.XValues.Where(x => x.TimeOfDay != TimeSpan.FromMilliseconds(0)).LastOrDefault();
 						var indexOfLastRefTime = refData.XValues.IndexOf(lastRefTime);
-						return refData.YValues[indexOfLastRefTime];
+						if (indexOfLastRefTime != -1)
+							return refData.YValues[indexOfLastRefTime];
 					}
 				}
 			}

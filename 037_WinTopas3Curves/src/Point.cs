@@ -226,7 +226,7 @@ namespace WinTopas3Curves
 			}
 
 			// SORT Points before adding.
-			if (sortResult)
+			if (sortResult && readPoints != null)
 				SortingHelpers.QuickSort(readPoints);
 
 			return readPoints;

@@ -35,7 +35,8 @@ public class SpectrumTests
     {
         Assert.Equal(532, calcMassCenter(Wls, Peak(532), 0.1), 0.1);
         Assert.Equal(532, calcMassCenter(Wls, Peak(532), 0, 1000), 1e-9);
-        Assert.True(double.IsNaN(calcMassCenter(Wls, Peak(560), 0.1)));
+        // above the cutoff up to the last sample: the range runs to the last wavelength
+        Assert.Equal(calcMassCenter(Wls, Peak(560), calcSpectrumParams(Wls, Peak(560), 0.1).width_Min, 562), calcMassCenter(Wls, Peak(560), 0.1), 1e-9);
     }
 
     [Fact]

@@ -136,6 +136,18 @@ public class SylaTecTests
     }
 
     [Fact]
+    public void Upload_APeriodStillRunningIsRebuiltAndTemporary_AnEndedOneIsFinal()
+    {
+        using (var server = Storage("periods"))
+        {
+            var thisYear = Upload(server, Job(new DateTime(Today.Year, 1, 2), UploadJobInterval.Year), FileDataUploadVersion.Msgpack_2, true);
+            Assert.NotEmpty(thisYear.Item1);
+            Assert.Equal("True", thisYear.Item2[FileDataForUpload.MetadataIsTemporary]);
+            Assert.Equal("False", Upload(server, Job(new DateTime(2020, 12, 31), UploadJobInterval.Year), FileDataUploadVersion.Msgpack_2).Item2[FileDataForUpload.MetadataIsTemporary]);
+        }
+    }
+
+    [Fact]
     public void Factory_ThermoLoggerV2_JoinsRemoteHistoryAndLocalToday()
     {
         using (var server = Storage("v2"))

@@ -89,6 +89,17 @@ public class SyviMexTests
     }
 
     [Fact]
+    public void Archive_ValuePairLinesAndAReferenceOnlyAtMidnight()
+    {
+        W("DEV/2020-01/07/T.txt", "2020-01-07 00:00:01,0D,1.5;2,22E-05,1.6;2,22E-05", "2020-01-07 00:00:02,0D,2.5");
+        W("DEV/2020-01/07/T__Reference.txt", "2020-01-07 00:00:00,0D,9");
+        var r = new SylosLogFileReader();
+        Assert.Equal(new[] { 1.5, 2.5 }, r.LoadMeasurements(Day.AddDays(2), Day.AddDays(2), "DEV", "T.txt", 1).YValues);
+        // points at midnight are ignored, so the search goes on to the day before
+        Assert.Equal(7, r.GetLastReference1D("DEV", "T.txt", new DateTime(2020, 1, 1)));
+    }
+
+    [Fact]
     public void Handler_WritesWhatReaderReads()
     {
         var t = new DateTime(2020, 3, 1, 0, 0, 1, 250);

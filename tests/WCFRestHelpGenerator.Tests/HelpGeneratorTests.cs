@@ -1,4 +1,7 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.ServiceModel;
@@ -13,6 +16,16 @@ namespace WCFRestHelpGenerator.Tests
     {
         [DataMember] public string Name { get; set; }
         [DataMember] public Dictionary<string, int> Stock { get; set; }
+    }
+
+    public class Node
+    {
+        public Node Parent { get; set; }
+        public double[] Values { get; set; }
+        public ArrayList Untyped { get; set; }
+        public Dictionary<Guid, int> ById { get; set; }
+        public ReadOnlyCollection<int> Fixed { get; set; }
+        public List<int> Ids;
     }
 
     [ServiceContract]
@@ -56,6 +69,18 @@ namespace WCFRestHelpGenerator.Tests
                 .CreateInstanceOfType(typeof(Dictionary<string, Item>));
             Assert.Equal(2, dict.Count);
             Assert.All(dict.Values, x => Assert.Equal(2, x.Stock.Count));
+        }
+
+        [Fact]
+        public void ExamplesOfSelfReferencesArraysUntypedCollectionsStructKeysAndUnsetMembersAreMade()
+        {
+            var node = (Node)new ExampleObjectCreator(new PremadeObjectFinder()).CreateInstanceOfType(typeof(Node));
+            Assert.Null(node.Parent.Parent);
+            Assert.Equal(2, node.Values.Length);
+            Assert.Empty(node.Untyped);
+            Assert.Equal(Guid.Empty, Assert.Single(node.ById).Key);
+            Assert.Null(node.Fixed);
+            Assert.Null(node.Ids);
         }
 
         [Theory]

@@ -98,6 +98,12 @@ public class CurveTests
 		File.Delete(path);
 	}
 
+	[Fact]
+	public void PointsOfAnElementWithoutPointsAreNull()
+	{
+		Assert.Null(Point.ParseCollection(XmlReader.Create(new StringReader("<MotorPosition />"))));
+	}
+
 	[Theory]
 	[InlineData("800\t1500\t2\t30\t30\n", "", typeof(NullReferenceException))]
 	[InlineData("NON-SIG", "NON-FOO", typeof(ArgumentException))]

@@ -154,7 +154,7 @@ namespace LightComposer.ExternalServices
             {
                 GDD = gddSet,
                 Wavelength = data.Wavelength,
-                SpecificInteraction = data.Interaction,
+                SpecificInteraction = interactionToUse,
                 GDDLogic = SetOutputInputs.GddSetLogic.SuppliedValue
             };
             if (!Instance.CheckCanSetOutput(settingData))

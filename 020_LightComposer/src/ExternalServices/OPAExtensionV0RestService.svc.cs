@@ -144,7 +144,7 @@ namespace LightComposer.ExternalServices
             {
                 GDD = calculatedGDD,
                 Wavelength = data.Wavelength,
-                SpecificInteraction = data.Interaction,
+                SpecificInteraction = interaction,
                 GDDLogic = SetOutputInputs.GddSetLogic.SuppliedValue,
             };
 

@@ -51,10 +51,8 @@ namespace SylaTec
                    
                     job.Fullfills = multiFileData.FullFillmentHashAsBase64();
 
-                    // The current period is keyed by the first of this month, so only a job dated
-                    // on that day bypasses the filter.
-                    var period = new DateTime(now.Year, now.Month, 1);
-                    if (job.Day.Date != period.Date
+                    // A period that has not ended yet can still grow, so it bypasses the filter.
+                    if (!IsPeriodRunning(job)
                     && filter.IsAlreadyAvailable(job.Fullfills))
                     {
                         return Tuple.Create(new byte[] { }, new Dictionary<string, string>());
@@ -76,12 +74,8 @@ namespace SylaTec
             //content
             metadata[FileDataForUpload.MetadataHeaderName] = Convert.ToBase64String(package);
             metadata[FileDataForUpload.MetadataHashedFullFillment] = upload.Fullfills;
-            // The three comparisons are joined with OR, so matching any one field marks the
-            // package temporary. For example, a job dated on the 15th of an earlier year is
-            // temporary on any day up to the 15th.
-            var isTemporary = upload.Day.Date.Day >= DateTime.Now.Day
-                || upload.Day.Date.Month >= DateTime.Now.Month
-                || upload.Day.Date.Year >= DateTime.Now.Year;
+            // The package stays temporary until its period has ended.
+            var isTemporary = IsPeriodRunning(upload);
             metadata[FileDataForUpload.MetadataIsTemporary] = isTemporary ? "True" : "False";
             metadata["compression"] = "lz4";
 
@@ -146,6 +140,15 @@ namespace SylaTec
             }
         }
 
+        /// <summary>
+        /// True until the last day of the job's week, month or year has passed.
+        /// </summary>
+        private bool IsPeriodRunning(FileUploadJob job)
+        {
+            var first = FirstDayOfInterval(job.Day.Date, job.Interval);
+            return first.AddDays(DaysInInterval(first, job.Interval)) > DateTime.Now.Date;
+        }
+
         private int DaysInInterval(DateTime anyDay, UploadJobInterval interval)
         {
             switch (interval)
@@ -189,9 +192,7 @@ namespace SylaTec
                 case UploadJobInterval.Week:
                 case UploadJobInterval.Month:
                 case UploadJobInterval.Year:
-                    isTemporary = upload.Day.Date.Day >= DateTime.Now.Day
-                        || upload.Day.Date.Month >= DateTime.Now.Month
-                        || upload.Day.Date.Year >= DateTime.Now.Year;
+                    isTemporary = IsPeriodRunning(upload);
                     break;
             }
            

@@ -123,7 +123,7 @@ public partial class EditorViewModel
   { // Using the same text files, handled async way
     string?[] exts = [.. GlobalStuff.SeparationDeviceConfigurationExtensions];
     string? fileText = await GlobalStuff.LoadTextFromFileAsync(
-      GlobalStuff.OpticalDevicesConfigurationFilter, "N/A", exts);
+      "SeparationDevice|*.separationDevice", "N/A", exts);
 
     //If we refused to loada file
     if (fileText == null)

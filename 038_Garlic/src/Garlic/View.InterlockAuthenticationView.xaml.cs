@@ -56,6 +56,17 @@ namespace Garlic
             this.InitializeComponent();
             PostSharpCommandBinder.BindCommands(this);
             PollServerAsync(cts.Token);
+            // The running loop holds the view, so the finalizer never runs while it polls: polling
+            // stops when the view is unloaded and starts again when it is loaded again.
+            this.Unloaded += (sender, e) => cts.Cancel();
+            this.Loaded += (sender, e) =>
+            {
+                if (cts.IsCancellationRequested)
+                {
+                    cts = new CancellationTokenSource();
+                    PollServerAsync(cts.Token);
+                }
+            };
         }
 
         ~InterlockAuthenticationView()
@@ -105,7 +116,9 @@ namespace Garlic
 
                         try
                         {
-                            AutheticationStatus status = this.ServicesProvider.AuthenticationService.GetAuthenticationStatus();
+                            // The loop runs on a pool thread; the DataContext is read on the view's own.
+                            var servicesProvider = this.Dispatcher.Invoke(() => this.ServicesProvider);
+                            AutheticationStatus status = servicesProvider.AuthenticationService.GetAuthenticationStatus();
                             if (status.IsAuthenticationInProgress)
                                 noAuthenticationFor = 0;
                             else
@@ -122,7 +135,7 @@ namespace Garlic
                             if (HasAuthetication)
                             {
                                 AuthenticationInProgress = false;
-                                _ = ServicesProvider.ConnectAsync();
+                                _ = servicesProvider.ConnectAsync();
                             }
                         }
                         catch (Exception e)

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Garlic;
 using LightComposer.Setters.OutputSetter;
 using LightComposer.Setters.OutputSetter.Models;
@@ -12,7 +13,7 @@ namespace LightComposer.Setters.MotorSetter {
 		private MotorClient _samplingFractionMotor;
 		private MotorClient _outputPowerMotor;
 
-		public SetOutputResult MoveXYMotorsToRequiredPositions(SetOutputResult outputResult, CancellationToken cancellationToken, Locator topas,
+		public async Task<SetOutputResult> MoveXYMotorsToRequiredPositions(SetOutputResult outputResult, CancellationToken cancellationToken, Locator topas,
 			System.Func<WavelengthSetterConfiguration> wavelengthSetterConfigurationFunc) {
 			if (!CheckMotorsNamedPositions(topas, wavelengthSetterConfigurationFunc)) {
 				outputResult.Fail(
@@ -27,10 +28,10 @@ namespace LightComposer.Setters.MotorSetter {
 				return outputResult;
 			}
 
-			return MoveXYMotorsToNamedPositions(outputResult, cancellationToken);
+			return await MoveXYMotorsToNamedPositions(outputResult, cancellationToken);
 		}
 
-		public SetOutputResult ReturnXYMotorsToInitialPosition(SetOutputResult outputResult, CancellationToken cancellationToken, Locator topas,
+		public async Task<SetOutputResult> ReturnXYMotorsToInitialPosition(SetOutputResult outputResult, CancellationToken cancellationToken, Locator topas,
 			System.Func<WavelengthSetterConfiguration> wavelengthSetterConfigurationFunc) {
 			_samplingFractionMotor = topas.AllMotorsViewModel.Motors.FirstOrDefault(x => x.Motor.Index == wavelengthSetterConfigurationFunc.Invoke().SamplingFractionMotorIndex)?.Motor;
 			_outputPowerMotor = topas.AllMotorsViewModel.Motors.FirstOrDefault(x => x.Motor.Index == wavelengthSetterConfigurationFunc.Invoke().OutputPowerMotorIndex)?.Motor;
@@ -54,10 +55,11 @@ namespace LightComposer.Setters.MotorSetter {
 				_outputPowerMotor.TargetPosition = _outputPowerMotorIndexInitialPosition;
 			}
 
-			// The returned task is not awaited; ConfigureAwait does not block, so this method
-			// returns without waiting for the motors to settle.
-			MotorPositionSetter.WaitForMotorsOnTarget(_samplingFractionMotor, _outputPowerMotor, cancellationToken)
-				.ConfigureAwait(true);
+			// The result is returned once both motors have settled, and fails if either stopped off
+			// target.
+			if (!await MotorPositionSetter.WaitForMotorsOnTarget(_samplingFractionMotor, _outputPowerMotor, cancellationToken)) {
+				outputResult.Fail("Could not return X Motor to its OUT position or Y Motor to its initial position");
+			}
 			return outputResult;
 		}
 
@@ -83,7 +85,7 @@ namespace LightComposer.Setters.MotorSetter {
 		/// Moves X to "BEAM STEERING" and Y to "MAX"; names match case-insensitively under the
 		/// current culture.
 		/// </summary>
-		private SetOutputResult MoveXYMotorsToNamedPositions(
+		private async Task<SetOutputResult> MoveXYMotorsToNamedPositions(
 			SetOutputResult outputResult,
 			CancellationToken cancellationToken) {
 			var xmp = _samplingFractionMotor.NamedPositions
@@ -102,8 +104,9 @@ namespace LightComposer.Setters.MotorSetter {
 				_outputPowerMotor.TargetPosition = ymp.Position;
 			}
 
-			MotorPositionSetter.WaitForMotorsOnTarget(_samplingFractionMotor, _outputPowerMotor, cancellationToken)
-				.ConfigureAwait(true);
+			if (!await MotorPositionSetter.WaitForMotorsOnTarget(_samplingFractionMotor, _outputPowerMotor, cancellationToken)) {
+				outputResult.Fail("Could not move X Motor to named position BeamSteering or Y Motor to named position MAX");
+			}
 			return outputResult;
 		}
 

@@ -561,7 +561,8 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
         bool hasOutputBeamStabilizer, OutputBeamStabilizationSettings outputBeamStabilizationSettings, BeamPositioning.Models.IBeamStabilization beamStabilization, CancellationToken cancellationToken)
     {
         var output = OutputHelpers.CalculateOutput(input, Topas, CompressorCalculator, interactionToUse, input.GDD);
-        if (IsWorking || output.Failed)
+        // SoftFail is the retry loop's own state between tries, not another setting at work.
+        if ((IsWorking && State != WavelengthSetter.WavelengthSettingState.SoftFail) || output.Failed)
             return output;
 
         State = WavelengthSetter.WavelengthSettingState.Preparation;
@@ -621,7 +622,7 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
                 if (!input.FastTuneGDD)
                 {
                     Logger.Information("Setting C3Pv2 specific motors to required positions");
-                    output = C3Pv2MotorSetter.MoveXYMotorsToRequiredPositions(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
+                    output = await C3Pv2MotorSetter.MoveXYMotorsToRequiredPositions(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
                     if (output.Failed)
                         return output;
                 }
@@ -706,6 +707,7 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
             if (!await BeamSetterHelper.WaitForOutputBeamStabilization(output, beamStabilization, outputBeamStabilizationSettings, cancellationToken))
             {
                 output.Fail("Output beam stabilization failed");
+                Topas.ServicesProvider.LaserService.SetAttenuatorPercentage(laserPower);
                 return output;
             }
         }
@@ -718,7 +720,7 @@ public class OutputSetter : INotifyPropertyChanged, IDisposable
         {
             if (!input.FastTuneGDD)
             {
-                output = C3Pv2MotorSetter.ReturnXYMotorsToInitialPosition(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
+                output = await C3Pv2MotorSetter.ReturnXYMotorsToInitialPosition(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
                 
                 if (output.Failed)
                     return output;

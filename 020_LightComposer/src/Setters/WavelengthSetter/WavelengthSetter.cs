@@ -437,7 +437,7 @@ namespace LightComposer.Setters.WavelengthSetter
                 if (SystemVersion == SystemVersion.C3Pv2 && !input.FastTuneGDD)
                 {
                     Logger.Information("Setting C3Pv2 specific motors to required positions");
-                    output = C3Pv2MotorSetter.MoveXYMotorsToRequiredPositions(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
+                    output = await C3Pv2MotorSetter.MoveXYMotorsToRequiredPositions(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
                     if (output.Failed)
                     {
                         return output;
@@ -508,7 +508,7 @@ namespace LightComposer.Setters.WavelengthSetter
 
             if (SystemVersion == SystemVersion.C3Pv2 && !input.FastTuneGDD)
             {
-                output = C3Pv2MotorSetter.ReturnXYMotorsToInitialPosition(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
+                output = await C3Pv2MotorSetter.ReturnXYMotorsToInitialPosition(output, cancellationToken, Topas, WavelengthSetterConfigurationFunc);
                 if (output.Failed)
                 {
                     return output;

@@ -72,10 +72,14 @@ namespace EvmeVia.SpectrumAlgorithms
         public static double calcMassCenter(double[] wls, double[] spectrum, double cutoffLevel = 0.1, bool upFromSides = false)
         {
             spectrumParams theseParams = calcSpectrumParams(wls, spectrum, cutoffLevel, upFromSides);
-            // Takes the first wavelength above each edge, which assumes wls ascending. It returns
-            // NaN when an edge lies beyond the last wavelength.
+            // Takes the first wavelength above each edge, which assumes wls ascending. An edge at
+            // the last wavelength takes the last index, as in the overload below.
             int leftCutoffIndex = Array.FindIndex(wls,0,(s) => s > theseParams.width_Min);
             int rightCutoffIndex = Array.FindIndex(wls, 0, (s) => s > theseParams.width_Max);
+            if (theseParams.width_Max >= wls.Last())
+            {
+                rightCutoffIndex = wls.Length - 1;
+            }
             if ((leftCutoffIndex == -1) || (rightCutoffIndex == -1))
             {
                 return double.NaN;
@@ -128,6 +132,10 @@ namespace EvmeVia.SpectrumAlgorithms
         {
             int leftCutoffIndex = Array.FindIndex(wls, 0, (s) => s > p.width_Min);
             int rightCutoffIndex = Array.FindIndex(wls, 0, (s) => s > p.width_Max);
+            if (p.width_Max >= wls.Last())
+            {
+                rightCutoffIndex = wls.Length - 1;
+            }
             if ((leftCutoffIndex == -1) || (rightCutoffIndex == -1))
             {
                 return double.NaN;

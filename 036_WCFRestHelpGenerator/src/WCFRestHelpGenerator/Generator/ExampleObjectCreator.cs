@@ -16,6 +16,8 @@ namespace WCFRestHelpGenerator.Generator
 	{
 		private IPreMadeObjectFinder PreMadeFinder { get; }
 
+		private HashSet<Type> TypesBeingFilled { get; } = new HashSet<Type>();
+
 		public ExampleObjectCreator(IPreMadeObjectFinder preMadeObjectsFinder)
 		{
 			PreMadeFinder = preMadeObjectsFinder;
@@ -30,10 +32,18 @@ namespace WCFRestHelpGenerator.Generator
 				instance = CreateNewInstanceFromScratch(type);
 			}
 			// Non-final premade objects are filled too, so a partial template gets its empty
-			// members populated.
-			if (!result.IsFinal)
+			// members populated. An object of a type already being filled, such as a parent node
+			// reference, is left as made, so filling does not recurse without end.
+			if (!result.IsFinal && TypesBeingFilled.Add(type))
 			{
-				FillInstance(instance);
+				try
+				{
+					FillInstance(instance);
+				}
+				finally
+				{
+					TypesBeingFilled.Remove(type);
+				}
 			}
 
 			return instance;
@@ -42,6 +52,16 @@ namespace WCFRestHelpGenerator.Generator
 		private object CreateNewInstanceFromScratch(Type type)
 		{
 			object instance;
+			if (type.IsArray)
+			{
+				// An array has no Add method, so its two items are made up front.
+				var array = Array.CreateInstance(type.GetElementType(), 2);
+				for (int i = 0; i < array.Length; i++)
+				{
+					array.SetValue(CreateInstanceOfType(type.GetElementType()), i);
+				}
+				return array;
+			}
 			if (IsCollectionType(type))
 			{
 				var collection = Activator.CreateInstance(type);
@@ -221,6 +241,11 @@ namespace WCFRestHelpGenerator.Generator
 		}
 		private void AddMembersToCollection(object instance, int numberOfItems)
 		{
+			// A member left null, such as an unset field, has no items to add to.
+			if (instance == null)
+			{
+				return;
+			}
 			var type = instance.GetType();
 			var isDictionary = IsDictionary(type);
 			var expectedContainedTypesCount = isDictionary ? 2 : 1;
@@ -233,13 +258,17 @@ namespace WCFRestHelpGenerator.Generator
 						where x.Name == "Count"
 						select x).FirstOrDefault();
 			// Types with no public Add method or no Count property, such as a dictionary's Keys and
-			// Values, are left unchanged.
+			// Values, and non-generic collections, which name no item type, are left unchanged.
 			if (method == null || prop == null)
 			{
 				return;
 			}
 			int existingArrSize = (int)prop.GetValue(instance);
 			var containedTypes = GetGenericArguments(type);
+			if (containedTypes.Length == 0)
+			{
+				return;
+			}
 			if (containedTypes.Length != expectedContainedTypesCount)
 			{
 				throw new ArgumentNullException("collection contains " + containedTypes.Length + " types, expected " +
@@ -261,9 +290,9 @@ namespace WCFRestHelpGenerator.Generator
 					key = CreateInstanceOfType(containedTypes.First());
 				}
 
-				// Keys already tried are skipped. An Add rejected by the collection, such as a
-				// duplicate key, is caught, and the loop tries a new key.
-				if (!isDictionary || !existingKeys.Any(x => x == key))
+				// Keys already tried are skipped. An Add rejected by the collection is caught, and the
+				// loop tries a new key.
+				if (!isDictionary || !existingKeys.Any(x => Equals(x, key)))
 				{
 					existingKeys.Add(key);
 					var value = CreateInstanceOfType(containedTypes.Last());
@@ -276,6 +305,12 @@ namespace WCFRestHelpGenerator.Generator
 					catch (Exception)
 					{ }
 				}
+				else
+				{
+					// A repeated key ends the filling: a key type whose sample is always the same,
+					// such as an enum or a struct, would repeat it for ever.
+					break;
+				}
 			}
 		}
 
@@ -284,8 +319,8 @@ namespace WCFRestHelpGenerator.Generator
 			if (!type.IsGenericType)
 			{
 				// Walks up the base types until a generic type is found. For example, a class
-				// derived from List<int> yields int.
-				return GetGenericArguments(type.BaseType);
+				// derived from List<int> yields int, and an ArrayList reaches object, which has none.
+				return type.BaseType == null ? Type.EmptyTypes : GetGenericArguments(type.BaseType);
 			}
 
 			return type.GetGenericArguments();
