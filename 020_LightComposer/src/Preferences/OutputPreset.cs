@@ -8,14 +8,6 @@ using System.Threading.Tasks;
 
 namespace LightComposer.Preferences;
 
-public enum NewWavelengthGddLogic
-{
-    None,
-    ZeroOrNearest,
-    Zero,
-    Nearest,
-}
-
 public class OutputPreset : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler? PropertyChanged;
